@@ -1,0 +1,28 @@
+namespace Fenrefen.Agent.Core.Services.Voice;
+
+/// <summary>
+/// Picks the recorder dictation uses.
+///
+/// `FENREFEN_VOICE_RECORDER` names a program to record with instead, and it is taken at its word:
+/// if it can't be found that is an error, rather than a quiet fall back that would hide the mistake.
+/// </summary>
+public static class AudioRecorders
+{
+    public static IAudioRecorder Create()
+        => Create(System.Environment.GetEnvironmentVariable("FENREFEN_VOICE_RECORDER"), null);
+
+    internal static IAudioRecorder Create(string? asked, System.Func<string, string?>? which)
+    {
+        if (!string.IsNullOrWhiteSpace(asked))
+        {
+            // The trimmed name must resolve. Otherwise this throws, with no fall back to
+            // WaveInRecorder.
+            return ProcessRecorder.Find(which, asked.Trim())
+                ?? throw new RecorderUnavailableException(
+                    "FENREFEN_VOICE_RECORDER asks for '" + asked.Trim() + "', which isn't on your PATH.");
+        }
+
+        // Used when the variable is unset or whitespace-only.
+        return new WaveInRecorder();
+    }
+}
