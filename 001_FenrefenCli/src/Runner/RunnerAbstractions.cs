@@ -4,6 +4,9 @@ using Fenrefen.Cli.Runner.Wire;
 
 namespace Fenrefen.Cli.Runner;
 
+/// Where the runner fetches an organization secret's value (B-015). Resolution happens INSIDE
+/// the runner - the value never passes through a provider template prompt - and the resolved set
+/// is added to redaction. Value NEVER belongs in any API response or log line.
 public interface IRunnerSecrets
 {
     /// <summary>
@@ -19,7 +22,7 @@ public interface IGitHubApi
     /// pull request.
     /// </summary>
     Task<(string Title, string Body)?> GetIssueAsync(string repo, int number, string token, CancellationToken cancellationToken);
-    Task<(string BaseRef, string HeadRef, string HeadSha, string Title, bool Draft)?> GetPullRequestAsync(
+    Task<(string Title, string Body, string? HeadRef, string? BaseRef, bool IsFork)?> GetPullRequestAsync(
         string repo, int number, string token, CancellationToken cancellationToken);
     /// <summary>
     /// Every call takes its token explicitly, and the interface holds no credentials of its own.

@@ -3,14 +3,6 @@ using System.Text.Json;
 
 namespace Fenrefen.Cli.Runner;
 
-/// Where the runner fetches an organization secret's value (B-015). Resolution happens INSIDE
-/// the runner - the value never passes through a provider template prompt - and the resolved set
-/// is added to redaction. Value NEVER belongs in any API response or log line.
-public interface IRunnerSecrets
-{
-    Task<string?> GetAsync(string repo, string name, CancellationToken cancellationToken);
-}
-
 /// Reads secrets from operator-specified sources, in this order: a read-only directory of
 /// per-secret files (systemd LoadCredential / Kubernetes secret volumes), an AWS Secrets Manager
 /// secret holding a JSON object, and NAME environment variables (FENREFEN_SECRET_NAME for
@@ -77,7 +69,7 @@ public sealed class RunnerSecrets : IRunnerSecrets
     public static string ScopedName(string repo, string name) =>
         repo.ToLowerInvariant().Replace("/", "__", StringComparison.Ordinal) + "__" + name;
 
-    public async Task<string?> GetAsync(string repo, string name, CancellationToken cancellationToken)
+    public async Task<string?> GetAsync(string? repo, string name, CancellationToken cancellationToken)
     {
         // A repository-scoped value wins and does not affect another provider or repository's use of
         // the same synchronized name. Lookup is still admission-gated first by the control plane.

@@ -2,7 +2,6 @@ namespace Fenrefen.Cli.Services;
 
 using System.Text.Json;
 
-using Fenrefen.Agent.Core.Events;
 
 /// <summary>
 /// The status-line command's input: session identity, model/context/usage gauges, and the

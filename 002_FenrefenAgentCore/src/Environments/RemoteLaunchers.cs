@@ -119,10 +119,3 @@ internal static class RemoteProcess
         };
     }
 }
-
-public sealed class RemoteEnvironmentException : Exception
-{
-    public RemoteEnvironmentException(string message, Exception inner = null)
-        : base(message, inner)
-    { }
-}

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Fenrefen.Agent.Core.JsonRpc;
 
 namespace Fenrefen.Agent.Core.Models;
 

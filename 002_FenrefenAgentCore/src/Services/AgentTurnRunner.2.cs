@@ -1,10 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Fenrefen.Agent.Core.Environments;
-using Fenrefen.Agent.Core.Infrastructure;
-using Fenrefen.Agent.Core.Infrastructure.Otel;
 using Fenrefen.Agent.Core.Models;
-using Fenrefen.Agent.Core.Providers;
 using Fenrefen.Agent.Core.Services.Scheduling;
 using Fenrefen.Agent.Core.Tools;
 

@@ -1,8 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using Fenrefen.Agent.Core.Auth;
-using Fenrefen.Agent.Core.Diagnostics;
-using Fenrefen.Agent.Core.Memory;
 using Fenrefen.Agent.Core.Models;
 using Fenrefen.Agent.Core.Tools;
 

@@ -2,19 +2,10 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Fenrefen.Agent.Core.App;
 using Fenrefen.Agent.Core.Models;
 using Fenrefen.Agent.Core.Tools;
-using Fenrefen.Agent.Core.Tools.Audit;
-using Fenrefen.Agent.Core.Tools.Background;
-using Fenrefen.Agent.Core.Tools.Drive;
 using Fenrefen.Agent.Core.Tools.Lsp;
-using Fenrefen.Agent.Core.Tools.Mail;
 using Fenrefen.Agent.Core.Tools.Preview;
-using Fenrefen.Agent.Core.Tools.RepoMap;
-using Fenrefen.Agent.Core.Tools.Sheets;
-using Fenrefen.Agent.Core.Tools.Slides;
-using Fenrefen.Agent.Core.Tools.Web;
 
 namespace Fenrefen.Agent.Core.Services;
 

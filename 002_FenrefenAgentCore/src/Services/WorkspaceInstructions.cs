@@ -1,6 +1,5 @@
 using System.Text;
 using Fenrefen.Agent.Core.Environments;
-using Fenrefen.Agent.Core.Goals;
 using Fenrefen.Agent.Core.Tools;
 
 namespace Fenrefen.Agent.Core.Services;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Fenrefen.Agent.Core.Ext;
 using Fenrefen.Agent.Core.Models;
 using Fenrefen.Agent.Core.Tools.Lsp;
 

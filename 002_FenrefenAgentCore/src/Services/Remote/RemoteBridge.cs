@@ -1,9 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Fenrefen.Agent.Core.Connections;
 using Fenrefen.Agent.Core.Models;
 using Fenrefen.Agent.Core.Tools;
-using Fenrefen.Agent.Core.Tools.Bundled;
 
 namespace Fenrefen.Agent.Core.Services.Remote;
 

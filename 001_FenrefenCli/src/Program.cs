@@ -1,0 +1,44 @@
+using Fenrefen.Agent.Core.Services;
+using Fenrefen.Cli.Commands;
+using Fenrefen.Cli.Services;
+using Spectre.Console.Cli;
+
+namespace Fenrefen.Cli;
+
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        // Global --config <path>: the root folder the CLI keeps its state in.
+        args = TakeRootOverride(args);
+        AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
+            "Run fenrefen auth to sign in.",
+            "Your session has expired. Run fenrefen auth to sign in again.",
+            "fenrefen config allow-command", (message, _) => Console.Error.WriteLine(message));
+
+        if (VersionFlag.IsVersionInvocation(args))
+        {
+            Console.WriteLine($"fenrefen {CliVersion.Value}");
+            return ExitCodes.Success;
+        }
+
+        var app = new CommandApp();
+        app.Configure(config =>
+        {
+            config.SetApplicationName("fenrefen");
+            config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
+        });
+        return app.Run(args);
+    }
+
+    private static string[] TakeRootOverride(string[] args)
+    {
+        var i = Array.IndexOf(args, "--config");
+        if (i < 0 || i + 1 >= args.Length)
+        {
+            return args;
+        }
+        AgentPaths.SetRootOverride(args[i + 1]);
+        return [.. args[..i], .. args[(i + 2)..]];
+    }
+}
