@@ -9,5 +9,6 @@ var state = new ServerState();
 
 app.MapAccountRoutes(state);
 app.MapRunRoutes(state);
+app.MapRunnerRoutes(state);
 
 app.Run();
