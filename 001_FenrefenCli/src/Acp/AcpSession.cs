@@ -564,14 +564,14 @@ internal sealed class AcpSession : IAsyncDisposable
         var done = new StringBuilder();
         // For example, "Put back 2 of 3 files changed by: …". The remaining lines say why each
         // other file wasn't put back.
-        done.Append($"Put back {results.Count(r => r.Outcome == RewindOutcome.PutBack)} of {results.Count} ")
+        done.Append($"Put back {results.Count(r => r.Outcome == RewindOutcome.Restored)} of {results.Count} ")
             .Append(results.Count == 1 ? "file" : "files").Append($" changed by: {Shorten(last.Prompt)}\n\n");
         foreach (var result in results)
         {
             done.Append($"- `{result.RelativePath}` ").Append(result.Outcome switch
             {
-                RewindOutcome.PutBack => "put back",
-                RewindOutcome.Untouched => "left alone: " + result.Reason,
+                RewindOutcome.Restored => "put back",
+                RewindOutcome.Skipped => "left alone: " + result.Reason,
                 _ => "couldn't be put back: " + result.Reason,
             }).Append('\n');
         }
@@ -1187,8 +1187,8 @@ internal sealed class AcpSession : IAsyncDisposable
         var chosen = Str(outcome?["outcome"]) == "selected" ? Str(outcome?["optionId"]) : null;
         var choice = chosen switch
         {
-            "allow" => ToolApprovalChoice.Allow,
-            "allow-session" => ToolApprovalChoice.AllowForSession,
+            "allow" => ToolApprovalChoice.Approve,
+            "allow-session" => ToolApprovalChoice.ApproveAndTrustForSession,
             _ => ToolApprovalChoice.Reject,
         };
 

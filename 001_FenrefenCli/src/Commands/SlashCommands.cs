@@ -774,7 +774,7 @@ internal static class SlashCommands
                 case RewindOutcome.Restored:
                     AnsiConsole.MarkupLine($"[green]  ✓[/] {Markup.Escape(result.RelativePath)}");
                     break;
-                case RewindOutcome.SkippedChanged:
+                case RewindOutcome.Skipped:
                     AnsiConsole.MarkupLine($"[yellow]  ·[/] {Markup.Escape(result.RelativePath)} [grey]left alone: {Markup.Escape(result.Reason ?? "")}[/]");
                     break;
                 default:
@@ -846,7 +846,7 @@ internal static class SlashCommands
                 var mark = result.Outcome switch
                 {
                     RewindOutcome.Restored => $"[green]  ✓[/] {Markup.Escape(result.RelativePath)}",
-                    RewindOutcome.SkippedChanged => $"[yellow]  ·[/] {Markup.Escape(result.RelativePath)} [grey]left alone: {Markup.Escape(result.Reason ?? "")}[/]",
+                    RewindOutcome.Skipped => $"[yellow]  ·[/] {Markup.Escape(result.RelativePath)} [grey]left alone: {Markup.Escape(result.Reason ?? "")}[/]",
                     _ => $"[red]  ✗[/] {Markup.Escape(result.RelativePath)} [grey]{Markup.Escape(result.Reason ?? "")}[/]",
                 };
                 AnsiConsole.MarkupLine(mark);

@@ -111,18 +111,18 @@ public sealed class UsageCommand : Command<UsageCommand.Settings>
                 range = UsageRange.Today;
                 return true;
             case "week" or "7d":
-                range = UsageRange.Week;
+                range = UsageRange.Last7Days;
                 return true;
             case "month" or "30d":
-                range = UsageRange.Month;
+                range = UsageRange.Last30Days;
                 return true;
             case "all":
-                range = UsageRange.All;
+                range = UsageRange.AllTime;
                 return true;
             default:
                 // range must be assigned even on failure because it is an out parameter. Callers
                 // go by the return value.
-                range = UsageRange.Week;
+                range = UsageRange.Last7Days;
                 return false;
         }
     }
@@ -130,8 +130,8 @@ public sealed class UsageCommand : Command<UsageCommand.Settings>
     private static string Describe(UsageRange range) => range switch
     {
         UsageRange.Today => "today",
-        UsageRange.Week => "in the last 7 days",
-        UsageRange.Month => "in the last 30 days",
+        UsageRange.Last7Days => "in the last 7 days",
+        UsageRange.Last30Days => "in the last 30 days",
         _ => "ever",
     };
 }

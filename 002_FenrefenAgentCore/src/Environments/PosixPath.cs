@@ -22,6 +22,8 @@ public static partial class PosixPath
             throw new InvalidOperationException("Path contains a control character (a line break, a tab...); refused.");
     }
 
+    private static bool HasControlCharacters(string path) => path.Any(char.IsControl);
+
     /// <summary>Collapse <c>.</c> and <c>..</c>, to the one spelling a POSIX path has: absolute, slash-separated.</summary>
     public static string Normalize(string path)
     {

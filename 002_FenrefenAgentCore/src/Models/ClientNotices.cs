@@ -72,3 +72,14 @@ public sealed class ClientNoticesCache
     /// </summary>
     public ClientNoticesFile? File { get; set; }
 }
+
+/// <summary>
+/// Which clients a notice or switch is for: the products it names (all when none) and the versions from
+/// <see cref="From"/> up to, not including, <see cref="Below"/>.
+/// </summary>
+public interface IClientNoticeScope
+{
+    List<string>? Products { get; }
+    string? From { get; }
+    string? Below { get; }
+}

@@ -204,7 +204,7 @@ public sealed partial class AgentTurnRunner
         // With one attachment a.txt holding "x" and cleaned text "fix it", this gives "Attached
         // file a.txt:\nx\n\n---\n\nfix it".
         effectivePrompt = attachments.TextAttachments.Count == 0 ? attachments.CleanedText :
-            string.Join("\n\n---\n\n", attachments.TextAttachments.Select(a => $"Attached file {a.Path}:\n{a.Text}"))
+            string.Join("\n\n---\n\n", attachments.TextAttachments.Select(a => $"Attached file {a.Path}:\n{a.Content}"))
             + "\n\n---\n\n" + attachments.CleanedText;
         // MCP resource text is composed around the file attachments, and mention context goes on
         // last.

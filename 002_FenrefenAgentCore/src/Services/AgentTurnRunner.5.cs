@@ -344,7 +344,7 @@ public sealed partial class AgentTurnRunner
             {
                 if (!CanAsk(turn))
                     refusal = "Rejected: starting a loop needs the user's approval, and nobody can be asked.";
-                else if (await PromptAsync(new ToolApprovalRequest(callId, name, argsJson, context), ct).ConfigureAwait(false) == ToolApprovalDecision.Reject)
+                else if (await PromptAsync(new ToolApprovalRequest(callId, name, argsJson, context), ct).ConfigureAwait(false) == ToolApprovalChoice.Reject)
                     refusal = "Rejected by the user. Don't start this loop again unless they ask.";
             }
         }

@@ -21,6 +21,13 @@ public sealed class FenrefenAuthHandler : DelegatingHandler
     // Renewed tokens that were refused again; cleared wholesale when it grows past a handful.
     private readonly ConcurrentDictionary<string, byte> _refusedUpstream = new();
 
+    public FenrefenAuthHandler(HttpMessageHandler inner, Func<Task<string>> getToken, Func<string, Task<string>> renew)
+        : base(inner)
+    {
+        _getToken = getToken;
+        _renew = renew;
+    }
+
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         ClientIdentity.Apply(request);

@@ -633,10 +633,10 @@ public sealed class HookSet
     }
 
     /// <summary>Runs every matching hook for <paramref name="hookEvent"/> and combines what they returned.</summary>
-    public async Task<HookOutcome> RunAsync(HookEvent hookEvent, JsonObject input, string workspaceRoot, CancellationToken ct, params string[] matchOn)
+    public async Task<HookOutcome> RunAsync(HookEvent hookEvent, JsonObject input, string workspaceRoot, CancellationToken ct, params string[] matchValues)
     {
         // Only Hooks is searched, so Untrusted never runs from here.
-        var matching = Hooks.Where(h => h.Event == hookEvent && h.Matches(matchOn)).ToList();
+        var matching = Hooks.Where(h => h.Event == hookEvent && h.Matches(matchValues)).ToList();
         if (matching.Count == 0) return HookOutcome.None;
 
         // These two overwrite keys in the caller's own object, which the mcp_tool hooks below also
@@ -1231,7 +1231,7 @@ public sealed class HookSet
                     command,
                     Environments.PosixPath.Normalize(workspaceRoot),
                     variables,
-                    consumesStandardInput: true,
+                    passInput: true,
                     ct).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is IOException or Environments.RemoteEnvironmentException)

@@ -9,6 +9,9 @@ namespace Fenrefen.Agent.Core.Services;
 /// </summary>
 public static class HttpRetry
 {
+    /// <summary>Retries after the first send: attempts run from 0 to MaxAttempts.</summary>
+    public const int MaxAttempts = 3;
+
     /// <summary>Ceiling for what <c>Retry-After</c> asks for.</summary>
     public static readonly TimeSpan MaxRetryAfter = TimeSpan.FromSeconds(30);
 

@@ -151,7 +151,7 @@ public static class McpVaultClient
             // Changed needs both a manifest and a tag. Without a tag, the next check could not be
             // conditional.
             return manifest is null || tag is null ? McpMyToolsCheck.Failed
-                : new McpMyToolsCheck(McpMyToolsCheckOutcome.Changed, tag, manifest);
+                : new McpMyToolsCheck(McpMyToolsCheckOutcome.Fresh, tag, manifest);
         }
         catch
         {

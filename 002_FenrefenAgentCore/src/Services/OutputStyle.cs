@@ -78,7 +78,7 @@ public static class OutputStyles
             // Each plugin's styles must stay inside that plugin's own root. The catch wraps the
             // whole loop, so one failure drops the plugins after it but keeps the styles already
             // gathered.
-            foreach (var plugin in PluginRegistry.Enabled().Loaded)
+            foreach (var plugin in PluginRegistry.Enabled().Plugins)
                 AddFrom(Path.Combine(plugin.Root, "output-styles"), "plugin:" + plugin.Name, [plugin.Root]);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }

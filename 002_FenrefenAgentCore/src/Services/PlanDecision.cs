@@ -1,5 +1,7 @@
 namespace Fenrefen.Agent.Core.Services;
 
+public enum PlanDecisionKind { Approve, KeepPlanning }
+
 /// <summary>What the user decided about a proposed plan.</summary>
 public sealed record PlanDecision(
     PlanDecisionKind Kind,

@@ -370,7 +370,7 @@ public sealed partial class LocalRunClient : IRunClient
             {
                 held.Append(text);
                 // The held text is classified again with each delta; once decided, it is released and later text goes straight through.
-                if (TextToolCalls.Classify(held.ToString()) == TextToolCalls.Verdict.Undecided) { return; }
+                if (TextToolCalls.Classify(held.ToString()) == TextToolCalls.Verdict.Hold) { return; }
                 deciding = false;
                 text = held.ToString();
                 held.Clear();

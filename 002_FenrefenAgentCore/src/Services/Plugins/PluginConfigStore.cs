@@ -25,7 +25,7 @@ public static class PluginConfigStore
 	/// default where nothing was saved, and the sealed value of each sensitive option when secrets are asked for.</summary>
 	public static Dictionary<string, JsonNode?> Values(
 		string pluginId, IReadOnlyList<PluginManifest.UserConfigOption> options,
-		string? server = null, bool withSecrets = true)
+		string? server = null, bool includeSensitive = true)
 	{
 		var values = new Dictionary<string, JsonNode?>(StringComparer.Ordinal);
 		if (options.Count == 0) return values;
@@ -34,7 +34,7 @@ public static class PluginConfigStore
 		// The secrets file is decrypted only when secrets are asked for and at least one option is
 		// sensitive. Its entry is found under SecretKey, so each server of a plugin has its own
 		// set.
-		var secret = withSecrets && options.Any(o => o.Sensitive) && Secrets().TryGetValue(SecretKey(pluginId, server), out var s)
+		var secret = includeSensitive && options.Any(o => o.Sensitive) && Secrets().TryGetValue(SecretKey(pluginId, server), out var s)
 			? s : new Dictionary<string, string>();
 
 		foreach (var option in options)

@@ -136,8 +136,8 @@ internal static class PluginHeaders
         // /d skips cmd's AutoRun commands; /s makes cmd strip only the outer quotes of the command
         // after /c.
         var (exitCode, output, errorOutput) = await PluginSources.RunAsync(Path.Combine(Environment.SystemDirectory, "cmd.exe"),
-            ["/d", "/s", "/c", command], dir, TimeSpan.FromSeconds(10), ct, runningSharesACommand: true,
-            configureEnvironment: start =>
+            ["/d", "/s", "/c", command], dir, TimeSpan.FromSeconds(10), ct, raw: true,
+            configure: start =>
             {
                 // Credentials are removed before the variables are set, so a given variable is
                 // always present even if its name looks like a credential.

@@ -197,7 +197,7 @@ public sealed partial class PluginManifest
     /// Without a manifest the folder itself becomes the plugin, with a derived name and every other
     /// field empty or default.
     /// </summary>
-    public static (PluginManifest? manifest, string? problem) Read(string root)
+    public static (PluginManifest? Manifest, string? Problem) Read(string root)
     {
         var file = Path.Combine(root, ".claude-plugin", "plugin.json");
         if (!File.Exists(file))

@@ -480,7 +480,7 @@ public static class PluginRegistry
         // A copy, so the caller's variables are left unchanged.
         Dictionary<string, string> result = new(variables, StringComparer.Ordinal);
         Dictionary<string, JsonNode> values = PluginConfigStore.Values(
-            plugin.Id, plugin.Manifest.UserConfig, hideSensitive: !forContent);
+            plugin.Id, plugin.Manifest.UserConfig, includeSensitive: forContent);
         foreach (PluginManifest.UserConfigOption option in plugin.Manifest.UserConfig)
         {
             string text = values.TryGetValue(option.Key, out JsonNode? value)
@@ -499,7 +499,7 @@ public static class PluginRegistry
     {
         Dictionary<string, string> result = new(variables, StringComparer.Ordinal);
         Dictionary<string, JsonNode> values = PluginConfigStore.Values(
-            plugin.Id, plugin.Manifest.UserConfig, hideSensitive: true);
+            plugin.Id, plugin.Manifest.UserConfig, includeSensitive: false);
         foreach (PluginManifest.UserConfigOption option in plugin.Manifest.UserConfig)
         {
             // Keys are upper-cased: an option "apiKey" becomes CLAUDE_PLUGIN_OPTION_APIKEY. A
@@ -528,7 +528,7 @@ public static class PluginRegistry
 
     /// <summary>One list per source that has options, in the order a user would meet them: the plugin's
     /// own first, then each bundle's. A plugin with no options anywhere yields nothing.</summary>
-    public static IReadOnlyList<(string? Name, IReadOnlyList<PluginManifest.UserConfigOption> Options)>
+    public static IReadOnlyList<(string? Server, IReadOnlyList<PluginManifest.UserConfigOption> Options)>
         Configuration(LoadedPlugin plugin)
     {
         List<(string?, IReadOnlyList<PluginManifest.UserConfigOption>)> result = [];

@@ -295,7 +295,7 @@ public sealed class RemoteBridge : IAsyncDisposable
                 "approve" or "site-allow" => ToolApprovalChoice.Approve,
                 "approve-session" or "site-allow-site" => request.AskRule is not null
                     ? ToolApprovalChoice.Approve
-                    : ToolApprovalChoice.ApproveSession,
+                    : ToolApprovalChoice.ApproveAndTrustForSession,
                 _ => ToolApprovalChoice.Reject,
             };
         }

@@ -1,5 +1,8 @@
 namespace Fenrefen.Agent.Core.Services.Telemetry;
 
+/// <summary>How OTLP data is sent (mirrors the exporter's own choice).</summary>
+public enum OtlpProtocol { Grpc, HttpProtobuf }
+
 /// <summary>
 /// Where Fenrefen's own telemetry goes: nowhere unless asked for.
 ///

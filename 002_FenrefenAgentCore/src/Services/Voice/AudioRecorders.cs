@@ -26,3 +26,16 @@ public static class AudioRecorders
         return new WaveInRecorder();
     }
 }
+
+/// <summary>A microphone recording: chunks of 16-bit mono PCM handed on as they come in.</summary>
+public interface IAudioRecorder : System.IAsyncDisposable
+{
+    System.Threading.Tasks.Task StartAsync(System.Action<byte[]> onChunk, System.Threading.CancellationToken cancellationToken);
+    System.Threading.Tasks.Task StopAsync();
+}
+
+/// <summary>A recorder that can say why only silence came in (a muted or missing device).</summary>
+public interface IExplainsSilence
+{
+    string? SilenceHint { get; }
+}

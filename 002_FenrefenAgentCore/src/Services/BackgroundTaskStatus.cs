@@ -1,0 +1,3 @@
+namespace Fenrefen.Agent.Core.Services;
+
+public enum BackgroundTaskStatus { Running, Completed, Failed, Stopped }
