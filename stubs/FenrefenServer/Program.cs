@@ -18,6 +18,7 @@ if (config["LatestVersion"] is { Length: > 0 } latest) state.LatestVersions["cli
 
 app.MapAccountRoutes(state);
 app.MapRunRoutes(state);
+app.MapCloudRoutes(state);
 app.MapRunnerRoutes(state);
 
 app.Run();
