@@ -21,6 +21,8 @@
 //      PUT /admin/mcp/assigned-servers [...]. GET /mcp/my-tools -> {version,restricted,onlyManagedServers,packs,
 //      servers:[{slug,allTools,except,tools}]} with ETag/304; PUT /admin/mcp/my-tools sets it, else every assigned
 //      server with all its tools.
+//      /mcp/client-proxy/{slug} (any method) relays streamable-HTTP MCP to the assigned server's "url" (an MCP server
+//      on this machine), adding the entry's "headers"; 404 server_not_assigned, 502 no_upstream|upstream_unreachable.
 //
 // Remote control (RemoteControlClient, the desktop's side):
 // POST /remote/sessions {title,clientKind,desktopName,workspaceLabel} -> 201 {id,url}
@@ -201,6 +203,8 @@ public static class CloudRoutes
             manifest["version"] = Http.ETagOf(manifest.ToJsonString()).Trim('"');
             return Http.WithETag(context, manifest.ToJsonString());
         });
+        app.Map("/mcp/client-proxy/{slug}", (HttpContext context, string slug) => RelayAsync(state, context, slug));
+
         app.MapPut("/admin/mcp/my-tools", async (HttpRequest request) =>
         {
             var body = await Http.BodyAsync(request);
@@ -208,6 +212,59 @@ public static class CloudRoutes
             lock (state.Gate) state.MyTools = body;
             return Results.Json(new JsonObject { ["servers"] = (body["servers"] as JsonArray)?.Count ?? 0 });
         });
+    }
+
+    private static readonly HttpClient Relay = new() { Timeout = Timeout.InfiniteTimeSpan };
+    private static readonly string[] RelayedHeaders = ["Accept", "Mcp-Session-Id", "Mcp-Protocol-Version", "Last-Event-ID"];
+
+    /// Relays one streamable-HTTP MCP request for an assigned server to its "url" (an MCP server on this machine),
+    /// with the server entry's own "headers"; the answer streams back as it comes.
+    private static async Task RelayAsync(ServerState state, HttpContext context, string slug)
+    {
+        JsonObject? server;
+        if (state.Authenticate(context, out var refusal) is not { } account) { await refusal!.ExecuteAsync(context); return; }
+        lock (state.Gate) server = AssignedTo(state, account).OfType<JsonObject>().FirstOrDefault(s => Http.Str(s, "serverSlug") == slug);
+        if (server is null) { await Http.Error(404, "server_not_assigned", $"No MCP server \"{slug}\" is assigned to {account.Email}.").ExecuteAsync(context); return; }
+        if (Http.Str(server, "url") is not { Length: > 0 } url) { await Http.Error(502, "no_upstream", $"The MCP server \"{slug}\" has no url to relay to.").ExecuteAsync(context); return; }
+
+        using var request = new HttpRequestMessage(new HttpMethod(context.Request.Method), url);
+        if (context.Request.ContentLength > 0 || context.Request.Headers.TransferEncoding.Count > 0)
+        {
+            var body = new MemoryStream();
+            await context.Request.Body.CopyToAsync(body, context.RequestAborted);
+            request.Content = new ByteArrayContent(body.ToArray());
+            if (context.Request.ContentType is { } type) request.Content.Headers.TryAddWithoutValidation("Content-Type", type);
+        }
+        foreach (var name in RelayedHeaders)
+            if (context.Request.Headers.TryGetValue(name, out var value)) request.Headers.TryAddWithoutValidation(name, value.ToArray());
+        foreach (var (name, value) in (server["headers"] as JsonObject ?? []))
+            request.Headers.TryAddWithoutValidation(name, value?.ToString());
+
+        HttpResponseMessage response;
+        try { response = await Relay.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, context.RequestAborted); }
+        catch (HttpRequestException ex)
+        {
+            await Http.Error(502, "upstream_unreachable", $"The MCP server \"{slug}\" couldn't be reached: {ex.Message}").ExecuteAsync(context);
+            return;
+        }
+        using (response)
+        {
+            context.Response.StatusCode = (int)response.StatusCode;
+            if (response.Content.Headers.ContentType is { } contentType) context.Response.ContentType = contentType.ToString();
+            if (response.Headers.TryGetValues("Mcp-Session-Id", out var session)) context.Response.Headers["Mcp-Session-Id"] = session.ToArray();
+            await using var stream = await response.Content.ReadAsStreamAsync(context.RequestAborted);
+            var buffer = new byte[8192];
+            int read;
+            try
+            {
+                while ((read = await stream.ReadAsync(buffer, context.RequestAborted)) > 0)
+                {
+                    await context.Response.Body.WriteAsync(buffer.AsMemory(0, read), context.RequestAborted);
+                    await context.Response.Body.FlushAsync(context.RequestAborted);
+                }
+            }
+            catch (OperationCanceledException) { }
+        }
     }
 
     /// The assigned servers this account gets, without the assignee lists. Call under Gate.
