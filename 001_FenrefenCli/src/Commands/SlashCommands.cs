@@ -368,7 +368,7 @@ internal static class SlashCommands
     // rather than left to it.
     internal static string StatusLinePrompt(string description)
     {
-        var windows = true;
+        var windows = OperatingSystem.IsWindows();
         var script = Path.Combine(AgentPaths.RootDir, windows ? "statusline.ps1" : "statusline.sh");
         var command = windows
             ? $"powershell -NoProfile -File {script.Replace('\\', '/')}"

@@ -58,7 +58,12 @@ internal static class BrowserOpener
         {
             // AbsoluteUri (not OriginalString) on both launch paths.
             ProcessStartInfo psi;
-            if (ChildProcessGuard.InKillOnCloseJob)
+            if (!OperatingSystem.IsWindows())
+            {
+                // xdg-open (open on macOS) hands the URL to the desktop's browser.
+                psi = new ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open", uri.AbsoluteUri) { UseShellExecute = false };
+            }
+            else if (ChildProcessGuard.InKillOnCloseJob)
             {
                 // Inside a kill-on-close job: launch through explorer.exe without shell execute.
                 psi = new ProcessStartInfo("explorer.exe", uri.AbsoluteUri) { UseShellExecute = false };

@@ -19,6 +19,10 @@ internal static class ClipboardImage
         why = null;
         try
         {
+            if (OperatingSystem.IsMacOS())
+                return MacOs(out why) is null ? ClipboardImageState.None : ClipboardImageState.Image;
+            if (!OperatingSystem.IsWindows())
+                return Linux(false, out _, out why);
             return Windows.HasImage() ? ClipboardImageState.Image : ClipboardImageState.None;
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or ExternalException)
@@ -33,6 +37,10 @@ internal static class ClipboardImage
         problem = null;
         try
         {
+            if (OperatingSystem.IsMacOS())
+                return MacOs(out problem);
+            if (!OperatingSystem.IsWindows())
+                return Linux(true, out var png, out problem) == ClipboardImageState.Image ? png : null;
             return Windows.ReadPng(out problem);
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or ExternalException)

@@ -25,8 +25,8 @@ internal static class ExternalEditor
         if (!string.IsNullOrEmpty(editor))
             return editor;
         // The match below is exact: VISUAL=notepad takes the direct path too, while "notepad.exe"
-        // goes through the shell.
-        return "notepad";
+        // goes through the shell. Elsewhere vi, which every POSIX system has.
+        return OperatingSystem.IsWindows() ? "notepad" : "vi";
     }
 
     /// <summary>

@@ -40,8 +40,44 @@ internal enum VoiceKeyAction
 	Cancel,
 }
 
+/// <summary>What a voice recording gave: the text it was heard as, or none.</summary>
+internal sealed record VoiceKeyResult(string? Text = null);
+
+/// <summary>
+/// Vim mode for the prompt: on when "editorMode" is "vim" in ~/.fenrefen/settings.json, with the escape
+/// remaps of the user's ~/.vimrc (<c>inoremap jk &lt;Esc&gt;</c>).
+/// </summary>
 internal static class VimSettings
 {
+	public static bool Load(out IReadOnlyList<string> escapeRemaps) =>
+		Load(Path.Combine(Fenrefen.Agent.Core.Services.AgentPaths.RootDir, "settings.json"),
+			Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".vimrc"), out escapeRemaps);
+
+	internal static bool Load(string settingsFile, string vimrc, out IReadOnlyList<string> escapeRemaps)
+	{
+		escapeRemaps = [];
+		try
+		{
+			if (File.Exists(vimrc))
+				escapeRemaps = File.ReadAllLines(vimrc)
+					.Select(l => l.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries))
+					.Where(w => w.Length == 3 && w[0] is "imap" or "inoremap" or "ino" && w[1].Length == 2
+						&& w[2].Equals("<Esc>", StringComparison.OrdinalIgnoreCase))
+					.Select(w => w[1]).ToList();
+			if (!File.Exists(settingsFile))
+				return false;
+			using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(settingsFile),
+				new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true });
+			return doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object
+				&& doc.RootElement.TryGetProperty("editorMode", out var mode)
+				&& mode.ValueKind == System.Text.Json.JsonValueKind.String
+				&& string.Equals(mode.GetString(), "vim", StringComparison.OrdinalIgnoreCase);
+		}
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+		{
+			return false;
+		}
+	}
 }
 
 internal enum VoiceKeyMode

@@ -11,8 +11,14 @@ internal static class TerminalFlowControl
 	/// <summary>The stty settings to restore, or null when there is nothing to restore.</summary>
 	private static string? _saved;
 
+	/// <summary>Turns the terminal's XON/XOFF flow control off, so Ctrl+S reaches the prompt instead of
+	/// freezing the output; the settings before are kept for <see cref="Restore"/>. Windows has no stty.</summary>
 	public static void FreeCtrlS()
 	{
+		if (OperatingSystem.IsWindows() || Console.IsInputRedirected)
+			return;
+		if (Stty("-g")?.Trim() is { Length: > 0 } saved && Stty("-ixon") is not null)
+			Interlocked.CompareExchange(ref _saved, saved, null);
 	}
 
 	/// <summary>
