@@ -60,13 +60,13 @@ internal sealed class WakeableConsole : SystemConsole, IConsole
 
     public string? TakePendingAction() => Interlocked.Exchange(ref _pending, null);
 
-    public new void Write(string value)
+    public new void Write(string? value)
     {
-        if (_write != null) _write(value);
+        if (_write != null) _write(value ?? "");
         else base.Write(value);
     }
 
-    void IConsole.Write(string value) => Write(value);
+    void IConsole.Write(string? value) => Write(value);
 
     bool IConsole.KeyAvailable
     {
