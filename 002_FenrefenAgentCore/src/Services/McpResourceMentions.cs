@@ -43,6 +43,26 @@ public static partial class McpResourceMentions
     }
 
     /// <summary>
+    /// A mention at the end of a sentence doesn't take the sentence's punctuation with it:
+    /// "@docs:menu://welcome." reads menu://welcome. A closing bracket stays when the URI opened it,
+    /// as a template's <c>{/path*}</c> does.
+    /// </summary>
+    private static string TrimTrailing(string uri)
+    {
+        while (uri.Length > 0)
+        {
+            var last = uri[^1];
+            var open = last switch { ')' => '(', ']' => '[', '}' => '{', _ => '\0' };
+            if (".,;:!?'\"".Contains(last)
+                || (open != '\0' && uri.Count(c => c == last) > uri.Count(c => c == open)))
+                uri = uri[..^1];
+            else
+                break;
+        }
+        return uri;
+    }
+
+    /// <summary>
     /// Read every mentioned resource once and return what turns need: the text they look like to the model, the
     /// images they carry as data URLs, and the failures. A mention-bearing turn asks once, up front, before the
     /// model runs.
