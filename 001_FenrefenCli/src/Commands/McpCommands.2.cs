@@ -118,8 +118,21 @@ public sealed class McpAddCommand : Command<McpAddCommand.Settings>
             }
         }
 
+        return Add(config);
+    }
+
+    /// <summary>Adds a local (stdio) server to the user's own list, unless managed settings bar
+    /// adding one: what this command does, and the raw <c>mcp add &lt;name&gt; ... -- &lt;command&gt;</c>
+    /// form (<see cref="McpAddArgvParser"/>) too.</summary>
+    internal static int Add(Fenrefen.Agent.Core.Models.McpServerConfig config)
+    {
+        if (Fenrefen.Agent.Core.Services.ManagedMcp.WhyCantAdd() is { } computerSays)
+        {
+            AnsiConsole.MarkupLine($"[red]{Markup.Escape(computerSays)}[/]");
+            return 1;
+        }
         McpConfigStore.AddOrUpdate(config);
-        AnsiConsole.MarkupLine($"[green]Added MCP server '{Markup.Escape(settings.Name)}'.[/]");
+        AnsiConsole.MarkupLine($"[green]Added MCP server '{Markup.Escape(config.Name)}'.[/]");
         return 0;
     }
 }

@@ -1,0 +1,82 @@
+using System.Diagnostics;
+using Fenrefen.Agent.Core.Models;
+using Fenrefen.Agent.Core.Services;
+using Fenrefen.Agent.Core.Tools;
+using Fenrefen.Cli.Commands;
+
+namespace Fenrefen.Tests;
+
+/// The bridge a chat starts its MCP servers through, against the stdio stand-in (stubs/McpEchoServer).
+public class McpToolBridgeTests
+{
+    private static readonly string EchoDll = Path.Combine(AppContext.BaseDirectory, "McpEchoServer.dll");
+
+    private static McpToolBridge NewBridge()
+    {
+        AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli", "", "", "", (_, _) => { });
+        var root = Directory.CreateTempSubdirectory("fenrefen-mcp-").FullName;
+        AgentPaths.SetRootOverride(root);
+        return new McpToolBridge(workspaceRoot: root);
+    }
+
+    [Fact]
+    public async Task AStdioServersToolsAreOfferedAndCalledAsServerTool()
+    {
+        await using var bridge = NewBridge();
+        var specs = await bridge.StartAndGetToolSpecsAsync([new McpServerConfig { Name = "echo", Command = "dotnet", Args = [EchoDll] }], CancellationToken.None);
+
+        Assert.Empty(bridge.StartupErrors);
+        Assert.Equal(["echo__add", "echo__divide", "echo__reverse"], specs.Select(ToolSpec.NameOf).Order());
+        Assert.Equal("42", await bridge.ExecuteAsync("echo__add", """{"a":2,"b":40}""", CancellationToken.None));
+        Assert.Equal("desserts", await bridge.ExecuteAsync("echo__reverse", """{"text":"stressed"}""", CancellationToken.None));
+        // A tool's own failure and arguments that aren't an object come back as errors, the server still up.
+        Assert.StartsWith("Error: ", await bridge.ExecuteAsync("echo__divide", """{"a":1,"b":0}""", CancellationToken.None));
+        Assert.StartsWith("Error: ", await bridge.ExecuteAsync("echo__add", "[1,2]", CancellationToken.None));
+        Assert.True(bridge.HasRunningServer("echo"));
+    }
+
+    [Fact]
+    public async Task PromptsAndResourcesOfAServerAddedOnTheCommandLineReachTheTurn()
+    {
+        var folder = Directory.CreateTempSubdirectory("fenrefen-mcp-cwd-").FullName;
+        Assert.True(McpAddArgvParser.TryParse(["mcp", "add", "echo", "--cwd", folder, "--env", "ECHO_GREETING=hi", "--", "dotnet", EchoDll], out var server));
+        await using var bridge = NewBridge();
+        await bridge.StartAndGetToolSpecsAsync([server!], CancellationToken.None);
+
+        var (expanded, _) = await McpPromptCommands.ExpandAsync("/mcp__echo__review the parser", bridge, CancellationToken.None);
+        Assert.Equal("Review the parser, and list what to fix first.", expanded);
+        var (none, notice) = await McpPromptCommands.ExpandAsync("/mcp__echo__review", bridge, CancellationToken.None);
+        Assert.Null(none);
+        Assert.Contains("needs topic", notice);
+
+        // The sentence's full stop isn't part of the URI.
+        var attached = await McpResourceMentions.AttachAsync("Summarize @echo:echo://process.", bridge, CancellationToken.None);
+        Assert.Empty(attached.Problems);
+        Assert.Equal($"cwd={folder}\nECHO_GREETING=hi", Assert.Single(attached.Texts).Text);
+    }
+
+    [Fact]
+    public async Task AServerThatWontStartIsSaidAndOneThatStopsIsTurnedOffUntilRestarted()
+    {
+        await using var bridge = NewBridge();
+        await bridge.StartAndGetToolSpecsAsync(
+            [new McpServerConfig { Name = "echo", Command = "dotnet", Args = [EchoDll] }, new McpServerConfig { Name = "gone", Command = "/nonexistent/mcp-server" }],
+            CancellationToken.None);
+        Assert.Contains("'gone'", Assert.Single(bridge.StartupErrors));
+
+        foreach (var child in Process.GetProcessesByName("dotnet"))
+        {
+            var stat = File.ReadAllText($"/proc/{child.Id}/stat").Split(' ');
+            if (stat[3] == Environment.ProcessId.ToString() && File.ReadAllText($"/proc/{child.Id}/cmdline").Contains("McpEchoServer.dll"))
+                child.Kill();
+        }
+        Assert.StartsWith("Error: MCP server 'echo' stopped working", await bridge.ExecuteAsync("echo__add", """{"a":1,"b":1}""", CancellationToken.None));
+        Assert.Contains("echo", bridge.TurnedOffServers.Keys);
+        Assert.Empty(bridge.RefreshedToolSpecs!);
+        Assert.Contains("/mcp restart echo", Assert.Single(bridge.TakeNotices()));
+
+        Assert.Null(await bridge.RestartServerAsync("echo", CancellationToken.None));
+        Assert.Empty(bridge.TurnedOffServers);
+        Assert.Equal("3", await bridge.ExecuteAsync("echo__add", """{"a":1,"b":2}""", CancellationToken.None));
+    }
+}
