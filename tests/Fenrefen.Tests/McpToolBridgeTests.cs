@@ -43,8 +43,8 @@ public class McpToolBridgeTests
         await using var bridge = NewBridge();
         await bridge.StartAndGetToolSpecsAsync([server!], CancellationToken.None);
 
-        var (expanded, _) = await McpPromptCommands.ExpandAsync("/mcp__echo__review the parser", bridge, CancellationToken.None);
-        Assert.Equal("Review the parser, and list what to fix first.", expanded);
+        var (expanded, _) = await McpPromptCommands.ExpandAsync("/mcp__echo__review \"the parser\" blunt", bridge, CancellationToken.None);
+        Assert.Equal("Review the parser in a blunt tone, and list what to fix first.", expanded);
         var (none, notice) = await McpPromptCommands.ExpandAsync("/mcp__echo__review", bridge, CancellationToken.None);
         Assert.Null(none);
         Assert.Contains("needs topic", notice);
