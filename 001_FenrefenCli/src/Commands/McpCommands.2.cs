@@ -250,7 +250,7 @@ internal static class McpServerLookup
         => state switch
         {
             Fenrefen.Agent.Core.Tools.McpAuthState.SignedIn => "[green]signed in[/]",
-            Fenrefen.Agent.Core.Tools.McpAuthState.LoginRequired => "[yellow]needs sign-in[/]",
+            Fenrefen.Agent.Core.Tools.McpAuthState.NeedsLogin => "[yellow]needs sign-in[/]",
             Fenrefen.Agent.Core.Tools.McpAuthState.NotSignedIn => "[grey]not signed in[/]",
             _ => "",
         };

@@ -298,8 +298,8 @@ internal sealed class TurnRenderer : IDisposable
         foreach (var f in report.Findings)
         {
             n++;
-            // Any severity other than Critical or Major is shown purple.
-            var color = f.Severity switch { ReviewSeverity.Critical => "red", ReviewSeverity.Major => "yellow", _ => "purple" };
+            // Any severity other than Important or Nit is shown purple.
+            var color = f.Severity switch { ReviewSeverity.Important => "red", ReviewSeverity.Nit => "yellow", _ => "purple" };
             AnsiConsole.MarkupLine($"  {n}. [{color}]{Markup.Escape(f.SeverityLabel)}[/] [bold]{Markup.Escape(f.Location)}[/]" + (f.Category is { Length: > 0 } c ? " [grey](" + Markup.Escape(c) + ")[/]" : ""));
             AnsiConsole.MarkupLine("     " + Markup.Escape(f.Summary));
             if (f.Scenario.Length > 0) AnsiConsole.MarkupLine("     [grey]Fails when: " + Markup.Escape(f.Scenario) + "[/]");
@@ -322,7 +322,7 @@ internal sealed class TurnRenderer : IDisposable
             var line = item.Status switch
             {
                 TodoStatus.InProgress => "    [blue]◐[/] [bold]" + text + "[/]",
-                TodoStatus.Completed => "    [green]✓[/] [grey]" + text + "[/]",
+                TodoStatus.Done => "    [green]✓[/] [grey]" + text + "[/]",
                 _ => "    [grey]○ " + text + "[/]",
             };
             AnsiConsole.MarkupLine(line);

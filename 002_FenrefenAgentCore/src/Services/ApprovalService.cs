@@ -619,6 +619,56 @@ public sealed class ApprovalService
         "read_file", "list_files", "search_files", "lsp",
     };
 
+    private readonly HashSet<string> _sessionAllowedSites = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Sites the person let the agent open for the rest of this session (the preview browser's external pages).</summary>
+    public IReadOnlyCollection<string> SessionAllowedSites { get { lock (_sessionAllowedSites) return [.. _sessionAllowedSites]; } }
+
+    /// <summary>Trusts a site for the rest of this session.</summary>
+    public void AllowSite(string site)
+    {
+        if (string.IsNullOrWhiteSpace(site)) return;
+        lock (_sessionAllowedSites) _sessionAllowedSites.Add(site.Trim());
+    }
+
+    /// <summary>
+    /// Why a file tool (or an MCP tool's path arguments) may not reach where it points, under
+    /// permissions.blockReadsOutsideWorkingDirectories / blockWritesOutsideWorkingDirectories: outside the
+    /// workspace and the additional directories, or, for a write, a settings file. Null when it may.
+    /// </summary>
+    public string? WhyRefusedOutsideWorkingFolders(string toolName, string argsJson, string root)
+    {
+        var isMcp = toolName.Contains("__", StringComparison.Ordinal);
+        var writes = toolName is "write_file" or "patch_file";
+        var setBy = writes ? BlockWritesBy : ReadTools.Contains(toolName) ? BlockReadsBy : isMcp ? BlockWritesBy ?? BlockReadsBy : null;
+        if (setBy is null || string.IsNullOrWhiteSpace(root)) return null;
+        var key = writes || (isMcp && BlockWritesBy is not null) ? "permissions.blockWritesOutsideWorkingDirectories" : "permissions.blockReadsOutsideWorkingDirectories";
+
+        var paths = new List<string>();
+        try
+        {
+            using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(argsJson) ? "{}" : argsJson);
+            if (doc.RootElement.ValueKind == JsonValueKind.Object)
+                foreach (var p in doc.RootElement.EnumerateObject())
+                    if (p.Value.ValueKind == JsonValueKind.String && (isMcp ? IsPathLikeArgName(p.Name) : p.Name is "path" or "file")
+                        && p.Value.GetString() is { Length: > 0 and < 4096 } text)
+                        paths.Add(text.StartsWith("file://", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(text, UriKind.Absolute, out var uri) ? uri.LocalPath : text);
+        }
+        catch (JsonException) { return null; }
+
+        foreach (var path in paths)
+        {
+            string full;
+            try { full = Path.GetFullPath(Path.IsPathFullyQualified(path) ? path : Path.Combine(root, path)); }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
+            if (!PathSafety.IsWithin(root, full) && !AdditionalDirectories.Any(d => PathSafety.IsWithin(d, full)))
+                return $"Error: {path} is outside the working folders, which the settings keep {(writes ? "writes" : "file tools")} to ({key} in {setBy}).";
+            if ((writes || isMcp) && BlockWritesBy is not null && IsSettingsFile(full))
+                return $"Error: {path} is a settings file, which file tools may not write ({key} in {setBy}).";
+        }
+        return null;
+    }
+
     public static string? ExtractStringArg(string? argsJson, string propertyName)
     {
         if (string.IsNullOrWhiteSpace(argsJson))

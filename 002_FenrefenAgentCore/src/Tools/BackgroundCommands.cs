@@ -70,7 +70,7 @@ public sealed partial class BackgroundCommands : IDisposable
 
     /// New output since the last read, waiting up to `waitSeconds` for some if there is
     /// none yet; null when the id isn't known.
-    public async Task<string?> ReadAsync(string id, int waitSeconds, CancellationToken ct)
+    public async Task<string?> ReadAsync(string id, int waitSeconds = 0, CancellationToken ct = default)
     {
         Entry? entry;
         lock (_gate) entry = _commands.FirstOrDefault(e => e.Id == id);

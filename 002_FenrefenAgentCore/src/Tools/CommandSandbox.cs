@@ -24,22 +24,24 @@ namespace Fenrefen.Agent.Core.Tools;
 /// TMPDIR, TMP and TEMP point at, removed again by <see cref="EndCommand"/>.
 /// </para>
 /// </summary>
-public sealed class CommandSandbox(bool blockNetwork)
+public sealed class CommandSandbox(bool BlockNetwork = true)
 {
     /// <summary>
     /// Whether a command run under this sandbox is kept from opening network
     /// connections.
     /// </summary>
-    public bool BlockNetwork { get; } = blockNetwork;
+    public bool BlockNetwork { get; } = BlockNetwork;
 
     /// <summary>Why this operating system can't do it, for the note that says
     /// which confinement the run got instead.</summary>
-    public static string? WhyUnavailable(bool blockNetwork) =>
-        "the sandbox runs on Linux and macOS only for now, and this is Windows (it works inside WSL2).";
+    public static string? WhyUnavailable(bool blockNetwork = true) =>
+        OperatingSystem.IsWindows()
+            ? "the sandbox runs on Linux and macOS only for now, and this is Windows (it works inside WSL2)."
+            : LandlockSandbox.WhyUnavailable(blockNetwork);
 
     /// <summary>Why the sandbox can't confine anything here, without the
-    /// closing period.</summary>
-    public static string DescribeSupport() => WhyUnavailable(false)?.TrimEnd('.') ?? "";
+    /// closing period; where it can, what it confines.</summary>
+    public static string DescribeSupport() => WhyUnavailable(false)?.TrimEnd('.') ?? LandlockSandbox.DescribeSupport();
 
     /// <summary>What the sandbox does with Unix sockets on this system: blocked
     /// with the network or without, or allowed under
@@ -185,6 +187,8 @@ public sealed class CommandSandbox(bool blockNetwork)
     {
         if (sessionId <= 1)
             return;
+        // The launcher made the command a session (and process group) of its own; what is left in it goes.
+        LandlockSandbox.KillSession(sessionId);
     }
 
     private static ProcessStartInfo CreateLandlockStartInfo(

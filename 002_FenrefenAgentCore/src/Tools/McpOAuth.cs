@@ -53,15 +53,15 @@ public static class McpOAuth
     /// in while it still answers "needs sign-in", so
     /// <paramref name="startNeededSignIn"/> — what a start just found out — comes first.
     /// </summary>
-    public static McpAuthState StateOf(McpServerConfig server, bool startNeededSignIn)
+    public static McpAuthState StateOf(McpServerConfig server, bool startNeededSignIn = false)
     {
-        // A server that sends its own header is NotUsed even when a start asked for a sign-in.
+        // A server that sends its own header is None even when a start asked for a sign-in.
         if (!Applies(server))
-            return McpAuthState.NotUsed;
+            return McpAuthState.None;
         // This comes before the token check because tokens on disk can still be refused by the
         // server.
         if (startNeededSignIn)
-            return McpAuthState.NeedsSignIn;
+            return McpAuthState.NeedsLogin;
         return HasStoredTokens(server) ? McpAuthState.SignedIn : McpAuthState.NotSignedIn;
     }
 

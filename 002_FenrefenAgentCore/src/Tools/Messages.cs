@@ -26,7 +26,7 @@ public sealed class ToolSpec
     public ToolFunction Function { get; init; } = new();
 
     /// <summary>A tool with a flat schema, the shape all the built-in tools share.</summary>
-    public static ToolSpec Create(string name, string description, object properties, string[]? required = null) =>
+    public static ToolSpec Create(string name, string description, Dictionary<string, object> properties, string[]? required = null) =>
         new()
         {
             Function = new ToolFunction

@@ -25,7 +25,7 @@ public static class TestTools
             ? $"dotnet test --list-tests --no-build --filter \"{filter!.Trim()}\""
             : "dotnet test --list-tests --no-build";
 
-        var output = await RunCommandTool.RunAsync(workspaceRoot, command, runInBackground: false,
+        var output = await RunCommandTool.RunAsync(workspaceRoot, command, bypassAllowList: false,
             userAllowedPrefixes, sessionAllowedPrefixes, cancellationToken, sandbox: sandbox).ConfigureAwait(false);
 
         // Only the program's stdout is parsed, so the tool's own header lines are never read as
@@ -60,8 +60,8 @@ public static class TestTools
             ? $"dotnet test --logger trx --results-directory \"{resultsDir}\" --filter \"{filter!.Trim()}\""
             : $"dotnet test --logger trx --results-directory \"{resultsDir}\"";
 
-        var output = await RunCommandTool.RunAsync(workspaceRoot, command, runInBackground: false,
-            userAllowedPrefixes, sessionAllowedPrefixes, cancellationToken, timeoutSec: 600, sandbox: sandbox,
+        var output = await RunCommandTool.RunAsync(workspaceRoot, command, bypassAllowList: false,
+            userAllowedPrefixes, sessionAllowedPrefixes, cancellationToken, timeoutSeconds: 600, sandbox: sandbox,
             onOutput: onOutput).ConfigureAwait(false);
 
         try

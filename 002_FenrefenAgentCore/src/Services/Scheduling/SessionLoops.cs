@@ -45,6 +45,35 @@ public sealed class SessionLoops
         get { lock (_gate) return _loops.Count > 0 ? _loops.Min(l => l.NextRunUtc) : null; }
     }
 
+    /// <summary>
+    /// Adds a loop that first runs one interval from now; a recurring one then runs every interval until it ends or
+    /// <see cref="Lifetime"/> passes. An interval under <see cref="MinInterval"/> or over the lifetime is refused with why.
+    /// </summary>
+    public (SessionLoop? Loop, string? Error) Add(string prompt, TimeSpan interval, bool recurring)
+    {
+        if (string.IsNullOrWhiteSpace(prompt)) return (null, "a loop needs a prompt.");
+        if (interval < MinInterval || interval > Lifetime)
+            return (null, $"the interval must be from {LoopInterval.Format(MinInterval)} to {LoopInterval.Format(Lifetime)}.");
+        SessionLoop loop;
+        lock (_gate)
+        {
+            var now = UtcNow();
+            loop = new SessionLoop
+            {
+                Id = (_nextId++).ToString(CultureInfo.InvariantCulture),
+                Prompt = prompt.Trim(),
+                Interval = interval,
+                Recurring = recurring,
+                CreatedUtc = now,
+                ExpiresUtc = now + Lifetime,
+                NextRunUtc = now + interval,
+            };
+            _loops.Add(loop);
+        }
+        Changed?.Invoke();
+        return (loop, null);
+    }
+
     public bool Remove(string id)
     {
         bool removed;
