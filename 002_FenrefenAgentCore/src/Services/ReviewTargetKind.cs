@@ -1,4 +1,4 @@
 namespace Fenrefen.Agent.Core.Services;
 
-/// <summary>What a <c>/code-review</c> looks at.</summary>
+/// <summary>What a code review looks at.</summary>
 public enum ReviewTargetKind { CurrentChanges, PullRequest, Branch, Range, Path }
