@@ -1,3 +1,4 @@
+using Fenrefen.Agent.Core.Services;
 using System.Text.Json.Nodes;
 
 namespace Fenrefen.Agent.Core.Tools.Lsp;
