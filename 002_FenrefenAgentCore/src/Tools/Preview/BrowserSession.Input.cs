@@ -216,6 +216,7 @@ public sealed partial class BrowserSession
             await _pane.SendAsync("Emulation.setEmulatedMedia", new JsonObject { ["features"] = new JsonArray(new JsonObject { ["name"] = "prefers-color-scheme", ["value"] = scheme == "none" ? "" : scheme }) }.ToJsonString(), ct).ConfigureAwait(false);
             did.Add(scheme == "none" ? "the system colour scheme" : "prefers-color-scheme: " + scheme);
         }
+        if (did.Count > 0) Remember(size, preset?.Trim().ToLowerInvariant() == "desktop", colorScheme?.Trim().ToLowerInvariant());
         return did.Count == 0 ? "Error: give a preset (mobile, tablet, desktop), a width and height, or a colorScheme." : "Viewport: " + string.Join(", ", did) + ".";
     }
 

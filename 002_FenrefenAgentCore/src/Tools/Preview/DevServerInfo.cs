@@ -17,4 +17,16 @@ public sealed record DevServerInfo(
     System.Uri? Url,
     string? Detail,
     bool AttachOnly,
-    int? ProcessId);
+    int? ProcessId)
+{
+    /// <summary>The process id, while it runs.</summary>
+    public int? Pid => ProcessId;
+    /// <summary>Why it failed or stopped, or a note on how it runs.</summary>
+    public string? Error => Detail;
+    /// <summary>The file its output also goes to.</summary>
+    public string LogPath { get; init; } = "";
+    /// <summary>What it printed (both streams, as the factory hands them over), colour codes dropped.</summary>
+    public string StdOut { get; init; } = "";
+    /// <summary>Kept apart only where a process factory separates the streams; empty otherwise.</summary>
+    public string StdErr { get; init; } = "";
+}

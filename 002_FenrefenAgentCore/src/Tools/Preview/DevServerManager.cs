@@ -199,6 +199,10 @@ public sealed partial class DevServerManager
             SetState(DevServerState.Failed, $"it exited (code {Process?.ExitCode?.ToString() ?? "?"}).");
         }
 
+        /// <summary>The file its output also goes to, one per server name.</summary>
+        public string LogPath { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "fenrefen-devservers",
+            string.Concat(name.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + ".log");
+
         public void AddLine(string line)
         {
             lock (_lines)
@@ -206,6 +210,12 @@ public sealed partial class DevServerManager
                 // Only the newest 2000 lines are kept. The oldest are dropped first.
                 _log.AddLast(StripAnsi(line));
                 while (_log.Count > 2000) _log.RemoveFirst();
+                try
+                {
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(LogPath)!);
+                    File.AppendAllText(LogPath, _log.Last!.Value + "\n");
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             }
             // Raised outside the lock so a handler that reads the log doesn't run while the log is
             // held.
@@ -215,7 +225,16 @@ public sealed partial class DevServerManager
         /// <summary>
         /// Detail wins over Note. The process id shows only while a started process is still alive.
         /// </summary>
-        public DevServerInfo Info() => new(Name, State, Port, Url, Detail ?? Note, AttachOnly, AttachOnly ? null : Process is { HasExited: false } p ? p.Id : null);
+        public DevServerInfo Info()
+        {
+            string output;
+            lock (_lines) output = string.Join("\n", _log);
+            return new(Name, State, Port, Url, Detail ?? Note, AttachOnly, AttachOnly ? null : Process is { HasExited: false } p ? p.Id : null)
+            {
+                LogPath = LogPath,
+                StdOut = output,
+            };
+        }
     }
 
     internal static Uri BuildUrl(LaunchConfiguration config, int port)

@@ -122,7 +122,11 @@ public sealed record LaunchConfiguration(
 /// verbatim file bytes instead (any change is a different `launch-&lt;fingerprint&gt;` entry and
 /// asks again - never a silent pass).
 /// </summary>
-public sealed record LaunchFile(string Path, string ProjectRoot, string Fingerprint);
+public sealed record LaunchFile(string Path, string ProjectRoot, string Fingerprint)
+{
+    /// <summary>The project's folder name, for the line that says where a server runs.</summary>
+    public string Folder => System.IO.Path.GetFileName(System.IO.Path.TrimEndingDirectorySeparator(ProjectRoot));
+}
 
 /// <summary>
 /// Reader for `.agent/launch.json` (§11.14).
@@ -141,4 +145,85 @@ public static class LaunchConfigReader
     /// </summary>
     public static bool IsTrusted(LaunchFile file, IEnumerable<string> trustedEntries) =>
         trustedEntries.Contains(TrustEntry(file), StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Where a project's launch configurations live.</summary>
+    public static string PathFor(string projectRoot) => System.IO.Path.Combine(projectRoot, ".agent", "launch.json");
+
+    /// <summary>
+    /// The file and the configuration a preview_start names: by <paramref name="name"/>, or the only one there is.
+    /// The file comes back even with an error, for the wording. <paramref name="language"/> picks among several
+    /// when no name is given (a configuration whose name or runtime mentions it); <paramref name="service"/> is the
+    /// name as shown.
+    /// </summary>
+    public static (LaunchFile File, LaunchConfiguration? Config, string? Error) Resolve(
+        string projectRoot, string? name, string? language, string? approvalText, string? service)
+    {
+        var path = PathFor(projectRoot);
+        byte[] bytes;
+        try { bytes = File.ReadAllBytes(path); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return (new LaunchFile(path, projectRoot, ""), null,
+                $"Error: there's no .agent/launch.json in {projectRoot}. Add one with a configuration for the dev server: " +
+                "{\"configurations\": [{\"name\": \"web\", \"runtimeExecutable\": \"npm\", \"runtimeArgs\": [\"run\", \"dev\"], \"port\": 5173}]}.");
+        }
+        var file = new LaunchFile(path, projectRoot, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))[..16].ToLowerInvariant());
+        List<LaunchConfiguration> configs;
+        try { configs = Parse(bytes); }
+        catch (System.Text.Json.JsonException ex) { return (file, null, $"Error: .agent/launch.json isn't valid JSON: {ex.Message}"); }
+        if (configs.Count == 0) return (file, null, "Error: .agent/launch.json has no configurations.");
+        var names = string.Join(", ", configs.Select(c => c.Name));
+        if (!string.IsNullOrWhiteSpace(name))
+        {
+            var named = configs.FirstOrDefault(c => string.Equals(c.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
+            return named is null ? (file, null, $"Error: .agent/launch.json has no configuration '{service ?? name}'; it has {names}.") : (file, named, null);
+        }
+        var pick = configs.Count == 1 ? configs
+            : configs.Where(c => !string.IsNullOrWhiteSpace(language) && (c.Name.Contains(language, StringComparison.OrdinalIgnoreCase)
+                || (c.RuntimeExecutable ?? "").Contains(language, StringComparison.OrdinalIgnoreCase))).ToList();
+        return pick.Count == 1 ? (file, pick[0], null) : (file, null, $"Error: .agent/launch.json has several configurations ({names}); say which with name.");
+    }
+
+    /// <summary>The folder a configuration runs in: its cwd (${workspaceFolder} is the project), inside the project; null with why when it isn't.</summary>
+    public static string? ResolveCwd(LaunchConfiguration config, string projectRoot, out string? why)
+    {
+        why = null;
+        var root = System.IO.Path.GetFullPath(projectRoot);
+        var cwd = (config.Cwd ?? "").Replace("${workspaceFolder}", root, StringComparison.Ordinal).Trim();
+        var full = System.IO.Path.GetFullPath(cwd.Length == 0 ? root : System.IO.Path.Combine(root, cwd));
+        if (!Tools.PathSafety.IsWithin(root, full))
+        {
+            why = $"its cwd {config.Cwd} is outside the project.";
+            return null;
+        }
+        return full;
+    }
+
+    private static List<LaunchConfiguration> Parse(byte[] bytes)
+    {
+        using var doc = System.Text.Json.JsonDocument.Parse(bytes, new System.Text.Json.JsonDocumentOptions
+        {
+            CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true,
+        });
+        var list = new List<LaunchConfiguration>();
+        if (!doc.RootElement.TryGetProperty("configurations", out var all) || all.ValueKind != System.Text.Json.JsonValueKind.Array) return list;
+        foreach (var c in all.EnumerateArray())
+        {
+            if (c.ValueKind != System.Text.Json.JsonValueKind.Object || Str(c, "name") is not { Length: > 0 } configName) continue;
+            var exe = Str(c, "runtimeExecutable");
+            var args = c.TryGetProperty("runtimeArgs", out var a) && a.ValueKind == System.Text.Json.JsonValueKind.Array
+                ? a.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.String).Select(x => x.GetString()!).ToList() : [];
+            var env = c.TryGetProperty("env", out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Object
+                ? e.EnumerateObject().Where(p => p.Value.ValueKind == System.Text.Json.JsonValueKind.String).ToDictionary(p => p.Name, p => p.Value.GetString()!)
+                : new Dictionary<string, string>();
+            int? port = c.TryGetProperty("port", out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Number && p.TryGetInt32(out var n) && n is > 0 and < 65536 ? n : null;
+            bool? autoPort = c.TryGetProperty("autoPort", out var ap) && ap.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False ? ap.GetBoolean() : null;
+            list.Add(new LaunchConfiguration(configName, string.IsNullOrWhiteSpace(exe) ? null : exe, args, port, Str(c, "cwd"), env, autoPort,
+                AttachOnly: string.IsNullOrWhiteSpace(exe)));
+        }
+        return list;
+
+        static string? Str(System.Text.Json.JsonElement o, string name) =>
+            o.TryGetProperty(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() : null;
+    }
 }
