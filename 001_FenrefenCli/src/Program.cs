@@ -1,6 +1,8 @@
 using Fenrefen.Agent.Core.Services;
 using Fenrefen.Cli.Commands;
+using Fenrefen.Cli.Rendering;
 using Fenrefen.Cli.Services;
+using Spectre.Console;
 using Spectre.Console.Cli;
 
 namespace Fenrefen.Cli;
@@ -9,6 +11,18 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        try
+        {
+            return Run(args);
+        }
+        finally
+        {
+            TerminalFlowControl.Restore();
+        }
+    }
+
+    private static int Run(string[] args)
+    {
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
@@ -16,17 +30,29 @@ public static class Program
             "Your session has expired. Run fenrefen auth to sign in again.",
             "fenrefen config allow-command", (message, _) => Console.Error.WriteLine(message));
 
+        ClientIdentity.SetProduct(CliIdentity.ProductAtStart(EnvFlags.IsCi));
+
         if (VersionFlag.IsVersionInvocation(args))
         {
             Console.WriteLine($"fenrefen {CliVersion.Value}");
             return ExitCodes.Success;
         }
 
+        ConsoleSize.EnsureUsable(AnsiConsole.Console);
+
         var app = new CommandApp();
         app.Configure(config =>
         {
             config.SetApplicationName("fenrefen");
+            config.SetApplicationVersion(CliVersion.Value);
+
             config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
+            config.AddCommand<CompletionCommand>("completion").WithDescription("Print a shell completion script (bash, zsh, fish or powershell).");
+            config.AddBranch("config", c =>
+            {
+                c.SetDescription("Change saved settings.");
+                c.AddCommand<ConfigSetModelCommand>("set-model").WithDescription("Set the default model.");
+            });
         });
         return app.Run(args);
     }
