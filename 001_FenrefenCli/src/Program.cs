@@ -46,6 +46,8 @@ public static class Program
             config.SetApplicationName("fenrefen");
             config.SetApplicationVersion(CliVersion.Value);
 
+            config.AddCommand<InitCommand>("init").WithDescription("Draft an AGENTS.md for this folder from a scan of it.");
+            config.AddCommand<UsageCommand>("usage").WithDescription("Show the tokens and cost of the turns run from this machine.");
             config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
             config.AddCommand<CompletionCommand>("completion").WithDescription("Print a shell completion script (bash, zsh, fish or powershell).");
             config.AddBranch("config", c =>

@@ -32,7 +32,7 @@ public sealed class UsageCommand : Command<UsageCommand.Settings>
         var usage = UsageStore.Rollup(range);
 
         // JSON is written even when no turns were recorded, so callers always get the same shape.
-        // Range is the enum name, e.g. "Week".
+        // Range is the enum name, e.g. "Last7Days".
         if (settings.Json)
         {
             // Structured output for anything wrapping the binary. We print JSON
