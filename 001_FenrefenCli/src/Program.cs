@@ -59,9 +59,11 @@ public static class Program
         return app.Run(args);
     }
 
+    /// <summary>Takes a global <c>--config &lt;path&gt;</c> out of argv; one after <c>--</c> belongs to a command line being passed on.</summary>
     private static string[] TakeRootOverride(string[] args)
     {
-        var i = Array.IndexOf(args, "--config");
+        var end = Array.IndexOf(args, "--");
+        var i = Array.IndexOf(args, "--config", 0, end < 0 ? args.Length : end);
         if (i < 0 || i + 1 >= args.Length)
         {
             return args;
