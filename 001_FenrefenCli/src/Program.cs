@@ -47,6 +47,7 @@ public static class Program
             config.SetApplicationVersion(CliVersion.Value);
 
             config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
+            config.AddCommand<UpdateCommand>("update").WithDescription("Check for a newer version and show how to update.");
             config.AddCommand<CompletionCommand>("completion").WithDescription("Print a shell completion script (bash, zsh, fish or powershell).");
             config.AddBranch("config", c =>
             {

@@ -191,7 +191,7 @@ public sealed class AuthCommand : AsyncCommand<AuthCommand.Settings>
                 return;
             }
 
-            await ProviderKeysFlow.AddAsync(provider: null, key: null, CancellationToken.None).ConfigureAwait(false);
+            await ProviderKeysFlow.AddAsync(provider: null, fromEnv: null, CancellationToken.None).ConfigureAwait(false);
 
             // Fetches again, since adding a key may make models available. A null result has
             // already printed its note. A still-empty list stops here with nothing more said.

@@ -93,7 +93,7 @@ public sealed class DoctorCommand : AsyncCommand<DoctorCommand.Settings>
         //
         // Bounded: these settings are optional and the rest of doctor doesn't need them, so a dead server here just costs a line
         // rather than stopping the command.
-        _ = await OrgAgentConfigClient.Shared.LoadAndRefreshAsync(TimeSpan.FromSeconds(3));
+        await OrgAgentConfigClient.Shared.LoadAndRefreshAsync(TimeSpan.FromSeconds(3));
 
         // Client notices are refreshed when stale. Bounded, because nothing here needs it.
         try

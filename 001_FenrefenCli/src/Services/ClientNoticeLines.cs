@@ -93,6 +93,22 @@ public static partial class ClientNoticeLines
     }
 
     /// <summary>
+    /// The notice's link when it is an absolute http(s) address with no control characters or
+    /// spaces in it, so a link can't smuggle a sequence onto the terminal; otherwise null.
+    /// </summary>
+    private static string? SafeLink(string? url)
+    {
+        if (string.IsNullOrWhiteSpace(url))
+            return null;
+        var trimmed = url.Trim();
+        if (trimmed.Any(c => IsControl(c) || char.IsWhiteSpace(c)))
+            return null;
+        return Uri.TryCreate(trimmed, UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https"
+            ? trimmed
+            : null;
+    }
+
+    /// <summary>
     /// The C0 controls, DEL, and the C1 range 0x80-0x9F.
     /// </summary>
     private static bool IsControl(char c) => c < ' ' || c == 0x7F || (c >= 0x80 && c <= 0x9F);

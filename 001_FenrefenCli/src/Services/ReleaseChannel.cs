@@ -6,14 +6,17 @@ namespace Fenrefen.Cli.Services;
 /// Where this binary came from, and the public download channel.
 ///
 /// The download base is overridable with <c>FENREFEN_DOWNLOAD_BASE</c> (a static mirror, a
-/// preview bucket).
+/// preview bucket), and the update check with <c>FENREFEN_UPDATE_CHECK_URL</c>.
 /// </summary>
 public static class ReleaseChannel
 {
     internal const string DefaultDownloadBase = "https://downloads.example/cli";
 
     // Latest standalone version, served by the backend.
-    internal const string UpdateCheckUrl = "https://api.downloads.example/updates/cli/latest.json";
+    internal const string DefaultUpdateCheckUrl = "https://api.downloads.example/updates/cli/latest.json";
+
+    internal static string UpdateCheckUrl =>
+        Environment.GetEnvironmentVariable("FENREFEN_UPDATE_CHECK_URL") is { Length: > 0 } overridden ? overridden : DefaultUpdateCheckUrl;
 
     public static string DownloadBase
     {
@@ -68,7 +71,8 @@ public static class ReleaseChannel
         InstallKind.Scoop => "scoop update fenrefen",
         InstallKind.Winget => "winget upgrade Fenrefen.Cli",
         InstallKind.Npm => "npm install -g @fenrefen/cli@latest",
-        _ => $"irm {InstallScriptUrl("install.ps1")} | iex",
+        _ when OperatingSystem.IsWindows() => $"irm {InstallScriptUrl("install.ps1")} | iex",
+        _ => $"curl -fsSL {InstallScriptUrl("install.sh")} | sh",
     };
 
     public static string InstallScriptUrl(string script) => $"{DownloadBase}/{script}";
@@ -92,6 +96,21 @@ public static class ReleaseChannel
             cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// The latest published version, or null when none is published yet (404). Any other failure
+    /// throws, for the caller to say or swallow.
+    /// </summary>
+    public static async Task<string?> FetchLatestVersionAsync(CancellationToken cancellationToken = default)
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        http.DefaultRequestHeaders.Add("User-Agent", UserAgent);
+        using var response = await http.GetAsync(UpdateCheckUrl, cancellationToken).ConfigureAwait(false);
+        if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+            return null;
+        response.EnsureSuccessStatusCode();
+        return ReadVersion(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
+    }
+
     // Pulls `version` out of the update-check response, with a leading 'v' trimmed.
     internal static string? ReadVersion(string body)
     {
@@ -110,6 +129,9 @@ public static class ReleaseChannel
     {
         /// <summary>A single-binary install managed by fenrefen itself.</summary>
         Standalone,
+
+        /// <summary>The same install, named for the install script that manages it.</summary>
+        Script = Standalone,
 
         /// <summary>Installed via <c>dotnet tool install -g Fenrefen.Cli</c>.</summary>
         DotnetTool,

@@ -104,7 +104,11 @@ public sealed class ClientNoticesClient
     public bool IsStale => IsOlderThan(RefreshInterval);
 
     /// <summary>True if there has been no fetch yet, or the last one is older than <paramref name="age"/>.</summary>
-    public bool IsOlderThan(TimeSpan age) => _lastFetched is not { } at || _now() - at >= age;
+    public bool IsOlderThan(TimeSpan age)
+    {
+        LoadCached();
+        return _lastFetched is not { } at || _now() - at >= age;
+    }
 
     /// <summary>Kick a background refresh if the last fetch is stale.</summary>
     public Task RefreshIfStaleAsync(CancellationToken cancellationToken = default) => IsStale ? RefreshAsync(cancellationToken) : Task.CompletedTask;
@@ -128,6 +132,8 @@ public sealed class ClientNoticesClient
 
     private async Task FetchAsync(CancellationToken cancellationToken)
     {
+        // The ETag sent comes from the saved copy.
+        LoadCached();
         try
         {
             // The URL is resolved on each fetch, so a changed environment variable applies to the
@@ -189,6 +195,7 @@ public sealed class ClientNoticesClient
             }
         }
 
+        LoadCached();
         var now = _now();
         var (notices, switches) = ClientNoticeMatcher.Match(File, Product, Version);
 
@@ -217,6 +224,7 @@ public sealed class ClientNoticesClient
     {
         try
         {
+            LoadCached();
             // If several switches name the same feature, the first one wins.
             return ClientNoticeMatcher.Match(File, Product, Version).Switches
                 .FirstOrDefault(s => s.Feature == feature);
@@ -254,6 +262,56 @@ public sealed class ClientNoticesClient
         // SaveCache.
         try { Changed?.Invoke(); }
         catch (Exception ex) { AgentHost.LogError("ClientNoticesClient: a Changed handler failed", ex); }
+    }
+
+    /// <summary>
+    /// Records that a notice was put on screen: a critical one for this run, any other in the
+    /// saved record that keeps it to once a day.
+    /// </summary>
+    public void MarkShown(string id)
+    {
+        var now = _now();
+        lock (_shownAt)
+        {
+            _shownThisRun.Add(id);
+            _shownAt[id] = now;
+        }
+
+        try
+        {
+            var shown = ReadShown();
+            shown[id] = now;
+            var path = _shownFile();
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            System.IO.File.WriteAllText(path, JsonSerializer.Serialize(shown, Json));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
+
+    /// <summary>
+    /// The file saved by the last fetch, read once, so a new process starts from it (and its ETag
+    /// and age) instead of from nothing.
+    /// </summary>
+    private void LoadCached()
+    {
+        lock (_gate)
+        {
+            if (_cacheLoaded) return;
+            _cacheLoaded = true;
+        }
+
+        try
+        {
+            var path = _cacheFile();
+            if (!System.IO.File.Exists(path)) return;
+            var cache = JsonSerializer.Deserialize<ClientNoticesCache>(System.IO.File.ReadAllText(path), Json);
+            // A fetch that already landed in this process wins over the disk copy.
+            if (File is not null || ClientNoticeMatcher.Sanitize(cache?.File) is not { } file) return;
+            _etag = cache!.ETag;
+            _lastFetched = cache.FetchedAt;
+            Set(file);
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
     }
 
     private Dictionary<string, DateTime> ReadShown()

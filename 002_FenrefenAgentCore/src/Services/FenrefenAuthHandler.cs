@@ -21,11 +21,12 @@ public sealed class FenrefenAuthHandler : DelegatingHandler
     // Renewed tokens that were refused again; cleared wholesale when it grows past a handful.
     private readonly ConcurrentDictionary<string, byte> _refusedUpstream = new();
 
-    public FenrefenAuthHandler(HttpMessageHandler inner, Func<Task<string>> getToken, Func<string, Task<string>> renew)
-        : base(inner)
+    // Without arguments: a plain transport, the signed-in account's token and its renewal.
+    public FenrefenAuthHandler(HttpMessageHandler? inner = null, Func<Task<string>>? getToken = null, Func<string, Task<string>>? renew = null)
+        : base(inner ?? new HttpClientHandler())
     {
-        _getToken = getToken;
-        _renew = renew;
+        _getToken = getToken ?? AuthTokenProvider.GetAccessTokenAsync;
+        _renew = renew ?? AuthTokenProvider.RenewAfterRejectionAsync;
     }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)

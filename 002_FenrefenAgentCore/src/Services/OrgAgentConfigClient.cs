@@ -349,6 +349,35 @@ public sealed partial class OrgAgentConfigClient
         catch (JsonException) { return null; }
     }
 
+    /// <summary>
+    /// Applies the config cached on disk, once per process, and only when it was saved for the
+    /// account signed in now; the ETag saved with it comes along. A fetch that already landed
+    /// wins over the disk copy.
+    /// </summary>
+    public void LoadCached()
+    {
+        if (_cacheLoaded) return;
+        _cacheLoaded = true;
+        try
+        {
+            var account = _account();
+            var file = _cacheFile();
+            if (account is null || file is null || !File.Exists(file)) return;
+            if (JsonNode.Parse(File.ReadAllText(file)) is not JsonObject wrapper) return;
+            // Someone else's team is never applied.
+            if (wrapper["account"] is not JsonValue owner || owner.GetValue<string>() != account) return;
+            var parsed = wrapper["config"] is { } config ? Parse(config.ToJsonString()) : null;
+            if (parsed is null || Current is not null) return;
+            _etag = wrapper["etag"] is JsonValue etag && etag.TryGetValue<string>(out var text) ? text : null;
+            SetCurrent(parsed);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
+            or JsonException or InvalidOperationException or FormatException)
+        {
+            AgentHost.LogError("OrgAgentConfigClient: couldn't read the agent config cache", ex);
+        }
+    }
+
     private void Save(string body)
     {
         try
