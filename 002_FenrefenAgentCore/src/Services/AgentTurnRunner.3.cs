@@ -21,6 +21,8 @@ public sealed partial class AgentTurnRunner
         var modelPolicy = ModelPolicy.Current;
         var modelBlocked = modelPolicy.WhyBlocked(Model);
         if (modelBlocked is not null) throw new ModelNotAllowedException(modelBlocked + " Pick another model (/model).");
+        // The window auto-compaction measures against: the catalog's, or the local provider's.
+        _contextWindow = ModelCatalogClient.ContextLengthOf(Model);
 
         // Unattended turns refuse models whose plan allows interactive use only.
         var unattendedTurn = IsUnattendedTurn(rawPrompt);

@@ -29,7 +29,7 @@ public sealed partial class AgentTurnRunner
         "Not run: the answer came after Fenrefen had stopped waiting for it, and the model was told this call timed out.";
 
     /// <summary>The clock idle summaries age by.</summary>
-    internal Func<DateTime> UtcNow => cbz;
+    internal Func<DateTime> UtcNow => _utcNow;
 
     /// <summary>
     /// Begins summarising in the background and lets it wait out the window (cache lifetime minus summarise margin)
@@ -134,7 +134,7 @@ public sealed partial class AgentTurnRunner
         idle.Summary.ContinueWith(t => { _ = t.Exception; idle.Cancel.Dispose(); }, TaskScheduler.Default);
     }
 
-    public Fenrefen.Agent.Core.Tools.Preview.PreviewToolset? Preview => cca;
+    public Fenrefen.Agent.Core.Tools.Preview.PreviewToolset? Preview => _previewTools;
 
     /// <summary>Whether the run server accepts images in tool results, as its run_started event says.</summary>
     public bool ServerTakesToolImages { get; private set; }
@@ -202,7 +202,7 @@ public sealed partial class AgentTurnRunner
 
     /// <summary>The /code-review request this turn validates report_findings against; null outside one.</summary>
     public ReviewRequest? Review { get; private set; }
-    private ReviewReport? LastReview { set => ccb = value; }
+    private ReviewReport? LastReview { set => _lastReview = value; }
     public event Action<ReviewReport>? FindingsReported;
 
     /// <summary>A /code-review turn validates every report_findings against the requested effort and max_findings.</summary>

@@ -9,7 +9,7 @@ namespace Fenrefen.Agent.Core.Services;
 
 public sealed partial class AgentTurnRunner
 {
-    private async Task HandleExecuteToolCallAsync(JsonElement payload, TurnState turn, CancellationToken ct)
+    private async Task ExecuteRequestedToolCallAsync(JsonElement payload, TurnState turn, CancellationToken ct)
     {
         // Missing properties fall back so that the checks below always get a string. argumentsJson
         // falls back to an empty JSON object, which the argument extractors can parse.
@@ -467,7 +467,7 @@ public sealed partial class AgentTurnRunner
             try
             {
                 Action<string>? onOutput = ToolCallOutput is null || turn.Detached ? null
-                    : text => ToolCallOutput(new ToolCallOutputChunk(turn.RunId ?? "", callId, text));
+                    : text => ToolCallOutput(new ToolCallOutputEvent(callId, text));
                 if (name == "skill")
                 {
                     result = SkillTool.Execute(argsJson, turn.WorkspaceSkills);
@@ -480,8 +480,8 @@ public sealed partial class AgentTurnRunner
                 {
                     // An edit runs under the per-file lock: one edit of this file at a time.
                     result = await ExecuteWithFileLockAsync(capturingFile ? localPath : null,
-                        () => ToolExecutor.ExecuteAsync(name, argsJson, turn.WorkspacePath, root, turn.RunId, onOutput,
-                            ct, bypassAllowList, turn.Detached, turn.LocalDevRunning, turn.Run, OnBackgroundTask, PreviewFrames, executor: turn.Executor),
+                        () => ToolExecutor.ExecuteAsync(name, argsJson, root, Approval, Embeddings, bypassAllowList, Mcp,
+                            ct, onOutput, Background, Lsp),
                         ct).ConfigureAwait(false);
                 }
             }
@@ -548,7 +548,7 @@ public sealed partial class AgentTurnRunner
                     result += OnDemandInstructions.Reminder(loaded);
                     if (!turn.Detached)
                     {
-                        Notice?.Invoke($"Instructions loaded for these files: {string.Join(", ", loaded.Select(f => ShortPath(f.FilePath)))}");
+                        Notice?.Invoke($"Instructions loaded for these files: {string.Join(", ", loaded.Select(f => ToolExecutor.ShortPath(f.FilePath)))}");
                     }
                 }
             }
@@ -642,7 +642,7 @@ public sealed partial class AgentTurnRunner
             payload.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
         ToolCallStartedEvent StartedEvent(string callDescription) =>
-            new ToolCallStartedEvent(callId, name, argsJson, callDescription, callAgent, callParent);
+            new ToolCallStartedEvent(callId, name, argsJson, callDescription) { AgentName = callAgent, ParentCallId = callParent };
 
         // A refusal before anything ran: shown, acknowledged, recorded as a denial, and posted as the call's result.
         async Task PostLocalFailureAsync(string text, string title, string source, string detail, bool failed)

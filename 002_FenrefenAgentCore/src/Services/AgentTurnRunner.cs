@@ -28,8 +28,8 @@ public sealed partial class AgentTurnRunner
     /// <summary>What the last turn actually put in the context window — the base for finding the boundary to compact at.</summary>
     public long? LastContextTokens { get; private set; }
 
-    /// <summary>Whether the conversation is compacted on its own once the context fills up.</summary>
-    public bool AutoCompact => cbw;
+    /// <summary>Whether the conversation is compacted on its own once the context fills up (on unless the session turns it off).</summary>
+    public bool AutoCompact { get; set; } = true;
 
     /// <summary>An event that reached a detached run: tool calls and approvals run in their own lane, background tasks are tracked, and links the run can open are remembered.</summary>
     private async Task HandleDetachedEventAsync(RunEvent evt, TurnState turn, CancellationToken ct)
@@ -252,7 +252,7 @@ public sealed partial class AgentTurnRunner
                 // Evaluators that are already set are kept.
                 value.PromptEvaluator ??= EvaluateHookPromptAsync;
                 value.AgentEvaluator ??= EvaluateHookAgentAsync;
-                value.McpToolCaller ??= CallMcpToolForHookAsync;
+                value.McpToolCaller ??= CallMcpToolAsync;
             }
         }
     }

@@ -213,7 +213,7 @@ public static class ToolExecutor
         !string.IsNullOrEmpty(s) && s.Length > 90 ? s[..90] + "…" : s;
 
     /// <summary>A path for the banner: the file and its folder, not the drive and every folder above it.</summary>
-    private static string? ShortPath(string? path)
+    internal static string? ShortPath(string? path)
     {
         // An example: "src/app/Models/User.cs" becomes "Models/User.cs". A bare "User.cs" has no
         // folder and stays as it is.
