@@ -1,10 +1,14 @@
 namespace Fenrefen.Agent.Core.Tools;
 
-/// <summary>Where an MCP server stands on OAuth sign-in (<see cref="McpOAuth.StateOf"/>).</summary>
-public enum McpAuthState { None, NeedsLogin, SignedIn, NotSignedIn }
-
-/// <summary>A start that can't go on without a sign-in nobody is there to give.</summary>
-public sealed class McpSignInNeededException(string server) : Exception($"{server} needs sign-in")
+/// <summary>A server's sign-in as the manager shows it (<see cref="McpOAuth.StateOf"/>).</summary>
+public enum McpAuthState
 {
-    public string Server { get; } = server;
+    /// <summary>The server doesn't sign in over OAuth: a local one, or one that sends its own header.</summary>
+    None,
+    /// <summary>Fenrefen holds its tokens.</summary>
+    SignedIn,
+    /// <summary>It could sign in, and hasn't.</summary>
+    NotSignedIn,
+    /// <summary>A start found it asking for a sign-in, whatever tokens are held.</summary>
+    NeedsLogin,
 }
