@@ -43,14 +43,29 @@ internal static partial class RunnerHost
     [DllImport("libc", EntryPoint = "geteuid")]
     private static extern uint GetEuid();
 
-    public static bool IsRoot => false;
+    /// <summary>getpwnam: a named user's passwd entry, or null when there's no such user.</summary>
+    [DllImport("libc", EntryPoint = "getpwnam")]
+    private static extern IntPtr GetPwNam(string name);
+
+    public static bool IsRoot => OperatingSystem.IsLinux() && GetEuid() == 0;
 
     /// <summary>
     /// Who a sandbox runs as: a Linux user. Off Linux there's none, and the
     /// reason comes back instead.
     /// </summary>
-    public static ((int Uid, int Gid)? Ids, string? Error) ResolveRunAs(string? name) =>
-        (null, "not Linux");
+    public static ((int Uid, int Gid)? Ids, string? Error) ResolveRunAs(string? name)
+    {
+        if (!OperatingSystem.IsLinux()) return (null, "not Linux");
+        // Unnamed, a root runner hands jobs to the image's 'agent' user; any other runner keeps them as itself.
+        name ??= IsRoot ? "agent" : null;
+        if (name is null) return (null, Environment.UserName);
+        if (!IsRoot) return (null, $"{Environment.UserName}; only root can run jobs as {name}");
+        var entry = GetPwNam(name);
+        // struct passwd: pw_name and pw_passwd (two pointers), then pw_uid and pw_gid.
+        return entry == IntPtr.Zero
+            ? (null, $"{Environment.UserName}; there's no user {name}")
+            : ((Marshal.ReadInt32(entry, 2 * IntPtr.Size), Marshal.ReadInt32(entry, 2 * IntPtr.Size + 4)), null);
+    }
 
     /// <summary>
     /// A token from a file beats one from the environment. null when there
@@ -132,6 +147,21 @@ internal static partial class RunnerHost
     }
 
     /// <summary>
+    /// GitHub's API root: $FENREFEN_GITHUB_API_URL when set (GitHub Enterprise, or a stand-in), else
+    /// api.github.com.
+    /// </summary>
+    public static string GitHubApiOrigin =>
+        Environment.GetEnvironmentVariable("FENREFEN_GITHUB_API_URL") is { Length: > 0 } api ? api.TrimEnd('/') + "/" : "https://api.github.com/";
+
+    /// <summary>
+    /// Where a GitHub repository clones from: under $FENREFEN_GITHUB_URL when set (any URL or path git
+    /// understands), else github.com. GitLab repositories clone from their own host.
+    /// </summary>
+    public static string CloneUrl(string repo) =>
+        Environment.GetEnvironmentVariable("FENREFEN_GITHUB_URL") is { Length: > 0 } git && !GitWorkspace.IsGitLab(repo)
+            ? $"{git.TrimEnd('/')}/{repo}.git" : GitWorkspace.CloneUrl(repo);
+
+    /// <summary>
     /// For example, "gpu, linux,,x86" gives [gpu, linux, x86]. An explicit empty --labels is not
     /// null, so it hides the environment variable and gives an empty list.
     /// </summary>
@@ -210,5 +240,32 @@ public sealed class RunnerRegisterCommand : AsyncCommand<RunnerRegisterCommand.S
             // RegisterAsync propagates.
             return 3;
         }
+    }
+}
+
+/// <summary>
+/// fenrefen runner cache clean: deletes the repository caches no job has used
+/// for two weeks, as the runner does at startup. Prints how many went.
+/// </summary>
+public sealed class RunnerCacheCleanCommand : Command<RunnerCacheCleanCommand.Settings>
+{
+    public sealed class Settings : CommandSettings
+    {
+        [CommandOption("--cache-dir <PATH>")]
+        [Description("The runner's cache directory. Default: $FENREFEN_RUNNER_CACHE_DIR.")]
+        public string? CacheDir { get; set; }
+    }
+
+    public override int Execute(CommandContext context, Settings settings)
+    {
+        var root = settings.CacheDir ?? Environment.GetEnvironmentVariable(JobCaches.RootVariable);
+        if (string.IsNullOrEmpty(root))
+        {
+            AnsiConsole.MarkupLine($"[red]Give the cache directory: --cache-dir or ${JobCaches.RootVariable}.[/]");
+            return 2;
+        }
+        var removed = JobCaches.Sweep(root, DateTime.UtcNow);
+        AnsiConsole.MarkupLine($"Removed {removed} repository cache(s) unused for {JobCaches.KeepUnusedFor.TotalDays:0} days from {Markup.Escape(root)}.");
+        return 0;
     }
 }

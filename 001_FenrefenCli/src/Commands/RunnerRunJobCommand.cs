@@ -82,7 +82,7 @@ public sealed class RunnerRunJobCommand : AsyncCommand<RunnerRunJobCommand.Setti
         // The client authenticates with the job's own token, not a runner token. A refusal from
         // the control plane ends only this attempt, through the RunnerAuthException catch below.
         using var client = new ControlPlaneClient(settings.ServerUri, job.JobToken);
-        var api = new GitHubApi();
+        var api = new GitHubApi(apiOrigin: RunnerHost.GitHubApiOrigin);
         var options = new RunnerOptions
         {
             WorkRoot = workRoot,
@@ -98,6 +98,8 @@ public sealed class RunnerRunJobCommand : AsyncCommand<RunnerRunJobCommand.Setti
             // so an org's own skill and rule sources (CA-21) come from the Fenrefen API: the job's own fenrefen:refresh token, and
             // the API url that runner authenticates against, both already here
             FenrefenServerUrl = settings.ServerUri.ToString().TrimEnd('/'),
+            RemoteUrlFor = RunnerHost.CloneUrl,
+            GitHubAppTokens = new GitHubAppTokens(apiOrigin: RunnerHost.GitHubApiOrigin),
         };
         try
         {
@@ -383,7 +385,7 @@ public sealed class RunnerDoctorCommand : AsyncCommand<RunnerDoctorCommand.Setti
 
         // the jobs' identity and their isolation: without a user of their own, the agent could read the runner token
         var (runAs, owner) = RunnerHost.ResolveRunAs(null);
-        checks.Add(new("agent user", runAs != null ? Pass : Warn, runAs is { } who ? $"jobs run as uid {who.uid}" : $"jobs run as the runner's own user ({owner}); the agent could read the runner token"));
+        checks.Add(new("agent user", runAs != null ? Pass : Warn, runAs is { } who ? $"jobs run as uid {who.Uid}" : $"jobs run as the runner's own user ({owner}); the agent could read the runner token"));
 
         var sandbox = CommandSandbox.WhyUnavailable();
         // No sandbox fails only when --concurrency is above 1; for one job at a time it warns.
@@ -404,9 +406,11 @@ public sealed class RunnerDoctorCommand : AsyncCommand<RunnerDoctorCommand.Setti
         catch (Exception exception) { checks.Add(new("disk", Fail, $"{workRoot}: {exception.Message}")); }
 
         // egress. Something off the allowlist should fail, so this SUCCEEDING is the warning.
-        var directEgress = await CanConnectAsync("example.com", 443);
+        // $FENREFEN_RUNNER_EGRESS_PROBE names another host to try, for a network where example.com means nothing.
+        var probe = Environment.GetEnvironmentVariable("FENREFEN_RUNNER_EGRESS_PROBE") is { Length: > 0 } named ? named : "example.com";
+        var directEgress = await CanConnectAsync(probe, 443);
         checks.Add(new("egress", directEgress ? Warn : Pass, directEgress
-            ? "This container can reach example.com:443 directly, so only the runner's proxy limits where an agent goes. Restrict egress with a security group or NetworkPolicy."
+            ? $"This container can reach {probe}:443 directly, so only the runner's proxy limits where an agent goes. Restrict egress with a security group or NetworkPolicy."
             : "Hosts off the allowlist aren't reachable directly."));
 
         // Only Fail results change the exit code; warnings still exit 0.

@@ -197,7 +197,7 @@ public sealed class RunnerStartCommand : AsyncCommand<RunnerStartCommand.Setting
         // Past the check above, Concurrency > 1 implies the sandbox is available, so Sandbox ends
         // up true exactly when Landlock is available. With one job and no Landlock it is false,
         // and the job runs unconfined.
-        var git = new GitHubApi();
+        var git = new GitHubApi(apiOrigin: RunnerHost.GitHubApiOrigin);
         var options = new RunnerOptions
         {
             WorkRoot = workRoot,
@@ -209,6 +209,8 @@ public sealed class RunnerStartCommand : AsyncCommand<RunnerStartCommand.Setting
             Secrets = RunnerSecrets.FromEnvironment(),
             CacheRoot = RunnerHost.CacheRoot(),
             FenrefenServerUrl = settings.ServerUri.ToString().TrimEnd('/'),
+            RemoteUrlFor = RunnerHost.CloneUrl,
+            GitHubAppTokens = new GitHubAppTokens(apiOrigin: RunnerHost.GitHubApiOrigin),
         };
         var pipeline = new JobPipeline(client, git, options);
         // The same report goes to the daemon and supplies the version for update checks; an
@@ -273,8 +275,8 @@ public sealed class RunnerStartCommand : AsyncCommand<RunnerStartCommand.Setting
                         container,
                         Environment.GetEnvironmentVariable("FENREFEN_DOCKER_SOCKET") ?? "/var/run/docker.sock",
                         settings.DockerNetwork,
-                        secretsDirectory: settings.JobSecretsDir,
-                        cacheDirectory: settings.JobCacheDir);
+                        secretsDir: settings.JobSecretsDir,
+                        cacheDir: settings.JobCacheDir);
                     break;
 
                 case "k8s":
@@ -313,6 +315,7 @@ public sealed class RunnerStartCommand : AsyncCommand<RunnerStartCommand.Setting
                         ResourceGroup = RequiredEnv("FENREFEN_ACA_RESOURCE_GROUP"),
                         Job = RequiredEnv("FENREFEN_ACA_JOB"),
                         VaultUrl = RequiredEnv("FENREFEN_ACA_VAULT_URL"),
+                        ManagementUrl = Environment.GetEnvironmentVariable("FENREFEN_ACA_MANAGEMENT_URL") is { Length: > 0 } arm ? arm.TrimEnd('/') + "/" : AzureClient.Management,
                     };
                     dispatcher = new ContainerAppsDispatcher(containerAppsWire, cloud, container);
                     break;

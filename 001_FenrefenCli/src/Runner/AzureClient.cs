@@ -120,5 +120,26 @@ public sealed class AzureClient : IDisposable
             ?? throw new InvalidOperationException("The job's secret has no value.");
     }
 
+    /// <summary>GETs <paramref name="url"/> every <paramref name="every"/> until <paramref name="done"/> makes
+    /// something of the answer; a call that fails on the way (a blip in ARM) counts as a late poll.</summary>
+    public static async Task<T> PollJsonAsync<T>(AzureClient client, string url, string resource,
+        Func<JsonNode?, T?> done, TimeSpan every, CancellationToken cancellationToken) where T : class
+    {
+        while (true)
+        {
+            try
+            {
+                if (done(await client.SendAsync(HttpMethod.Get, url, resource, null, cancellationToken)) is { } result)
+                    return result;
+            }
+            catch (HttpRequestException) when (!cancellationToken.IsCancellationRequested) { }
+            await Task.Delay(every, cancellationToken);
+        }
+    }
+
+    /// <summary>The node at a dotted path ("properties.status"), or null where a step is missing.</summary>
+    public static JsonNode? JsonPath(JsonNode? node, string path) =>
+        path.Split('.').Aggregate(node, (current, step) => current is JsonObject o ? o[step] : null);
+
     public void Dispose() => _http.Dispose();
 }

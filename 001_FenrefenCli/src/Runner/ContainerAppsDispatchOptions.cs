@@ -12,6 +12,8 @@ public sealed class ContainerAppsDispatchOptions
     public string ContainerName { get; init; } = "job";
     /// <summary>The job's Key Vault URL (<c>https://&lt;vault&gt;/secrets/&lt;name&gt;</c>).</summary>
     public required string VaultUrl { get; init; }
+    /// <summary>Where Azure Resource Manager answers; the token's audience stays <see cref="AzureClient.Management"/>.</summary>
+    public string ManagementUrl { get; init; } = AzureClient.Management;
     /// <summary>
     /// This is 15 seconds unless set.
     /// </summary>

@@ -31,7 +31,7 @@ public sealed class ContainerAppsDispatcher : IJobDispatcher
 
     /// <summary>`…/subscriptions/<sub>/resourceGroups/<rg>/providers/Microsoft.App/jobs/<job>`.</summary>
     private string JobUrl =>
-        $"{"https://management.azure.com/"}subscriptions/{_aca.SubscriptionId}/resourceGroups/{_aca.ResourceGroup}" +
+        $"{_aca.ManagementUrl}subscriptions/{_aca.SubscriptionId}/resourceGroups/{_aca.ResourceGroup}" +
         $"/providers/Microsoft.App/jobs/{_aca.Job}";
 
     public async Task<string> StartAsync(JobSpec job, string specJson, CancellationToken cancellationToken)
@@ -132,16 +132,19 @@ public sealed class ContainerAppsDispatcher : IJobDispatcher
         var executionUrl = $"{JobUrl}/executions/{childId}?api-version={ApiVersion}";
         const string state = "properties.status";
         // Polls every 5 seconds. Any status other than "Running" (case-insensitive) ends the wait,
-        // including a missing status, which yields a null status. No exit code is available here.
-        return await AzureClient.PollJsonAsync(_azure, executionUrl, "https://management.azure.com/",
+        // including a missing status, which yields a null status. No exit code is available here, so
+        // a Succeeded execution reads as 0 and any other end as its status.
+        var exit = await AzureClient.PollJsonAsync(_azure, executionUrl, "https://management.azure.com/",
             body =>
             {
                 var status = AzureClient.JsonPath(body, state)?.GetValue<string>();
                 return string.Equals(status, "Running", StringComparison.OrdinalIgnoreCase)
                     ? null
-                    : new ChildExit(status, null);
+                    : string.Equals(status, "Succeeded", StringComparison.OrdinalIgnoreCase) ? new ChildExit(0, null) : new ChildExit(null, status);
             },
             TimeSpan.FromSeconds(5), cancellationToken);
+        await CleanUpAsync(childId);
+        return exit;
     }
 
     private async Task CleanUpAsync(string execution)

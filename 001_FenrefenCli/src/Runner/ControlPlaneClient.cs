@@ -40,7 +40,7 @@ public sealed partial class ControlPlaneClient : IDisposable, IJobReporter
     /// </summary>
     public ControlPlaneClient(
         Uri baseUrl,
-        string? runnerToken,
+        string? runnerToken = null,
         HttpMessageHandler? handler = null,
         // Injectable so retry tests don't sit through real backoff.
         Func<TimeSpan, CancellationToken, Task>? delay = null)
@@ -227,6 +227,9 @@ public sealed partial class ControlPlaneClient : IDisposable, IJobReporter
     /// Only these statuses are retried. 401, 404 and 426 come back on the first attempt so
     /// EnsureAsync can map them to their exceptions.
     /// </summary>
+    private static TimeSpan Backoff(int attempt) =>
+        Fenrefen.Agent.Core.Services.HttpRetry.Backoff(attempt, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(30));
+
     private static bool IsTransient(HttpStatusCode status)
         => status is HttpStatusCode.RequestTimeout // 408
             or HttpStatusCode.TooManyRequests      // 429

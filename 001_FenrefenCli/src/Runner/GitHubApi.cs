@@ -7,12 +7,12 @@ public sealed class GitHubApi : IGitHubApi
 {
     private readonly HttpClient _http;
 
-    public GitHubApi(HttpClient? http = null, string baseUrl = "https://api.github.com/")
+    public GitHubApi(HttpClient? http = null, string apiOrigin = "https://api.github.com/")
     {
         _http = http ?? new HttpClient();
         // A caller's BaseAddress wins. The trailing slash matters: relative paths like "repos/…"
         // resolve under it, and without it the last segment would be replaced.
-        _http.BaseAddress ??= new Uri(baseUrl);
+        _http.BaseAddress ??= new Uri(apiOrigin);
         // HttpClient throws if Timeout is set after it has sent a request, so a passed-in client
         // must be unused.
         _http.Timeout = TimeSpan.FromSeconds(30);

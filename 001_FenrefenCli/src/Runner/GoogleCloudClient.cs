@@ -49,7 +49,7 @@ public sealed class GoogleCloudClient : IDisposable
     public async Task<JsonNode?> SendAsync(
         HttpMethod method, string url, JsonNode? body, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(method, url);
+        using var request = new HttpRequestMessage(method, Endpoint(url));
         request.Headers.Authorization = new AuthenticationHeaderValue(
             "Bearer", await TokenAsync(cancellationToken));
         if (body is not null)
@@ -80,6 +80,18 @@ public sealed class GoogleCloudClient : IDisposable
         return json;
     }
 
+    /// <summary>
+    /// The gcloud endpoint overrides ($CLOUDSDK_API_ENDPOINT_OVERRIDES_RUN,
+    /// $CLOUDSDK_API_ENDPOINT_OVERRIDES_SECRETMANAGER) take the place of a *.googleapis.com host.
+    /// </summary>
+    internal static string Endpoint(string url)
+    {
+        var uri = new Uri(url);
+        var service = uri.Host.EndsWith(".googleapis.com", StringComparison.Ordinal) ? uri.Host.Split('.')[0].ToUpperInvariant() : null;
+        return service is not null && Environment.GetEnvironmentVariable("CLOUDSDK_API_ENDPOINT_OVERRIDES_" + service) is { Length: > 0 } over
+            ? over.TrimEnd('/') + uri.PathAndQuery : url;
+    }
+
     private async Task<string> TokenAsync(CancellationToken cancellationToken)
     {
         // A cached token is replaced once it has five minutes or less left, so it does not lapse
@@ -103,8 +115,10 @@ public sealed class GoogleCloudClient : IDisposable
             return (environment, DateTime.UtcNow.AddMinutes(30));
         }
 
+        // $GCE_METADATA_HOST names another metadata server, as Google's own libraries allow.
         using var request = new HttpRequestMessage(HttpMethod.Get,
-            MetadataUrl + "instance/service-accounts/default/token");
+            (Environment.GetEnvironmentVariable("GCE_METADATA_HOST") is { Length: > 0 } host
+                ? $"http://{host}/computeMetadata/v1/" : MetadataUrl) + "instance/service-accounts/default/token");
         // The metadata server refuses token requests without this header.
         request.Headers.Add("Metadata-Flavor", "Google");
         using var response = await _http.SendAsync(request, cancellationToken);

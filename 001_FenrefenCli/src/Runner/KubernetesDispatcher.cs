@@ -108,7 +108,7 @@ public sealed partial class KubernetesDispatcher : IJobDispatcher, IDisposable
     {
         [ManagedByLabel] = "fenrefen-runner",
         [TaskLabel] = job.TaskId.ToString(),
-        [RunnerLabel] = LabelValue(_options.RunnerName),
+        [RunnerLabel] = CloudRunDispatcher.LabelValue(_options.RunnerName),
     };
 
     internal JsonObject SecretBody(JobSpec job, string name, string jobUid, string specJson) => new()

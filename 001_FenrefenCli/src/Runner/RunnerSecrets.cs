@@ -73,7 +73,7 @@ public sealed class RunnerSecrets : IRunnerSecrets
     {
         // A repository-scoped value wins and does not affect another provider or repository's use of
         // the same synchronized name. Lookup is still admission-gated first by the control plane.
-        string scoped = ScopedName(repo, name);
+        string scoped = repo is null ? name : ScopedName(repo, name);
         // Sources are tried in a fixed order: files, then AWS, then variables. Each source checks
         // the scoped name before the plain one, so the first source holding either form wins, even
         // over a scoped value further down.

@@ -62,8 +62,8 @@ public sealed class RunnerUpdates
         var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "Fenrefen.Runner/" + version);
         var notices = new ClientNoticesClient(
-            cachePath: () => Path.Combine(workRoot, "client-notices.json"),
-            seenPath: () => Path.Combine(workRoot, "client-notices-shown.json"))
+            cacheFile: () => Path.Combine(workRoot, "client-notices.json"),
+            shownFile: () => Path.Combine(workRoot, "client-notices-shown.json"))
         {
             Product = Product,
             Version = version,
