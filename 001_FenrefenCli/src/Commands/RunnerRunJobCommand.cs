@@ -222,6 +222,8 @@ public sealed class RunnerExecJobCommand : AsyncCommand<RunnerExecJobCommand.Set
             // a GitLab job (CA-25 C4): GitLab's API for that host, substitutable (--gitlab-api) the way --repo-url
             // substitutes the clone for a dry run; GitHub jobs never read this
             GitLabApiFor = settings.GitLabApi is null ? null : host => new GitLabApi(host, apiOrigin: $"{settings.GitLabApi.TrimEnd('/')}/"),
+            // an organization's own GitHub App mints its token at the same API the pipeline's gh calls go to
+            GitHubAppTokens = settings.GitHubApi is null ? null : new GitHubAppTokens(apiOrigin: $"{settings.GitHubApi.TrimEnd('/')}/"),
             // the job's fenrefen:refresh token's API, so an org's skills and rules meet the project's; --fenrefen-server is the way
             // to point it at a local api, or at a dry run's stand-in.
             FenrefenServerUrl = (settings.FenrefenServer
