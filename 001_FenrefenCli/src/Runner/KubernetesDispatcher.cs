@@ -56,8 +56,11 @@ public sealed partial class KubernetesDispatcher : IJobDispatcher, IDisposable
             ?? throw new InvalidOperationException(
                 "Not in a Kubernetes pod: $KUBERNETES_SERVICE_HOST isn't set.");
         var port = Environment.GetEnvironmentVariable("KUBERNETES_SERVICE_PORT") ?? "443";
+        // $FENREFEN_K8S_SERVICE_ACCOUNT_DIR names another folder holding ca.crt, token and namespace.
+        var accountDirectory = Environment.GetEnvironmentVariable("FENREFEN_K8S_SERVICE_ACCOUNT_DIR") is { Length: > 0 } named ? named : ServiceAccountDirectory;
 
-        var ca = X509Certificate2.CreateFromPemFile(Path.Combine(ServiceAccountDirectory, "ca.crt"));
+        // The CA's certificate alone: CreateFromPemFile would look for a private key in the file too.
+        var ca = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(accountDirectory, "ca.crt")));
         var handler = new SocketsHttpHandler();
         handler.SslOptions.RemoteCertificateValidationCallback = (_, cert, _, _) =>
         {
@@ -70,13 +73,13 @@ public sealed partial class KubernetesDispatcher : IJobDispatcher, IDisposable
         };
 
         var envNamespace = k8s?.Namespace
-            ?? File.ReadAllText(Path.Combine(ServiceAccountDirectory, "namespace")).Trim();
+            ?? File.ReadAllText(Path.Combine(accountDirectory, "namespace")).Trim();
         k8s ??= new KubernetesDispatchOptions { Namespace = envNamespace };
         return new KubernetesDispatcher(
             k8s,
             options,
             new Uri($"https://{(host.Contains(':') ? $"[{host}]" : host)}:{port}/"),
-            () => File.ReadAllText(Path.Combine(ServiceAccountDirectory, "token")).Trim(),
+            () => File.ReadAllText(Path.Combine(accountDirectory, "token")).Trim(),
             handler);
     }
 
