@@ -13,6 +13,8 @@
 // POST /v1/agent-tasks/{id}/cancel -> task: a queued or awaiting_approval task is cancelled at once, a running one
 //      gets CancelRequested (the runner's heartbeat learns it); 409 task_finished
 // POST /v1/agent-tasks/{id}/approve-plan -> task queued again with its plan approved; 409 nothing_to_approve
+// POST /admin/agent-tasks/{id}/report {events?,plan?,summary?,cost_usd?,pull_request_url?,error_code?,status?}: what a runner
+//      reports, for a try without one
 // task = {id,status,kind,repo,agent,model,source,prompt,issue,pull_request,cost_usd,max_cost_usd,base_ref,head_ref,
 //      branch_name,pull_request_url,summary,error_code,plan,portal_url,created_at,finished_at}
 //
@@ -150,6 +152,27 @@ public static class CloudRoutes
             }
             return Results.Json(task.ToJson(Http.BaseUrl(context.Request)));
         }));
+
+        // What a runner reports, for a try with no runner (admin): {events?:[{kind,payload}],plan?,summary?,cost_usd?,
+        // pull_request_url?,error_code?,status?} -> task; the events first, then the status.
+        app.MapPost("/admin/agent-tasks/{id:guid}/report", async (HttpContext context, Guid id) =>
+        {
+            var body = await Http.BodyAsync(context.Request);
+            if (body is null) return Http.BadJson();
+            lock (state.Gate)
+            {
+                if (!state.AgentTasks.TryGetValue(id, out var task)) return Http.Error(404, "task_not_found", $"There's no task {id}.");
+                foreach (var e in (body["events"] as JsonArray ?? []).OfType<JsonObject>())
+                    task.AddEvent(Http.Str(e, "kind") ?? "", e["payload"]?.DeepClone() as JsonObject ?? []);
+                task.Plan = Http.Str(body, "plan") ?? task.Plan;
+                task.Summary = Http.Str(body, "summary") ?? task.Summary;
+                task.PullRequestUrl = Http.Str(body, "pull_request_url") ?? task.PullRequestUrl;
+                task.ErrorCode = Http.Str(body, "error_code") ?? task.ErrorCode;
+                if (Http.Num(body, "cost_usd") is { } cost) task.CostUsd = (decimal)cost;
+                if (Http.Str(body, "status") is { Length: > 0 } status) task.SetStatus(status);
+                return Results.Json(task.ToJson(Http.BaseUrl(context.Request)));
+            }
+        });
 
         app.MapPost("/v1/agent-tasks/{id}/approve-plan", (HttpContext context, string id) => WithTask(state, context, id, task =>
         {

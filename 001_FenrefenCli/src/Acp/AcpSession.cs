@@ -133,17 +133,20 @@ internal sealed class AcpSession : IAsyncDisposable
         // Cleared before anything can throw, so a refusal below leaves the runner with no sandbox
         // at all rather than the one from the previous call.
         _runner.Approval.Sandbox = null;
-        var (wanted, blocksNetwork) = ChatCommand.ResolveSandbox(
-            noSandbox: false,
-            fullAccess: false,
+        // The second element is whether the sandbox is on only by default (autopilot with nothing saved), which is
+        // what decides below between running unsandboxed and refusing; whether it blocks the network is the
+        // sandbox's own BlockNetwork.
+        var (wanted, byDefault) = ChatCommand.ResolveSandbox(
+            sandbox: false,
             sandboxNetwork: false,
+            noSandbox: false,
             saved: _options.SavedSandbox,
-            autopilot: _runner.Approval.Mode == ApprovalMode.Autopilot);
-        var withManagedSandbox = ChatCommand.ApplyManagedSandbox(ManagedSandbox.Current, wanted, blocksNetwork);
+            unattendedAutopilot: _runner.Approval.Mode == ApprovalMode.Autopilot);
+        var withManagedSandbox = ChatCommand.ApplyManagedSandbox(ManagedSandbox.Current, wanted, byDefault);
 
         var behaviour = ChatCommand.SandboxOutcomeFor(
             withManagedSandbox.Sandbox,
-            withManagedSandbox.BlocksNetwork,
+            withManagedSandbox.Default,
             ManagedSandbox.Current,
             wanted => CommandSandbox.WhyUnavailable(wanted.BlockNetwork));
 

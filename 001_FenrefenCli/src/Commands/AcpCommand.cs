@@ -72,7 +72,7 @@ public sealed class AcpCommand : AsyncCommand<AcpCommand.Settings>
         // Non-null here, set either before this command ran or by the call above.
         var connection = new JsonRpcConnection(Console.OpenStandardInput(), _protocolOut!);
         using var telemetry = CliTelemetry.Create(
-            SettingsEnvironment.Load().User, commandName: "acp");
+            SettingsEnvironment.Load().User, terminalType: "acp");
         await using var server = new AcpServer(connection) { Telemetry = telemetry };
         // Returns once stdin closes or the token is cancelled, and the exit code is 0 either way.
         await connection.RunAsync(editorGone.Token).ConfigureAwait(false);

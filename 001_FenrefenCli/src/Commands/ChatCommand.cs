@@ -724,9 +724,9 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
     /// <param name="model">The resolved model id.</param>
     /// <param name="perRun">
     /// The level requested for this invocation: a pickable level, or
-    /// "default" to leave the saved choice alone.
+    /// "default" to leave the saved choice alone; none keeps the saved levels.
     /// </param>
-    internal static Dictionary<string, string> BuildReasoningEfforts(string model, string perRun)
+    internal static Dictionary<string, string> BuildReasoningEfforts(string model, string perRun = "")
     {
         var efforts = ReasoningEffortStore.Load();
         if (perRun == "default")

@@ -366,3 +366,158 @@ public sealed class CloudRunCommand : AsyncCommand<CloudRunCommand.Settings>
             }
         });
 }
+
+/// <summary>The settings of the commands that act on one task: its id, and <c>--json</c>.</summary>
+public class CloudTaskSettings : CommandSettings
+{
+    [CommandArgument(0, "<id>")]
+    [Description("The task's id, as cloud run printed it.")]
+    public string Id { get; set; } = "";
+
+    [CommandOption("--json")]
+    [Description("Print the task, and each event, as JSON lines.")]
+    public bool Json { get; set; }
+}
+
+/// <summary>Shared by the commands that act on one task: the id read, the task's work guarded.</summary>
+internal static class CloudTaskCommand
+{
+    public static Task<int> RunAsync(CloudTaskSettings settings, Func<Guid, Task<int>> body) =>
+        CloudCli.GuardAsync(async () =>
+        {
+            if (!Guid.TryParse(settings.Id, out Guid id))
+            {
+                AnsiConsole.MarkupLine($"[red]\"{Markup.Escape(settings.Id)}\" isn't a task id.[/]");
+                return 2;
+            }
+
+            return await body(id);
+        });
+
+    /// <summary>Prints the task as the server answered it: one JSON line, or its outcome.</summary>
+    public static void Print(CloudAgentsClient.CloudTask task, bool json)
+    {
+        if (json)
+        {
+            Console.WriteLine(CloudCli.ToJson(task).ToJsonString());
+            return;
+        }
+
+        AnsiConsole.MarkupLine($"[bold]{task.Id}[/] {Markup.Escape(task.Kind)} in {Markup.Escape(task.Repo)} ({Markup.Escape(task.Agent)}, {Markup.Escape(task.Model)})");
+        CloudCli.PrintOutcome(task);
+    }
+}
+
+/// <summary><c>fenrefen cloud status &lt;id&gt;</c>: where a task stands.</summary>
+public sealed class CloudStatusCommand : AsyncCommand<CloudTaskSettings>
+{
+    public override Task<int> ExecuteAsync(CommandContext context, CloudTaskSettings settings) =>
+        CloudTaskCommand.RunAsync(settings, async id =>
+        {
+            CloudAgentsClient.CloudTask task = await CloudAgentsClient.GetAsync(id);
+            CloudTaskCommand.Print(task, settings.Json);
+            // Asking where a task stands succeeds whatever it stands at.
+            return 0;
+        });
+}
+
+/// <summary><c>fenrefen cloud logs &lt;id&gt; [--follow]</c>: a task's timeline, and with --follow the rest of it as it comes.</summary>
+public sealed class CloudLogsCommand : AsyncCommand<CloudLogsCommand.Settings>
+{
+    public sealed class Settings : CloudTaskSettings
+    {
+        [CommandOption("-f|--follow")]
+        [Description("Keep printing new events until the task finishes or waits for approval. Ctrl+C stops following.")]
+        public bool Follow { get; set; }
+    }
+
+    public override Task<int> ExecuteAsync(CommandContext context, Settings settings) =>
+        CloudTaskCommand.RunAsync(settings, async id =>
+        {
+            using CancellationTokenSource stop = new();
+            ConsoleCancelEventHandler onCancel = (_, e) =>
+            {
+                e.Cancel = true;
+                stop.Cancel();
+            };
+            Console.CancelKeyPress += onCancel;
+            try
+            {
+                if (settings.Follow)
+                {
+                    CloudAgentsClient.CloudTask final = await CloudCli.FollowAsync(id, settings.Json, 0, stop.Token);
+                    if (!settings.Json)
+                    {
+                        CloudCli.PrintOutcome(final);
+                    }
+                    return CloudCli.ExitFor(final);
+                }
+
+                // Without --follow, the timeline as it stands: every page, then done.
+                long afterSeq = 0;
+                bool more;
+                do
+                {
+                    (var events, more) = await CloudAgentsClient.EventsAsync(id, afterSeq, stop.Token);
+                    foreach (CloudAgentsClient.CloudTaskEvent e in events)
+                    {
+                        afterSeq = e.Seq;
+                        if (settings.Json)
+                        {
+                            Console.WriteLine(new JsonObject { ["seq"] = e.Seq, ["kind"] = e.Kind, ["at"] = e.CreatedAt, ["text"] = CloudAgentsClient.Describe(e) }.ToJsonString());
+                        }
+                        else
+                        {
+                            AnsiConsole.MarkupLine($"[grey]{e.CreatedAt:HH:mm:ss}[/] {Markup.Escape(CloudAgentsClient.Describe(e))}");
+                        }
+                    }
+                }
+                while (more);
+                return 0;
+            }
+            catch (OperationCanceledException) when (stop.IsCancellationRequested)
+            {
+                return 0;
+            }
+            finally
+            {
+                Console.CancelKeyPress -= onCancel;
+            }
+        });
+}
+
+/// <summary><c>fenrefen cloud cancel &lt;id&gt;</c>: stop a task, or reject the plan it waits on.</summary>
+public sealed class CloudCancelCommand : AsyncCommand<CloudTaskSettings>
+{
+    public override Task<int> ExecuteAsync(CommandContext context, CloudTaskSettings settings) =>
+        CloudTaskCommand.RunAsync(settings, async id =>
+        {
+            CloudAgentsClient.CloudTask task = await CloudAgentsClient.CancelAsync(id);
+            if (!settings.Json && !task.IsFinished)
+            {
+                // A running task stops when its runner next hears from the server.
+                AnsiConsole.MarkupLine("[grey]Cancel requested: the runner stops the task at its next heartbeat.[/]");
+            }
+            CloudTaskCommand.Print(task, settings.Json);
+            return 0;
+        });
+}
+
+/// <summary><c>fenrefen cloud approve &lt;id&gt;</c>: approve the plan a task waits on, so a runner carries it out.</summary>
+public sealed class CloudApproveCommand : AsyncCommand<CloudTaskSettings>
+{
+    public override Task<int> ExecuteAsync(CommandContext context, CloudTaskSettings settings) =>
+        CloudTaskCommand.RunAsync(settings, async id =>
+        {
+            CloudAgentsClient.CloudTask task = await CloudAgentsClient.ApprovePlanAsync(id);
+            if (!settings.Json)
+            {
+                AnsiConsole.MarkupLine($"Plan approved: [bold]{task.Id}[/] is {Markup.Escape(task.Status)} again. Follow it with: fenrefen cloud logs {task.Id} --follow");
+            }
+            else
+            {
+                Console.WriteLine(CloudCli.ToJson(task).ToJsonString());
+            }
+            return 0;
+        });
+}

@@ -96,6 +96,9 @@ public sealed class SettingsEnvironment
 		return new SettingsEnvironment(user, workspace, fingerprint, isTrusted, problems, managed);
 	}
 
+	/// <summary>The user's and the managed settings only, for a process that has no workspace of its own.</summary>
+	public static SettingsEnvironment Load() => Load("", []);
+
 	public static string TrustEntry(string workspaceRoot, string fingerprint) =>
 		HookSet.TrustEntry(workspaceRoot, "env:" + fingerprint);
 

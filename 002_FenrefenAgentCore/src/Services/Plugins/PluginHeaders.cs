@@ -134,9 +134,9 @@ internal static class PluginHeaders
         }
 
         // /d skips cmd's AutoRun commands; /s makes cmd strip only the outer quotes of the command
-        // after /c.
-        var (exitCode, output, errorOutput) = await PluginSources.RunAsync(Path.Combine(Environment.SystemDirectory, "cmd.exe"),
-            ["/d", "/s", "/c", command], dir, TimeSpan.FromSeconds(10), ct, raw: true,
+        // after /c. Elsewhere the command goes to /bin/sh -c as one argument.
+        var (exitCode, output, errorOutput) = await PluginSources.RunAsync(OperatingSystem.IsWindows() ? Path.Combine(Environment.SystemDirectory, "cmd.exe") : "/bin/sh",
+            OperatingSystem.IsWindows() ? ["/d", "/s", "/c", command] : ["-c", command], dir, TimeSpan.FromSeconds(10), ct, raw: OperatingSystem.IsWindows(),
             configure: start =>
             {
                 // Credentials are removed before the variables are set, so a given variable is

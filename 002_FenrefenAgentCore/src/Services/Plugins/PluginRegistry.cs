@@ -571,7 +571,7 @@ public static class PluginRegistry
         NeedingConfiguration() =>
         Enabled().Plugins
             .Select(p => (p, (IReadOnlyList<PluginManifest.UserConfigOption>)Configuration(p)
-                .SelectMany(set => PluginConfigStore.Missing(p.Id, set.Options, set.Name)!)
+                .SelectMany(set => PluginConfigStore.Missing(p.Id, set.Options, set.Server)!)
                 .ToList()))
             .Where(x => x.Item2.Count > 0)
             .ToList();

@@ -136,7 +136,7 @@ internal static class PluginSources
     /// npm run through the <c>node.exe</c> on PATH and the <c>npm-cli.js</c> that
     /// ships beside it, so there's no <c>.cmd</c> shim to launch (and to quote).
     /// Falls back to <c>npm.cmd</c> on PATH, but only for arguments free of any
-    /// character cmd.exe would act on.
+    /// character cmd.exe would act on. Off Windows, the <c>npm</c> on PATH.
     /// </summary>
     private static Task<(int? Status, string Output, string Error)> RunNpmAsync(IReadOnlyList<string> args, string cwd,
         TimeSpan timeout, CancellationToken ct)
@@ -147,6 +147,8 @@ internal static class PluginSources
             var cli = Path.Combine(Path.GetDirectoryName(node)!, "node_modules", "npm", "bin", "npm-cli.js");
             if (File.Exists(cli)) return RunAsync(node, new[] { cli }.Concat(args).ToList(), cwd, timeout, ct);
         }
+        if (!OperatingSystem.IsWindows())
+            return FindOnPath("npm") is { } npm ? RunAsync(npm, args, cwd, timeout, ct) : Task.FromResult<(int?, string, string)>((null, "", ""));
         var cmd = FindOnPath("npm.cmd");
         if (cmd is not null && args.All(a => !System.Text.RegularExpressions.Regex.IsMatch(a, @"[&|<>^%!""]")))
             return RunAsync(cmd, args, cwd, timeout, ct);
@@ -412,9 +414,9 @@ internal static class PluginSources
 
     /// <summary>
     /// The marketplace's own <c>command</c> source, read: the command to run
-    /// (<c>cmd.exe /d /s /c</c>), how long it may run, and whether it asks for a
+    /// (<c>cmd.exe /d /s /c</c>, elsewhere <c>/bin/sh -c</c>), how long it may run, and whether it asks for a
     /// <c>link</c>. An unrecognised <c>mode</c> is a problem, not a default, and
-    /// link mode is refused here.
+    /// link mode is refused here on Windows.
     /// </summary>
     internal static (CommandSource? Source, string? Problem) ReadCommand(string name, JsonElement source)
     {
@@ -429,9 +431,9 @@ internal static class PluginSources
         var mode = Str(source, "mode") ?? "copy";
         if (mode is not "copy" and not "link")
             return (null, $"{name}'s command mode must be \"copy\" or \"link\"");
-        if (mode == "link")
+        if (mode == "link" && OperatingSystem.IsWindows())
             return (null, $"{name} asks for link mode, which isn't available on Windows; its marketplace needs \"mode\": \"copy\" here");
-        return (new CommandSource(command, timeout, Link: false), null);
+        return (new CommandSource(command, timeout, Link: mode == "link"), null);
     }
 
     /// <summary>
@@ -444,10 +446,10 @@ internal static class PluginSources
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var (status, stdout, stderr) = await RunAsync(
             // The cmd.exe in the system folder, not whatever a PATH search
-            // reaches first.
-            Path.Combine(Environment.SystemDirectory, "cmd.exe"),
-            new[] { "/d", "/s", "/c", source.Command }, userProfile, TimeSpan.FromSeconds(source.TimeoutSeconds), ct,
-            raw: true).ConfigureAwait(false);
+            // reaches first; elsewhere /bin/sh -c.
+            OperatingSystem.IsWindows() ? Path.Combine(Environment.SystemDirectory, "cmd.exe") : "/bin/sh",
+            OperatingSystem.IsWindows() ? new[] { "/d", "/s", "/c", source.Command } : new[] { "-c", source.Command },
+            userProfile, TimeSpan.FromSeconds(source.TimeoutSeconds), ct, raw: OperatingSystem.IsWindows()).ConfigureAwait(false);
         if (status is null)
             return (null, $"{name}'s command didn't finish within {source.TimeoutSeconds} s");
         if (status != 0)
