@@ -74,6 +74,7 @@ public sealed partial class ChatCommand
         {
             Console.CancelKeyPress -= onCancel;
             await runner.RunSessionEndHooksAsync("prompt_input_exit").ConfigureAwait(false);
+            await runner.StopLanguageServersAsync().ConfigureAwait(false);
             chat.Save();
             TerminalFlowControl.Restore();
         }

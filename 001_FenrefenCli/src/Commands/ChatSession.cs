@@ -40,6 +40,10 @@ internal sealed class ChatSession : IAsyncDisposable
         {
             if (e.ToolName == "run_command") Checkpoints.RecordCommand();
         };
+        // The turn's key watcher stands aside while a tool call's question is up, whoever asks it.
+        IDisposable? asking = null;
+        runner.ApprovalPromptOpening += _ => asking ??= KeyboardGate.Take();
+        runner.ApprovalPromptClosed += _ => Interlocked.Exchange(ref asking, null)?.Dispose();
         runner.SessionId ??= session.Id;
         if (session.Persona is { } persona) runner.StickyPersona ??= persona;
         // A terminal answers the approvals; without one the runner refuses what it would have asked.
@@ -475,8 +479,6 @@ internal sealed class ChatSession : IAsyncDisposable
     /// <summary>The terminal's answer to a tool call that needs one.</summary>
     private Task<ToolApprovalChoice> AskAsync(ToolApprovalRequest request, CancellationToken ct)
     {
-        // The turn's key watcher stands aside while the question is up.
-        using var _ = KeyboardGate.Take();
         AnsiConsole.MarkupLine($"[yellow]Allow[/] [bold]{Markup.Escape(request.ToolName)}[/]: {Markup.Escape(request.Summary)}");
         var choice = Choose.One("Allow it?", ["Yes", "Yes, and don't ask again this session", "No"]);
         return Task.FromResult(choice switch
