@@ -69,6 +69,11 @@ public static partial class SubagentWorktree
         return (new Made(owningRoot, inTree, branch, startCommit), null);
     }
 
+    // A short id, the same for the same task: the first 8 hex digits of the task id's SHA-256, safe in
+    // a folder and a branch name whatever the task id holds.
+    private static string IdFor(string taskId) =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(taskId)))[..8].ToLowerInvariant();
+
     /// <summary>
     /// What it made: the repo the checkout belongs to, the worktree path the subagent works IN (the
     /// task's own directory inside the checkout), and the branch and where it started.
