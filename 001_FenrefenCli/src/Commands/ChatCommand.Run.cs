@@ -106,14 +106,14 @@ public sealed partial class ChatCommand
                 runner.Prefs.MaxTopLevelIterations = maxTurns;
             }
             if (canPrompt) runner.ApprovalPrompt = AskApprovalAsync;
-            if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.WorkspaceTrusted ? hooks.WorkspaceMcpServers : null).ConfigureAwait(false);
+            if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.WorkspaceTrusted ? hooks.WorkspaceMcpServers.Select(s => s.Config).ToList() : null).ConfigureAwait(false);
 
             var costLimited = false;
             var refused = false;
             var filesChanged = new List<string>();
             runner.CostLimitReached += (_, _) => costLimited = true;
             runner.ToolCallRejected += _ => refused = true;
-            runner.FileChangeCaptured += change => { if (!filesChanged.Contains(change.Path)) filesChanged.Add(change.Path); };
+            runner.FileChangeCaptured += change => { if (!filesChanged.Contains(change.RelativePath)) filesChanged.Add(change.RelativePath); };
 
             using var renderer = new TurnRenderer(runner, json, settings.Verbose, new SessionTotals());
             renderer.WriteSessionStart(new SessionStartPayload

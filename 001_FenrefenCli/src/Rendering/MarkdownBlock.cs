@@ -171,7 +171,7 @@ internal static class MarkdownBlock
         };
         var hasHeader = false;
 
-        foreach (var row in table.OfType<TableRow>())
+        foreach (var row in table.OfType<Markdig.Extensions.Tables.TableRow>())
         {
             var cells = row.OfType<TableCell>()
                 .Select(cell => new Markup(string.Join(" ", cell.OfType<ParagraphBlock>().Select(p => InlineMarkup(p.Inline)))))

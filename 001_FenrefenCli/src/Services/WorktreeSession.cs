@@ -64,7 +64,7 @@ internal static class WorktreeSession
     public static async Task<(Opened Worktree, string? Error)> OpenAsync(
         string startFolder, string name, CancellationToken ct = default, HookSet? hooks = null)
     {
-        if (hooks.MakesWorktrees())
+        if (WorktreeHooks.MakesWorktrees(hooks))
         {
             if (string.IsNullOrWhiteSpace(name))
                 return (null!, "--worktree needs a name.");

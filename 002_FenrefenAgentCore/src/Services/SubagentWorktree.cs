@@ -31,6 +31,10 @@ public static partial class SubagentWorktree
         return false;
     }
 
+    /// <summary>A short id for a task's worktree and branch: eight hex digits of the task id's hash, the same for the same task.</summary>
+    private static string IdFor(string taskId) =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(taskId)))[..8].ToLowerInvariant();
+
     // The worktree a fresh subagent works in and reports from, from `git worktree add -b`: it lands
     // on its own branch, which is what `FinishAsync` judges and routes.
     public static async Task<(Made? Made, string? Error)> CreateAsync(string workspaceRoot, string taskId, CancellationToken ct = default)

@@ -1,0 +1,208 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Fenrefen.Tests;
+
+/// Agent turns from the built fenrefen against the vendor-server stand-in: a prompt given every way a user gives
+/// one, tool calls that really run, the NDJSON stream, the modes and the limits, and the exit codes they end in.
+public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
+{
+    private const string Model = "alpha/standard";
+
+    private static JsonObject[] JsonLines(string stdout) =>
+        stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => (JsonObject)JsonNode.Parse(l)!).ToArray();
+
+    [Fact]
+    public void APromptIsAnsweredFromItsText()
+    {
+        var result = server.Run(Cli.NewHome(), "what is 6*7", "-m", Model);
+        Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
+        Assert.Contains("42", result.Stdout);
+    }
+
+    [Fact]
+    public void APromptFileIsTheMessage()
+    {
+        var home = Cli.NewHome();
+        File.WriteAllText(Path.Combine(home, "task.md"), "what is 12+30\n");
+        var result = server.Run(home, "--prompt-file", "task.md", "-m", Model);
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains("42", result.Stdout);
+    }
+
+    [Fact]
+    public void APromptPipedOnStdinIsTheMessage()
+    {
+        var result = Cli.RunIn(Cli.NewHome(), "what is 40+2", server.Env(), "-m", Model);
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains("42", result.Stdout);
+    }
+
+    [Fact]
+    public void ToolCallsRunAndTheAnswerUsesTheirResults()
+    {
+        var home = Cli.NewHome();
+        File.WriteAllText(Path.Combine(home, "a.txt"), "first line\nsecond line\n");
+        var result = server.Run(home, "-m", Model, "-y", "--no-sandbox", """
+            tool read_file {"path":"a.txt"}
+            tool write_file {"path":"b.txt","content":"made by the agent\n"}
+            tool run_command {"command":"cat b.txt"}
+            """);
+        Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
+        Assert.Equal("made by the agent\n", File.ReadAllText(Path.Combine(home, "b.txt")));
+        Assert.Contains("read_file returned", result.Stdout);
+        Assert.Contains("--- exit code: 0 ---", result.Stdout);
+    }
+
+    [Fact]
+    public void JsonIsOneEventPerLineThenTheResult()
+    {
+        var home = Cli.NewHome();
+        var result = server.Run(home, "--json", "-m", Model, "-y", "tool write_file {\"path\":\"j.txt\",\"content\":\"x\"}");
+        Assert.Equal(0, result.ExitCode);
+        var lines = JsonLines(result.Stdout);
+        Assert.Equal("session", (string)lines[0]["kind"]!);
+        Assert.Contains(lines, l => (string?)l["kind"] == "tool-call-request");
+        Assert.Contains(lines, l => (string?)l["kind"] == "tool-result" && (bool)l["payload"]!["isError"]! == false);
+        var last = lines[^1];
+        Assert.Equal("result", (string)last["kind"]!);
+        Assert.Equal("ok", (string)last["status"]!);
+        Assert.Equal(["j.txt"], last["filesChanged"]!.AsArray().Select(f => (string)f!));
+        Assert.Equal((string)lines[0]["payload"]!["sessionId"]!, (string)last["sessionId"]!);
+    }
+
+    [Fact]
+    public void TheRunLimitsEndInTheirExitCodes()
+    {
+        var twoCalls = "tool list_files {}\ntool list_files {}";
+        var steps = server.Run(Cli.NewHome(), "--json", "-m", Model, "-y", "--max-turns", "1", twoCalls);
+        Assert.Equal(4, steps.ExitCode);
+        Assert.Equal(4, (int)JsonLines(steps.Stdout)[^1]["exitCode"]!);
+
+        var cost = server.Run(Cli.NewHome(), "--json", "-m", "beta/large", "-y", "--max-cost", "0.000001", twoCalls);
+        Assert.Equal(6, cost.ExitCode);
+    }
+
+    [Fact]
+    public void AskOffersNoToolsAndPlanChangesNothing()
+    {
+        var home = Cli.NewHome();
+        var ask = server.Run(home, "--json", "--ask", "-m", Model, "tool write_file {\"path\":\"ask.txt\",\"content\":\"x\"}");
+        Assert.Equal(0, ask.ExitCode);
+        Assert.DoesNotContain(JsonLines(ask.Stdout), l => (string?)l["kind"] == "tool-call-request");
+
+        var plan = server.Run(home, "--json", "--plan", "-m", Model, "-y",
+            "tool write_file {\"path\":\"plan.txt\",\"content\":\"x\"}\ntool exit_plan_mode {\"plan\":\"1. write plan.txt\"}");
+        Assert.Equal(0, plan.ExitCode);
+        Assert.False(File.Exists(Path.Combine(home, "plan.txt")));
+        Assert.False(File.Exists(Path.Combine(home, "ask.txt")));
+        Assert.Contains("stands as your answer", plan.Stdout);
+    }
+
+    [Fact]
+    public void WithoutATerminalAnEditIsRefusedUnlessTheModeApprovesIt()
+    {
+        var home = Cli.NewHome();
+        var write = "tool write_file {\"path\":\"w.txt\",\"content\":\"x\"}";
+        var refused = server.Run(home, "-m", Model, write);
+        Assert.Equal(5, refused.ExitCode);
+        Assert.False(File.Exists(Path.Combine(home, "w.txt")));
+
+        var approved = server.Run(home, "-m", Model, "--approval-mode", "autopilot", write);
+        Assert.Equal(0, approved.ExitCode);
+        Assert.True(File.Exists(Path.Combine(home, "w.txt")));
+    }
+
+    [Fact]
+    public void AllowedToolsNarrowTheManifest()
+    {
+        var home = Cli.NewHome();
+        var result = server.Run(home, "--json", "-m", Model, "-y", "--allowed-tools", "read_file,list_files",
+            "tool write_file {\"path\":\"n.txt\",\"content\":\"x\"}");
+        Assert.Equal(0, result.ExitCode);
+        Assert.False(File.Exists(Path.Combine(home, "n.txt")));
+        Assert.DoesNotContain(JsonLines(result.Stdout), l => (string?)l["kind"] == "tool-call-request");
+    }
+
+    [Fact]
+    public void RefusedRunsExitWithUsage()
+    {
+        var home = Cli.NewHome();
+        var noModel = server.Run(home, "hi");
+        Assert.Equal(2, noModel.ExitCode);
+        Assert.Contains("No model configured", noModel.Stdout);
+        Assert.Equal(2, server.Run(home, "-m", Model, "--approval-mode", "sometimes", "hi").ExitCode);
+        Assert.Equal(2, server.Run(home, "-m", Model, "--sandbox", "--no-sandbox", "hi").ExitCode);
+    }
+
+    [Fact]
+    public void ContinueResumesTheFoldersLastSession()
+    {
+        var home = Cli.NewHome();
+        var first = JsonLines(server.Run(home, "--json", "-m", Model, "what is 2+2").Stdout)[^1];
+        var again = server.Run(home, "--json", "-m", Model, "-c", "what did I ask before?");
+        var second = JsonLines(again.Stdout)[^1];
+        Assert.Equal((string)first["sessionId"]!, (string)second["sessionId"]!);
+        Assert.Contains("2+2", (string)second["summary"]!);
+        var byId = JsonLines(server.Run(home, "--json", "-m", Model, "--id", (string)first["sessionId"]!, "hi").Stdout)[^1];
+        Assert.Equal((string)first["sessionId"]!, (string)byId["sessionId"]!);
+    }
+
+    [Fact]
+    public void APreToolUseHookRefusesACallAndPostToolUseSeesTheResult()
+    {
+        var home = Cli.NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".claude"));
+        File.WriteAllText(Path.Combine(home, ".claude", "settings.json"), """
+            {"hooks":{
+              "PreToolUse":[{"matcher":"Write","hooks":[{"type":"command","command":"echo 'no writes here' >&2; exit 2"}]}],
+              "PostToolUse":[{"matcher":"Read","hooks":[{"type":"command","command":"cat > post.json"}]}]}}
+            """);
+        File.WriteAllText(Path.Combine(home, "r.txt"), "read me\n");
+        var result = server.Run(home, "-m", Model, "-y",
+            "tool write_file {\"path\":\"h.txt\",\"content\":\"x\"}\ntool read_file {\"path\":\"r.txt\"}");
+        Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
+        Assert.False(File.Exists(Path.Combine(home, "h.txt")));
+        Assert.Contains("no writes here", result.Stdout);
+        Assert.Contains("read me", File.ReadAllText(Path.Combine(home, "post.json")));
+    }
+
+    [Theory]
+    [InlineData("standin")]
+    [InlineData("standin-texttools")]
+    public void ALocalModelRunsTheSameToolRoundTrip(string model)
+    {
+        var home = Cli.NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".fenrefen-cli"));
+        File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "settings.json"),
+            new JsonObject { ["provider"] = new JsonObject { ["lab"] = new JsonObject {
+                ["options"] = new JsonObject { ["baseURL"] = server.Url + "/v1" },
+                ["models"] = new JsonObject { [model] = new JsonObject() } } } }.ToJsonString());
+        var result = server.Run(home, "-m", "lab/" + model, "-y",
+            "tool write_file {\"path\":\"l.txt\",\"content\":\"local\"}");
+        Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
+        Assert.Equal("local", File.ReadAllText(Path.Combine(home, "l.txt")));
+        Assert.Contains("write_file returned", result.Stdout);
+    }
+
+    [Fact]
+    public void TheRunnersCommandLineEndsInTheNdjsonItsParserReads()
+    {
+        var home = Cli.NewHome();
+        var prompt = Path.Combine(home, "prompt.md");
+        File.WriteAllText(prompt, "tool write_file {\"path\":\"r.txt\",\"content\":\"runner\"}");
+        var result = Cli.RunIn(home, null, server.Env(("CI", "1"), ("NO_COLOR", "1")),
+            "--json", "-m", Model, "--prompt-file", prompt, "--max-turns", "20", "--max-cost", "5.00", "--yolo");
+        Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
+        var state = new Fenrefen.Cli.Runner.AgentRunState();
+        var emitted = new List<string>();
+        var adapter = new Fenrefen.Cli.Runner.FenrefenAdapter("fenrefen");
+        foreach (var line in result.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            adapter.OnLine(line, state, (kind, _) => emitted.Add(kind));
+        Assert.False(state.ReportedError);
+        Assert.False(string.IsNullOrEmpty(state.SessionId));
+        Assert.Contains("write_file returned", state.FinalText);
+        Assert.Contains("cost", emitted);
+        Assert.Equal("runner", File.ReadAllText(Path.Combine(home, "r.txt")));
+    }
+}
