@@ -40,7 +40,7 @@ public static class Program
 
         ConsoleSize.EnsureUsable(AnsiConsole.Console);
 
-        var app = new CommandApp();
+        var app = new CommandApp<ChatCommand>();
         app.Configure(config =>
         {
             config.SetApplicationName("fenrefen");

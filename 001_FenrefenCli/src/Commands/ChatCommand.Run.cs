@@ -31,7 +31,7 @@ public sealed partial class ChatCommand
                 && await PipedPrompt.ReadAsync(Console.In, PipedPrompt.FirstInputWait, interrupt.Token).ConfigureAwait(false) is { } piped
                 && piped.Trim().Length > 0)
                 prompt = string.IsNullOrWhiteSpace(prompt) ? piped.Trim() : prompt + "\n\n" + piped.Trim();
-            if (string.IsNullOrWhiteSpace(prompt))
+            if (string.IsNullOrWhiteSpace(prompt) && (json || Console.IsInputRedirected))
             {
                 AnsiConsole.MarkupLine("[red]No prompt.[/] Pass one as an argument, with --prompt-file, or on stdin.");
                 return ExitCodes.Usage;
@@ -106,14 +106,15 @@ public sealed partial class ChatCommand
                 runner.Prefs.MaxTopLevelIterations = maxTurns;
             }
             if (canPrompt) runner.ApprovalPrompt = AskApprovalAsync;
-            if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.WorkspaceTrusted ? hooks.WorkspaceMcpServers : null).ConfigureAwait(false);
+            if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.WorkspaceTrusted ? hooks.WorkspaceMcpServers.Select(s => s.Config).ToList() : null).ConfigureAwait(false);
 
+            if (string.IsNullOrWhiteSpace(prompt)) return await RunReplAsync(settings, runner, session, tokens?.Tier ?? default).ConfigureAwait(false);
             var costLimited = false;
             var refused = false;
             var filesChanged = new List<string>();
             runner.CostLimitReached += (_, _) => costLimited = true;
             runner.ToolCallRejected += _ => refused = true;
-            runner.FileChangeCaptured += change => { if (!filesChanged.Contains(change.Path)) filesChanged.Add(change.Path); };
+            runner.FileChangeCaptured += change => { if (!filesChanged.Contains(change.RelativePath)) filesChanged.Add(change.RelativePath); };
 
             using var renderer = new TurnRenderer(runner, json, settings.Verbose, new SessionTotals());
             renderer.WriteSessionStart(new SessionStartPayload
