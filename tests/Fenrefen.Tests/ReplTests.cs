@@ -1,0 +1,71 @@
+using System.Diagnostics;
+
+namespace Fenrefen.Tests;
+
+/// Bare fenrefen in a real terminal (tmux), signed in at the vendor-server stand-in: the REPL starts, a typed prompt
+/// runs a turn, a slash command acts on the session, and /exit ends it.
+public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
+{
+    [Fact]
+    public void BareFenrefenStartsTheReplThatRunsTurnsAndSlashCommands()
+    {
+        using var tmux = new Tmux(Cli.NewHome(), server.Env());
+        tmux.WaitFor("/help lists the commands");
+        tmux.Type("what is 6*7");
+        tmux.WaitFor("= 42");
+        tmux.Type("/compact");
+        tmux.WaitFor("Compacted 2 messages into a summary.");
+        tmux.Type("/exit");
+        tmux.WaitFor("REPL-EXIT-0");
+    }
+
+    /// fenrefen under a tmux server of its own, in its own folder and HOME.
+    private sealed class Tmux : IDisposable
+    {
+        private readonly string _socket = "fenrefen-test-" + Guid.NewGuid().ToString("N")[..8];
+        private readonly Dictionary<string, string> _env;
+
+        public Tmux(string home, Dictionary<string, string> env)
+        {
+            _env = new(env) { ["HOME"] = home, ["FENREFEN_NO_UPDATE_CHECK"] = "1", ["FENREFEN_NO_BROWSER"] = "1", ["DO_NOT_TRACK"] = "1" };
+            var dll = Path.Combine(AppContext.BaseDirectory, "fenrefen.dll");
+            Run("new-session", "-d", "-s", "repl", "-x", "140", "-y", "50", "-c", home,
+                $"dotnet '{dll}' -m alpha/standard; echo REPL-EXIT-$?; sleep 60");
+        }
+
+        /// Text and Enter apart, as a person types: together they'd arrive as one paste, whose newline doesn't send.
+        public void Type(string text)
+        {
+            Run("send-keys", "-t", "repl", "-l", text);
+            Thread.Sleep(300);
+            Run("send-keys", "-t", "repl", "Enter");
+        }
+
+        public void WaitFor(string text)
+        {
+            var screen = "";
+            for (var i = 0; i < 300; i++)
+            {
+                screen = Run("capture-pane", "-p", "-J", "-t", "repl", "-S", "-200");
+                if (screen.Contains(text)) return;
+                Thread.Sleep(200);
+            }
+            Assert.Fail($"'{text}' never showed; the screen:\n{screen}");
+        }
+
+        private string Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("tmux") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in new[] { "-L", _socket }.Concat(args)) start.ArgumentList.Add(a);
+            foreach (var (k, v) in _env) start.Environment[k] = v;
+            start.Environment.Remove("CI");
+            start.Environment.Remove("TMUX");
+            using var p = Process.Start(start)!;
+            var output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+
+        public void Dispose() => Run("kill-server");
+    }
+}
