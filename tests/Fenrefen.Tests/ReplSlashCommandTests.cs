@@ -2,6 +2,9 @@ using Fenrefen.Agent.Core.Models;
 using Fenrefen.Agent.Core.Services;
 using Fenrefen.Cli.Commands;
 using Fenrefen.Cli.Services;
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 
 namespace Fenrefen.Tests;
 
@@ -107,5 +110,34 @@ public class ReplSlashCommandTests
         Assert.Equal("vi", ExternalEditor.Command(_ => null));
         var edited = ExternalEditor.Edit("a draft", out var problem, name => name == "VISUAL" ? "sed -i s/draft/finished/" : null);
         Assert.True(edited == "a finished", problem);
+    }
+
+    [Fact]
+    public async Task IdeLinksToTheEditorItsLockFileNamesAndReadsItsSelection()
+    {
+        var chat = NewSession();
+        var dll = Path.Combine(RunnerHosts.Root, "stubs", "IdeExtension", "bin", "Debug", "net10.0", "IdeExtension.dll");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        foreach (var a in new[] { dll, "--root", AgentPaths.RootDir, "--folder", _root, "--name", "Test IDE" }) start.ArgumentList.Add(a);
+        using var ide = Process.Start(start)!;
+        try
+        {
+            var url = ide.StandardOutput.ReadLine()!;
+            var lockFile = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(AgentPaths.RootDir, "ide"))[0]))!;
+            using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", (string)lockFile["authToken"]!) } };
+            (await http.PostAsJsonAsync(url + "selection", new { filePath = "a.cs", startLine = 3, endLine = 4, text = "int x;" })).EnsureSuccessStatusCode();
+
+            Assert.True(await Run(chat, "/ide"));
+            Assert.Equal("Test IDE", chat.Ide!.Lock.IdeName);
+            Assert.Equal(new IdeSelection("a.cs", 3, 4, "int x;"), await chat.Ide.GetSelectionAsync(CancellationToken.None));
+            Assert.True(await chat.Ide.OpenDiffAsync("a.cs", "int y;", "a change", CancellationToken.None));
+            await Run(chat, "/ide off");
+            Assert.Null(chat.Ide);
+            Assert.Empty((JsonArray)(await http.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!);
+        }
+        finally
+        {
+            ide.Kill();
+        }
     }
 }
