@@ -9,14 +9,27 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     [Fact]
     public void BareFenrefenStartsTheReplThatRunsTurnsAndSlashCommands()
     {
-        using var tmux = new Tmux(Cli.NewHome(), server.Env());
+        var home = Cli.NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".fenrefen-cli"));
+        File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "settings.json"),
+            """{ "statusLine": { "type": "command", "command": "echo STATUS-$(cat | head -c 1)" } }""");
+        using var tmux = new Tmux(home, server.Env());
         tmux.WaitFor("/help lists the commands");
+        // The user's status line stands above the prompt; Ctrl+S is the prompt's while it runs (no XON/XOFF).
+        tmux.WaitFor("STATUS-{");
+        Assert.Contains("-ixon", tmux.Stty());
         tmux.Type("what is 6*7");
         tmux.WaitFor("= 42");
         tmux.Type("/compact");
         tmux.WaitFor("Compacted 2 messages into a summary.");
+        tmux.Type("/vim");
+        tmux.WaitFor("Vim mode on.");
+        tmux.Type("/keybindings");
+        tmux.WaitFor("chat:externalEditor");
+        Assert.True(File.Exists(Path.Combine(home, ".fenrefen-cli", "keybindings.json")));
         tmux.Type("/exit");
         tmux.WaitFor("REPL-EXIT-0");
+        Assert.DoesNotContain("-ixon", tmux.Stty());
     }
 
     /// fenrefen under a tmux server of its own, in its own folder and HOME.
@@ -27,7 +40,7 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
 
         public Tmux(string home, Dictionary<string, string> env)
         {
-            _env = new(env) { ["HOME"] = home, ["FENREFEN_NO_UPDATE_CHECK"] = "1", ["FENREFEN_NO_BROWSER"] = "1", ["DO_NOT_TRACK"] = "1" };
+            _env = new(env) { ["HOME"] = home, ["FENREFEN_NO_UPDATE_CHECK"] = "1", ["FENREFEN_NO_BROWSER"] = "1", ["DO_NOT_TRACK"] = "1", ["VISUAL"] = "true" };
             var dll = Path.Combine(AppContext.BaseDirectory, "fenrefen.dll");
             Run("new-session", "-d", "-s", "repl", "-x", "140", "-y", "50", "-c", home,
                 $"dotnet '{dll}' -m alpha/standard; echo REPL-EXIT-$?; sleep 60");
@@ -39,6 +52,16 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
             Run("send-keys", "-t", "repl", "-l", text);
             Thread.Sleep(300);
             Run("send-keys", "-t", "repl", "Enter");
+        }
+
+        /// The terminal's line settings as stty reads them.
+        public string Stty()
+        {
+            var tty = Run("display-message", "-p", "-t", "repl", "#{pane_tty}").Trim();
+            var stty = Process.Start(new ProcessStartInfo("stty", ["-F", tty, "-a"]) { RedirectStandardOutput = true })!;
+            var settings = stty.StandardOutput.ReadToEnd();
+            stty.WaitForExit();
+            return settings;
         }
 
         public void WaitFor(string text)
