@@ -56,6 +56,18 @@ public static class Program
                 c.SetDescription("Change saved settings.");
                 c.AddCommand<ConfigSetModelCommand>("set-model").WithDescription("Set the default model.");
             });
+            config.AddBranch("history", h =>
+            {
+                h.SetDescription("List, search, export and manage saved sessions.");
+                h.SetDefaultCommand<HistoryListCommand>();
+                h.AddCommand<HistoryListCommand>("list").WithDescription("List saved sessions (this folder's, or every folder's with --all).");
+                h.AddCommand<HistorySearchCommand>("search").WithDescription("Find saved sessions that mention some words.");
+                h.AddCommand<HistoryExportCommand>("export").WithDescription("Write a saved session out as Markdown.");
+                h.AddCommand<HistoryRenameCommand>("rename").WithDescription("Rename a saved session.");
+                h.AddCommand<HistoryForkCommand>("fork").WithDescription("Copy a saved session to carry on in the copy.");
+                h.AddCommand<HistoryShowCommand>("show").WithDescription("Print a saved session's messages.");
+                h.AddCommand<HistoryDeleteCommand>("delete").WithDescription("Delete a saved session.");
+            });
         });
         return app.Run(args);
     }

@@ -27,6 +27,11 @@ public class SecretsAtRestTests
         Assert.Equal("KEY-123", key);
         Assert.Equal(OwnerOnly, File.GetUnixFileMode(Path.Combine(root, "license.dat")));
 
+        var session = new SessionData { Id = SessionStore.NewSessionId(), History = [new AgentMessage { Content = "my token is abc" }] };
+        var loaded = InRoot(root, () => { SessionStore.Save(session); return SessionStore.Load(session.Id); });
+        Assert.Equal("my token is abc", loaded!.History.Single().Content);
+        Assert.Equal(OwnerOnly, File.GetUnixFileMode(Path.Combine(root, "sessions", session.Id + ".json")));
+
         InRoot(root, () => { McpConfigStore.Save([new McpServerConfig { Name = "fs", Command = "npx" }]); return 0; });
         Assert.Equal(OwnerOnly, File.GetUnixFileMode(Path.Combine(root, "mcp.json")));
         Assert.Equal("fs", InRoot(root, McpConfigStore.Load).Single().Name);
