@@ -1,4 +1,5 @@
 using Fenrefen.Agent.Core.Services;
+using Fenrefen.Agent.Core.Services.Plugins;
 using Fenrefen.Cli.Commands;
 using Fenrefen.Cli.Rendering;
 using Fenrefen.Cli.Services;
@@ -9,6 +10,9 @@ namespace Fenrefen.Cli;
 
 public static class Program
 {
+    /// <summary>The daily update check of an interactive run, whose notice is shown at exit.</summary>
+    private static Task<string?>? _updateCheck;
+
     public static int Main(string[] args)
     {
         try
@@ -17,6 +21,7 @@ public static class Program
         }
         finally
         {
+            ShowUpdateNotice();
             TerminalFlowControl.Restore();
         }
     }
@@ -28,8 +33,14 @@ public static class Program
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
             "Run fenrefen auth to sign in.",
             "Your session has expired. Run fenrefen auth to sign in again.",
-            "fenrefen config allow-command", (message, _) => Console.Error.WriteLine(message));
+            "fenrefen config allow-command", Logger.Error);
 
+        // Crash reports: asked and sent only where someone can answer, and only once allowed.
+        CrashReporting.CanAsk = Choose.IsPossible && !Console.IsInputRedirected && !Console.IsOutputRedirected && !EnvFlags.IsCi;
+        AutoErrorReports.Product = "fenrefen-cli";
+        AutoErrorReports.ClientVersion = CliVersion.Value;
+        AutoErrorReports.VersionLabel = "CLI version";
+        AutoErrorReports.IsAllowed = CrashReporting.IsEnabled;
         ClientIdentity.SetProduct(CliIdentity.ProductAtStart(EnvFlags.IsCi));
 
         if (VersionFlag.IsVersionInvocation(args))
@@ -38,23 +49,82 @@ public static class Program
             return ExitCodes.Success;
         }
 
+        // `mcp add <name> [--cwd D] [--env K=V]... -- <cmd> [args]`: the server's own flags follow `--`,
+        // which Spectre would read as fenrefen's.
+        if (McpAddArgvParser.TryParse(args, out var server))
+        {
+            if (ManagedMcp.WhyCantAdd() is { } refused)
+            {
+                AnsiConsole.MarkupLine($"[red]{Markup.Escape(refused)}[/]");
+                return ExitCodes.Error;
+            }
+            McpConfigStore.AddOrUpdate(server!);
+            AnsiConsole.MarkupLine($"[green]Added MCP server '{Markup.Escape(server!.Name)}'.[/]");
+            return ExitCodes.Success;
+        }
+
+        if (ModelIdAliases.MigrateSavedIds(CliConfig.GetString("defaultModel")) is { } migrated)
+        {
+            CliConfig.SetString("defaultModel", migrated);
+        }
         ConsoleSize.EnsureUsable(AnsiConsole.Console);
+
+        // Interactive runs only: the daily update check and install count, client notices, the one-time
+        // crash-report question, the plugins' rerun pass and children that end with this process.
+        // Other runs only refresh a very stale notices file, so kill switches still reach them.
+        if (CrashReporting.CanAsk && args is not (["acp", ..] or ["runner", ..]))
+        {
+            _updateCheck = UpdateCheck.CheckAsync();
+            UpdateCheck.CountInstallInBackgroundIfDue();
+            ClientNoticeLines.ShowAsync(CancellationToken.None).GetAwaiter().GetResult();
+            CrashReporting.AskOnFirstInteractiveRunAsync().GetAwaiter().GetResult();
+            _ = PluginStore.RerunCommandSourcesAsync();
+            ChildProcessGuard.TryJoinKillOnCloseJob();
+        }
+        else
+        {
+            ClientNoticeLines.RefreshQuietlyIfVeryStale(ClientNoticesClient.Shared);
+        }
 
         var app = new CommandApp();
         app.Configure(config =>
         {
             config.SetApplicationName("fenrefen");
             config.SetApplicationVersion(CliVersion.Value);
+            config.SetExceptionHandler((ex, _) => CliExceptionHandler.Handle(ex, AnsiConsole.Console));
 
+            config.AddCommand<AuthCommand>("auth").WithDescription("Sign in, in the browser or with a licence key.");
+            config.AddCommand<LogoutCommand>("logout").WithDescription("Sign out of this machine.");
+            config.AddCommand<ModelsCommand>("models").WithDescription("List the models you can use.");
+            config.AddCommand<DoctorCommand>("doctor").WithDescription("Check the sign-in, server, model, MCP servers and sandbox.");
             config.AddCommand<InitCommand>("init").WithDescription("Draft an AGENTS.md for this folder from a scan of it.");
             config.AddCommand<UsageCommand>("usage").WithDescription("Show the tokens and cost of the turns run from this machine.");
-            config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
             config.AddCommand<UpdateCommand>("update").WithDescription("Check for a newer version and show how to update.");
+            config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
+            config.AddCommand<MemoryCommand>("memory").WithDescription("List the instruction files turns send, and where to write your own.");
             config.AddCommand<CompletionCommand>("completion").WithDescription("Print a shell completion script (bash, zsh, fish or powershell).");
+            config.AddBranch("keys", k =>
+            {
+                k.SetDescription("Your own provider API keys.");
+                k.SetDefaultCommand<KeysListCommand>();
+                k.AddCommand<KeysListCommand>("list").WithDescription("List your provider keys.");
+                k.AddCommand<KeysAddCommand>("add").WithDescription("Add a provider key.");
+                k.AddCommand<KeysRemoveCommand>("remove").WithDescription("Remove a provider key.");
+            });
             config.AddBranch("config", c =>
             {
                 c.SetDescription("Change saved settings.");
                 c.AddCommand<ConfigSetModelCommand>("set-model").WithDescription("Set the default model.");
+                c.AddCommand<ConfigSetApprovalModeCommand>("set-approval-mode").WithDescription("Set the approval mode: interactive, autopilot or bypass.");
+                c.AddCommand<ConfigAllowCommandCommand>("allow-command").WithDescription("Let the agent run commands with this prefix without asking.");
+                c.AddCommand<ConfigDisallowCommandCommand>("disallow-command").WithDescription("Remove an allowed command prefix.");
+                c.AddCommand<ConfigAllowSiteCommand>("allow-site").WithDescription("Let the agent open pages on this site without asking.");
+                c.AddCommand<ConfigDisallowSiteCommand>("disallow-site").WithDescription("Remove an allowed site.");
+                c.AddCommand<ConfigSetWebSearchCommand>("set-web-search").WithDescription("Turn web search on or off.");
+                c.AddCommand<ConfigSetIdleCompactionCommand>("set-idle-compaction").WithDescription("Turn idle compaction on or off.");
+                c.AddCommand<ConfigSetSandboxCommand>("set-sandbox").WithDescription("Run the agent's commands in the sandbox: on, network, off or auto.");
+                c.AddCommand<ConfigSetNotificationsCommand>("set-notifications").WithDescription("Turn notifications on or off.");
+                c.AddCommand<ConfigSetAutoErrorReportingCommand>("set-crash-reports").WithDescription("Turn crash reports on or off.");
             });
             config.AddBranch("history", h =>
             {
@@ -68,8 +138,105 @@ public static class Program
                 h.AddCommand<HistoryShowCommand>("show").WithDescription("Print a saved session's messages.");
                 h.AddCommand<HistoryDeleteCommand>("delete").WithDescription("Delete a saved session.");
             });
+            config.AddBranch("hooks", h =>
+            {
+                h.SetDescription("The hooks that run around the agent's turns.");
+                h.SetDefaultCommand<HooksListCommand>();
+                h.AddCommand<HooksListCommand>("list").WithDescription("List the hooks that run here.");
+                h.AddCommand<HooksAllowCommand>("allow").WithDescription("Trust this workspace's project settings, hooks included.");
+            });
+            config.AddBranch("mcp", m =>
+            {
+                m.SetDescription("Your MCP servers.");
+                m.SetDefaultCommand<McpListCommand>();
+                m.AddCommand<McpListCommand>("list").WithDescription("List the MCP servers.");
+                m.AddCommand<McpBrowseCommand>("browse").WithDescription("Pick an MCP server from the catalog.");
+                m.AddCommand<McpAddCommand>("add").WithDescription("Add an MCP server.");
+                m.AddCommand<McpRemoveCommand>("remove").WithDescription("Remove an MCP server.");
+                m.AddCommand<McpEnableCommand>("enable").WithDescription("Turn an MCP server on.");
+                m.AddCommand<McpDisableCommand>("disable").WithDescription("Turn an MCP server off.");
+                m.AddCommand<McpLoginCommand>("login").WithDescription("Sign in to a remote MCP server.");
+                m.AddCommand<McpLogoutCommand>("logout").WithDescription("Forget a remote MCP server's sign-in.");
+            });
+            config.AddBranch("plugin", p =>
+            {
+                p.SetDescription("Plugins and their marketplaces.");
+                p.SetDefaultCommand<PluginListCommand>();
+                p.AddCommand<PluginListCommand>("list").WithDescription("List installed plugins.");
+                p.AddCommand<PluginInstallCommand>("install").WithDescription("Install a plugin.");
+                p.AddCommand<PluginConfigCommand>("config").WithDescription("Show or set a plugin's settings.");
+                p.AddCommand<PluginUninstallCommand>("uninstall").WithDescription("Uninstall a plugin.");
+                p.AddCommand<PluginEnableCommand>("enable").WithDescription("Turn a plugin on.");
+                p.AddCommand<PluginDisableCommand>("disable").WithDescription("Turn a plugin off.");
+                p.AddBranch("marketplace", AddMarketplaceCommands);
+            });
+            config.AddBranch("marketplace", AddMarketplaceCommands);
+            config.AddBranch("rules", r =>
+            {
+                r.SetDescription("Your organization's rules.");
+                r.SetDefaultCommand<RulesListCommand>();
+                r.AddCommand<RulesListCommand>("list").WithDescription("List the rules.");
+                r.AddCommand<RulesOnCommand>("on").WithDescription("Turn a rule on.");
+                r.AddCommand<RulesOffCommand>("off").WithDescription("Turn a rule off.");
+            });
+            config.AddBranch("skills", s =>
+            {
+                s.SetDescription("Your organization's skills.");
+                s.SetDefaultCommand<SkillsListCommand>();
+                s.AddCommand<SkillsListCommand>("list").WithDescription("List the skills.");
+                s.AddCommand<SkillsOnCommand>("on").WithDescription("Turn a skill on.");
+                s.AddCommand<SkillsOffCommand>("off").WithDescription("Turn a skill off.");
+            });
+            config.AddBranch("cloud", c =>
+            {
+                c.SetDescription("Tasks run by cloud agents.");
+                c.AddCommand<CloudRunCommand>("run").WithDescription("Queue a task for a cloud agent.");
+                c.AddCommand<CloudStatusCommand>("status").WithDescription("Show a cloud task.");
+                c.AddCommand<CloudLogsCommand>("logs").WithDescription("Show a cloud task's log, or --follow it.");
+                c.AddCommand<CloudCancelCommand>("cancel").WithDescription("Cancel a cloud task.");
+                c.AddCommand<CloudApproveCommand>("approve").WithDescription("Approve what a cloud task is waiting on.");
+            });
+            config.AddBranch("runner", r =>
+            {
+                r.SetDescription("A self-hosted runner for cloud tasks.");
+                r.AddCommand<RunnerRegisterCommand>("register").WithDescription("Register this machine as a runner.");
+                r.AddCommand<RunnerStartCommand>("start").WithDescription("Start the runner.");
+                r.AddCommand<RunnerRunJobCommand>("run-job").WithDescription("Run one job (what a dispatching runner starts).");
+                r.AddCommand<RunnerExecJobCommand>("exec-job").WithDescription("Run one job's agent step in its container.");
+                r.AddCommand<RunnerDoctorCommand>("doctor").WithDescription("Check the runner's setup.");
+                r.AddBranch("cache", c =>
+                {
+                    c.SetDescription("The runner's job caches.");
+                    c.AddCommand<RunnerCacheCleanCommand>("clean").WithDescription("Remove job caches that have gone unused.");
+                });
+            });
         });
         return app.Run(args);
+    }
+
+    /// <summary>Names a newer release once the day's check has found one; waits at most a second for it.</summary>
+    private static void ShowUpdateNotice()
+    {
+        try
+        {
+            if (_updateCheck is { } check && check.Wait(TimeSpan.FromSeconds(1)) && check.Result is { } latest)
+            {
+                AnsiConsole.MarkupLine($"A newer version is available: [bold]{Markup.Escape(latest)}[/] (you have {Markup.Escape(CliVersion.Value)}). Run [bold]fenrefen update[/].");
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    private static void AddMarketplaceCommands(IConfigurator<CommandSettings> m)
+    {
+        m.SetDescription("Plugin marketplaces.");
+        m.SetDefaultCommand<MarketplaceListCommand>();
+        m.AddCommand<MarketplaceListCommand>("list").WithDescription("List the marketplaces.");
+        m.AddCommand<MarketplaceAddCommand>("add").WithDescription("Add a marketplace (a folder, git repository or npm package).");
+        m.AddCommand<MarketplaceUpdateCommand>("update").WithDescription("Refresh a marketplace's catalog, or every one.");
+        m.AddCommand<MarketplaceRemoveCommand>("remove").WithDescription("Remove a marketplace.");
     }
 
     /// <summary>Takes a global <c>--config &lt;path&gt;</c> out of argv; one after <c>--</c> belongs to a command line being passed on.</summary>
