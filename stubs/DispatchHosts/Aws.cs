@@ -82,7 +82,11 @@ public static partial class AwsRoutes
                         var arn = $"arn:aws:ecs:{region}:000000000000:task/{cluster}/{Guid.NewGuid():N}";
                         var run = containers.Create(arn.Split('/').Last());
                         var env = (container?["environment"]?.AsArray() ?? []).ToDictionary(e => e!["name"]!.GetValue<string>(), e => e!["value"]!.GetValue<string>());
-                        containers.Run(run, (container?["command"]?.AsArray() ?? []).Select(c => c!.GetValue<string>()), env);
+                        // The task's role: the region and this endpoint, with the credentials this program was given.
+                        containers.Run(run, (container?["command"]?.AsArray() ?? []).Select(c => c!.GetValue<string>()), env, platform: new Dictionary<string, string>
+                        {
+                            ["AWS_REGION"] = region, ["AWS_ENDPOINT_URL"] = containers.Origin,
+                        });
                         tasks.Add(new EcsTask(arn, name, run));
                         return Answer(new JsonObject { ["tasks"] = new JsonArray(new JsonObject { ["taskArn"] = arn, ["lastStatus"] = "PROVISIONING" }), ["failures"] = new JsonArray() });
                     }

@@ -113,7 +113,11 @@ public static class AzureRoutes
             var name = $"{job}-{Guid.NewGuid().ToString("N")[..7]}";
             var run = containers.Create(name);
             var env = (container["env"]?.AsArray() ?? []).ToDictionary(e => e!["name"]!.GetValue<string>(), e => e!["value"]?.GetValue<string>() ?? "");
-            containers.Run(run, (container["args"]?.AsArray() ?? []).Select(a => a!.GetValue<string>()), env);
+            // The job's managed identity, as Container Apps gives it: an endpoint and the header that proves the caller.
+            containers.Run(run, (container["args"]?.AsArray() ?? []).Select(a => a!.GetValue<string>()), env, platform: new Dictionary<string, string>
+            {
+                ["IDENTITY_ENDPOINT"] = containers.Origin + "/msi/token", ["IDENTITY_HEADER"] = identityHeader ?? "",
+            });
             lock (gate) executions.Add(new Execution(name, run));
             return Results.Json(new JsonObject { ["name"] = name, ["id"] = $"{request.Path}/../executions/{name}" }, statusCode: 202);
         });

@@ -26,6 +26,9 @@ public sealed class Containers(string image, string[] entrypoint, string root)
     }
 
     public string Image { get; } = image;
+
+    /// <summary>Where this program answers, for what a platform tells its containers about itself.</summary>
+    public string Origin { get; set; } = "";
     private readonly List<Container> _all = [];
 
     public Container Create(string name, Dictionary<string, string>? labels = null)
@@ -51,7 +54,9 @@ public sealed class Containers(string image, string[] entrypoint, string root)
     public static string Volume(Container container, string path) =>
         Directory.CreateDirectory(Path.Combine(container.Folder, "mounts", path.Trim('/').Replace('/', '_'))).FullName;
 
-    public void Run(Container container, IEnumerable<string> command, IDictionary<string, string> env, IDictionary<string, string>? mounts = null)
+    /// <param name="platform">What the platform itself gives every container (its endpoints, its identity), under the container's own environment.</param>
+    public void Run(Container container, IEnumerable<string> command, IDictionary<string, string> env, IDictionary<string, string>? mounts = null,
+        IDictionary<string, string>? platform = null)
     {
         var table = new Dictionary<string, string>(mounts ?? new Dictionary<string, string>())
         {
@@ -68,6 +73,7 @@ public sealed class Containers(string image, string[] entrypoint, string root)
         var start = new ProcessStartInfo(entrypoint[0]) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
         foreach (var argument in entrypoint.Skip(1)) start.ArgumentList.Add(argument);
         foreach (var argument in command) start.ArgumentList.Add(Host(argument));
+        foreach (var (name, value) in platform ?? new Dictionary<string, string>()) start.Environment[name] = value;
         foreach (var (name, value) in env) start.Environment[name] = Host(value);
         // The image's defaults for the runner's own paths, where the container's filesystem puts them.
         start.Environment["TMPDIR"] = table["/tmp"];

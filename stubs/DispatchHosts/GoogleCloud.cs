@@ -82,7 +82,13 @@ public static class GoogleCloudRoutes
                     var name = $"projects/{project}/locations/{region}/jobs/{job}/executions/{job}-{Guid.NewGuid().ToString("N")[..5]}";
                     var run = containers.Create(name.Split('/').Last());
                     var env = (container?["env"]?.AsArray() ?? []).ToDictionary(e => e!["name"]!.GetValue<string>(), e => e!["value"]?.GetValue<string>() ?? "");
-                    containers.Run(run, (container?["args"]?.AsArray() ?? []).Select(a => a!.GetValue<string>()), env);
+                    // The job's service account: a token of its own, and the APIs it calls at this endpoint.
+                    containers.Run(run, (container?["args"]?.AsArray() ?? []).Select(a => a!.GetValue<string>()), env, platform: new Dictionary<string, string>
+                    {
+                        ["GOOGLE_OAUTH_ACCESS_TOKEN"] = "ya29." + Guid.NewGuid().ToString("N"),
+                        ["CLOUDSDK_API_ENDPOINT_OVERRIDES_SECRETMANAGER"] = containers.Origin,
+                        ["CLOUDSDK_API_ENDPOINT_OVERRIDES_RUN"] = containers.Origin,
+                    });
                     executions.Add(new Execution(name, run));
                     return Results.Json(new JsonObject { ["name"] = $"projects/{project}/locations/{region}/operations/{Guid.NewGuid():N}", ["metadata"] = new JsonObject { ["name"] = name } });
                 }

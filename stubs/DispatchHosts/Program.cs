@@ -53,6 +53,7 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 });
 
 var app = builder.Build();
+containers.Origin = (config["urls"] ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.TrimEnd('/') ?? "";
 app.MapDocker(containers);
 app.MapKubernetes(containers, () => k8sToken);
 app.MapAws(containers);

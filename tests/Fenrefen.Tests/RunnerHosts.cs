@@ -93,7 +93,9 @@ public sealed class RunnerHosts : IDisposable
     public Task<JsonObject> JobAsync(string taskId) => GetAsync($"{Server}/v1/runners/jobs/{taskId}");
 
     /// Starts a stand-in from its build (built first when it isn't), on a free loopback port, and waits for it.
-    public string Start(string project, params string[] args)
+    public string Start(string project, params string[] args) => Start(project, null, args);
+
+    public string Start(string project, Dictionary<string, string>? env, params string[] args)
     {
         var config = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
         var dll = Path.Combine(Root, "stubs", project, "bin", config, "net10.0", project + ".dll");
@@ -101,6 +103,7 @@ public sealed class RunnerHosts : IDisposable
         var url = $"http://127.0.0.1:{FreePort()}";
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { dll, "--urls", url }.Concat(args)) start.ArgumentList.Add(a);
+        foreach (var (k, v) in env ?? []) start.Environment[k] = v;
         var process = Process.Start(start)!;
         process.OutputDataReceived += (_, _) => { };
         process.ErrorDataReceived += (_, _) => { };

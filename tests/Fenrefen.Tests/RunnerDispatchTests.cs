@@ -1,0 +1,53 @@
+namespace Fenrefen.Tests;
+
+/// `runner start --dispatch`: each platform's dispatcher starts the job through its host's stand-in, whose
+/// "container" is `fenrefen runner run-job` with the spec it was handed; the job reports its own end.
+public class RunnerDispatchTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
+{
+    private const string Image = "fenrefen/agent-runner@sha256:0123abcd";
+
+    [Theory]
+    [InlineData("docker")]
+    [InlineData("k8s")]
+    [InlineData("ecs")]
+    [InlineData("cloudrun")]
+    [InlineData("aca")]
+    public async Task DispatchedJobRunsInItsHostsContainer(string platform)
+    {
+        var k8sPort = RunnerHosts.FreePort();
+        var platformHost = new Dictionary<string, string>
+        {
+            ["AWS_REGION"] = "eu-west-1", ["AWS_ACCESS_KEY_ID"] = "AKIDSTANDIN0000000000", ["AWS_SECRET_ACCESS_KEY"] = "stand-in",
+            ["GOOGLE_OAUTH_ACCESS_TOKEN"] = "ya29.stand-in", ["IDENTITY_HEADER"] = "identity-secret",
+        };
+        var dispatch = hosts.Start("DispatchHosts", hosts.Env(platformHost), "--image", Image,
+            "--entrypoint", $"dotnet {Path.Combine(AppContext.BaseDirectory, "fenrefen.dll")} runner",
+            "--docker-socket", Path.Combine(hosts.Dir, $"docker-{platform}.sock"), "--k8s-port", k8sPort.ToString(),
+            "--k8s-dir", Path.Combine(hosts.Dir, $"sa-{platform}"), "--identity-header", "identity-secret");
+        foreach (var (name, value) in new Dictionary<string, string>
+        {
+            ["AWS_ENDPOINT_URL"] = dispatch, ["CLOUDSDK_API_ENDPOINT_OVERRIDES_RUN"] = dispatch,
+            ["CLOUDSDK_API_ENDPOINT_OVERRIDES_SECRETMANAGER"] = dispatch, ["IDENTITY_ENDPOINT"] = $"{dispatch}/msi/token",
+            ["FENREFEN_DOCKER_SOCKET"] = Path.Combine(hosts.Dir, $"docker-{platform}.sock"),
+            ["KUBERNETES_SERVICE_HOST"] = "127.0.0.1", ["KUBERNETES_SERVICE_PORT"] = k8sPort.ToString(),
+            ["FENREFEN_K8S_SERVICE_ACCOUNT_DIR"] = Path.Combine(hosts.Dir, $"sa-{platform}"), ["FENREFEN_K8S_NAMESPACE"] = "fenrefen",
+            ["FENREFEN_ECS_CLUSTER"] = "jobs", ["FENREFEN_ECS_JOB_TASK_DEFINITION"] = "fenrefen-job:3", ["FENREFEN_ECS_SUBNETS"] = "subnet-1",
+            ["FENREFEN_CLOUDRUN_PROJECT"] = "acme", ["FENREFEN_CLOUDRUN_REGION"] = "europe-west1", ["FENREFEN_CLOUDRUN_JOB"] = "fenrefen-job",
+            ["FENREFEN_ACA_SUBSCRIPTION_ID"] = "sub-1", ["FENREFEN_ACA_RESOURCE_GROUP"] = "rg", ["FENREFEN_ACA_JOB"] = "fenrefen-job",
+            ["FENREFEN_ACA_VAULT_URL"] = dispatch, ["FENREFEN_ACA_MANAGEMENT_URL"] = dispatch,
+        }) platformHost[name] = value;
+        var tokenFile = Path.Combine(hosts.Dir, $"{platform}.token");
+        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync());
+        var taskId = await hosts.QueueAsync(new { kind = "Freeform", repo = "acme/app", agent = "claude-code", model = "m1", prompt = $"From {platform}\n$ echo {platform} > hello.txt" });
+
+        var run = Cli.RunIn(Cli.NewHome(), null, hosts.Env(platformHost),
+            "runner", "start", "--once", "--dispatch", platform, "--job-image", Image, "--server", hosts.Server, "--token-file", tokenFile);
+
+        Assert.True(run.ExitCode == 0, run.Stderr);
+        Assert.Contains($"on {platform}", run.Stderr);
+        var job = await hosts.JobAsync(taskId);
+        Assert.True(job["status"]!.ToString() == "Succeeded", job["outcome"]?.ToJsonString() + run.Stderr);
+        var branch = job["outcome"]!["branchName"]!.ToString();
+        Assert.Equal(platform + "\n", RunnerHosts.Git(hosts.Dir, "--git-dir", Path.Combine(hosts.Remotes, "acme", "app.git"), "show", $"{branch}:hello.txt"));
+    }
+}
