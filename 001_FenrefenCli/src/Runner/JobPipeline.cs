@@ -195,7 +195,9 @@ public sealed class JobPipeline(
         string repoDir, string home, string temp, string configDir, string outDir, string slot, DateTimeOffset deadline,
         CancellationToken ct)
     {
-        var processes = new ProcessRunner(_options.Sandbox ? new CommandSandbox() : null, slot)
+        // The sandbox confines the files a job's commands may change; where they may connect is the egress proxy's
+        // to decide (below), and the proxy, the approval gate and the git remote are all reached over TCP.
+        var processes = new ProcessRunner(_options.Sandbox ? new CommandSandbox(BlockNetwork: false) : null, slot)
         {
             RunAs = _options.RunAs,
         };
