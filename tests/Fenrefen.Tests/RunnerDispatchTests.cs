@@ -30,7 +30,7 @@ public class RunnerDispatchTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
             ["CLOUDSDK_API_ENDPOINT_OVERRIDES_SECRETMANAGER"] = dispatch, ["IDENTITY_ENDPOINT"] = $"{dispatch}/msi/token",
             ["FENREFEN_DOCKER_SOCKET"] = Path.Combine(hosts.Dir, $"docker-{platform}.sock"),
             ["KUBERNETES_SERVICE_HOST"] = "127.0.0.1", ["KUBERNETES_SERVICE_PORT"] = k8sPort.ToString(),
-            ["FENREFEN_K8S_SERVICE_ACCOUNT_DIR"] = Path.Combine(hosts.Dir, $"sa-{platform}"), ["FENREFEN_K8S_NAMESPACE"] = "fenrefen",
+            ["FENREFEN_K8S_SERVICE_ACCOUNT_DIR"] = Path.Combine(hosts.Dir, $"sa-{platform}"),
             ["FENREFEN_ECS_CLUSTER"] = "jobs", ["FENREFEN_ECS_JOB_TASK_DEFINITION"] = "fenrefen-job:3", ["FENREFEN_ECS_SUBNETS"] = "subnet-1",
             ["FENREFEN_CLOUDRUN_PROJECT"] = "acme", ["FENREFEN_CLOUDRUN_REGION"] = "europe-west1", ["FENREFEN_CLOUDRUN_JOB"] = "fenrefen-job",
             ["FENREFEN_ACA_SUBSCRIPTION_ID"] = "sub-1", ["FENREFEN_ACA_RESOURCE_GROUP"] = "rg", ["FENREFEN_ACA_JOB"] = "fenrefen-job",
