@@ -303,7 +303,8 @@ internal static class McpServerLookup
                 AnsiConsole.MarkupLine(noBrowser || !BrowserOpener.CanOpen()
                     ? "Open this page to sign in, on this machine (it comes back to a local address):"
                     : "Your browser is opening the sign-in page. If it doesn't, open this one:");
-                AnsiConsole.WriteLine(uri.AbsoluteUri);
+                // Written as one line whatever the console's width, so it can be copied and opened.
+                Console.WriteLine(uri.AbsoluteUri);
             }).ConfigureAwait(false);
     }
 }
