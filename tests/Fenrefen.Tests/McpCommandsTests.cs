@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace Fenrefen.Tests;
 
 /// `fenrefen mcp add/list/enable/disable/remove` as a user types them.
@@ -42,5 +44,50 @@ public class McpCommandsTests
         Assert.Equal(1, badTransport.ExitCode);
         Assert.Contains("Unknown transport 'pigeon'", badTransport.Stdout);
         Assert.False(File.Exists(Path.Combine(home, ".fenrefen-cli", "mcp.json")));
+    }
+
+    [Fact]
+    public async Task LoginSignsInOverOAuthWithTheBrowserLeftToTheUserAndLogoutForgetsIt()
+    {
+        using var server = Start(null, "McpEchoServer.dll", "--http", "http://127.0.0.1:0");
+        var address = (await server.StandardOutput.ReadLineAsync())!.Replace("Listening on ", "");
+        try
+        {
+            var home = Cli.NewHome();
+            Assert.Equal(0, Cli.RunIn(home, null, null, "mcp", "add", "docs", address + "/mcp", "-t", "http").ExitCode);
+
+            using var login = Start(home, "fenrefen.dll", "mcp", "login", "docs", "--no-browser");
+            string? line;
+            while ((line = await login.StandardOutput.ReadLineAsync()) is not null && !line.StartsWith(address + "/authorize", StringComparison.Ordinal)) { }
+            // The user's browser: it opens the page, which sends it back to the waiting sign-in.
+            using (var browser = new HttpClient())
+                Assert.True((await browser.GetAsync(line)).IsSuccessStatusCode);
+            Assert.Contains("Signed in to 'docs'", await login.StandardOutput.ReadToEndAsync());
+            await login.WaitForExitAsync();
+            Assert.Equal(0, login.ExitCode);
+            var list = Cli.RunIn(home, null, null, "mcp", "list").Stdout;
+            Assert.Contains("signed in", list);
+            Assert.DoesNotContain("not signed in", list);
+
+            Assert.Contains("Signed out of 'docs'", Cli.RunIn(home, null, null, "mcp", "logout", "docs").Stdout);
+            Assert.Contains("not signed in", Cli.RunIn(home, null, null, "mcp", "list").Stdout);
+        }
+        finally
+        {
+            server.Kill(true);
+        }
+    }
+
+    /// A program from the test's folder, left running for the test to talk to.
+    private static Process Start(string? home, string dll, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        foreach (var a in args) start.ArgumentList.Add(a);
+        if (home is not null) start.Environment["HOME"] = home;
+        start.Environment["FENREFEN_NO_BROWSER"] = "1";
+        start.Environment["FENREFEN_NO_UPDATE_CHECK"] = "1";
+        start.Environment["DO_NOT_TRACK"] = "1";
+        return Process.Start(start)!;
     }
 }
