@@ -30,8 +30,8 @@ public static class McpCatalogBrowser
         if (!Choose.IsPossible || Console.IsInputRedirected || Console.IsOutputRedirected)
         {
             foreach (var (entry, label) in entries.Zip(labels))
-                AnsiConsole.MarkupLine($"{label}\n  [grey]{Markup.Escape(entry.Command + " " + string.Join(' ', entry.Args))}[/]");
-            AnsiConsole.MarkupLine("[grey]Run 'fenrefen mcp browse' at a terminal to add one, or 'fenrefen mcp add <name> -- <command> args...'.[/]");
+                AnsiConsole.MarkupLine($"{label}\n  [grey]fenrefen mcp add {Markup.Escape(NameOf(entry))}{Markup.Escape(string.Concat(entry.EnvVars.Select(v => $" --env {v.Name}=...")))} -- {Markup.Escape(entry.Command + " " + string.Join(' ', entry.Args))}[/]");
+            AnsiConsole.MarkupLine("[grey]Run 'fenrefen mcp browse' at a terminal to pick one, or add one with the line under it.[/]");
             return;
         }
 
