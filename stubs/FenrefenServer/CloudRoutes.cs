@@ -238,7 +238,7 @@ public static class CloudRoutes
     }
 
     private static readonly HttpClient Relay = new() { Timeout = Timeout.InfiniteTimeSpan };
-    private static readonly string[] RelayedHeaders = ["Accept", "Mcp-Session-Id", "Mcp-Protocol-Version", "Last-Event-ID"];
+    private static readonly string[] RelayedHeaders = ["Accept", "Mcp-Session-Id", "Mcp-Protocol-Version", "Last-Event-ID", "Mcp-Method", "Mcp-Name"];
 
     /// Relays one streamable-HTTP MCP request for an assigned server to its "url" (an MCP server on this machine),
     /// with the server entry's own "headers"; the answer streams back as it comes.
