@@ -38,6 +38,13 @@ public static class Program
             return ExitCodes.Success;
         }
 
+        // `mcp add <name> [--cwd D] [--env K=V]... -- <command> [args]`: the command's own options
+        // stay away from the parser below.
+        if (McpAddArgvParser.TryParse(args, out var rawMcpServer))
+        {
+            return McpAddCommand.Add(rawMcpServer!);
+        }
+
         ConsoleSize.EnsureUsable(AnsiConsole.Console);
 
         var app = new CommandApp();
@@ -51,6 +58,19 @@ public static class Program
             config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
             config.AddCommand<UpdateCommand>("update").WithDescription("Check for a newer version and show how to update.");
             config.AddCommand<CompletionCommand>("completion").WithDescription("Print a shell completion script (bash, zsh, fish or powershell).");
+            config.AddBranch("mcp", mcp =>
+            {
+                mcp.SetDescription("Manage MCP servers: your own, this folder's .mcp.json and your organization's.");
+                mcp.SetDefaultCommand<McpListCommand>();
+                mcp.AddCommand<McpListCommand>("list").WithDescription("List the MCP servers and their sign-in state.");
+                mcp.AddCommand<McpBrowseCommand>("browse").WithDescription("Browse the MCP catalog and add a server from it.");
+                mcp.AddCommand<McpAddCommand>("add").WithDescription("Add a server: a command (stdio), or with --transport http|sse an address. Also: mcp add <name> [[--cwd D]] [[--env K=V]]... -- <command> [[args]].");
+                mcp.AddCommand<McpRemoveCommand>("remove").WithDescription("Remove one of your MCP servers.");
+                mcp.AddCommand<McpEnableCommand>("enable").WithDescription("Turn one of your MCP servers on.");
+                mcp.AddCommand<McpDisableCommand>("disable").WithDescription("Turn one of your MCP servers off.");
+                mcp.AddCommand<McpLoginCommand>("login").WithDescription("Sign in to a remote MCP server that uses OAuth.");
+                mcp.AddCommand<McpLogoutCommand>("logout").WithDescription("Forget a remote MCP server's sign-in.");
+            });
             config.AddBranch("config", c =>
             {
                 c.SetDescription("Change saved settings.");
