@@ -52,18 +52,11 @@ public static class Program
             return ExitCodes.Success;
         }
 
-        // `mcp add <name> [--cwd D] [--env K=V]... -- <cmd> [args]`: the server's own flags follow `--`,
-        // which Spectre would read as fenrefen's.
-        if (McpAddArgvParser.TryParse(args, out var server))
+        // `mcp add <name> [--cwd D] [--env K=V]... -- <command> [args]`: the command's own options
+        // stay away from the parser below.
+        if (McpAddArgvParser.TryParse(args, out var rawMcpServer))
         {
-            if (ManagedMcp.WhyCantAdd() is { } refused)
-            {
-                AnsiConsole.MarkupLine($"[red]{Markup.Escape(refused)}[/]");
-                return ExitCodes.Error;
-            }
-            McpConfigStore.AddOrUpdate(server!);
-            AnsiConsole.MarkupLine($"[green]Added MCP server '{Markup.Escape(server!.Name)}'.[/]");
-            return ExitCodes.Success;
+            return McpAddCommand.Add(rawMcpServer!);
         }
 
         if (ModelIdAliases.MigrateSavedIds(CliConfig.GetString("defaultModel")) is { } migrated)
@@ -114,6 +107,19 @@ public static class Program
                 k.AddCommand<KeysAddCommand>("add").WithDescription("Add a provider key.");
                 k.AddCommand<KeysRemoveCommand>("remove").WithDescription("Remove a provider key.");
             });
+            config.AddBranch("mcp", mcp =>
+            {
+                mcp.SetDescription("Manage MCP servers: your own, this folder's .mcp.json and your organization's.");
+                mcp.SetDefaultCommand<McpListCommand>();
+                mcp.AddCommand<McpListCommand>("list").WithDescription("List the MCP servers and their sign-in state.");
+                mcp.AddCommand<McpBrowseCommand>("browse").WithDescription("Browse the MCP catalog and add a server from it.");
+                mcp.AddCommand<McpAddCommand>("add").WithDescription("Add a server: a command (stdio), or with --transport http|sse an address. Also: mcp add <name> [[--cwd D]] [[--env K=V]]... -- <command> [[args]].");
+                mcp.AddCommand<McpRemoveCommand>("remove").WithDescription("Remove one of your MCP servers.");
+                mcp.AddCommand<McpEnableCommand>("enable").WithDescription("Turn one of your MCP servers on.");
+                mcp.AddCommand<McpDisableCommand>("disable").WithDescription("Turn one of your MCP servers off.");
+                mcp.AddCommand<McpLoginCommand>("login").WithDescription("Sign in to a remote MCP server that uses OAuth.");
+                mcp.AddCommand<McpLogoutCommand>("logout").WithDescription("Forget a remote MCP server's sign-in.");
+            });
             config.AddBranch("config", c =>
             {
                 c.SetDescription("Change saved settings.");
@@ -147,19 +153,6 @@ public static class Program
                 h.SetDefaultCommand<HooksListCommand>();
                 h.AddCommand<HooksListCommand>("list").WithDescription("List the hooks that run here.");
                 h.AddCommand<HooksAllowCommand>("allow").WithDescription("Trust this workspace's project settings, hooks included.");
-            });
-            config.AddBranch("mcp", m =>
-            {
-                m.SetDescription("Your MCP servers.");
-                m.SetDefaultCommand<McpListCommand>();
-                m.AddCommand<McpListCommand>("list").WithDescription("List the MCP servers.");
-                m.AddCommand<McpBrowseCommand>("browse").WithDescription("Pick an MCP server from the catalog.");
-                m.AddCommand<McpAddCommand>("add").WithDescription("Add an MCP server.");
-                m.AddCommand<McpRemoveCommand>("remove").WithDescription("Remove an MCP server.");
-                m.AddCommand<McpEnableCommand>("enable").WithDescription("Turn an MCP server on.");
-                m.AddCommand<McpDisableCommand>("disable").WithDescription("Turn an MCP server off.");
-                m.AddCommand<McpLoginCommand>("login").WithDescription("Sign in to a remote MCP server.");
-                m.AddCommand<McpLogoutCommand>("logout").WithDescription("Forget a remote MCP server's sign-in.");
             });
             config.AddBranch("plugin", p =>
             {
@@ -198,20 +191,6 @@ public static class Program
                 c.AddCommand<CloudLogsCommand>("logs").WithDescription("Show a cloud task's log, or --follow it.");
                 c.AddCommand<CloudCancelCommand>("cancel").WithDescription("Cancel a cloud task.");
                 c.AddCommand<CloudApproveCommand>("approve").WithDescription("Approve what a cloud task is waiting on.");
-            });
-            config.AddBranch("runner", r =>
-            {
-                r.SetDescription("A self-hosted runner for cloud tasks.");
-                r.AddCommand<RunnerRegisterCommand>("register").WithDescription("Register this machine as a runner.");
-                r.AddCommand<RunnerStartCommand>("start").WithDescription("Start the runner.");
-                r.AddCommand<RunnerRunJobCommand>("run-job").WithDescription("Run one job (what a dispatching runner starts).");
-                r.AddCommand<RunnerExecJobCommand>("exec-job").WithDescription("Run one job's agent step in its container.");
-                r.AddCommand<RunnerDoctorCommand>("doctor").WithDescription("Check the runner's setup.");
-                r.AddBranch("cache", c =>
-                {
-                    c.SetDescription("The runner's job caches.");
-                    c.AddCommand<RunnerCacheCleanCommand>("clean").WithDescription("Remove job caches that have gone unused.");
-                });
             });
             config.AddBranch("runner", runner =>
             {
