@@ -75,7 +75,7 @@ public class ToolsTests
         Assert.False(File.Exists(Path.Combine(root, "made.txt")));
 
         using var background = new BackgroundCommands();
-        var started = await Run(root, "run_command", new { command = "sh -c 'echo tick; sleep 30'", run_in_background = true }, bypass: true, background: background);
+        var started = await Run(root, "run_command", new { command = "sleep 30", run_in_background = true }, bypass: true, background: background);
         Assert.Contains("Started in the background as bg-1", started);
         Assert.Contains("is running", await Run(root, "command_output", new { id = "bg-1" }, background: background));
         Assert.Contains("was stopped", await Run(root, "stop_command", new { id = "bg-1" }, background: background));
@@ -174,12 +174,14 @@ public class ToolsTests
     public async Task TestsAreListedRunAndTheirResultsRead()
     {
         var root = Workspace(
-            ("T/T.csproj", """
+            ("T.csproj", """
                 <Project Sdk="Microsoft.NET.Sdk"><PropertyGroup><TargetFramework>net10.0</TargetFramework><IsPackable>false</IsPackable></PropertyGroup>
                 <ItemGroup><PackageReference Include="Microsoft.NET.Test.Sdk" Version="18.0.1" /><PackageReference Include="xunit" Version="2.9.3" /><PackageReference Include="xunit.runner.visualstudio" Version="3.1.5" /></ItemGroup></Project>
                 """),
-            ("T/UnitTest1.cs", "public class UnitTest1 { [Xunit.Fact] public void Passes() { } [Xunit.Fact] public void Fails() => Xunit.Assert.Equal(1, 2); }"));
-        Assert.Contains("Passed: 1", await Run(root, "run_tests", new { }), StringComparison.OrdinalIgnoreCase);
+            ("UnitTest1.cs", "public class UnitTest1 { [Xunit.Fact] public void Passes() { } [Xunit.Fact] public void Fails() => Xunit.Assert.Equal(1, 2); }"));
+        var run = await Run(root, "run_tests", new { });
+        Assert.Contains("Passed\tUnitTest1.Passes", run);
+        Assert.Contains("Failed\tUnitTest1.Fails", run);
         Assert.Contains("UnitTest1.Passes", await Run(root, "get_tests", new { }));
         Assert.Contains("UnitTest1.Fails", await Run(root, "get_test_results", new { }));
     }

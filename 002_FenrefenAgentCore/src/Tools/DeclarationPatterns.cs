@@ -15,7 +15,7 @@ public static class DeclarationPatterns
         ("type", @"\btypedef\b.*\bNAME\s*;"),
         ("macro", @"^\s*#\s*define\s+NAME\b"),
         ("property", @"^\s*(?:(?:public|private|protected|internal|static|virtual|override|abstract|sealed|readonly|required|new)\s+)+[\w<>\[\],.?]+\s+NAME\s*(\{|=>)"),
-        ("method", @"^\s*(?:(?:public|private|protected|internal|static|virtual|override|abstract|sealed|async|extern|inline|unsafe|partial|new|const|constexpr|final|synchronized|native|export|default)\s+)*[\w<>\[\],.?:*&~]+\s+[*&]*(?:[\w:]+::)?NAME\s*(<[^>]*>)?\s*\([^;]*$"),
+        ("method", @"^\s*(?:(?:public|private|protected|internal|static|virtual|override|abstract|sealed|async|extern|inline|unsafe|partial|new|const|constexpr|final|synchronized|native|export|default)\s+)*[\w<>\[\],.?:*&~]+\s+[*&]*(?:[\w:]+::)?NAME\s*(<[^>]*>)?\s*\("),
         ("function", @"^\s*(?:export\s+)?(?:default\s+)?(?:async\s+)?function\*?\s+NAME\b"),
         ("function", @"^\s*(?:pub(?:\([^)]*\))?\s+)?(?:async\s+)?(?:unsafe\s+)?(?:const\s+)?fn\s+NAME\b"),
         ("function", @"^\s*func\s+(?:\([^)]*\)\s*)?NAME\b"),

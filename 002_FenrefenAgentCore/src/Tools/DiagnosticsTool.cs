@@ -35,16 +35,23 @@ public static class DiagnosticsTool
             }
         }
 
-        var typescript = target is null && !HasDotNet(workspaceRoot) && File.Exists(Path.Combine(workspaceRoot, "tsconfig.json"));
-        if (target is null && !typescript && !HasDotNet(workspaceRoot))
-            return "Error: no .NET project or tsconfig.json at the workspace root to build; get_diagnostics needs one.";
-        var command = typescript
-            ? "npx tsc --noEmit --pretty false"
-            : "dotnet build" + (target is null ? "" : $" \"{target}\"") + " -nologo -clp:NoSummary";
+        // The whole workspace: its solution, or else each project (dotnet build needs one of them named).
+        var targets = target is not null ? [target] : WorkspaceTargets(workspaceRoot);
+        var typescript = targets.Count == 0 && File.Exists(Path.Combine(workspaceRoot, "tsconfig.json"));
+        if (targets.Count == 0 && !typescript)
+            return "Error: no .NET project, solution or tsconfig.json in the workspace to build; get_diagnostics needs one.";
+        var commands = typescript
+            ? ["npx tsc --noEmit --pretty false"]
+            : targets.Select(t => $"dotnet build \"{t}\" -nologo -clp:NoSummary").ToList();
 
-        var output = await RunCommandTool.RunAsync(workspaceRoot, command, bypassAllowList: true, [], [], ct,
-            timeoutSeconds: 600, sandbox: sandbox).ConfigureAwait(false);
-        if (output.StartsWith("Error:", StringComparison.Ordinal)) return output;
+        var output = "";
+        foreach (var command in commands)
+        {
+            var run = await RunCommandTool.RunAsync(workspaceRoot, command, bypassAllowList: true, [], [], ct,
+                timeoutSeconds: 600, sandbox: sandbox).ConfigureAwait(false);
+            if (run.StartsWith("Error:", StringComparison.Ordinal)) return run;
+            output += run + "\n";
+        }
 
         var items = new List<string>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
@@ -61,9 +68,8 @@ public static class DiagnosticsTool
             if (m.Groups["sev"].Value == "error") errors++; else warnings++;
             items.Add(line);
         }
-        var exit = TestTools.TryGetExitCode(output);
         if (items.Count == 0)
-            return exit is 0
+            return !Regex.IsMatch(output, @"--- exit code: (?!0 ---)")
                 ? "No errors or warnings."
                 : "The build failed without compiler diagnostics; its output:\n" + output;
         var shown = items.OrderBy(i => i.Contains(": error ", StringComparison.Ordinal) ? 0 : 1).Take(MaxShown).ToList();
@@ -74,8 +80,14 @@ public static class DiagnosticsTool
     private static bool IsBuildFile(string file) =>
         Path.GetExtension(file).ToLowerInvariant() is ".sln" or ".slnx" or ".csproj" or ".fsproj" or ".vbproj" or ".proj";
 
-    private static bool HasDotNet(string root) =>
-        Directory.EnumerateFiles(root).Any(IsBuildFile) || FileTools.EnumerateAllFiles(root).Any(IsBuildFile);
+    /// <summary>The shallowest solution, or else every project (at most 20), in the workspace.</summary>
+    private static List<string> WorkspaceTargets(string root)
+    {
+        var files = FileTools.EnumerateAllFiles(root).Where(IsBuildFile)
+            .OrderBy(f => f.Count(c => c == Path.DirectorySeparatorChar)).ThenBy(f => f, StringComparer.Ordinal).ToList();
+        var solution = files.FirstOrDefault(f => Path.GetExtension(f).ToLowerInvariant() is ".sln" or ".slnx");
+        return solution is not null ? [solution] : files.Take(20).ToList();
+    }
 
     /// <summary>The project file in the file's folder or the closest folder above it, inside the workspace.</summary>
     private static string? NearestProject(string root, string file)

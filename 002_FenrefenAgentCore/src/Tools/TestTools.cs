@@ -176,8 +176,9 @@ public static class TestTools
         var list = new List<string>();
         foreach (var raw in (dotnetListOutput ?? "").Split('\n'))
         {
-            // A line counts if it starts with a tab or, after leading whitespace, with a quote.
-            if (raw.StartsWith('\t') || raw.TrimStart().StartsWith('"'))
+            // A line counts if it starts with a tab or four spaces (how dotnet test indents the names)
+            // or, after leading whitespace, with a quote.
+            if (raw.StartsWith('\t') || raw.StartsWith("    ", StringComparison.Ordinal) || raw.TrimStart().StartsWith('"'))
             {
                 // Trim also removes the '\r' that CRLF output leaves after the split on '\n'.
                 var name = raw.Trim();
