@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Fenrefen.Agent.Core.Models;
@@ -10,6 +11,7 @@ namespace Fenrefen.Tests;
 
 /// The built-in tools, each called the way the agent loop calls it: through ToolExecutor with the
 /// arguments its spec declares, on a workspace the test makes.
+[Collection("AgentPaths")]
 public class ToolsTests
 {
     [ModuleInitializer]
@@ -17,6 +19,10 @@ public class ToolsTests
     {
         AgentHost.Initialize(".fenrefen-tests", "fenrefen-tests", "sign in", "sign in again", "allow it", (_, _) => { });
         AgentPaths.SetRootOverride(Directory.CreateTempSubdirectory("fenrefen-tests-root-").FullName);
+        // The server address is read once per process: in-process callers go to this machine, where
+        // SemanticSearchAgainstTheStandIn starts the vendor-server stand-in.
+        if (Environment.GetEnvironmentVariable("TEMPRAPP_SERVER_URL") is null)
+            Environment.SetEnvironmentVariable("TEMPRAPP_SERVER_URL", $"http://127.0.0.1:{RunnerHosts.FreePort()}");
     }
 
     private static string Workspace(params (string Path, string Text)[] files)
@@ -223,6 +229,49 @@ public class ToolsTests
         Assert.Equal(ReviewSeverity.Important, report!.Findings[0].Severity);
         Assert.Contains("1 finding (1 important)", ReviewFindingsTool.ResultFor(report));
         Assert.StartsWith("Error", ReviewFindingsTool.Parse("""{"findings":[{"summary":"x","severity":"meh"}]}""", "medium", 10).Error);
+    }
+
+    [Fact]
+    public async Task SemanticSearchAgainstTheStandIn()
+    {
+        var url = Environment.GetEnvironmentVariable("TEMPRAPP_SERVER_URL")!;
+        var server = StartStandIn(url);
+        try
+        {
+            using var http = new HttpClient();
+            async Task<JsonElement> Post(string path, object body) =>
+                JsonDocument.Parse(await (await http.PostAsync(url + path, JsonContent.Create(body))).EnsureSuccessStatusCode().Content.ReadAsStringAsync()).RootElement;
+            // Signed in as a person would: the device code approved at the stand-in, the session handed over in a token file.
+            var device = await Post("/auth/device", new { clientName = "tests" });
+            await Post("/device/approve", new { userCode = device.GetProperty("userCode").GetString() });
+            var tokens = Path.GetTempFileName();
+            File.WriteAllText(tokens, (await Post("/auth/device/token", new { deviceCode = device.GetProperty("deviceCode").GetString() })).GetRawText());
+            Environment.SetEnvironmentVariable("FENREFEN_ACCESS_TOKEN_FILE", tokens);
+
+            var root = Workspace(("billing/Invoice.cs", "class Invoice { decimal Total; decimal TaxRate; void ApplyDiscount() { } }"),
+                ("ui/Colors.css", ".button { color: blue; background: white; }"));
+            var found = await Run(root, "semantic_search_files", new { query = "invoice total tax discount", top_k = 1 });
+            Assert.Contains("billing/Invoice.cs", found.Replace('\\', '/'));
+            Assert.DoesNotContain("Colors.css", found);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("FENREFEN_ACCESS_TOKEN_FILE", null);
+            server.Kill(entireProcessTree: true);
+        }
+    }
+
+    private static System.Diagnostics.Process StartStandIn(string url)
+    {
+        var dll = Path.Combine(RunnerHosts.Root, "stubs", "FenrefenServer", "bin", "Debug", "net10.0", "FenrefenServer.dll");
+        if (!File.Exists(dll)) RunnerHosts.Run(RunnerHosts.Root, "dotnet", "build", Path.Combine(RunnerHosts.Root, "stubs", "FenrefenServer"), "-v", "q");
+        var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", [dll, "--urls", url]) { RedirectStandardOutput = true })!;
+        for (var i = 0; i < 100; i++)
+        {
+            try { using var probe = new System.Net.Sockets.TcpClient("127.0.0.1", new Uri(url).Port); return process; }
+            catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
+        }
+        throw new InvalidOperationException("the stand-in didn't start");
     }
 
     [Fact]
