@@ -11,7 +11,7 @@ public static class DiagnosticsTool
 {
     private const int MaxShown = 100;
     private static readonly Regex Diagnostic = new(
-        @"^\s*(?<file>[^\s(][^(]*?)\((?<line>\d+),(?<col>\d+)(?:,\d+,\d+)?\)\s*:\s*(?<sev>error|warning)\s+(?<code>[A-Za-z]+\d+)\s*:\s*(?<msg>.*?)(?:\s+\[[^\]]+\])?\s*$",
+        @"^[ \t]*(?<file>[^\s(][^(\r\n]*?)\((?<line>\d+),(?<col>\d+)(?:,\d+,\d+)?\)[ \t]*:[ \t]*(?<sev>error|warning)[ \t]+(?<code>[A-Za-z]+\d+)[ \t]*:[ \t]*(?<msg>[^\r\n]*?)(?:[ \t]+\[[^\]\r\n]+\])?[ \t]*\r?$",
         RegexOptions.Multiline | RegexOptions.CultureInvariant);
 
     /// <summary>

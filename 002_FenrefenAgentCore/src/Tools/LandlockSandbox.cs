@@ -58,6 +58,15 @@ public static class LandlockSandbox
         [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string?[] argv,
         [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string?[] envp);
 
+    [DllImport("libc", EntryPoint = "prctl", SetLastError = true)]
+    private static extern int PrctlFilter(int option, nint mode, ref SockFprog program, nint a4, nint a5);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct SockFilter { public ushort Code; public byte Jt; public byte Jf; public uint K; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct SockFprog { public ushort Len; public nint Filter; }
+
     [StructLayout(LayoutKind.Sequential)]
     private struct RulesetAttr { public ulong HandledAccessFs; public ulong HandledAccessNet; public ulong Scoped; }
 
@@ -175,9 +184,47 @@ public static class LandlockSandbox
                 return "prctl(PR_SET_NO_NEW_PRIVS) failed: " + Marshal.GetLastPInvokeErrorMessage();
             if (Syscall(SysRestrictSelf, ruleset, 0, 0) != 0)
                 return "landlock_restrict_self failed: " + Marshal.GetLastPInvokeErrorMessage();
-            return null;
+            return policy.BlockUnixSockets ? RefuseUnixSockets() : null;
         }
         finally { Close(ruleset); }
+    }
+
+    /// <summary>
+    /// Landlock scopes only abstract Unix sockets, so a seccomp filter refuses socket(AF_UNIX, ...) itself:
+    /// no connecting to Docker's or an ssh-agent's socket. socketpair, which only links a process to its
+    /// own children, stays open. Architectures other than x64 and arm64 get no filter.
+    /// </summary>
+    private static string? RefuseUnixSockets()
+    {
+        var (arch, socketCall) = RuntimeInformation.ProcessArchitecture switch
+        {
+            Architecture.X64 => (0xC000003Eu, 41u),
+            Architecture.Arm64 => (0xC00000B7u, 198u),
+            _ => (0u, 0u),
+        };
+        if (arch == 0) return null;
+        const ushort Load = 0x20, JumpEqual = 0x15, JumpAtLeast = 0x35, Return = 0x06;
+        const uint Allow = 0x7FFF0000, Refuse = 0x00050000 | 13; // SECCOMP_RET_ERRNO with EACCES
+        SockFilter[] filter =
+        [
+            new() { Code = Load, K = 4 },                                   // the call's architecture
+            new() { Code = JumpEqual, K = arch, Jt = 0, Jf = 5 },
+            new() { Code = Load, K = 0 },                                   // the call's number
+            new() { Code = JumpAtLeast, K = 0x40000000, Jt = 4, Jf = 0 },   // x32 calls: refused
+            new() { Code = JumpEqual, K = socketCall, Jt = 0, Jf = 2 },
+            new() { Code = Load, K = 16 },                                  // socket's domain
+            new() { Code = JumpEqual, K = 1, Jt = 1, Jf = 0 },              // AF_UNIX
+            new() { Code = Return, K = Allow },
+            new() { Code = Return, K = Refuse },
+        ];
+        var handle = GCHandle.Alloc(filter, GCHandleType.Pinned);
+        try
+        {
+            var program = new SockFprog { Len = (ushort)filter.Length, Filter = handle.AddrOfPinnedObject() };
+            return PrctlFilter(22, 2, ref program, 0, 0) == 0 ? null // PR_SET_SECCOMP, SECCOMP_MODE_FILTER
+                : "the seccomp filter for Unix sockets failed: " + Marshal.GetLastPInvokeErrorMessage();
+        }
+        finally { handle.Free(); }
     }
 
     private static string? AddRule(int ruleset, string path, ulong rights)
