@@ -26,6 +26,11 @@ public static class CommandEnvironment
     public static void ApplySettingsVariables(ProcessStartInfo startInfo, string workspaceRoot, bool includeWorkspace = true)
     {
         var environment = For(workspaceRoot);
+        // The folder's own variables may have reached this process (SettingsEnvironment.ApplyToProcess):
+        // without them, those names go back to the user's value or away.
+        if (!includeWorkspace)
+            foreach (var variable in environment.Workspace.Where(v => !environment.User.ContainsKey(v.Name)))
+                startInfo.Environment.Remove(variable.Name);
         foreach (var (name, value) in includeWorkspace ? environment.Variables : environment.User)
             startInfo.Environment[name] = value;
     }
