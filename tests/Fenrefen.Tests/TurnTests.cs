@@ -79,7 +79,7 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.Equal(4, steps.ExitCode);
         Assert.Equal(4, (int)JsonLines(steps.Stdout)[^1]["exitCode"]!);
 
-        var cost = server.Run(Cli.NewHome(), "--json", "-m", "beta/large", "-y", "--max-cost", "0.000001", twoCalls);
+        var cost = server.Run(Cli.NewHome(), "--json", "-m", Model, "-y", "--max-cost", "0.000001", twoCalls);
         Assert.Equal(6, cost.ExitCode);
     }
 
@@ -204,5 +204,67 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.Contains("write_file returned", state.FinalText);
         Assert.Contains("cost", emitted);
         Assert.Equal("runner", File.ReadAllText(Path.Combine(home, "r.txt")));
+    }
+    [Fact]
+    public void SearchFollowsItsFlagsAndReasoningItsLevel()
+    {
+        var home = Cli.NewHome();
+        Assert.False((bool)JsonLines(server.Run(home, "--json", "-m", Model, "hi").Stdout)[0]["payload"]!["webSearch"]!);
+        Assert.True((bool)JsonLines(server.Run(home, "--json", "--search", "-m", Model, "hi").Stdout)[0]["payload"]!["webSearch"]!);
+        Assert.Equal(2, server.Run(home, "--search", "--no-search", "-m", Model, "hi").ExitCode);
+        Assert.Equal(0, server.Run(home, "--reasoning", "High", "-m", Model, "hi").ExitCode);
+        Assert.Equal(2, server.Run(home, "--reasoning", "loud", "-m", Model, "hi").ExitCode);
+    }
+
+    [Fact]
+    public void TheSandboxKeepsCommandsToTheWorkspace()
+    {
+        var home = Cli.NewHome();
+        var outside = Path.Combine("/var/tmp/..", "..", "etc", "fenrefen-turn-" + Guid.NewGuid().ToString("N"));
+        var result = server.Run(home, "--json", "-m", Model, "-y", "--sandbox",
+            "tool run_command {\"command\":\"touch inside.txt\"}\ntool run_command {\"command\":\"touch " + outside + "\"}");
+        Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
+        Assert.Equal("on", (string)JsonLines(result.Stdout)[0]["payload"]!["sandbox"]!);
+        Assert.True(File.Exists(Path.Combine(home, "inside.txt")));
+        Assert.False(File.Exists(outside));
+        Assert.Contains("Permission denied", result.Stdout);
+    }
+
+    [Fact]
+    public void AWorktreeRunWorksOnItsOwnBranchAndAnEmptyOneIsRemoved()
+    {
+        var repo = Cli.NewHome();
+        foreach (var args in new[] { "init -q", "-c user.email=t@t -c user.name=t commit -q --allow-empty -m init" })
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git", args) { WorkingDirectory = repo })!.WaitForExit();
+        var kept = server.Run(repo, "-m", Model, "-y", "-w", "feat", "tool write_file {\"path\":\"w.txt\",\"content\":\"x\"}");
+        Assert.True(kept.ExitCode == 0, kept.Stdout + kept.Stderr);
+        Assert.False(File.Exists(Path.Combine(repo, "w.txt")));
+        Assert.True(File.Exists(Path.Combine(repo, ".fenrefen-cli", "worktrees", Path.GetFileName(repo) + "-feat", "w.txt")));
+        Assert.Contains("fenrefen/feat", kept.Stdout);
+        var empty = server.Run(repo, "-m", Model, "-w", "empty", "hi");
+        Assert.Contains("removed", empty.Stdout);
+        Assert.False(Directory.Exists(Path.Combine(repo, ".fenrefen-cli", "worktrees", Path.GetFileName(repo) + "-empty")));
+    }
+
+    [Fact]
+    public void AnAddedFolderAndASideloadedPluginJoinTheSession()
+    {
+        var home = Cli.NewHome();
+        var extra = Directory.CreateTempSubdirectory("fenrefen-extra-").FullName;
+        var write = $"tool write_file {{\"path\":\"{extra}/x.txt\",\"content\":\"extra\"}}";
+        Assert.Equal(0, server.Run(home, "-m", Model, "-y", "--add-dir", extra, write).ExitCode);
+        Assert.Equal("extra", File.ReadAllText(Path.Combine(extra, "x.txt")));
+
+        var plugin = Directory.CreateTempSubdirectory("fenrefen-plugin-").FullName;
+        Directory.CreateDirectory(Path.Combine(plugin, ".claude-plugin"));
+        Directory.CreateDirectory(Path.Combine(plugin, "hooks"));
+        File.WriteAllText(Path.Combine(plugin, ".claude-plugin", "plugin.json"), "{\"name\":\"guard\",\"version\":\"1.0.0\"}");
+        File.WriteAllText(Path.Combine(plugin, "hooks", "hooks.json"),
+            "{\"hooks\":{\"PreToolUse\":[{\"matcher\":\"Write\",\"hooks\":[{\"type\":\"command\",\"command\":\"echo guarded >&2; exit 2\"}]}]}}");
+        var guarded = server.Run(home, "-m", Model, "-y", "--plugin-dir", plugin, "tool write_file {\"path\":\"g.txt\",\"content\":\"x\"}");
+        Assert.Equal(0, guarded.ExitCode);
+        Assert.Contains("guarded", guarded.Stdout);
+        Assert.False(File.Exists(Path.Combine(home, "g.txt")));
+        Assert.Equal(2, server.Run(home, "-m", Model, "--plugin-dir", Path.Combine(plugin, "missing"), "hi").ExitCode);
     }
 }
