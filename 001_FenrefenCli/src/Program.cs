@@ -49,6 +49,7 @@ public static class Program
             config.AddCommand<InitCommand>("init").WithDescription("Draft an AGENTS.md for this folder from a scan of it.");
             config.AddCommand<UsageCommand>("usage").WithDescription("Show the tokens and cost of the turns run from this machine.");
             config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
+            config.AddCommand<UpdateCommand>("update").WithDescription("Check for a newer version and show how to update.");
             config.AddCommand<CompletionCommand>("completion").WithDescription("Print a shell completion script (bash, zsh, fish or powershell).");
             config.AddBranch("config", c =>
             {

@@ -31,10 +31,6 @@ public static partial class SubagentWorktree
         return false;
     }
 
-    /// <summary>A short id for a task's worktree and branch: eight hex digits of the task id's hash, the same for the same task.</summary>
-    private static string IdFor(string taskId) =>
-        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(taskId)))[..8].ToLowerInvariant();
-
     // The worktree a fresh subagent works in and reports from, from `git worktree add -b`: it lands
     // on its own branch, which is what `FinishAsync` judges and routes.
     public static async Task<(Made? Made, string? Error)> CreateAsync(string workspaceRoot, string taskId, CancellationToken ct = default)
@@ -72,6 +68,11 @@ public static partial class SubagentWorktree
 
         return (new Made(owningRoot, inTree, branch, startCommit), null);
     }
+
+    // A short id, the same for the same task: the first 8 hex digits of the task id's SHA-256, safe in
+    // a folder and a branch name whatever the task id holds.
+    private static string IdFor(string taskId) =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(taskId)))[..8].ToLowerInvariant();
 
     /// <summary>
     /// What it made: the repo the checkout belongs to, the worktree path the subagent works IN (the
