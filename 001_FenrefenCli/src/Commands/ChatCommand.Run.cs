@@ -22,23 +22,24 @@ public sealed partial class ChatCommand
         var json = settings.Json;
         using var interrupt = new CancellationTokenSource();
         ConsoleCancelEventHandler onCancel = (_, e) => { e.Cancel = true; interrupt.Cancel(); };
-        Console.CancelKeyPress += onCancel;
         try
         {
             // The prompt: the argument (or --prompt-file), and what is piped on stdin, which follows it as its context.
+            // None at all, at a terminal, is the REPL.
             var prompt = settings.Prompt;
             if (Console.IsInputRedirected
                 && await PipedPrompt.ReadAsync(Console.In, PipedPrompt.FirstInputWait, interrupt.Token).ConfigureAwait(false) is { } piped
                 && piped.Trim().Length > 0)
                 prompt = string.IsNullOrWhiteSpace(prompt) ? piped.Trim() : prompt + "\n\n" + piped.Trim();
-            if (string.IsNullOrWhiteSpace(prompt))
+            var repl = string.IsNullOrWhiteSpace(prompt) && !json && !Console.IsInputRedirected;
+            if (string.IsNullOrWhiteSpace(prompt) && !repl)
             {
-                AnsiConsole.MarkupLine("[red]No prompt.[/] Pass one as an argument, with --prompt-file, or on stdin.");
+                WriteFailure(json, "No prompt: pass one as an argument, with --prompt-file, or on stdin.", ExitCodes.Usage, model, null);
                 return ExitCodes.Usage;
             }
 
             // Nobody can answer a question: --json, CI, or a prompt that came on stdin.
-            var canPrompt = !json && !EnvFlags.IsCi && !Console.IsInputRedirected && !Console.IsOutputRedirected;
+            var canPrompt = repl || (!json && !EnvFlags.IsCi && !Console.IsInputRedirected && !Console.IsOutputRedirected);
 
             var chosenForThisRun = settings.Yolo || !string.IsNullOrWhiteSpace(settings.ApprovalMode);
             var (wanted, byDefault) = ResolveSandbox(settings.Sandbox, settings.SandboxNetwork, settings.NoSandbox,
@@ -85,7 +86,7 @@ public sealed partial class ChatCommand
                 SessionId = session.Id,
                 AskOnly = settings.Ask,
                 IsPlanMode = settings.Plan && !settings.Ask,
-                Unattended = !canPrompt && approvalMode == ApprovalMode.Autopilot,
+                Unattended = !canPrompt,
                 MaxCostUsd = maxCost,
                 AllowedTools = SplitNames(settings.AllowedTools),
                 DisallowedTools = SplitNames(settings.DisallowedTools),
@@ -105,8 +106,10 @@ public sealed partial class ChatCommand
                 }
                 runner.Prefs.MaxTopLevelIterations = maxTurns;
             }
-            if (canPrompt) runner.ApprovalPrompt = AskApprovalAsync;
+            if (canPrompt && !repl) runner.ApprovalPrompt = AskApprovalAsync;
             if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.WorkspaceTrusted ? hooks.WorkspaceMcpServers.Select(s => s.Config).ToList() : null).ConfigureAwait(false);
+            if (repl) return await RunReplAsync(settings, runner, session, tokens?.Tier ?? default).ConfigureAwait(false);
+            Console.CancelKeyPress += onCancel;
 
             var costLimited = false;
             var refused = false;
@@ -136,7 +139,7 @@ public sealed partial class ChatCommand
             renderer.TurnStarted();
             try
             {
-                result = await runner.RunTurnAsync(session.History, prompt, interrupt.Token).ConfigureAwait(false);
+                result = await runner.RunTurnAsync(session.History, prompt!, interrupt.Token).ConfigureAwait(false);
                 exit = result.BlockedByHook is not null ? ExitCodes.Error
                     : costLimited ? ExitCodes.CostLimitReached
                     : result.ReachedIterationLimit ? ExitCodes.StepLimitReached
