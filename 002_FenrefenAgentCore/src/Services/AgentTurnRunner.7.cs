@@ -324,8 +324,8 @@ public sealed partial class AgentTurnRunner
                 // Time the server spent waiting on a person isn't counted against the call.
                 await ExtendPromptWaitAsync(runId, runToken, callId, ct).ConfigureAwait(false);
                 var choice = await PromptAsync(calls, ct).ConfigureAwait(false);
-                // Every choice except Decline counts as approval.
-                approved = choice != ToolApprovalChoice.Decline;
+                // A Reject (an editor's, the REPL's or the phone's no) refuses the call as a Decline does.
+                approved = choice is not (ToolApprovalChoice.Reject or ToolApprovalChoice.Decline);
                 // A trusted-for-session choice counts only where no rule asked about the call.
                 autoApprove = choice == ToolApprovalChoice.ApproveAndTrustForSession && askRule is null;
             }
