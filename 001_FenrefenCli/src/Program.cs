@@ -45,6 +45,37 @@ public static class Program
         {
             config.SetApplicationName("fenrefen");
             config.SetApplicationVersion(CliVersion.Value);
+            config.AddBranch("cloud", cloud =>
+            {
+                cloud.SetDescription("Hand a task to Fenrefen Cloud, and follow, approve or cancel it.");
+                cloud.AddCommand<CloudRunCommand>("run").WithDescription("Queue a task: plain words, an issue to resolve, a pull request to review or to fix.");
+                cloud.AddCommand<CloudStatusCommand>("status").WithDescription("Show where a task stands.");
+                cloud.AddCommand<CloudLogsCommand>("logs").WithDescription("Print a task's timeline; --follow keeps printing until it ends.");
+                cloud.AddCommand<CloudCancelCommand>("cancel").WithDescription("Cancel a task, or reject the plan it waits on.");
+                cloud.AddCommand<CloudApproveCommand>("approve").WithDescription("Approve the plan a task waits on.");
+            });
+            void Marketplaces(IConfigurator<CommandSettings> market)
+            {
+                market.SetDescription("Add, list, update and remove the marketplaces plugins come from.");
+                market.SetDefaultCommand<MarketplaceListCommand>();
+                market.AddCommand<MarketplaceListCommand>("list").WithDescription("List the added marketplaces.");
+                market.AddCommand<MarketplaceAddCommand>("add").WithDescription("Add a marketplace: owner/repo, a git address, a folder or a marketplace.json.");
+                market.AddCommand<MarketplaceUpdateCommand>("update").WithDescription("Fetch a marketplace's catalog again (all of them without a name).");
+                market.AddCommand<MarketplaceRemoveCommand>("remove").WithDescription("Remove a marketplace and the plugins installed from it.");
+            }
+            config.AddBranch("plugin", plugin =>
+            {
+                plugin.SetDescription("Install and manage plugins.");
+                plugin.SetDefaultCommand<PluginListCommand>();
+                plugin.AddCommand<PluginListCommand>("list").WithDescription("List installed plugins and those the marketplaces offer.");
+                plugin.AddCommand<PluginInstallCommand>("install").WithDescription("Install a plugin: name or name@marketplace.");
+                plugin.AddCommand<PluginConfigCommand>("config").WithDescription("Set a plugin's options (key=value), or list them.");
+                plugin.AddCommand<PluginUninstallCommand>("uninstall").WithDescription("Uninstall a plugin.");
+                plugin.AddCommand<PluginEnableCommand>("enable").WithDescription("Turn a plugin on for new sessions.");
+                plugin.AddCommand<PluginDisableCommand>("disable").WithDescription("Turn a plugin off for new sessions.");
+                plugin.AddBranch("marketplace", Marketplaces);
+            });
+            config.AddBranch("marketplace", Marketplaces);
 
             config.AddCommand<InitCommand>("init").WithDescription("Draft an AGENTS.md for this folder from a scan of it.");
             config.AddCommand<UsageCommand>("usage").WithDescription("Show the tokens and cost of the turns run from this machine.");
