@@ -29,12 +29,13 @@ public class PluginTests
         var home = Cli.NewHome();
         Cli.Result Fenrefen(params string[] args) => Cli.RunIn(home, null, Plain, args);
 
-        // A marketplace in a folder: a plugin in its own files asking for a value, and one whose files a command prints.
+        // A marketplace in a folder: a plugin in its own files asking for a value, one whose files a command prints, one on npm.
         var folder = Path.Combine(home, "market");
         Write(Path.Combine(folder, ".claude-plugin", "marketplace.json"), """
             {"name":"local-tools","plugins":[
               {"name":"hello","source":"./plugins/hello"},
-              {"name":"built","source":{"source":"command","command":"echo BUILT"}}]}
+              {"name":"built","source":{"source":"command","command":"echo BUILT"}},
+              {"name":"pipeline","source":{"source":"npm","package":"selfish-pipeline","version":"1.3.0"}}]}
             """.Replace("BUILT", Path.Combine(home, "built")));
         Write(Path.Combine(folder, "plugins", "hello", ".claude-plugin", "plugin.json"),
             """{"name":"hello","version":"1.0.0","userConfig":{"greeting":{"type":"string","title":"Greeting","description":"What to say","required":true}}}""");
@@ -50,6 +51,9 @@ public class PluginTests
         Assert.Equal(1, refused.ExitCode);
         Assert.Contains("--yes' accepts it", refused.Stdout);
         Assert.Equal(0, Fenrefen("plugin", "install", "built", "--yes").ExitCode);
+
+        // One published on npm (a Claude Code plugin package), fetched with npm itself.
+        Assert.Contains("Installed pipeline@local-tools 1.3.0", Fenrefen("plugin", "install", "pipeline").Stdout);
 
         Assert.Equal(0, Fenrefen("plugin", "disable", "hello").ExitCode);
         Assert.Contains("off hello@local-tools", Fenrefen("plugin", "list").Stdout);
