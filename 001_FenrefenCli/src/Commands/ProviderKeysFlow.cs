@@ -44,7 +44,7 @@ public static class ProviderKeysFlow
 
             return ExitCodes.Success;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (IsExpected(ex))
         {
             return Failed(ex);
         }
@@ -111,7 +111,7 @@ public static class ProviderKeysFlow
             AnsiConsole.MarkupLine("[grey]Run[/] [bold]fenrefen models[/] [grey]to see the models it opens.[/]");
             return ExitCodes.Success;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (IsExpected(ex))
         {
             return Failed(ex);
         }
@@ -125,7 +125,7 @@ public static class ProviderKeysFlow
             AnsiConsole.MarkupLine($"[green]Removed the {Markup.Escape(provider.Trim())} key from your account.[/]");
             return ExitCodes.Success;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (IsExpected(ex))
         {
             return Failed(ex);
         }
@@ -210,6 +210,11 @@ public static class ProviderKeysFlow
         });
         return ExitCodes.Error;
     }
+
+    /// <summary>What a server or a session can answer; anything else is a fault for the crash handler.</summary>
+    private static bool IsExpected(Exception ex) =>
+        ex is NotSignedInException or SessionRefreshUnavailableException or HttpRequestException
+            or InvalidOperationException or TaskCanceledException or System.Text.Json.JsonException;
 
     private static int Failed(Exception ex)
     {

@@ -1,0 +1,117 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+
+namespace Fenrefen.Tests;
+
+/// The vendor-server stand-in (stubs/FenrefenServer) on a free loopback port, for the account tests, and the
+/// calls a person makes at its verification page.
+public sealed class AccountStandIn : IDisposable
+{
+    private readonly Process _process;
+    public readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    public string Url { get; }
+
+    public AccountStandIn() : this([]) { }
+
+    internal AccountStandIn(params string[] settings)
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "Fenrefen.sln"))) root = root.Parent!;
+        var project = Path.Combine(root.FullName, "stubs", "FenrefenServer");
+        var dll = Path.Combine(project, "bin", "Debug", "net10.0", "FenrefenServer.dll");
+        if (!File.Exists(dll)) Process.Start("dotnet", ["build", project, "-c", "Debug", "-v", "q"])!.WaitForExit();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { dll, "--urls", Url, "--DevicePollSeconds=1" }.Concat(settings)) start.ArgumentList.Add(a);
+        _process = Process.Start(start)!;
+        _process.OutputDataReceived += (_, _) => { };
+        _process.ErrorDataReceived += (_, _) => { };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        for (var i = 0; i < 100 && !Answers(); i++) Thread.Sleep(100);
+    }
+
+    private bool Answers()
+    {
+        try { return Http.GetAsync(Url + "/ping").Result.IsSuccessStatusCode; }
+        catch (AggregateException) { return false; }
+    }
+
+    /// What every fenrefen run against this server gets.
+    public Dictionary<string, string> Env(params (string Key, string Value)[] more)
+    {
+        var env = new Dictionary<string, string>
+        {
+            ["TEMPRAPP_SERVER_URL"] = Url,
+            ["FENREFEN_CLIENT_NOTICES_URL"] = Url + "/clients/notices.json",
+            ["FENREFEN_UPDATE_CHECK_URL"] = Url + "/updates/cli/latest.json",
+            ["TERM"] = "dumb",
+        };
+        foreach (var (k, v) in more) env[k] = v;
+        return env;
+    }
+
+    public async Task<(int Status, JsonObject Body)> SendAsync(HttpMethod method, string path, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, Url + path) { Content = body is null ? null : JsonContent.Create(body) };
+        using var response = await Http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return ((int)response.StatusCode, text.Length == 0 ? [] : (JsonObject)JsonNode.Parse(text)!);
+    }
+
+    /// Runs `fenrefen auth --browser` in HOME and, once it shows its code, lets <paramref name="decide"/> act on it
+    /// at the verification page, as a person would.
+    public Cli.Result DeviceSignIn(string home, Func<string, Task>? decide, params (string, string)[] env)
+    {
+        var dll = Path.Combine(AppContext.BaseDirectory, "fenrefen.dll");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = home };
+        foreach (var a in new[] { dll, "auth", "--browser" }) start.ArgumentList.Add(a);
+        start.Environment["HOME"] = home;
+        foreach (var flag in new[] { "FENREFEN_NO_UPDATE_CHECK", "FENREFEN_NO_CRASH_REPORTS", "DO_NOT_TRACK", "FENREFEN_NO_BROWSER", "FENREFEN_NO_LOGO" }) start.Environment[flag] = "1";
+        foreach (var (k, v) in Env(env)) start.Environment[k] = v;
+        using var p = Process.Start(start)!;
+        p.StandardInput.Close();
+        var stderr = p.StandardError.ReadToEndAsync();
+        var stdout = new System.Text.StringBuilder();
+        string? line;
+        while ((line = p.StandardOutput.ReadLine()) is not null)
+        {
+            var plain = System.Text.RegularExpressions.Regex.Replace(line, @"\x1b\[[0-9;]*m", "").Trim();
+            stdout.AppendLine(plain);
+            if (decide is not null && plain.StartsWith("Code:")) Task.Run(() => decide(plain["Code:".Length..].Trim())).Wait();
+        }
+        if (!p.WaitForExit(60_000)) { p.Kill(true); throw new TimeoutException("fenrefen auth --browser"); }
+        return new Cli.Result(p.ExitCode, stdout.ToString(), stderr.Result);
+    }
+
+    public Task Approve(string userCode, string tier = "Free", int? accessTokenSeconds = null) =>
+        SendAsync(HttpMethod.Post, "/device/approve", new { userCode, tier, accessTokenSeconds });
+
+    /// A fresh HOME signed in through the device flow, approved with <paramref name="tier"/>.
+    public string SignedInHome(string tier = "Free", int? accessTokenSeconds = null)
+    {
+        var home = Cli.NewHome();
+        var result = DeviceSignIn(home, code => Approve(code, tier, accessTokenSeconds));
+        Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
+        return home;
+    }
+
+    /// The saved session's fields (plain text, owner-only, on Linux): access|refresh|expires|install|tier|email.
+    public static string[] Tokens(string home) =>
+        File.ReadAllText(Path.Combine(home, ".fenrefen-cli", "tokens.dat")).Split('|');
+
+    public Cli.Result Run(string home, params string[] args) => Cli.RunIn(home, null, Env(), args);
+
+    public void Dispose()
+    {
+        try { _process.Kill(entireProcessTree: true); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
+        _process.Dispose();
+        Http.Dispose();
+    }
+}
