@@ -46,6 +46,8 @@ public static class Program
             config.SetApplicationName("fenrefen");
             config.SetApplicationVersion(CliVersion.Value);
 
+            config.AddCommand<InitCommand>("init").WithDescription("Draft an AGENTS.md for this folder from a scan of it.");
+            config.AddCommand<UsageCommand>("usage").WithDescription("Show the tokens and cost of the turns run from this machine.");
             config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
             config.AddCommand<UpdateCommand>("update").WithDescription("Check for a newer version and show how to update.");
             config.AddCommand<CompletionCommand>("completion").WithDescription("Print a shell completion script (bash, zsh, fish or powershell).");
@@ -58,9 +60,11 @@ public static class Program
         return app.Run(args);
     }
 
+    /// <summary>Takes a global <c>--config &lt;path&gt;</c> out of argv; one after <c>--</c> belongs to a command line being passed on.</summary>
     private static string[] TakeRootOverride(string[] args)
     {
-        var i = Array.IndexOf(args, "--config");
+        var end = Array.IndexOf(args, "--");
+        var i = Array.IndexOf(args, "--config", 0, end < 0 ? args.Length : end);
         if (i < 0 || i + 1 >= args.Length)
         {
             return args;
