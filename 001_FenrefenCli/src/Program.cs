@@ -41,6 +41,10 @@ public static class Program
         AutoErrorReports.ClientVersion = CliVersion.Value;
         AutoErrorReports.VersionLabel = "CLI version";
         AutoErrorReports.IsAllowed = CrashReporting.IsEnabled;
+        // Notices and switches are matched to this product and version; a switch's message shows for these features.
+        ClientNoticesClient.Shared.Product = "Fenrefen.Cli";
+        ClientNoticesClient.Shared.Version = CliVersion.Value;
+        ClientNoticesClient.Shared.Features = ["autoErrorReporting", "localModels"];
         ClientIdentity.SetProduct(CliIdentity.ProductAtStart(EnvFlags.IsCi));
 
         if (VersionFlag.IsVersionInvocation(args))

@@ -42,12 +42,12 @@ public class AccountTerminalTests : IClassFixture<AccountStandIn>
         var env = _server.Env(("FENREFEN_NO_CRASH_REPORTS", "1"), ("FENREFEN_NO_LOGO", "1"));
 
         var first = InTerminal(home, "", env, "models");
-        Assert.Contains("fenrefen 99.0.0 is available", first);
+        Assert.Contains("A newer version is available: 99.0.0", first);
         Assert.Contains("Maintenance tonight.", first);
         Assert.Contains("Crash reports are paused.", first);
 
         var second = InTerminal(home, "", env, "models");
-        Assert.DoesNotContain("is available", second);
+        Assert.DoesNotContain("newer version", second);
         Assert.DoesNotContain("Maintenance", second);
         Assert.DoesNotContain("paused", second);
     }
