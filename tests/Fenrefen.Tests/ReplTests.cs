@@ -20,8 +20,15 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.Contains("-ixon", tmux.Stty());
         tmux.Type("what is 6*7");
         tmux.WaitFor("= 42");
+        File.WriteAllText(Path.Combine(home, "notes.txt"), "buy milk\n");
+        tmux.Type("what do @notes.txt say");
+        tmux.WaitFor("Attached file notes.txt:\nbuy milk");
+        tmux.Type("/model alpha/mini");
+        tmux.WaitFor("Model set to alpha/mini for this session.");
+        tmux.Type("/history");
+        tmux.WaitFor("  what is 6*7");
         tmux.Type("/compact");
-        tmux.WaitFor("Compacted 2 messages into a summary.");
+        tmux.WaitFor("Compacted 4 messages into a summary.");
         tmux.Type("/vim");
         tmux.WaitFor("Vim mode on.");
         tmux.Type("/keybindings");
