@@ -67,4 +67,28 @@ public class ReplInputTests
         Assert.Equal(["data:image/png;base64,AQID"], sent);
         Assert.Empty(chips.Take("[Image #1]"));
     }
+
+    [Fact]
+    public void ClipboardImageIsReadThroughXclipOnLinux()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        byte[] png = [137, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 1];
+        var (run, env) = (ClipboardImage.Run, ClipboardImage.Env);
+        try
+        {
+            ClipboardImage.Env = name => name == "DISPLAY" ? ":0" : null;
+            ClipboardImage.Run = (tool, args) => tool != "xclip" ? null
+                : args.Contains("TARGETS") ? "TARGETS\nimage/png\n"u8.ToArray()
+                : args.Contains("image/png") ? png : [];
+            Assert.Equal(ClipboardImageState.Image, ClipboardImage.Peek(out _));
+            Assert.Equal(png, ClipboardImage.ReadPng(out _));
+            ClipboardImage.Env = _ => null;
+            Assert.Null(ClipboardImage.ReadPng(out var why));
+            Assert.Contains("no desktop clipboard", why);
+        }
+        finally
+        {
+            (ClipboardImage.Run, ClipboardImage.Env) = (run, env);
+        }
+    }
 }
