@@ -29,6 +29,14 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         tmux.WaitFor("  what is 6*7");
         tmux.Type("/compact");
         tmux.WaitFor("Compacted 4 messages into a summary.");
+        // Ctrl+R finds an earlier message, which goes back in the prompt to send again.
+        Thread.Sleep(300);
+        tmux.Keys("6*7", "C-r");
+        tmux.WaitFor("Earlier messages:");
+        tmux.Keys("Enter");
+        Thread.Sleep(500);
+        tmux.Keys("Enter");
+        tmux.WaitFor("= 42", times: 2);
         tmux.Type("/vim");
         tmux.WaitFor("Vim mode on.");
         tmux.Type("/keybindings");
@@ -71,13 +79,22 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
             return settings;
         }
 
-        public void WaitFor(string text)
+        public void Keys(params string[] keys)
+        {
+            foreach (var k in keys)
+            {
+                Run("send-keys", "-t", "repl", k);
+                Thread.Sleep(300);
+            }
+        }
+
+        public void WaitFor(string text, int times = 1)
         {
             var screen = "";
             for (var i = 0; i < 300; i++)
             {
-                screen = Run("capture-pane", "-p", "-J", "-t", "repl", "-S", "-200");
-                if (screen.Contains(text)) return;
+                screen = Run("capture-pane", "-p", "-J", "-t", "repl", "-S", "-300");
+                if (screen.Split(text).Length > times) return;
                 Thread.Sleep(200);
             }
             Assert.Fail($"'{text}' never showed; the screen:\n{screen}");

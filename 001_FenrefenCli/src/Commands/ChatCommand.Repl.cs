@@ -31,7 +31,7 @@ public sealed partial class ChatCommand
             return result;
         };
         // Ctrl+C while a turn runs stops the turn; the prompt reads its own Ctrl+C.
-        ConsoleCancelEventHandler onCancel = (_, e) => e.Cancel = interrupts.InterruptTurnOnly();
+        ConsoleCancelEventHandler onCancel = (_, e) => e.Cancel |= interrupts.InterruptTurnOnly();
         Console.CancelKeyPress += onCancel;
         try
         {
@@ -194,20 +194,36 @@ public sealed partial class ChatCommand
                 return (PromptActionResult.Keep(text.Insert(caret, chip)) with { CaretFromEnd = text.Length - caret }, stash);
             case "history:search":
                 var path = chat.Prompt?.HistoryPath;
+                // The prompt keeps each message on a line of its own, base64-encoded; the draft itself is the
+                // newest, put there as the key ended the read.
                 var earlier = path is not null && File.Exists(path)
-                    ? File.ReadAllLines(path).Where(l => l.Trim().Length > 0 && l.Contains(text, StringComparison.OrdinalIgnoreCase)).Reverse().Distinct().Take(30).ToList()
+                    ? File.ReadAllLines(path).Select(FromHistoryLine)
+                        .Where(l => l.Trim().Length > 0 && l != text && l.Contains(text, StringComparison.OrdinalIgnoreCase)).Reverse().Distinct().Take(30).ToList()
                     : [];
                 if (earlier.Count == 0)
                 {
                     AnsiConsole.MarkupLine("[grey]Nothing you sent matches that.[/]");
                     return (PromptActionResult.Keep(text), stash);
                 }
-                return (PromptActionResult.Keep(Choose.One("Earlier messages:", earlier.Select(Markup.Escape).ToList(), 15)), stash);
+                var labels = earlier.ToDictionary(m => Markup.Escape(m.ReplaceLineEndings(" ")), m => m);
+                return (PromptActionResult.Keep(labels[Choose.One("Earlier messages:", labels.Keys.ToList(), 15)]), stash);
             default:
                 // "command:<name>" runs /name, with the draft kept for after.
                 return action.StartsWith("command:", StringComparison.Ordinal)
                     ? (PromptActionResult.Run("/" + action["command:".Length..], text), stash)
                     : (PromptActionResult.Keep(text), stash);
+        }
+    }
+
+    private static string FromHistoryLine(string line)
+    {
+        try
+        {
+            return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(line));
+        }
+        catch (FormatException)
+        {
+            return line;
         }
     }
 
