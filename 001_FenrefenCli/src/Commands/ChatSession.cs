@@ -386,11 +386,17 @@ internal sealed class ChatSession : IAsyncDisposable
 
     private Dictation Dictation => _dictation ??= new Dictation();
 
+    /// <summary>The transcription model: the one '/voice model' saved, else the server's default.</summary>
+    private static async Task<string> VoiceModelAsync(CancellationToken ct) =>
+        CliConfig.GetString("voiceModel")
+        ?? (await new TranscriptionClient().ModelsAsync(ct).ConfigureAwait(false)).Default
+        ?? throw new TranscriptionFailedException("no_model", "The server offers no transcription model.");
+
     private async Task<string?> Transcribe(CancellationToken ct)
     {
         try
         {
-            var transcript = await Dictation.StopAsync(CliConfig.GetString("voiceModel") ?? "default",
+            var transcript = await Dictation.StopAsync(await VoiceModelAsync(ct).ConfigureAwait(false),
                 CliConfig.GetString("voiceLanguage"), null, ct).ConfigureAwait(false);
             if (transcript is null)
                 AnsiConsole.MarkupLine("[grey]" + Markup.Escape(Dictation.NothingHeard) + "[/]");
@@ -436,7 +442,7 @@ internal sealed class ChatSession : IAsyncDisposable
         {
             try
             {
-                var transcript = dictation.StopAsync(CliConfig.GetString("voiceModel") ?? "default",
+                var transcript = dictation.StopAsync(VoiceModelAsync(CancellationToken.None).GetAwaiter().GetResult(),
                     CliConfig.GetString("voiceLanguage"), null, CancellationToken.None).GetAwaiter().GetResult();
                 if (transcript is null) AutoStopReason = dictation.NothingHeard;
                 return new VoiceKeyResult(transcript?.Text);

@@ -22,8 +22,11 @@ public static class AudioRecorders
                     "FENREFEN_VOICE_RECORDER asks for '" + asked.Trim() + "', which isn't on your PATH.");
         }
 
-        // Used when the variable is unset or whitespace-only.
-        return new WaveInRecorder();
+        // Used when the variable is unset or whitespace-only: Windows' own recorder, elsewhere the first
+        // recording program found on PATH.
+        if (System.OperatingSystem.IsWindows()) return new WaveInRecorder();
+        return ProcessRecorder.Find(which)
+            ?? throw new RecorderUnavailableException("Nothing here can record: install arecord (alsa-utils), pw-record, parecord or sox's rec.");
     }
 }
 
