@@ -130,7 +130,10 @@ public class ReplSlashCommandTests
             Assert.True(await Run(chat, "/ide"));
             Assert.Equal("Test IDE", chat.Ide!.Lock.IdeName);
             Assert.Equal(new IdeSelection("a.cs", 3, 4, "int x;"), await chat.Ide.GetSelectionAsync(CancellationToken.None));
-            Assert.True(await chat.Ide.OpenDiffAsync("a.cs", "int y;", "a change", CancellationToken.None));
+            // A file the agent writes is put to the editor's diff view, whose verdict answers.
+            var write = new ToolApprovalRequest("c1", "write_file", """{"path":"a.cs","content":"int y;"}""", "Writing a.cs");
+            Assert.Equal(ToolApprovalChoice.Approve, await chat.Runner.ApprovalPrompt!(write, CancellationToken.None));
+            Assert.Single((JsonArray)(await http.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!);
             await Run(chat, "/ide off");
             Assert.Null(chat.Ide);
             Assert.Empty((JsonArray)(await http.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!);

@@ -469,6 +469,8 @@ internal sealed class ChatSession : IAsyncDisposable
         }
         await DisconnectIdeAsync().ConfigureAwait(false);
         Ide = connection;
+        _terminalPrompt = Runner.ApprovalPrompt;
+        Runner.ApprovalPrompt = AskInIdeAsync;
         AnsiConsole.MarkupLine($"[green]Linked to {Markup.Escape(ideLock.IdeName)}.[/] [grey]Your selection there goes with each message; '/ide off' unlinks.[/]");
     }
 
@@ -477,9 +479,33 @@ internal sealed class ChatSession : IAsyncDisposable
         if (Ide is not { } ide)
             return;
         Ide = null;
+        if (Runner.ApprovalPrompt == AskInIdeAsync) Runner.ApprovalPrompt = _terminalPrompt;
         await ide.CloseDiffsAsync().ConfigureAwait(false);
         (ide as IDisposable)?.Dispose();
         AnsiConsole.MarkupLine($"[grey]Unlinked from {Markup.Escape(ide.Lock.IdeName)}.[/]");
+    }
+
+    private Func<ToolApprovalRequest, CancellationToken, Task<ToolApprovalChoice>>? _terminalPrompt;
+
+    /// <summary>With an editor linked, a file the agent writes is shown in its diff view and the verdict there
+    /// answers; anything else, or no verdict, is asked at the terminal.</summary>
+    private async Task<ToolApprovalChoice> AskInIdeAsync(ToolApprovalRequest request, CancellationToken ct)
+    {
+        if (Ide is { } ide && request.ToolName == "write_file"
+            && ApprovalService.ExtractStringArg(request.ArgsJson, "path") is { } path
+            && ApprovalService.ExtractStringArg(request.ArgsJson, "content") is { } content)
+        {
+            try
+            {
+                if (await ide.OpenDiffAsync(Path.GetFullPath(path, Runner.WorkspaceRoot), content, request.Summary, ct).ConfigureAwait(false) is { } accepted)
+                    return accepted ? ToolApprovalChoice.Approve : ToolApprovalChoice.Reject;
+            }
+            catch (HttpRequestException)
+            {
+                // The editor went away; the terminal answers.
+            }
+        }
+        return _terminalPrompt is { } ask ? await ask(request, ct).ConfigureAwait(false) : ToolApprovalChoice.Decline;
     }
 
     /// <summary>The terminal's answer to a tool call that needs one.</summary>
