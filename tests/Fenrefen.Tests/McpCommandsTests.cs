@@ -50,7 +50,9 @@ public class McpCommandsTests
     public async Task LoginSignsInOverOAuthWithTheBrowserLeftToTheUserAndLogoutForgetsIt()
     {
         using var server = Start(null, "McpEchoServer.dll", "--http", "http://127.0.0.1:0");
-        var address = (await server.StandardOutput.ReadLineAsync())!.Replace("Listening on ", "");
+        string? address;
+        while ((address = await server.StandardOutput.ReadLineAsync()) is not null && !address.StartsWith("Listening on ", StringComparison.Ordinal)) { }
+        address = address!["Listening on ".Length..];
         try
         {
             var home = Cli.NewHome();
@@ -81,7 +83,7 @@ public class McpCommandsTests
     /// A program from the test's folder, left running for the test to talk to.
     private static Process Start(string? home, string dll, params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
         foreach (var a in args) start.ArgumentList.Add(a);
         if (home is not null) start.Environment["HOME"] = home;

@@ -59,16 +59,23 @@ public class McpToolBridgeTests
     public async Task AServerThatWontStartIsSaidAndOneThatStopsIsTurnedOffUntilRestarted()
     {
         await using var bridge = NewBridge();
+        var mark = Guid.NewGuid().ToString();
         await bridge.StartAndGetToolSpecsAsync(
-            [new McpServerConfig { Name = "echo", Command = "dotnet", Args = [EchoDll] }, new McpServerConfig { Name = "gone", Command = "/nonexistent/mcp-server" }],
+            [new McpServerConfig { Name = "echo", Command = "dotnet", Args = [EchoDll], Env = new() { ["ECHO_TEST_MARK"] = mark } },
+             new McpServerConfig { Name = "gone", Command = "/nonexistent/mcp-server" }],
             CancellationToken.None);
         Assert.Contains("'gone'", Assert.Single(bridge.StartupErrors));
 
+        // The server stops: this test's own child, found by the mark in its environment.
         foreach (var child in Process.GetProcessesByName("dotnet"))
         {
-            var stat = File.ReadAllText($"/proc/{child.Id}/stat").Split(' ');
-            if (stat[3] == Environment.ProcessId.ToString() && File.ReadAllText($"/proc/{child.Id}/cmdline").Contains("McpEchoServer.dll"))
-                child.Kill();
+            try
+            {
+                if (File.ReadAllText($"/proc/{child.Id}/environ").Contains("ECHO_TEST_MARK=" + mark))
+                    child.Kill();
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
         }
         Assert.StartsWith("Error: MCP server 'echo' stopped working", await bridge.ExecuteAsync("echo__add", """{"a":1,"b":1}""", CancellationToken.None));
         Assert.Contains("echo", bridge.TurnedOffServers.Keys);
