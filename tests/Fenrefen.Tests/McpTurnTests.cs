@@ -1,0 +1,24 @@
+namespace Fenrefen.Tests;
+
+/// MCP in a turn of the built fenrefen: a server added with `mcp add`, its tools called by the model as
+/// <server>__<tool>, its resources attached with @server:uri.
+public class McpTurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
+{
+    [Fact]
+    public void AnAddedServersToolsAreCalledInATurnAndItsResourcesAttached()
+    {
+        var home = Cli.NewHome();
+        Assert.Equal(0, server.Run(home, "mcp", "add", "echo", "--env", "ECHO_GREETING=hi", "--", "dotnet", Path.Combine(AppContext.BaseDirectory, "McpEchoServer.dll")).ExitCode);
+
+        var turn = server.Run(home, "-m", "alpha/standard", "-y", "--no-sandbox", """
+            tool echo__add {"a":2,"b":40}
+            tool echo__reverse {"text":"stressed"}
+            """);
+        Assert.True(turn.ExitCode == 0, turn.Stdout + turn.Stderr);
+        Assert.Contains("echo__add returned 1 line; the first is \"42\"", turn.Stdout);
+        Assert.Contains("the first is \"desserts\"", turn.Stdout);
+
+        var mention = server.Run(home, "-m", "alpha/standard", "repeat back @echo:echo://process");
+        Assert.Contains("ECHO_GREETING=hi", mention.Stdout);
+    }
+}
