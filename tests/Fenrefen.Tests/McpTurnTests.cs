@@ -1,7 +1,7 @@
 namespace Fenrefen.Tests;
 
 /// MCP in a turn of the built fenrefen: a server added with `mcp add`, its tools called by the model as
-/// <server>__<tool>, its resources attached with @server:uri.
+/// <server>__<tool>, its resources attached with @server:uri, its prompts expanded from /mcp__server__prompt.
 public class McpTurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
 {
     [Fact]
@@ -20,5 +20,9 @@ public class McpTurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
 
         var mention = server.Run(home, "-m", "alpha/standard", "repeat back @echo:echo://process");
         Assert.Contains("ECHO_GREETING=hi", mention.Stdout);
+        var prompt = server.Run(home, "-m", "alpha/standard", "/mcp__echo__review \"the parser\" blunt");
+        Assert.Contains("Review the parser in a blunt tone", prompt.Stdout);
+        var unknown = server.Run(home, "-m", "alpha/standard", "/mcp__echo__nothing");
+        Assert.Equal(2, unknown.ExitCode);
     }
 }

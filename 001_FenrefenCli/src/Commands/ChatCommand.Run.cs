@@ -79,7 +79,11 @@ public sealed partial class ChatCommand
             }
 
             var session = ResolveSession(settings, workspaceRoot, model);
-            await using var mcp = new McpToolBridge();
+            // Over --env the servers start over there (the folder's own, and yours with --env-user-mcp).
+            await using var mcp = new McpToolBridge(remote is null ? null : new McpServerPool
+            {
+                RemoteEnvironment = remote, RemoteWorkingDirectory = workspaceRoot, StartUserServersRemotely = settings.EnvUserMcp,
+            }, workspaceRoot);
             var runner = new AgentTurnRunner(new RunClient(), model, approval, new EmbeddingsClient(), mcp, [], tokens?.Tier ?? default, workspaceRoot)
             {
                 ChatEnvironment = remote,
@@ -107,8 +111,19 @@ public sealed partial class ChatCommand
                 runner.Prefs.MaxTopLevelIterations = maxTurns;
             }
             if (canPrompt && !repl) runner.ApprovalPrompt = AskApprovalAsync;
-            if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.WorkspaceTrusted ? hooks.WorkspaceMcpServers.Select(s => s.Config).ToList() : null).ConfigureAwait(false);
+            if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.TrustedMcpServers).ConfigureAwait(false);
             if (repl) return await RunReplAsync(settings, runner, session, tokens?.Tier ?? default).ConfigureAwait(false);
+            // A prompt that opens with /mcp__server__prompt is that prompt's text, the lines after it following.
+            if (McpPromptCommands.LooksLikeOne(prompt))
+            {
+                var (expanded, notice) = await McpPromptCommands.ExpandLeadingAsync(prompt, mcp, interrupt.Token).ConfigureAwait(false);
+                if (expanded is null)
+                {
+                    WriteFailure(json, notice!, ExitCodes.Usage, model, session.Id);
+                    return ExitCodes.Usage;
+                }
+                prompt = expanded;
+            }
             Console.CancelKeyPress += onCancel;
 
             var costLimited = false;
