@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+
 namespace Fenrefen.Tests;
 
 /// MCP in a turn of the built fenrefen: a server added with `mcp add`, its tools called by the model as
@@ -24,5 +27,44 @@ public class McpTurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.Contains("Review the parser in a blunt tone", prompt.Stdout);
         var unknown = server.Run(home, "-m", "alpha/standard", "/mcp__echo__nothing");
         Assert.Equal(2, unknown.ExitCode);
+    }
+
+    [Fact]
+    public async Task AnAssignedServerAnswersThroughTheRelayWithOnlyItsToolPacksToolsOffered()
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "McpEchoServer.dll"), "--http", "http://127.0.0.1:0", "--token", "relay-secret" })
+            start.ArgumentList.Add(a);
+        using var echo = Process.Start(start)!;
+        using var admin = new HttpClient();
+        try
+        {
+            string? address;
+            while ((address = await echo.StandardOutput.ReadLineAsync()) is not null && !address.StartsWith("Listening on ", StringComparison.Ordinal)) { }
+            (await admin.PutAsJsonAsync(server.Url + "/admin/mcp/assigned-servers", new[] { new
+            {
+                name = "tickets", serverSlug = "tickets", transportType = 1, source = "organization",
+                url = address!["Listening on ".Length..] + "/mcp", headers = new Dictionary<string, string> { ["Authorization"] = "Bearer relay-secret" },
+            } })).EnsureSuccessStatusCode();
+            (await admin.PutAsJsonAsync(server.Url + "/admin/mcp/my-tools", new
+            {
+                restricted = true, packs = new[] { "Basics" }, servers = new[] { new { slug = "tickets", allTools = false, tools = new[] { "add" } } },
+            })).EnsureSuccessStatusCode();
+
+            var turn = server.Run(Cli.NewHome(), "-m", "alpha/standard", "-y", "--no-sandbox", """
+                tool tickets__add {"a":5,"b":6}
+                tool tickets__reverse {"text":"abc"}
+                """);
+            Assert.True(turn.ExitCode == 0, turn.Stdout + turn.Stderr);
+            Assert.Contains("tickets__add returned 1 line; the first is \"11\"", turn.Stdout);
+            // Outside the packs, the model isn't offered the tool at all.
+            Assert.DoesNotContain("tickets__reverse returned", turn.Stdout);
+        }
+        finally
+        {
+            await admin.PutAsJsonAsync(server.Url + "/admin/mcp/assigned-servers", Array.Empty<object>());
+            await admin.PutAsync(server.Url + "/admin/mcp/my-tools", JsonContent.Create(new { restricted = false }));
+            echo.Kill(true);
+        }
     }
 }
