@@ -31,11 +31,6 @@ public static class Program
 
     private static int Run(string[] args)
     {
-        // The sandbox launcher: argv[0] names it, and nothing else runs (CommandSandbox starts commands through it).
-        if (args.Length > 0 && args[0] == "__sandbox-exec")
-        {
-            return Fenrefen.Agent.Core.Tools.LandlockSandbox.RunLauncher(args);
-        }
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
