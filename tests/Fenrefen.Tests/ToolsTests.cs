@@ -96,7 +96,10 @@ public class ToolsTests
     {
         Assert.True(CommandSafety.IsDestructiveCommand("rm -rf build"));
         Assert.True(CommandSafety.IsDestructiveCommand("git  reset --hard HEAD~1"));
+        Assert.True(CommandSafety.IsDestructiveCommand("sudo FOO=1 rm -r /tmp/x"));
         Assert.False(CommandSafety.IsDestructiveCommand("git status"));
+        Assert.False(CommandSafety.IsDestructiveCommand("grep -r kill src"));
+        Assert.False(CommandSafety.IsDestructiveCommand("npm run format"));
         Assert.True(CommandSafety.IsCommandAllowListed("git status -s", null, []));
         Assert.False(CommandSafety.IsCommandAllowListed("git statusx", null, []));
         Assert.False(CommandSafety.IsCommandAllowListed("git push", null, []));
