@@ -62,6 +62,7 @@ public sealed partial class ChatCommand
             var hooks = LoadHooks(workspaceRoot, null, canPrompt, json);
             var environment = LoadSettingsEnvironment(workspaceRoot, null, canPrompt, json);
             SettingsEnvironment.ApplyToProcess(environment.Variables);
+            CommandEnvironment.Use(workspaceRoot, environment);
 
             var approval = new ApprovalService(approvalMode, workspaceRoot, CliConfig.GetStringArray("extraAllowedCommandPrefixes"))
             {
