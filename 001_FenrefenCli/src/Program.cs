@@ -23,6 +23,16 @@ public static class Program
 
     private static int Run(string[] args)
     {
+        // The sandbox launcher: argv[0] names it, and nothing else runs (CommandSandbox starts commands through it).
+        if (args.Length > 0 && args[0] == "__sandbox-exec")
+        {
+            return Fenrefen.Agent.Core.Tools.LandlockSandbox.RunLauncher(args);
+        }
+        // `acp` speaks JSON-RPC on stdout: it is taken before anything can print to it.
+        if (args.Length > 0 && args[0] == "acp")
+        {
+            AcpCommand.TakeStdout();
+        }
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
@@ -40,7 +50,7 @@ public static class Program
 
         ConsoleSize.EnsureUsable(AnsiConsole.Console);
 
-        var app = new CommandApp();
+        var app = new CommandApp<ChatCommand>();
         app.Configure(config =>
         {
             config.SetApplicationName("fenrefen");
@@ -76,6 +86,7 @@ public static class Program
                 plugin.AddBranch("marketplace", Marketplaces);
             });
             config.AddBranch("marketplace", Marketplaces);
+            config.AddCommand<AcpCommand>("acp").WithDescription("Serve the agent to an editor over the Agent Client Protocol (JSON-RPC on stdin and stdout).");
 
             config.AddCommand<InitCommand>("init").WithDescription("Draft an AGENTS.md for this folder from a scan of it.");
             config.AddCommand<UsageCommand>("usage").WithDescription("Show the tokens and cost of the turns run from this machine.");
