@@ -31,6 +31,11 @@ public static class Program
 
     private static int Run(string[] args)
     {
+        // `acp` speaks JSON-RPC on stdout: it is taken before anything can print to it.
+        if (args.Length > 0 && args[0] == "acp")
+        {
+            AcpCommand.TakeStdout();
+        }
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
@@ -123,6 +128,7 @@ public static class Program
                 plugin.AddBranch("marketplace", Marketplaces);
             });
             config.AddBranch("marketplace", Marketplaces);
+            config.AddCommand<AcpCommand>("acp").WithDescription("Serve the agent to an editor over the Agent Client Protocol (JSON-RPC on stdin and stdout).");
 
             config.AddCommand<AuthCommand>("auth").WithDescription("Sign in, in the browser or with a licence key.");
             config.AddCommand<LogoutCommand>("logout").WithDescription("Sign out of this machine.");
