@@ -42,6 +42,11 @@ public static class Program
         AutoErrorReports.VersionLabel = "CLI version";
         AutoErrorReports.IsAllowed = CrashReporting.IsEnabled;
         ClientIdentity.SetProduct(CliIdentity.ProductAtStart(EnvFlags.IsCi));
+        // Notices and switches are matched to this product and version; the switches named are the ones
+        // this client has code for.
+        ClientNoticesClient.Shared.Product = ClientIdentity.Product;
+        ClientNoticesClient.Shared.Version = CliVersion.Value;
+        ClientNoticesClient.Shared.Features = ["autoErrorReporting", "localModels"];
 
         if (VersionFlag.IsVersionInvocation(args))
         {

@@ -62,8 +62,8 @@ public class ConfigTests
     public void ConfigOptionKeepsStateInTheGivenFolder()
     {
         var home = Cli.NewHome();
-        Ok(home, "--config", "elsewhere", "config", "set-model", "gemini/x");
-        Assert.Contains("\"gemini/x\"", File.ReadAllText(Path.Combine(home, "elsewhere", "config.json")));
+        Ok(home, "--config", "elsewhere", "config", "set-model", "vertex/claude-opus-4-6");
+        Assert.Contains("\"vertex/claude-opus-4-6\"", File.ReadAllText(Path.Combine(home, "elsewhere", "config.json")));
         Assert.False(File.Exists(ConfigFile(home)));
     }
 }
