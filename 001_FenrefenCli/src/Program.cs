@@ -31,11 +31,12 @@ public static class Program
 
     private static int Run(string[] args)
     {
-        // The sandbox launcher: argv[0] names it, and nothing else runs (CommandSandbox starts commands through it).
-        if (args.Length > 0 && args[0] == "__sandbox-exec")
+        // ACP speaks JSON-RPC on stdout: take it before anything can print there.
+        if (args is ["acp", ..])
         {
-            return Fenrefen.Agent.Core.Tools.LandlockSandbox.RunLauncher(args);
+            AcpCommand.TakeStdout();
         }
+
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
@@ -54,11 +55,6 @@ public static class Program
         ClientNoticesClient.Shared.Version = CliVersion.Value;
         ClientNoticesClient.Shared.Features = ["autoErrorReporting", "localModels"];
         ClientIdentity.SetProduct(CliIdentity.ProductAtStart(EnvFlags.IsCi));
-        // Notices and switches are matched to this product and version; the switches named are the ones
-        // this client has code for.
-        ClientNoticesClient.Shared.Product = ClientIdentity.Product;
-        ClientNoticesClient.Shared.Version = CliVersion.Value;
-        ClientNoticesClient.Shared.Features = ["autoErrorReporting", "localModels"];
 
         if (VersionFlag.IsVersionInvocation(args))
         {
@@ -87,7 +83,11 @@ public static class Program
             _updateCheck = UpdateCheck.CheckAsync();
             UpdateCheck.CountInstallInBackgroundIfDue();
             ClientNoticeLines.ShowAsync(CancellationToken.None).GetAwaiter().GetResult();
-            CrashReporting.AskOnFirstInteractiveRunAsync().GetAwaiter().GetResult();
+            // Not asked of a run that answers it itself.
+            if (args is not ["config", "set-crash-reports", ..])
+            {
+                CrashReporting.AskOnFirstInteractiveRunAsync().GetAwaiter().GetResult();
+            }
             _ = PluginStore.RerunCommandSourcesAsync();
             ChildProcessGuard.TryJoinKillOnCloseJob();
         }
@@ -134,6 +134,7 @@ public static class Program
             });
             config.AddBranch("marketplace", Marketplaces);
 
+            config.AddCommand<ChatCommand>("chat").WithDescription("Chat with the agent (the default): a prompt runs one turn, none opens the REPL.");
             config.AddCommand<AuthCommand>("auth").WithDescription("Sign in, in the browser or with a licence key.");
             config.AddCommand<LogoutCommand>("logout").WithDescription("Sign out of this machine.");
             config.AddCommand<ModelsCommand>("models").WithDescription("List the models you can use.");
@@ -142,6 +143,7 @@ public static class Program
             config.AddCommand<UsageCommand>("usage").WithDescription("Show the tokens and cost of the turns run from this machine.");
             config.AddCommand<UpdateCommand>("update").WithDescription("Check for a newer version and show how to update.");
             config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
+            config.AddCommand<AcpCommand>("acp").WithDescription("Serve the agent to an editor over the Agent Client Protocol (stdio).");
             config.AddCommand<MemoryCommand>("memory").WithDescription("List the instruction files turns send, and where to write your own.");
             config.AddCommand<CompletionCommand>("completion").WithDescription("Print a shell completion script (bash, zsh, fish or powershell).");
             config.AddBranch("keys", k =>
