@@ -27,9 +27,10 @@ public class HistoryTests
     [Fact]
     public void HistoryCommandsWorkOnSavedSessions()
     {
-        // The list is a table that wraps long cells, so the checks go by one-word titles.
+        // The list is a table that wraps long cells, so the checks go by one-word titles. A saved folder
+        // with a trailing separator is still this folder.
         var home = Cli.NewHome();
-        var here = Save(home, "Parser", home, "the tokenizer drops commas");
+        var here = Save(home, "Parser", home + Path.DirectorySeparatorChar, "the tokenizer drops commas");
         var other = Save(home, "Readme", Path.Combine(home, "elsewhere"), "write a readme");
 
         var list = Run(home, "history", "list");
