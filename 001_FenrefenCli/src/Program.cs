@@ -31,8 +31,8 @@ public static class Program
 
     private static int Run(string[] args)
     {
-        // ACP speaks JSON-RPC on stdout: take it before anything can print there.
-        if (args is ["acp", ..])
+        // `acp` speaks JSON-RPC on stdout: it is taken before anything can print to it.
+        if (args.Length > 0 && args[0] == "acp")
         {
             AcpCommand.TakeStdout();
         }
@@ -133,6 +133,7 @@ public static class Program
                 plugin.AddBranch("marketplace", Marketplaces);
             });
             config.AddBranch("marketplace", Marketplaces);
+            config.AddCommand<AcpCommand>("acp").WithDescription("Serve the agent to an editor over the Agent Client Protocol (JSON-RPC on stdin and stdout).");
 
             config.AddCommand<ChatCommand>("chat").WithDescription("Chat with the agent (the default): a prompt runs one turn, none opens the REPL.");
             config.AddCommand<AuthCommand>("auth").WithDescription("Sign in, in the browser or with a licence key.");
@@ -143,7 +144,6 @@ public static class Program
             config.AddCommand<UsageCommand>("usage").WithDescription("Show the tokens and cost of the turns run from this machine.");
             config.AddCommand<UpdateCommand>("update").WithDescription("Check for a newer version and show how to update.");
             config.AddCommand<VersionCommand>("version").WithDescription("Show the version.");
-            config.AddCommand<AcpCommand>("acp").WithDescription("Serve the agent to an editor over the Agent Client Protocol (stdio).");
             config.AddCommand<MemoryCommand>("memory").WithDescription("List the instruction files turns send, and where to write your own.");
             config.AddCommand<CompletionCommand>("completion").WithDescription("Print a shell completion script (bash, zsh, fish or powershell).");
             config.AddBranch("keys", k =>
