@@ -10,10 +10,9 @@ public static class ClientPlatform
 {
     public static string Name()
     {
-        // Only the architecture comes from the runtime; the OS part is always "windows".
-        const string os = "windows";
+        var os = OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux";
 
-        // Any other architecture uses its lowercased enum name, for example "windows-arm".
+        // Any other architecture uses its lowercased enum name, for example "linux-arm".
         var arch = RuntimeInformation.OSArchitecture switch
         {
             Architecture.X64 => "x64",
