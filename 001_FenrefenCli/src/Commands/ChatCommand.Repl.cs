@@ -247,7 +247,7 @@ public sealed partial class ChatCommand
             ApprovalMode = runner.Approval.Mode.ToConfigString(),
             VimMode = chat.Prompt?.VimModeName,
             Duration = DateTime.UtcNow - startedAt,
-            Usage = new StatusLineUsage { Turns = chat.Totals.Turns },
+            Usage = chat.Usage,
         };
         var output = await StatusLineRunner.RunAsync(config, StatusLineRunner.BuildInput(snapshot).ToJsonString(), runner.WorkspaceRoot).ConfigureAwait(false);
         if (output is not null) Console.WriteLine(output);

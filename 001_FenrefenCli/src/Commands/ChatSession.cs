@@ -44,6 +44,11 @@ internal sealed class ChatSession : IAsyncDisposable
         IDisposable? asking = null;
         runner.ApprovalPromptOpening += _ => asking ??= KeyboardGate.Take();
         runner.ApprovalPromptClosed += _ => Interlocked.Exchange(ref asking, null)?.Dispose();
+        // What the status line script is told the session has used.
+        runner.RawEvent += e =>
+        {
+            if (e.Kind == "usage") Usage.Add(e.Payload);
+        };
         runner.SessionId ??= session.Id;
         if (session.Persona is { } persona) runner.StickyPersona ??= persona;
         // A terminal answers the approvals; without one the runner refuses what it would have asked.
@@ -56,6 +61,7 @@ internal sealed class ChatSession : IAsyncDisposable
     public RunSettings Settings { get; }
     public TurnInterrupts Interrupts { get; }
     public SessionTotals Totals { get; } = new();
+    internal StatusLineUsage Usage { get; } = new();
     public string Model => Runner.Model;
 
     public string? StickyPersona
@@ -178,6 +184,7 @@ internal sealed class ChatSession : IAsyncDisposable
             if (watcher is not null)
                 await watcher.DisposeAsync().ConfigureAwait(false);
             Checkpoints.EndTurn();
+            Usage.Turns++;
             Save();
             Runner.StartIdleCompaction(Session.History);
         }
