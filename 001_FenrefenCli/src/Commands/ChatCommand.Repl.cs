@@ -55,7 +55,7 @@ public sealed partial class ChatCommand
                 emptyInterrupts = 0;
                 line = line.Trim();
                 if (line.Length == 0) continue;
-                if (line is "/exit" or "/quit" or "exit" or "quit") break;
+                if (line is "/exit" or "exit") break;
                 if (line.StartsWith('!'))
                 {
                     await RunShellAsync(chat, line[1..].Trim(), interrupts).ConfigureAwait(false);
