@@ -153,14 +153,16 @@ public static class ProviderKeysFlow
             return match;
         }
 
-        if (supported is null || supported.Count == 0 || !AuthCommand.CanAsk)
+        if (supported is null || !supported.Any(p => !p.NeedsPortal && !p.IsPlan) || !AuthCommand.CanAsk)
         {
             AnsiConsole.MarkupLine("[red]Name the provider:[/] [bold]fenrefen keys add <provider>[/]"
                 + (supported is { Count: > 0 } ? " (" + Markup.Escape(string.Join(", ", supported.Select(p => p.Id))) + ")" : ""));
             return null;
         }
 
-        var labels = supported.ToDictionary(p => Markup.Escape(p.Name == p.Id ? p.Id : $"{p.Name} ({p.Id})"), p => p);
+        // Only the providers that take a pasted key are offered; the others say so when named.
+        var labels = supported.Where(p => !p.NeedsPortal && !p.IsPlan)
+            .ToDictionary(p => Markup.Escape(p.Name == p.Id ? p.Id : $"{p.Name} ({p.Id})"), p => p);
         var picked = await Choose.OneAsync("Which provider is the key for?", labels.Keys.ToList(), ct).ConfigureAwait(false);
         return labels[picked];
     }
