@@ -21,8 +21,9 @@ public sealed class AccountStandIn : IDisposable
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Fenrefen.sln"))) root = root.Parent!;
         var project = Path.Combine(root.FullName, "stubs", "FenrefenServer");
-        var dll = Path.Combine(project, "bin", "Debug", "net10.0", "FenrefenServer.dll");
-        if (!File.Exists(dll)) Process.Start("dotnet", ["build", project, "-c", "Debug", "-v", "q"])!.WaitForExit();
+        var config = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
+        var dll = Path.Combine(project, "bin", config, "net10.0", "FenrefenServer.dll");
+        if (!File.Exists(dll)) Process.Start("dotnet", ["build", project, "-c", config, "-v", "q"])!.WaitForExit();
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
