@@ -36,7 +36,11 @@ public class AccountTerminalTests : IClassFixture<AccountStandIn>
         {
             schemaVersion = 1,
             notices = new object[] { new { id = "maint", severity = "warning", message = "Maintenance tonight.", url = "https://status.example/m" } },
-            switches = new object[] { new { id = "no-reports", feature = "autoErrorReporting", message = "Crash reports are paused." } },
+            switches = new object[]
+            {
+                new { id = "no-reports", feature = "autoErrorReporting", message = "Crash reports are paused." },
+                new { id = "no-local", feature = "localModels", message = "Local models are paused in this version." },
+            },
         });
         var home = Cli.NewHome();
         var env = _server.Env(("FENREFEN_NO_CRASH_REPORTS", "1"), ("FENREFEN_NO_LOGO", "1"));
@@ -49,7 +53,9 @@ public class AccountTerminalTests : IClassFixture<AccountStandIn>
         var second = InTerminal(home, "", env, "models");
         Assert.DoesNotContain("newer version", second);
         Assert.DoesNotContain("Maintenance", second);
-        Assert.DoesNotContain("paused", second);
+        Assert.DoesNotContain("Crash reports are paused", second);
+        // The switch holds in runs nobody watches too, from the saved copy.
+        Assert.Contains("Local models aren't listed: Local models are paused", _server.Run(home, "models").Stdout.ReplaceLineEndings(" "));
     }
 
     [Fact]
