@@ -15,6 +15,9 @@ public static class Program
 
     public static int Main(string[] args)
     {
+        // As the sandbox's launcher (CommandSandbox re-enters this program so), nothing else runs.
+        if (args is ["__sandbox-exec", ..])
+            return Fenrefen.Agent.Core.Tools.LandlockSandbox.RunLauncher(args);
         try
         {
             return Run(args);
@@ -28,6 +31,11 @@ public static class Program
 
     private static int Run(string[] args)
     {
+        // `acp` speaks JSON-RPC on stdout: it is taken before anything can print to it.
+        if (args.Length > 0 && args[0] == "acp")
+        {
+            AcpCommand.TakeStdout();
+        }
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
@@ -53,18 +61,11 @@ public static class Program
             return ExitCodes.Success;
         }
 
-        // `mcp add <name> [--cwd D] [--env K=V]... -- <cmd> [args]`: the server's own flags follow `--`,
-        // which Spectre would read as fenrefen's.
-        if (McpAddArgvParser.TryParse(args, out var server))
+        // `mcp add <name> [--cwd D] [--env K=V]... -- <command> [args]`: the command's own options
+        // stay away from the parser below.
+        if (McpAddArgvParser.TryParse(args, out var rawMcpServer))
         {
-            if (ManagedMcp.WhyCantAdd() is { } refused)
-            {
-                AnsiConsole.MarkupLine($"[red]{Markup.Escape(refused)}[/]");
-                return ExitCodes.Error;
-            }
-            McpConfigStore.AddOrUpdate(server!);
-            AnsiConsole.MarkupLine($"[green]Added MCP server '{Markup.Escape(server!.Name)}'.[/]");
-            return ExitCodes.Success;
+            return McpAddCommand.Add(rawMcpServer!);
         }
 
         if (ModelIdAliases.MigrateSavedIds(CliConfig.GetString("defaultModel")) is { } migrated)
@@ -90,12 +91,44 @@ public static class Program
             ClientNoticeLines.RefreshQuietlyIfVeryStale(ClientNoticesClient.Shared);
         }
 
-        var app = new CommandApp();
+        var app = new CommandApp<ChatCommand>();
         app.Configure(config =>
         {
             config.SetApplicationName("fenrefen");
             config.SetApplicationVersion(CliVersion.Value);
             config.SetExceptionHandler((ex, _) => CliExceptionHandler.Handle(ex, AnsiConsole.Console));
+            config.AddBranch("cloud", cloud =>
+            {
+                cloud.SetDescription("Hand a task to Fenrefen Cloud, and follow, approve or cancel it.");
+                cloud.AddCommand<CloudRunCommand>("run").WithDescription("Queue a task: plain words, an issue to resolve, a pull request to review or to fix.");
+                cloud.AddCommand<CloudStatusCommand>("status").WithDescription("Show where a task stands.");
+                cloud.AddCommand<CloudLogsCommand>("logs").WithDescription("Print a task's timeline; --follow keeps printing until it ends.");
+                cloud.AddCommand<CloudCancelCommand>("cancel").WithDescription("Cancel a task, or reject the plan it waits on.");
+                cloud.AddCommand<CloudApproveCommand>("approve").WithDescription("Approve the plan a task waits on.");
+            });
+            void Marketplaces(IConfigurator<CommandSettings> market)
+            {
+                market.SetDescription("Add, list, update and remove the marketplaces plugins come from.");
+                market.SetDefaultCommand<MarketplaceListCommand>();
+                market.AddCommand<MarketplaceListCommand>("list").WithDescription("List the added marketplaces.");
+                market.AddCommand<MarketplaceAddCommand>("add").WithDescription("Add a marketplace: owner/repo, a git address, a folder or a marketplace.json.");
+                market.AddCommand<MarketplaceUpdateCommand>("update").WithDescription("Fetch a marketplace's catalog again (all of them without a name).");
+                market.AddCommand<MarketplaceRemoveCommand>("remove").WithDescription("Remove a marketplace and the plugins installed from it.");
+            }
+            config.AddBranch("plugin", plugin =>
+            {
+                plugin.SetDescription("Install and manage plugins.");
+                plugin.SetDefaultCommand<PluginListCommand>();
+                plugin.AddCommand<PluginListCommand>("list").WithDescription("List installed plugins and those the marketplaces offer.");
+                plugin.AddCommand<PluginInstallCommand>("install").WithDescription("Install a plugin: name or name@marketplace.");
+                plugin.AddCommand<PluginConfigCommand>("config").WithDescription("Set a plugin's options (key=value), or list them.");
+                plugin.AddCommand<PluginUninstallCommand>("uninstall").WithDescription("Uninstall a plugin.");
+                plugin.AddCommand<PluginEnableCommand>("enable").WithDescription("Turn a plugin on for new sessions.");
+                plugin.AddCommand<PluginDisableCommand>("disable").WithDescription("Turn a plugin off for new sessions.");
+                plugin.AddBranch("marketplace", Marketplaces);
+            });
+            config.AddBranch("marketplace", Marketplaces);
+            config.AddCommand<AcpCommand>("acp").WithDescription("Serve the agent to an editor over the Agent Client Protocol (JSON-RPC on stdin and stdout).");
 
             config.AddCommand<AuthCommand>("auth").WithDescription("Sign in, in the browser or with a licence key.");
             config.AddCommand<LogoutCommand>("logout").WithDescription("Sign out of this machine.");
@@ -114,6 +147,19 @@ public static class Program
                 k.AddCommand<KeysListCommand>("list").WithDescription("List your provider keys.");
                 k.AddCommand<KeysAddCommand>("add").WithDescription("Add a provider key.");
                 k.AddCommand<KeysRemoveCommand>("remove").WithDescription("Remove a provider key.");
+            });
+            config.AddBranch("mcp", mcp =>
+            {
+                mcp.SetDescription("Manage MCP servers: your own, this folder's .mcp.json and your organization's.");
+                mcp.SetDefaultCommand<McpListCommand>();
+                mcp.AddCommand<McpListCommand>("list").WithDescription("List the MCP servers and their sign-in state.");
+                mcp.AddCommand<McpBrowseCommand>("browse").WithDescription("Browse the MCP catalog and add a server from it.");
+                mcp.AddCommand<McpAddCommand>("add").WithDescription("Add a server: a command (stdio), or with --transport http|sse an address. Also: mcp add <name> [[--cwd D]] [[--env K=V]]... -- <command> [[args]].");
+                mcp.AddCommand<McpRemoveCommand>("remove").WithDescription("Remove one of your MCP servers.");
+                mcp.AddCommand<McpEnableCommand>("enable").WithDescription("Turn one of your MCP servers on.");
+                mcp.AddCommand<McpDisableCommand>("disable").WithDescription("Turn one of your MCP servers off.");
+                mcp.AddCommand<McpLoginCommand>("login").WithDescription("Sign in to a remote MCP server that uses OAuth.");
+                mcp.AddCommand<McpLogoutCommand>("logout").WithDescription("Forget a remote MCP server's sign-in.");
             });
             config.AddBranch("config", c =>
             {
@@ -149,32 +195,6 @@ public static class Program
                 h.AddCommand<HooksListCommand>("list").WithDescription("List the hooks that run here.");
                 h.AddCommand<HooksAllowCommand>("allow").WithDescription("Trust this workspace's project settings, hooks included.");
             });
-            config.AddBranch("mcp", m =>
-            {
-                m.SetDescription("Your MCP servers.");
-                m.SetDefaultCommand<McpListCommand>();
-                m.AddCommand<McpListCommand>("list").WithDescription("List the MCP servers.");
-                m.AddCommand<McpBrowseCommand>("browse").WithDescription("Pick an MCP server from the catalog.");
-                m.AddCommand<McpAddCommand>("add").WithDescription("Add an MCP server.");
-                m.AddCommand<McpRemoveCommand>("remove").WithDescription("Remove an MCP server.");
-                m.AddCommand<McpEnableCommand>("enable").WithDescription("Turn an MCP server on.");
-                m.AddCommand<McpDisableCommand>("disable").WithDescription("Turn an MCP server off.");
-                m.AddCommand<McpLoginCommand>("login").WithDescription("Sign in to a remote MCP server.");
-                m.AddCommand<McpLogoutCommand>("logout").WithDescription("Forget a remote MCP server's sign-in.");
-            });
-            config.AddBranch("plugin", p =>
-            {
-                p.SetDescription("Plugins and their marketplaces.");
-                p.SetDefaultCommand<PluginListCommand>();
-                p.AddCommand<PluginListCommand>("list").WithDescription("List installed plugins.");
-                p.AddCommand<PluginInstallCommand>("install").WithDescription("Install a plugin.");
-                p.AddCommand<PluginConfigCommand>("config").WithDescription("Show or set a plugin's settings.");
-                p.AddCommand<PluginUninstallCommand>("uninstall").WithDescription("Uninstall a plugin.");
-                p.AddCommand<PluginEnableCommand>("enable").WithDescription("Turn a plugin on.");
-                p.AddCommand<PluginDisableCommand>("disable").WithDescription("Turn a plugin off.");
-                p.AddBranch("marketplace", AddMarketplaceCommands);
-            });
-            config.AddBranch("marketplace", AddMarketplaceCommands);
             config.AddBranch("rules", r =>
             {
                 r.SetDescription("Your organization's rules.");
@@ -191,27 +211,18 @@ public static class Program
                 s.AddCommand<SkillsOnCommand>("on").WithDescription("Turn a skill on.");
                 s.AddCommand<SkillsOffCommand>("off").WithDescription("Turn a skill off.");
             });
-            config.AddBranch("cloud", c =>
+            config.AddBranch("runner", runner =>
             {
-                c.SetDescription("Tasks run by cloud agents.");
-                c.AddCommand<CloudRunCommand>("run").WithDescription("Queue a task for a cloud agent.");
-                c.AddCommand<CloudStatusCommand>("status").WithDescription("Show a cloud task.");
-                c.AddCommand<CloudLogsCommand>("logs").WithDescription("Show a cloud task's log, or --follow it.");
-                c.AddCommand<CloudCancelCommand>("cancel").WithDescription("Cancel a cloud task.");
-                c.AddCommand<CloudApproveCommand>("approve").WithDescription("Approve what a cloud task is waiting on.");
-            });
-            config.AddBranch("runner", r =>
-            {
-                r.SetDescription("A self-hosted runner for cloud tasks.");
-                r.AddCommand<RunnerRegisterCommand>("register").WithDescription("Register this machine as a runner.");
-                r.AddCommand<RunnerStartCommand>("start").WithDescription("Start the runner.");
-                r.AddCommand<RunnerRunJobCommand>("run-job").WithDescription("Run one job (what a dispatching runner starts).");
-                r.AddCommand<RunnerExecJobCommand>("exec-job").WithDescription("Run one job's agent step in its container.");
-                r.AddCommand<RunnerDoctorCommand>("doctor").WithDescription("Check the runner's setup.");
-                r.AddBranch("cache", c =>
+                runner.SetDescription("Run Fenrefen cloud agent jobs on your own machines.");
+                runner.AddCommand<RunnerRegisterCommand>("register").WithDescription("Redeem a registration token and print the runner's token.");
+                runner.AddCommand<RunnerStartCommand>("start").WithDescription("Serve jobs, in this process or each in a container of its own (--dispatch).");
+                runner.AddCommand<RunnerRunJobCommand>("run-job").WithDescription("Run the one job this container was started for.");
+                runner.AddCommand<RunnerExecJobCommand>("exec-job").WithDescription("Run one job's pipeline from a spec file and print the outcome.");
+                runner.AddCommand<RunnerDoctorCommand>("doctor").WithDescription("Check that this machine is ready to be a runner.");
+                runner.AddBranch("cache", cache =>
                 {
-                    c.SetDescription("The runner's job caches.");
-                    c.AddCommand<RunnerCacheCleanCommand>("clean").WithDescription("Remove job caches that have gone unused.");
+                    cache.SetDescription("The runner's repository caches.");
+                    cache.AddCommand<RunnerCacheCleanCommand>("clean").WithDescription("Delete repository caches no job has used for two weeks.");
                 });
             });
         });
@@ -231,16 +242,6 @@ public static class Program
         catch
         {
         }
-    }
-
-    private static void AddMarketplaceCommands(IConfigurator<CommandSettings> m)
-    {
-        m.SetDescription("Plugin marketplaces.");
-        m.SetDefaultCommand<MarketplaceListCommand>();
-        m.AddCommand<MarketplaceListCommand>("list").WithDescription("List the marketplaces.");
-        m.AddCommand<MarketplaceAddCommand>("add").WithDescription("Add a marketplace (a folder, git repository or npm package).");
-        m.AddCommand<MarketplaceUpdateCommand>("update").WithDescription("Refresh a marketplace's catalog, or every one.");
-        m.AddCommand<MarketplaceRemoveCommand>("remove").WithDescription("Remove a marketplace.");
     }
 
     /// <summary>Takes a global <c>--config &lt;path&gt;</c> out of argv; one after <c>--</c> belongs to a command line being passed on.</summary>
