@@ -206,7 +206,7 @@ public static class ProviderKeysFlow
     {
         AnsiConsole.MarkupLine(refused.Outcome switch
         {
-            ProviderKeysClient.SaveOutcome.TeamPlan => $"[yellow]Your organization manages provider keys:[/] {Markup.Escape(refused.Message ?? "")}",
+            ProviderKeysClient.SaveOutcome.TeamPlan => $"[yellow]{Markup.Escape(refused.Message ?? "Your organization manages provider keys.")}[/]",
             ProviderKeysClient.SaveOutcome.NeedsPortal => $"[yellow]{Markup.Escape(info.Name)} is set up on the portal:[/] {Markup.Escape(refused.Message ?? "")}",
             _ => $"[red]The key wasn't saved:[/] {Markup.Escape(refused.Message ?? "the server refused it")}",
         });
