@@ -36,6 +36,7 @@ public static class Program
         {
             AcpCommand.TakeStdout();
         }
+
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
@@ -82,7 +83,11 @@ public static class Program
             _updateCheck = UpdateCheck.CheckAsync();
             UpdateCheck.CountInstallInBackgroundIfDue();
             ClientNoticeLines.ShowAsync(CancellationToken.None).GetAwaiter().GetResult();
-            CrashReporting.AskOnFirstInteractiveRunAsync().GetAwaiter().GetResult();
+            // Not asked of a run that answers it itself.
+            if (args is not ["config", "set-crash-reports", ..])
+            {
+                CrashReporting.AskOnFirstInteractiveRunAsync().GetAwaiter().GetResult();
+            }
             _ = PluginStore.RerunCommandSourcesAsync();
             ChildProcessGuard.TryJoinKillOnCloseJob();
         }
@@ -130,6 +135,7 @@ public static class Program
             config.AddBranch("marketplace", Marketplaces);
             config.AddCommand<AcpCommand>("acp").WithDescription("Serve the agent to an editor over the Agent Client Protocol (JSON-RPC on stdin and stdout).");
 
+            config.AddCommand<ChatCommand>("chat").WithDescription("Chat with the agent (the default): a prompt runs one turn, none opens the REPL.");
             config.AddCommand<AuthCommand>("auth").WithDescription("Sign in, in the browser or with a licence key.");
             config.AddCommand<LogoutCommand>("logout").WithDescription("Sign out of this machine.");
             config.AddCommand<ModelsCommand>("models").WithDescription("List the models you can use.");
