@@ -21,7 +21,7 @@
 //                                               401 invalid_refresh_token for an unknown/rotated/signed-out one.
 // POST /auth/signout [Bearer] {refreshToken?} -> 200 {"signedOut":true}; ends the session of the bearer or of the
 //                                               refresh token (either suffices); 401 when neither names a session.
-// Session = {accessToken, refreshToken, expiresAt (ISO-8601 UTC), expiresIn, tier ("None"|"Free"|"Pro"), email}.
+// Session = {accessToken, refreshToken, expiresAt (ISO-8601 UTC), expiresIn, tier ("None"|"Free"|"Standard"|"Pro"), email}.
 //   accessToken is JWT-shaped (header.payload.signature, base64url) with claims sub, email, tier, iat, exp;
 //   neither token nor email holds '|'. Routes that need sign-in take "Authorization: Bearer <accessToken>" and
 //   answer 401 not_signed_in / invalid_token / token_expired otherwise.
@@ -67,7 +67,7 @@
 // GET  /updates/{channel}/latest.json        -> {version,channel}; 404 no_release until PUT /admin/latest-version
 //                                               {channel?("cli"),version} or the LatestVersion setting names one. The
 //                                               runner reads it through FENREFEN_RUNNER_LATEST_URL=<base>/updates/runner/
-//                                               latest.json; the CLI's ReleaseChannel.UpdateCheckUrl has no setting yet.
+//                                               latest.json; the CLI through FENREFEN_UPDATE_CHECK_URL=<base>/updates/cli/latest.json.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -177,8 +177,8 @@ public static class AccountRoutes
             var body = await Http.BodyAsync(request);
             if (body is null) return Http.BadJson();
             var tierText = Http.Str(body, "tier") ?? "Free";
-            var tier = new[] { "None", "Free", "Pro" }.FirstOrDefault(t => string.Equals(t, tierText, StringComparison.OrdinalIgnoreCase));
-            if (tier is null) return Http.Error(400, "invalid_tier", $"Unknown tier \"{tierText}\"; use None, Free or Pro.");
+            var tier = new[] { "None", "Free", "Standard", "Pro" }.FirstOrDefault(t => string.Equals(t, tierText, StringComparison.OrdinalIgnoreCase));
+            if (tier is null) return Http.Error(400, "invalid_tier", $"Unknown tier \"{tierText}\"; use None, Free, Standard or Pro.");
             var seconds = Http.Num(body, "accessTokenSeconds");
             if (seconds is <= 0) return Http.Error(400, "invalid_lifetime", "accessTokenSeconds must be positive.");
             lock (state.Gate)
