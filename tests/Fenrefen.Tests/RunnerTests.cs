@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -42,9 +43,17 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
             prompt = "$ echo hi > hello.txt\n$ curl -sS -o /dev/null -w '%{http_code}' http://blocked.example/",
         });
 
-        var run = Fenrefen(null, "runner", "start", "--once", "--server", hosts.Server, "--token-file", tokenFile);
+        using (var publish = new HttpRequestMessage(HttpMethod.Put, $"{hosts.Server}/admin/latest-version") { Content = JsonContent.Create(new { channel = "runner", version = "99.1.0" }) })
+            (await hosts.Http.SendAsync(publish)).EnsureSuccessStatusCode();
+
+        var run = Fenrefen(new()
+        {
+            ["FENREFEN_RUNNER_UPDATE_CHECK"] = "1", ["FENREFEN_RUNNER_LATEST_URL"] = $"{hosts.Server}/updates/runner/latest.json",
+            ["FENREFEN_CLIENT_NOTICES_URL"] = $"{hosts.Server}/clients/notices.json",
+        }, "runner", "start", "--once", "--server", hosts.Server, "--token-file", tokenFile);
 
         Assert.Equal(0, run.ExitCode);
+        Assert.Contains("runner 99.1.0 is available", run.Stderr);
         var job = await hosts.JobAsync(taskId);
         Assert.Equal("Succeeded", job["status"]!.ToString());
         Assert.All(Events(job, "check"), check => Assert.True(check["passed"]!.GetValue<bool>(), check.ToJsonString()));
