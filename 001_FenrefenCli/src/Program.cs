@@ -213,20 +213,6 @@ public static class Program
                     c.AddCommand<RunnerCacheCleanCommand>("clean").WithDescription("Remove job caches that have gone unused.");
                 });
             });
-            config.AddBranch("runner", runner =>
-            {
-                runner.SetDescription("Run Fenrefen cloud agent jobs on your own machines.");
-                runner.AddCommand<RunnerRegisterCommand>("register").WithDescription("Redeem a registration token and print the runner's token.");
-                runner.AddCommand<RunnerStartCommand>("start").WithDescription("Serve jobs, in this process or each in a container of its own (--dispatch).");
-                runner.AddCommand<RunnerRunJobCommand>("run-job").WithDescription("Run the one job this container was started for.");
-                runner.AddCommand<RunnerExecJobCommand>("exec-job").WithDescription("Run one job's pipeline from a spec file and print the outcome.");
-                runner.AddCommand<RunnerDoctorCommand>("doctor").WithDescription("Check that this machine is ready to be a runner.");
-                runner.AddBranch("cache", cache =>
-                {
-                    cache.SetDescription("The runner's repository caches.");
-                    cache.AddCommand<RunnerCacheCleanCommand>("clean").WithDescription("Delete repository caches no job has used for two weeks.");
-                });
-            });
         });
         return app.Run(args);
     }
