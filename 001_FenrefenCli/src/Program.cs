@@ -15,9 +15,6 @@ public static class Program
 
     public static int Main(string[] args)
     {
-        // As the sandbox's launcher (CommandSandbox re-enters this program so), nothing else runs.
-        if (args is ["__sandbox-exec", ..])
-            return Fenrefen.Agent.Core.Tools.LandlockSandbox.RunLauncher(args);
         try
         {
             return Run(args);
@@ -31,6 +28,11 @@ public static class Program
 
     private static int Run(string[] args)
     {
+        // The sandbox launcher: argv[0] names it, and nothing else runs (CommandSandbox starts commands through it).
+        if (args.Length > 0 && args[0] == "__sandbox-exec")
+        {
+            return Fenrefen.Agent.Core.Tools.LandlockSandbox.RunLauncher(args);
+        }
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
@@ -52,18 +54,11 @@ public static class Program
             return ExitCodes.Success;
         }
 
-        // `mcp add <name> [--cwd D] [--env K=V]... -- <cmd> [args]`: the server's own flags follow `--`,
-        // which Spectre would read as fenrefen's.
-        if (McpAddArgvParser.TryParse(args, out var server))
+        // `mcp add <name> [--cwd D] [--env K=V]... -- <command> [args]`: the command's own options
+        // stay away from the parser below.
+        if (McpAddArgvParser.TryParse(args, out var rawMcpServer))
         {
-            if (ManagedMcp.WhyCantAdd() is { } refused)
-            {
-                AnsiConsole.MarkupLine($"[red]{Markup.Escape(refused)}[/]");
-                return ExitCodes.Error;
-            }
-            McpConfigStore.AddOrUpdate(server!);
-            AnsiConsole.MarkupLine($"[green]Added MCP server '{Markup.Escape(server!.Name)}'.[/]");
-            return ExitCodes.Success;
+            return McpAddCommand.Add(rawMcpServer!);
         }
 
         if (ModelIdAliases.MigrateSavedIds(CliConfig.GetString("defaultModel")) is { } migrated)
@@ -89,7 +84,7 @@ public static class Program
             ClientNoticeLines.RefreshQuietlyIfVeryStale(ClientNoticesClient.Shared);
         }
 
-        var app = new CommandApp();
+        var app = new CommandApp<ChatCommand>();
         app.Configure(config =>
         {
             config.SetApplicationName("fenrefen");
@@ -113,6 +108,19 @@ public static class Program
                 k.AddCommand<KeysListCommand>("list").WithDescription("List your provider keys.");
                 k.AddCommand<KeysAddCommand>("add").WithDescription("Add a provider key.");
                 k.AddCommand<KeysRemoveCommand>("remove").WithDescription("Remove a provider key.");
+            });
+            config.AddBranch("mcp", mcp =>
+            {
+                mcp.SetDescription("Manage MCP servers: your own, this folder's .mcp.json and your organization's.");
+                mcp.SetDefaultCommand<McpListCommand>();
+                mcp.AddCommand<McpListCommand>("list").WithDescription("List the MCP servers and their sign-in state.");
+                mcp.AddCommand<McpBrowseCommand>("browse").WithDescription("Browse the MCP catalog and add a server from it.");
+                mcp.AddCommand<McpAddCommand>("add").WithDescription("Add a server: a command (stdio), or with --transport http|sse an address. Also: mcp add <name> [[--cwd D]] [[--env K=V]]... -- <command> [[args]].");
+                mcp.AddCommand<McpRemoveCommand>("remove").WithDescription("Remove one of your MCP servers.");
+                mcp.AddCommand<McpEnableCommand>("enable").WithDescription("Turn one of your MCP servers on.");
+                mcp.AddCommand<McpDisableCommand>("disable").WithDescription("Turn one of your MCP servers off.");
+                mcp.AddCommand<McpLoginCommand>("login").WithDescription("Sign in to a remote MCP server that uses OAuth.");
+                mcp.AddCommand<McpLogoutCommand>("logout").WithDescription("Forget a remote MCP server's sign-in.");
             });
             config.AddBranch("config", c =>
             {
@@ -147,19 +155,6 @@ public static class Program
                 h.SetDefaultCommand<HooksListCommand>();
                 h.AddCommand<HooksListCommand>("list").WithDescription("List the hooks that run here.");
                 h.AddCommand<HooksAllowCommand>("allow").WithDescription("Trust this workspace's project settings, hooks included.");
-            });
-            config.AddBranch("mcp", m =>
-            {
-                m.SetDescription("Your MCP servers.");
-                m.SetDefaultCommand<McpListCommand>();
-                m.AddCommand<McpListCommand>("list").WithDescription("List the MCP servers.");
-                m.AddCommand<McpBrowseCommand>("browse").WithDescription("Pick an MCP server from the catalog.");
-                m.AddCommand<McpAddCommand>("add").WithDescription("Add an MCP server.");
-                m.AddCommand<McpRemoveCommand>("remove").WithDescription("Remove an MCP server.");
-                m.AddCommand<McpEnableCommand>("enable").WithDescription("Turn an MCP server on.");
-                m.AddCommand<McpDisableCommand>("disable").WithDescription("Turn an MCP server off.");
-                m.AddCommand<McpLoginCommand>("login").WithDescription("Sign in to a remote MCP server.");
-                m.AddCommand<McpLogoutCommand>("logout").WithDescription("Forget a remote MCP server's sign-in.");
             });
             config.AddBranch("plugin", p =>
             {
@@ -199,18 +194,18 @@ public static class Program
                 c.AddCommand<CloudCancelCommand>("cancel").WithDescription("Cancel a cloud task.");
                 c.AddCommand<CloudApproveCommand>("approve").WithDescription("Approve what a cloud task is waiting on.");
             });
-            config.AddBranch("runner", r =>
+            config.AddBranch("runner", runner =>
             {
-                r.SetDescription("A self-hosted runner for cloud tasks.");
-                r.AddCommand<RunnerRegisterCommand>("register").WithDescription("Register this machine as a runner.");
-                r.AddCommand<RunnerStartCommand>("start").WithDescription("Start the runner.");
-                r.AddCommand<RunnerRunJobCommand>("run-job").WithDescription("Run one job (what a dispatching runner starts).");
-                r.AddCommand<RunnerExecJobCommand>("exec-job").WithDescription("Run one job's agent step in its container.");
-                r.AddCommand<RunnerDoctorCommand>("doctor").WithDescription("Check the runner's setup.");
-                r.AddBranch("cache", c =>
+                runner.SetDescription("Run Fenrefen cloud agent jobs on your own machines.");
+                runner.AddCommand<RunnerRegisterCommand>("register").WithDescription("Redeem a registration token and print the runner's token.");
+                runner.AddCommand<RunnerStartCommand>("start").WithDescription("Serve jobs, in this process or each in a container of its own (--dispatch).");
+                runner.AddCommand<RunnerRunJobCommand>("run-job").WithDescription("Run the one job this container was started for.");
+                runner.AddCommand<RunnerExecJobCommand>("exec-job").WithDescription("Run one job's pipeline from a spec file and print the outcome.");
+                runner.AddCommand<RunnerDoctorCommand>("doctor").WithDescription("Check that this machine is ready to be a runner.");
+                runner.AddBranch("cache", cache =>
                 {
-                    c.SetDescription("The runner's job caches.");
-                    c.AddCommand<RunnerCacheCleanCommand>("clean").WithDescription("Remove job caches that have gone unused.");
+                    cache.SetDescription("The runner's repository caches.");
+                    cache.AddCommand<RunnerCacheCleanCommand>("clean").WithDescription("Delete repository caches no job has used for two weeks.");
                 });
             });
         });
