@@ -69,6 +69,35 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
     }
 
     [Fact]
+    public async Task StartOnceRunsFenrefensOwnAgentOnTheMembersSignIn()
+    {
+        var device = await hosts.PostAsync($"{hosts.Server}/auth/device", new { clientName = "task member" });
+        await hosts.PostAsync($"{hosts.Server}/device/approve", new { userCode = device["userCode"]!.ToString() });
+        var session = await hosts.PostAsync($"{hosts.Server}/auth/device/token", new { deviceCode = device["deviceCode"]!.ToString() });
+        using (var key = new HttpRequestMessage(HttpMethod.Put, $"{hosts.Server}/chat/key") { Content = JsonContent.Create(new { provider = "alpha", apiKey = "sk-alpha-member-0123456789" }) })
+        {
+            key.Headers.Authorization = new("Bearer", session["accessToken"]!.ToString());
+            (await hosts.Http.SendAsync(key)).EnsureSuccessStatusCode();
+        }
+        var tokenFile = Path.Combine(hosts.Dir, "fenrefen-agent.token");
+        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync());
+        var taskId = await hosts.QueueAsync(new
+        {
+            kind = "Freeform", repo = "acme/app", agent = "fenrefen", model = "alpha/standard",
+            prompt = """tool write_file {"path":"hello.txt","content":"from fenrefen"}""",
+            fenrefen = new { accessToken = session["accessToken"]!.ToString(), expiresAt = session["expiresAt"]!.ToString(), tier = "Free" },
+        });
+
+        var run = Fenrefen(null, "runner", "start", "--once", "--server", hosts.Server, "--token-file", tokenFile);
+
+        Assert.Equal(0, run.ExitCode);
+        var job = await hosts.JobAsync(taskId);
+        Assert.True(job["status"]!.ToString() == "Succeeded", job["outcome"]!.ToJsonString());
+        Assert.Contains(Events(job, "tool"), e => e["tool"]?.ToString() == "write_file");
+        Assert.Equal("from fenrefen", RunnerHosts.Git(hosts.Dir, "--git-dir", Path.Combine(hosts.Remotes, "acme", "app.git"), "show", $"{job["outcome"]!["branchName"]}:hello.txt"));
+    }
+
+    [Fact]
     public async Task ApprovalGateAsksAPersonAndADeniedCommandNeverRuns()
     {
         var tokenFile = Path.Combine(hosts.Dir, "approval.token");
