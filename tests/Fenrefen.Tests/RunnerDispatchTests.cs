@@ -37,8 +37,8 @@ public class RunnerDispatchTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
             ["FENREFEN_ACA_VAULT_URL"] = dispatch, ["FENREFEN_ACA_MANAGEMENT_URL"] = dispatch,
         }) platformHost[name] = value;
         var tokenFile = Path.Combine(hosts.Dir, $"{platform}.token");
-        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync());
-        var taskId = await hosts.QueueAsync(new { kind = "Freeform", repo = "acme/app", agent = "claude-code", model = "m1", prompt = $"From {platform}\n$ echo {platform} > hello.txt" });
+        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync(platform));
+        var taskId = await hosts.QueueAsync(new { labels = new[] { platform }, kind = "Freeform", repo = "acme/app", agent = "claude-code", model = "m1", prompt = $"From {platform}\n$ echo {platform} > hello.txt" });
 
         var run = Cli.RunIn(Cli.NewHome(), null, hosts.Env(platformHost),
             "runner", "start", "--once", "--dispatch", platform, "--job-image", Image, "--server", hosts.Server, "--token-file", tokenFile);

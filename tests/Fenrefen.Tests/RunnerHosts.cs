@@ -82,9 +82,10 @@ public sealed class RunnerHosts : IDisposable
         return (JsonObject)JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
     }
 
-    public async Task<string> RunnerTokenAsync()
+    /// A runner of its own; with a label, it claims only the jobs queued with that label.
+    public async Task<string> RunnerTokenAsync(string? label = null)
     {
-        var registration = (await PostAsync($"{Server}/v1/runners/registration-tokens", new { }))["registrationToken"]!.ToString();
+        var registration = (await PostAsync($"{Server}/v1/runners/registration-tokens", new { labels = label is null ? Array.Empty<string>() : [label] }))["registrationToken"]!.ToString();
         return (await PostAsync($"{Server}/v1/runners/register", new { registrationToken = registration, name = "test" }))["runnerToken"]!.ToString();
     }
 

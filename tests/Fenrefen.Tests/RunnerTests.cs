@@ -35,11 +35,11 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
     public async Task StartOnceTurnsAnIssueIntoAPullRequest()
     {
         var tokenFile = Path.Combine(hosts.Dir, "start.token");
-        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync());
+        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync("issue"));
         var issue = await hosts.PostAsync($"{hosts.GitHub}/repos/acme/app/issues", new { title = "Say hello", body = "A hello file, please." }, "ghs_seeding");
         var taskId = await hosts.QueueAsync(new
         {
-            kind = "IssueToPr", repo = "acme/app", issue = issue["number"]!.GetValue<int>(), agent = "claude-code", model = "m1",
+            labels = new[] { "issue" }, kind = "IssueToPr", repo = "acme/app", issue = issue["number"]!.GetValue<int>(), agent = "claude-code", model = "m1",
             prompt = "$ echo hi > hello.txt\n$ curl -sS -o /dev/null -w '%{http_code}' http://blocked.example/",
         });
 
@@ -80,10 +80,10 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
             (await hosts.Http.SendAsync(key)).EnsureSuccessStatusCode();
         }
         var tokenFile = Path.Combine(hosts.Dir, "fenrefen-agent.token");
-        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync());
+        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync("fenrefen-agent"));
         var taskId = await hosts.QueueAsync(new
         {
-            kind = "Freeform", repo = "acme/app", agent = "fenrefen", model = "alpha/standard",
+            labels = new[] { "fenrefen-agent" }, kind = "Freeform", repo = "acme/app", agent = "fenrefen", model = "alpha/standard",
             prompt = """tool write_file {"path":"hello.txt","content":"from fenrefen"}""",
             fenrefen = new { accessToken = session["accessToken"]!.ToString(), expiresAt = session["expiresAt"]!.ToString(), tier = "Free" },
         });
@@ -101,10 +101,10 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
     public async Task ApprovalGateAsksAPersonAndADeniedCommandNeverRuns()
     {
         var tokenFile = Path.Combine(hosts.Dir, "approval.token");
-        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync());
+        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync("approval"));
         var taskId = await hosts.QueueAsync(new
         {
-            kind = "Freeform", repo = "acme/app", agent = "claude-code", model = "m1",
+            labels = new[] { "approval" }, kind = "Freeform", repo = "acme/app", agent = "claude-code", model = "m1",
             commandApproval = new[] { "^touch " }, prompt = "$ touch hello.txt",
         });
 
@@ -126,7 +126,6 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
     [Fact]
     public async Task RunJobRunsTheHandedSpecWithTheOrganizationsOwnGitHubApp()
     {
-        var runnerToken = await hosts.RunnerTokenAsync();
         var secrets = Directory.CreateDirectory(Path.Combine(hosts.Dir, "secrets")).FullName;
         using (var key = RSA.Create(2048)) File.WriteAllText(Path.Combine(secrets, "GITHUB_APP_PRIVATE_KEY"), key.ExportRSAPrivateKeyPem() + "\n");
         await hosts.QueueAsync(new
@@ -134,7 +133,7 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
             kind = "Freeform", repo = "acme/app", agent = "opencode", model = "m1", labels = new[] { "dispatch-only" },
             gitHubApp = new { appId = 42, installationId = 7 }, prompt = "Write hello\n$ echo from-run-job > hello.txt",
         });
-        var spec = await hosts.PostAsync($"{hosts.Server}/v1/runners/jobs/claim", new { }, await LabelledRunnerAsync("dispatch-only"));
+        var spec = await hosts.PostAsync($"{hosts.Server}/v1/runners/jobs/claim", new { }, await hosts.RunnerTokenAsync("dispatch-only"));
 
         var run = Fenrefen(new() { ["FENREFEN_JOB_SPEC"] = spec.ToJsonString(), ["FENREFEN_RUNNER_SECRETS_DIR"] = secrets },
             "runner", "run-job", "--server", hosts.Server);
@@ -144,13 +143,6 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
         Assert.Equal("Succeeded", job["status"]!.ToString());
         Assert.Contains("/acme/app/pull/", job["outcome"]!["pullRequestUrl"]!.ToString());
         Assert.Equal(0, job["gitTokens"]!.GetValue<int>());
-        Assert.NotEqual(runnerToken, spec["jobToken"]!.ToString());
-    }
-
-    private async Task<string> LabelledRunnerAsync(string label)
-    {
-        var registration = (await hosts.PostAsync($"{hosts.Server}/v1/runners/registration-tokens", new { labels = new[] { label } }))["registrationToken"]!.ToString();
-        return (await hosts.PostAsync($"{hosts.Server}/v1/runners/register", new { registrationToken = registration }))["runnerToken"]!.ToString();
     }
 
     [Fact]
