@@ -28,10 +28,10 @@ public static class Program
 
     private static int Run(string[] args)
     {
-        // The sandbox launcher: argv[0] names it, and nothing else runs (CommandSandbox starts commands through it).
-        if (args.Length > 0 && args[0] == "__sandbox-exec")
+        // `acp` speaks JSON-RPC on stdout: it is taken before anything can print to it.
+        if (args.Length > 0 && args[0] == "acp")
         {
-            return Fenrefen.Agent.Core.Tools.LandlockSandbox.RunLauncher(args);
+            AcpCommand.TakeStdout();
         }
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
@@ -46,6 +46,10 @@ public static class Program
         AutoErrorReports.ClientVersion = CliVersion.Value;
         AutoErrorReports.VersionLabel = "CLI version";
         AutoErrorReports.IsAllowed = CrashReporting.IsEnabled;
+        // Notices and switches are matched to this product and version; a switch's message shows for these features.
+        ClientNoticesClient.Shared.Product = "Fenrefen.Cli";
+        ClientNoticesClient.Shared.Version = CliVersion.Value;
+        ClientNoticesClient.Shared.Features = ["autoErrorReporting", "localModels"];
         ClientIdentity.SetProduct(CliIdentity.ProductAtStart(EnvFlags.IsCi));
 
         if (VersionFlag.IsVersionInvocation(args))
@@ -90,6 +94,38 @@ public static class Program
             config.SetApplicationName("fenrefen");
             config.SetApplicationVersion(CliVersion.Value);
             config.SetExceptionHandler((ex, _) => CliExceptionHandler.Handle(ex, AnsiConsole.Console));
+            config.AddBranch("cloud", cloud =>
+            {
+                cloud.SetDescription("Hand a task to Fenrefen Cloud, and follow, approve or cancel it.");
+                cloud.AddCommand<CloudRunCommand>("run").WithDescription("Queue a task: plain words, an issue to resolve, a pull request to review or to fix.");
+                cloud.AddCommand<CloudStatusCommand>("status").WithDescription("Show where a task stands.");
+                cloud.AddCommand<CloudLogsCommand>("logs").WithDescription("Print a task's timeline; --follow keeps printing until it ends.");
+                cloud.AddCommand<CloudCancelCommand>("cancel").WithDescription("Cancel a task, or reject the plan it waits on.");
+                cloud.AddCommand<CloudApproveCommand>("approve").WithDescription("Approve the plan a task waits on.");
+            });
+            void Marketplaces(IConfigurator<CommandSettings> market)
+            {
+                market.SetDescription("Add, list, update and remove the marketplaces plugins come from.");
+                market.SetDefaultCommand<MarketplaceListCommand>();
+                market.AddCommand<MarketplaceListCommand>("list").WithDescription("List the added marketplaces.");
+                market.AddCommand<MarketplaceAddCommand>("add").WithDescription("Add a marketplace: owner/repo, a git address, a folder or a marketplace.json.");
+                market.AddCommand<MarketplaceUpdateCommand>("update").WithDescription("Fetch a marketplace's catalog again (all of them without a name).");
+                market.AddCommand<MarketplaceRemoveCommand>("remove").WithDescription("Remove a marketplace and the plugins installed from it.");
+            }
+            config.AddBranch("plugin", plugin =>
+            {
+                plugin.SetDescription("Install and manage plugins.");
+                plugin.SetDefaultCommand<PluginListCommand>();
+                plugin.AddCommand<PluginListCommand>("list").WithDescription("List installed plugins and those the marketplaces offer.");
+                plugin.AddCommand<PluginInstallCommand>("install").WithDescription("Install a plugin: name or name@marketplace.");
+                plugin.AddCommand<PluginConfigCommand>("config").WithDescription("Set a plugin's options (key=value), or list them.");
+                plugin.AddCommand<PluginUninstallCommand>("uninstall").WithDescription("Uninstall a plugin.");
+                plugin.AddCommand<PluginEnableCommand>("enable").WithDescription("Turn a plugin on for new sessions.");
+                plugin.AddCommand<PluginDisableCommand>("disable").WithDescription("Turn a plugin off for new sessions.");
+                plugin.AddBranch("marketplace", Marketplaces);
+            });
+            config.AddBranch("marketplace", Marketplaces);
+            config.AddCommand<AcpCommand>("acp").WithDescription("Serve the agent to an editor over the Agent Client Protocol (JSON-RPC on stdin and stdout).");
 
             config.AddCommand<AuthCommand>("auth").WithDescription("Sign in, in the browser or with a licence key.");
             config.AddCommand<LogoutCommand>("logout").WithDescription("Sign out of this machine.");
@@ -156,19 +192,6 @@ public static class Program
                 h.AddCommand<HooksListCommand>("list").WithDescription("List the hooks that run here.");
                 h.AddCommand<HooksAllowCommand>("allow").WithDescription("Trust this workspace's project settings, hooks included.");
             });
-            config.AddBranch("plugin", p =>
-            {
-                p.SetDescription("Plugins and their marketplaces.");
-                p.SetDefaultCommand<PluginListCommand>();
-                p.AddCommand<PluginListCommand>("list").WithDescription("List installed plugins.");
-                p.AddCommand<PluginInstallCommand>("install").WithDescription("Install a plugin.");
-                p.AddCommand<PluginConfigCommand>("config").WithDescription("Show or set a plugin's settings.");
-                p.AddCommand<PluginUninstallCommand>("uninstall").WithDescription("Uninstall a plugin.");
-                p.AddCommand<PluginEnableCommand>("enable").WithDescription("Turn a plugin on.");
-                p.AddCommand<PluginDisableCommand>("disable").WithDescription("Turn a plugin off.");
-                p.AddBranch("marketplace", AddMarketplaceCommands);
-            });
-            config.AddBranch("marketplace", AddMarketplaceCommands);
             config.AddBranch("rules", r =>
             {
                 r.SetDescription("Your organization's rules.");
@@ -184,15 +207,6 @@ public static class Program
                 s.AddCommand<SkillsListCommand>("list").WithDescription("List the skills.");
                 s.AddCommand<SkillsOnCommand>("on").WithDescription("Turn a skill on.");
                 s.AddCommand<SkillsOffCommand>("off").WithDescription("Turn a skill off.");
-            });
-            config.AddBranch("cloud", c =>
-            {
-                c.SetDescription("Tasks run by cloud agents.");
-                c.AddCommand<CloudRunCommand>("run").WithDescription("Queue a task for a cloud agent.");
-                c.AddCommand<CloudStatusCommand>("status").WithDescription("Show a cloud task.");
-                c.AddCommand<CloudLogsCommand>("logs").WithDescription("Show a cloud task's log, or --follow it.");
-                c.AddCommand<CloudCancelCommand>("cancel").WithDescription("Cancel a cloud task.");
-                c.AddCommand<CloudApproveCommand>("approve").WithDescription("Approve what a cloud task is waiting on.");
             });
             config.AddBranch("runner", runner =>
             {
@@ -225,16 +239,6 @@ public static class Program
         catch
         {
         }
-    }
-
-    private static void AddMarketplaceCommands(IConfigurator<CommandSettings> m)
-    {
-        m.SetDescription("Plugin marketplaces.");
-        m.SetDefaultCommand<MarketplaceListCommand>();
-        m.AddCommand<MarketplaceListCommand>("list").WithDescription("List the marketplaces.");
-        m.AddCommand<MarketplaceAddCommand>("add").WithDescription("Add a marketplace (a folder, git repository or npm package).");
-        m.AddCommand<MarketplaceUpdateCommand>("update").WithDescription("Refresh a marketplace's catalog, or every one.");
-        m.AddCommand<MarketplaceRemoveCommand>("remove").WithDescription("Remove a marketplace.");
     }
 
     /// <summary>Takes a global <c>--config &lt;path&gt;</c> out of argv; one after <c>--</c> belongs to a command line being passed on.</summary>
