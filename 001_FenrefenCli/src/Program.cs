@@ -15,6 +15,9 @@ public static class Program
 
     public static int Main(string[] args)
     {
+        // As the sandbox's launcher (CommandSandbox re-enters this program so), nothing else runs.
+        if (args is ["__sandbox-exec", ..])
+            return Fenrefen.Agent.Core.Tools.LandlockSandbox.RunLauncher(args);
         try
         {
             return Run(args);
