@@ -1,3 +1,7 @@
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+
 namespace Fenrefen.Tests;
 
 /// `runner start --dispatch`: each platform's dispatcher starts the job through its host's stand-in, whose
@@ -36,12 +40,17 @@ public class RunnerDispatchTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
             ["FENREFEN_ACA_SUBSCRIPTION_ID"] = "sub-1", ["FENREFEN_ACA_RESOURCE_GROUP"] = "rg", ["FENREFEN_ACA_JOB"] = "fenrefen-job",
             ["FENREFEN_ACA_VAULT_URL"] = dispatch, ["FENREFEN_ACA_MANAGEMENT_URL"] = dispatch,
         }) platformHost[name] = value;
+        // What an earlier docker runner left behind: the sweep takes this runner's containers, not another's.
+        using var docker = Docker(Path.Combine(hosts.Dir, $"docker-{platform}.sock"));
+        if (platform == "docker")
+            foreach (var (name, runner) in new[] { ("left-mine", "runner-docker"), ("left-other", "someone-else") })
+                (await docker.PostAsJsonAsync($"containers/create?name={name}", new JsonObject { ["Image"] = Image, ["Labels"] = new JsonObject { ["io.temprhq.runner"] = runner } })).EnsureSuccessStatusCode();
         var tokenFile = Path.Combine(hosts.Dir, $"{platform}.token");
         File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync(platform));
         var taskId = await hosts.QueueAsync(new { labels = new[] { platform }, kind = "Freeform", repo = "acme/app", agent = "claude-code", model = "m1", prompt = $"From {platform}\n$ echo {platform} > hello.txt" });
 
         var run = Cli.RunIn(Cli.NewHome(), null, hosts.Env(platformHost),
-            "runner", "start", "--once", "--dispatch", platform, "--job-image", Image, "--server", hosts.Server, "--token-file", tokenFile);
+            "runner", "start", "--once", "--dispatch", platform, "--name", $"runner-{platform}", "--job-image", Image, "--server", hosts.Server, "--token-file", tokenFile);
 
         Assert.True(run.ExitCode == 0, run.Stderr);
         Assert.Contains($"on {platform}", run.Stderr);
@@ -49,5 +58,17 @@ public class RunnerDispatchTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
         Assert.True(job["status"]!.ToString() == "Succeeded", job["outcome"]?.ToJsonString() + run.Stderr);
         var branch = job["outcome"]!["branchName"]!.ToString();
         Assert.Equal(platform + "\n", RunnerHosts.Git(hosts.Dir, "--git-dir", Path.Combine(hosts.Remotes, "acme", "app.git"), "show", $"{branch}:hello.txt"));
+        if (platform == "docker")
+            Assert.Equal(["/left-other"], JsonNode.Parse(await docker.GetStringAsync("containers/json?all=true"))!.AsArray().Select(c => c!["Names"]![0]!.ToString()));
     }
+
+    private static HttpClient Docker(string socket) => new(new SocketsHttpHandler
+    {
+        ConnectCallback = async (_, cancellationToken) =>
+        {
+            var unix = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            await unix.ConnectAsync(new UnixDomainSocketEndPoint(socket), cancellationToken);
+            return new NetworkStream(unix, ownsSocket: true);
+        },
+    }) { BaseAddress = new Uri("http://docker/v1.41/") };
 }
