@@ -38,6 +38,14 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Thread.Sleep(500);
         tmux.Keys("Enter");
         tmux.WaitFor("= 42", times: 2);
+        // A tool call asked about at the terminal, then Escape stops the turn it runs in, and the session goes on.
+        tmux.Type("""tool run_command {"command":"sleep 30"}""");
+        tmux.WaitFor("Allow it?");
+        tmux.Keys("Enter");
+        tmux.WaitFor("Running: sleep 30");
+        Thread.Sleep(1000);
+        tmux.Keys("Escape");
+        tmux.WaitFor("Interrupted. What next?");
         tmux.Type("/vim");
         tmux.WaitFor("Vim mode on.");
         tmux.Type("/keybindings");
