@@ -91,4 +91,16 @@ public class ReplInputTests
             (ClipboardImage.Run, ClipboardImage.Env) = (run, env);
         }
     }
+
+    [Fact]
+    public void VimModeComesFromEditorModeWithTheVimrcsEscapeRemaps()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var (settings, vimrc) = (Path.Combine(dir, "settings.json"), Path.Combine(dir, ".vimrc"));
+        File.WriteAllText(vimrc, "set number\ninoremap jk <Esc>\nimap jj <ESC>\nnnoremap x <Esc>\n");
+        Assert.False(VimSettings.Load(settings, vimrc, out _));
+        File.WriteAllText(settings, """{ "editorMode": "vim" }""");
+        Assert.True(VimSettings.Load(settings, vimrc, out var remaps));
+        Assert.Equal(["jk", "jj"], remaps);
+    }
 }

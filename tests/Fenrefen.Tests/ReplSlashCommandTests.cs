@@ -77,6 +77,19 @@ public class ReplSlashCommandTests
     }
 
     [Fact]
+    public async Task TasksShowsAndStopsABackgroundCommand()
+    {
+        var chat = NewSession();
+        var (id, _) = chat.Runner.Background.Start(new ProcessStartInfo("sh", ["-c", "echo started; sleep 30"]), "sleep 30");
+        await Task.Delay(300);
+        Assert.True(await Run(chat, "/bashes " + id));
+        Assert.Contains("running", SlashCommands.DescribeTasks([], chat.Runner.Background.List())[1]);
+        Assert.True(await Run(chat, "/tasks stop " + id));
+        for (var i = 0; i < 50 && chat.Runner.Background.List()[0].Running; i++) await Task.Delay(100);
+        Assert.False(chat.Runner.Background.List()[0].Running);
+    }
+
+    [Fact]
     public async Task ShellCommandOutputRidesOnTheNextMessage()
     {
         var chat = NewSession();
