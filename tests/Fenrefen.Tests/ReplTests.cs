@@ -1,0 +1,118 @@
+using System.Diagnostics;
+
+namespace Fenrefen.Tests;
+
+/// Bare fenrefen in a real terminal (tmux), signed in at the vendor-server stand-in: the REPL starts, a typed prompt
+/// runs a turn, a slash command acts on the session, and /exit ends it.
+public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
+{
+    [Fact]
+    public void BareFenrefenStartsTheReplThatRunsTurnsAndSlashCommands()
+    {
+        var home = Cli.NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".fenrefen-cli"));
+        File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "settings.json"),
+            """{ "statusLine": { "type": "command", "command": "echo STATUS-$(cat | head -c 1)" } }""");
+        using var tmux = new Tmux(home, server.Env());
+        tmux.WaitFor("/help lists the commands");
+        // The user's status line stands above the prompt; Ctrl+S is the prompt's while it runs (no XON/XOFF).
+        tmux.WaitFor("STATUS-{");
+        Assert.Contains("-ixon", tmux.Stty());
+        tmux.Type("what is 6*7");
+        tmux.WaitFor("= 42");
+        File.WriteAllText(Path.Combine(home, "notes.txt"), "buy milk\n");
+        tmux.Type("what do @notes.txt say");
+        tmux.WaitFor("Attached file notes.txt:\nbuy milk");
+        tmux.Type("/model alpha/mini");
+        tmux.WaitFor("Model set to alpha/mini for this session.");
+        tmux.Type("/history");
+        tmux.WaitFor("  what is 6*7");
+        tmux.Type("/compact");
+        tmux.WaitFor("Compacted 4 messages into a summary.");
+        // Ctrl+R finds an earlier message, which goes back in the prompt to send again.
+        Thread.Sleep(300);
+        tmux.Keys("6*7", "C-r");
+        tmux.WaitFor("Earlier messages:");
+        tmux.Keys("Enter");
+        Thread.Sleep(500);
+        tmux.Keys("Enter");
+        tmux.WaitFor("= 42", times: 2);
+        tmux.Type("/vim");
+        tmux.WaitFor("Vim mode on.");
+        tmux.Type("/keybindings");
+        tmux.WaitFor("chat:externalEditor");
+        Assert.True(File.Exists(Path.Combine(home, ".fenrefen-cli", "keybindings.json")));
+        tmux.Type("/exit");
+        tmux.WaitFor("REPL-EXIT-0");
+        Assert.DoesNotContain("-ixon", tmux.Stty());
+    }
+
+    /// fenrefen under a tmux server of its own, in its own folder and HOME.
+    private sealed class Tmux : IDisposable
+    {
+        private readonly string _socket = "fenrefen-test-" + Guid.NewGuid().ToString("N")[..8];
+        private readonly Dictionary<string, string> _env;
+
+        public Tmux(string home, Dictionary<string, string> env)
+        {
+            _env = new(env) { ["HOME"] = home, ["FENREFEN_NO_UPDATE_CHECK"] = "1", ["FENREFEN_NO_BROWSER"] = "1", ["DO_NOT_TRACK"] = "1", ["VISUAL"] = "true" };
+            var dll = Path.Combine(AppContext.BaseDirectory, "fenrefen.dll");
+            Run("new-session", "-d", "-s", "repl", "-x", "140", "-y", "50", "-c", home,
+                $"dotnet '{dll}' -m alpha/standard; echo REPL-EXIT-$?; sleep 60");
+        }
+
+        /// Text and Enter apart, as a person types: together they'd arrive as one paste, whose newline doesn't send.
+        public void Type(string text)
+        {
+            Run("send-keys", "-t", "repl", "-l", text);
+            Thread.Sleep(300);
+            Run("send-keys", "-t", "repl", "Enter");
+        }
+
+        /// The terminal's line settings as stty reads them.
+        public string Stty()
+        {
+            var tty = Run("display-message", "-p", "-t", "repl", "#{pane_tty}").Trim();
+            var stty = Process.Start(new ProcessStartInfo("stty", ["-F", tty, "-a"]) { RedirectStandardOutput = true })!;
+            var settings = stty.StandardOutput.ReadToEnd();
+            stty.WaitForExit();
+            return settings;
+        }
+
+        public void Keys(params string[] keys)
+        {
+            foreach (var k in keys)
+            {
+                Run("send-keys", "-t", "repl", k);
+                Thread.Sleep(300);
+            }
+        }
+
+        public void WaitFor(string text, int times = 1)
+        {
+            var screen = "";
+            for (var i = 0; i < 300; i++)
+            {
+                screen = Run("capture-pane", "-p", "-J", "-t", "repl", "-S", "-300");
+                if (screen.Split(text).Length > times) return;
+                Thread.Sleep(200);
+            }
+            Assert.Fail($"'{text}' never showed; the screen:\n{screen}");
+        }
+
+        private string Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("tmux") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in new[] { "-L", _socket }.Concat(args)) start.ArgumentList.Add(a);
+            foreach (var (k, v) in _env) start.Environment[k] = v;
+            start.Environment.Remove("CI");
+            start.Environment.Remove("TMUX");
+            using var p = Process.Start(start)!;
+            var output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+
+        public void Dispose() => Run("kill-server");
+    }
+}
