@@ -483,16 +483,17 @@ internal sealed class ChatSession : IAsyncDisposable
     }
 
     /// <summary>The terminal's answer to a tool call that needs one.</summary>
-    private Task<ToolApprovalChoice> AskAsync(ToolApprovalRequest request, CancellationToken ct)
+    private async Task<ToolApprovalChoice> AskAsync(ToolApprovalRequest request, CancellationToken ct)
     {
         AnsiConsole.MarkupLine($"[yellow]Allow[/] [bold]{Markup.Escape(request.ToolName)}[/]: {Markup.Escape(request.Summary)}");
-        var choice = Choose.One("Allow it?", ["Yes", "Yes, and don't ask again this session", "No"]);
-        return Task.FromResult(choice switch
+        // The token ends the question when the phone answered it first (RemoteBridge) or the turn stopped.
+        var choice = await Choose.OneAsync("Allow it?", ["Yes", "Yes, and don't ask again this session", "No"], ct).ConfigureAwait(false);
+        return choice switch
         {
             "Yes" => ToolApprovalChoice.Approve,
             "No" => ToolApprovalChoice.Reject,
             _ => ToolApprovalChoice.ApproveAndTrustForSession,
-        });
+        };
     }
 
     public async ValueTask DisposeAsync()
