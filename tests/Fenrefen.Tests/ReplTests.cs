@@ -48,7 +48,7 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     }
 
     /// fenrefen under a tmux server of its own, in its own folder and HOME.
-    private sealed class Tmux : IDisposable
+    internal sealed class Tmux : IDisposable
     {
         private readonly string _socket = "fenrefen-test-" + Guid.NewGuid().ToString("N")[..8];
         private readonly Dictionary<string, string> _env;
