@@ -39,5 +39,8 @@ public class VoiceTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         tmux.WaitFor("> what", 2);
         tmux.Keys("Enter");
         tmux.WaitFor("You wrote \"what", 2);
+        // Typed or pasted text with spaces in it stays text.
+        tmux.Type("count these words");
+        tmux.WaitFor("You wrote \"count these words\"");
     }
 }

@@ -20,6 +20,8 @@ internal sealed class WakeableConsole : SystemConsole, IConsole
     private readonly Queue<(ConsoleKeyInfo Key, bool Typed)> _queue = new();
     private readonly object _gate = new();
     private bool _lastTyped;
+    // A key came in since the terminal last had none waiting: the rest of that burst (a paste) is text, not the voice key.
+    private bool _inBurst;
     private string? _pending;
     private readonly Func<bool> _keyAvailable;
     private readonly Func<ConsoleKeyInfo> _readKey;
@@ -102,14 +104,17 @@ internal sealed class WakeableConsole : SystemConsole, IConsole
             }
             if (!_keyAvailable())
             {
+                _inBurst = false;
                 if (Voice?.Tick(_now(), this) == true)
                     continue;
                 Thread.Sleep(_poll);
                 continue;
             }
             var key = _readKey();
+            var promptEmpty = !_inBurst && (PromptIsEmpty?.Invoke() ?? false);
+            _inBurst = true;
             // The voice key may hold a key back, or hand back one it held before.
-            var keys = Voice?.Key(key, _now(), PromptIsEmpty?.Invoke() ?? false, this) ?? [key];
+            var keys = Voice?.Key(key, _now(), promptEmpty, this) ?? [key];
             if (keys.Count != 1)
             {
                 TypeKeysAfter(keys);
