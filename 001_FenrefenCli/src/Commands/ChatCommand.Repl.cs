@@ -55,7 +55,7 @@ public sealed partial class ChatCommand
                 emptyInterrupts = 0;
                 line = line.Trim();
                 if (line.Length == 0) continue;
-                if (line is "/exit" or "/quit" or "exit" or "quit") break;
+                if (line is "/exit" or "exit") break;
                 if (line.StartsWith('!'))
                 {
                     await RunShellAsync(chat, line[1..].Trim(), interrupts).ConfigureAwait(false);
@@ -247,7 +247,7 @@ public sealed partial class ChatCommand
             ApprovalMode = runner.Approval.Mode.ToConfigString(),
             VimMode = chat.Prompt?.VimModeName,
             Duration = DateTime.UtcNow - startedAt,
-            Usage = new StatusLineUsage { Turns = chat.Totals.Turns },
+            Usage = chat.Usage,
         };
         var output = await StatusLineRunner.RunAsync(config, StatusLineRunner.BuildInput(snapshot).ToJsonString(), runner.WorkspaceRoot).ConfigureAwait(false);
         if (output is not null) Console.WriteLine(output);
