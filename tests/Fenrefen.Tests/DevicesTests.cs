@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using Fenrefen.Agent.Core.Models;
 using Fenrefen.Agent.Core.Services;
 using Fenrefen.Cli.Commands;
+using Fenrefen.Cli.Rendering;
 using Fenrefen.Cli.Services;
 
 namespace Fenrefen.Tests;
@@ -116,6 +117,17 @@ public class DevicesTests
             ide.Kill();
         }
     });
+
+    /// A long turn's notification: the bell and OSC 9, or OSC 777 where the terminal speaks it, with nothing in the
+    /// text that could end the escape early.
+    [Fact]
+    public void NotificationIsTheBellAndTheTerminalsOwnEscape()
+    {
+        Assert.Equal("\a\u001b]9;Fenrefen finished the turn: alpha/mini · 31 s\u001b\\",
+            TerminalNotifier.Sequence("Fenrefen finished the turn", "alpha/mini · 31 s", "xterm-256color", null));
+        Assert.Equal("\a\u001b]777;notify;Fenrefen needs your approval;rm -rf\\ x\u001b\\",
+            TerminalNotifier.Sequence("Fenrefen needs your approval", "rm -rf;\u001b\\ x", "rxvt-unicode", null));
+    }
 
     private static async Task<bool> Try(Func<Task<HttpResponseMessage>> call)
     {
