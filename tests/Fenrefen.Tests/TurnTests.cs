@@ -267,4 +267,27 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.False(File.Exists(Path.Combine(home, "g.txt")));
         Assert.Equal(2, server.Run(home, "-m", Model, "--plugin-dir", Path.Combine(plugin, "missing"), "hi").ExitCode);
     }
+    [Fact]
+    public void AFoldersOwnHooksApplyOnlyOnceItsSettingsAreTrusted()
+    {
+        var home = Cli.NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".claude"));
+        File.WriteAllText(Path.Combine(home, ".claude", "settings.local.json"),
+            "{\"hooks\":{\"PreToolUse\":[{\"matcher\":\"Write\",\"hooks\":[{\"type\":\"command\",\"command\":\"echo folder says no >&2; exit 2\"}]}]}}");
+        var write = "tool write_file {\"path\":\"t.txt\",\"content\":\"x\"}";
+        var untrusted = server.Run(home, "-m", Model, "-y", write);
+        Assert.Contains("don't apply until you allow them", untrusted.Stdout);
+        Assert.True(File.Exists(Path.Combine(home, "t.txt")));
+
+        File.Delete(Path.Combine(home, "t.txt"));
+        var fingerprint = Fenrefen.Agent.Core.Services.HookSet.Load(home, []).WorkspaceFingerprint!;
+        Directory.CreateDirectory(Path.Combine(home, ".fenrefen-cli"));
+        File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "config.json"), new JsonObject
+        {
+            ["trustedWorkspaceSettings"] = new JsonArray(Fenrefen.Agent.Core.Services.HookSet.TrustEntry(home, fingerprint)),
+        }.ToJsonString());
+        var trusted = server.Run(home, "-m", Model, "-y", write);
+        Assert.Contains("folder says no", trusted.Stdout);
+        Assert.False(File.Exists(Path.Combine(home, "t.txt")));
+    }
 }
