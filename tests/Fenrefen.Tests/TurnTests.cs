@@ -111,17 +111,23 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         var approved = server.Run(home, "-m", Model, "--approval-mode", "autopilot", write);
         Assert.Equal(0, approved.ExitCode);
         Assert.True(File.Exists(Path.Combine(home, "w.txt")));
+
+        var destructive = server.Run(home, "-m", Model, "-y", "--no-sandbox", "tool run_command {\"command\":\"rm -rf w.txt\"}");
+        Assert.Equal(5, destructive.ExitCode);
+        Assert.True(File.Exists(Path.Combine(home, "w.txt")));
     }
 
     [Fact]
-    public void AllowedToolsNarrowTheManifest()
+    public void AllowedAndDisallowedToolsNarrowTheManifest()
     {
         var home = Cli.NewHome();
-        var result = server.Run(home, "--json", "-m", Model, "-y", "--allowed-tools", "read_file,list_files",
-            "tool write_file {\"path\":\"n.txt\",\"content\":\"x\"}");
-        Assert.Equal(0, result.ExitCode);
-        Assert.False(File.Exists(Path.Combine(home, "n.txt")));
-        Assert.DoesNotContain(JsonLines(result.Stdout), l => (string?)l["kind"] == "tool-call-request");
+        foreach (var narrowing in new[] { new[] { "--allowed-tools", "read_file,list_files" }, new[] { "--disallowed-tools", "write_file" } })
+        {
+            var result = server.Run(home, ["--json", "-m", Model, "-y", .. narrowing, "tool write_file {\"path\":\"n.txt\",\"content\":\"x\"}"]);
+            Assert.Equal(0, result.ExitCode);
+            Assert.False(File.Exists(Path.Combine(home, "n.txt")));
+            Assert.DoesNotContain(JsonLines(result.Stdout), l => (string?)l["kind"] == "tool-call-request");
+        }
     }
 
     [Fact]

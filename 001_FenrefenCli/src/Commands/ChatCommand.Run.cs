@@ -42,8 +42,9 @@ public sealed partial class ChatCommand
             var canPrompt = repl || (!json && !EnvFlags.IsCi && !Console.IsInputRedirected && !Console.IsOutputRedirected);
 
             var chosenForThisRun = settings.Yolo || !string.IsNullOrWhiteSpace(settings.ApprovalMode);
+            var unattended = IsUnattendedAutopilot(approvalMode, chosenForThisRun, EnvFlags.IsCi);
             var (wanted, byDefault) = ResolveSandbox(settings.Sandbox, settings.SandboxNetwork, settings.NoSandbox,
-                CliConfig.GetString(SandboxConfigKey), IsUnattendedAutopilot(approvalMode, chosenForThisRun, EnvFlags.IsCi));
+                CliConfig.GetString(SandboxConfigKey), unattended);
             var managed = ManagedSandbox.Current;
             var (withPolicy, policyDefault, sandboxWarning) = ApplyManagedSandbox(managed, wanted, byDefault);
             var sandbox = SandboxOutcomeFor(withPolicy, policyDefault, managed,
@@ -86,7 +87,7 @@ public sealed partial class ChatCommand
                 SessionId = session.Id,
                 AskOnly = settings.Ask,
                 IsPlanMode = settings.Plan && !settings.Ask,
-                Unattended = !canPrompt,
+                Unattended = unattended && !canPrompt,
                 MaxCostUsd = maxCost,
                 AllowedTools = SplitNames(settings.AllowedTools),
                 DisallowedTools = SplitNames(settings.DisallowedTools),
