@@ -31,6 +31,17 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     }
 
     [Fact]
+    public void ACustomCommandAsThePromptSendsItsExpansion()
+    {
+        var home = Cli.NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".fenrefen", "commands"));
+        File.WriteAllText(Path.Combine(home, ".fenrefen", "commands", "add.md"), "what is $1+$2");
+        var result = server.Run(home, "-m", Model, "/add 40 2");
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains("42", result.Stdout);
+    }
+
+    [Fact]
     public void APromptPipedOnStdinIsTheMessage()
     {
         var result = Cli.RunIn(Cli.NewHome(), "what is 40+2", server.Env(), "-m", Model);

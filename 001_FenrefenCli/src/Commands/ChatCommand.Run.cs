@@ -110,6 +110,12 @@ public sealed partial class ChatCommand
             if (canPrompt && !repl) runner.ApprovalPrompt = AskApprovalAsync;
             if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.WorkspaceTrusted ? hooks.WorkspaceMcpServers.Select(s => s.Config).ToList() : null).ConfigureAwait(false);
             if (repl) return await RunReplAsync(settings, runner, session, tokens?.Tier ?? default).ConfigureAwait(false);
+            // A custom command's name as the prompt ("/fix 12") sends its expansion, as the REPL does.
+            if (CommandStore.TryExpand(prompt!, workspaceRoot) is { } expansion)
+            {
+                prompt = expansion.Prompt;
+                runner.NextPromptExpansion = expansion;
+            }
             Console.CancelKeyPress += onCancel;
 
             var costLimited = false;
