@@ -166,14 +166,16 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     }
 
     [Fact]
-    public void APreToolUseHookRefusesACallAndPostToolUseSeesTheResult()
+    public void HooksFireAroundToolCallsAndTheSession()
     {
         var home = Cli.NewHome();
         Directory.CreateDirectory(Path.Combine(home, ".claude"));
         File.WriteAllText(Path.Combine(home, ".claude", "settings.json"), """
             {"hooks":{
               "PreToolUse":[{"matcher":"Write","hooks":[{"type":"command","command":"echo 'no writes here' >&2; exit 2"}]}],
-              "PostToolUse":[{"matcher":"Read","hooks":[{"type":"command","command":"cat > post.json"}]}]}}
+              "PostToolUse":[{"matcher":"Read","hooks":[{"type":"command","command":"cat > post.json"}]}],
+              "SessionStart":[{"hooks":[{"type":"command","command":"cat > start.json"}]}],
+              "SessionEnd":[{"hooks":[{"type":"command","command":"cat > end.json"}]}]}}
             """);
         File.WriteAllText(Path.Combine(home, "r.txt"), "read me\n");
         var result = server.Run(home, "-m", Model, "-y",
@@ -182,6 +184,8 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.False(File.Exists(Path.Combine(home, "h.txt")));
         Assert.Contains("no writes here", result.Stdout);
         Assert.Contains("read me", File.ReadAllText(Path.Combine(home, "post.json")));
+        Assert.Contains("\"source\":\"startup\"", File.ReadAllText(Path.Combine(home, "start.json")));
+        Assert.Contains("SessionEnd", File.ReadAllText(Path.Combine(home, "end.json")));
     }
 
     [Theory]
