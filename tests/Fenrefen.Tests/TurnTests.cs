@@ -108,6 +108,7 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.False(File.Exists(Path.Combine(home, "plan.txt")));
         Assert.False(File.Exists(Path.Combine(home, "ask.txt")));
         Assert.Contains("stands as your answer", plan.Stdout);
+        Assert.Equal("1. write plan.txt", (string)JsonLines(plan.Stdout)[^1]["summary"]!);
     }
 
     [Fact]

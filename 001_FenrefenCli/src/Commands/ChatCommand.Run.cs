@@ -123,6 +123,9 @@ public sealed partial class ChatCommand
             var filesChanged = new List<string>();
             runner.CostLimitReached += (_, _) => costLimited = true;
             runner.ToolCallRejected += _ => refused = true;
+            // Without anyone to approve it, the plan exit_plan_mode carries is the run's answer.
+            string? proposedPlan = null;
+            runner.ToolCallStarted += e => { if (e.ToolName == "exit_plan_mode") proposedPlan = PlanMode.ReadPlan(e.ArgsJson) ?? proposedPlan; };
             runner.FileChangeCaptured += change => { if (!filesChanged.Contains(change.RelativePath)) filesChanged.Add(change.RelativePath); };
 
             using var renderer = new TurnRenderer(runner, json, settings.Verbose, new SessionTotals());
@@ -155,6 +158,8 @@ public sealed partial class ChatCommand
                 error = result.BlockedByHook;
                 if (error is not null) renderer.TurnFailed($"[yellow]{Markup.Escape(error)}[/]");
                 else renderer.TurnFinished(result, model, null, approvalMode);
+                if (!json && error is null && result.ApprovedPlan is null && proposedPlan is not null)
+                    AnsiConsole.WriteLine(proposedPlan);
                 if (!json && costLimited)
                     AnsiConsole.MarkupLine($"[yellow]Stopped at --max-cost ${maxCost:0.00}.[/]");
             }
@@ -185,7 +190,7 @@ public sealed partial class ChatCommand
                 {
                     Status = exit == ExitCodes.Success ? "ok" : StatusFor(exit),
                     ExitCode = exit,
-                    Summary = result?.ApprovedPlan ?? result?.AssistantText ?? "",
+                    Summary = result?.ApprovedPlan ?? proposedPlan ?? result?.AssistantText ?? "",
                     Error = error,
                     Model = model,
                     SessionId = session.Id,
