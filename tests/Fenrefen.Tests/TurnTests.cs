@@ -31,7 +31,7 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     }
 
     [Fact]
-    public void ACustomCommandAsThePromptSendsItsExpansion()
+    public void ACustomCommandOrPersonaNamedInThePromptIsUsed()
     {
         var home = Cli.NewHome();
         Directory.CreateDirectory(Path.Combine(home, ".fenrefen", "commands"));
@@ -39,6 +39,12 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         var result = server.Run(home, "-m", Model, "/add 40 2");
         Assert.Equal(0, result.ExitCode);
         Assert.Contains("42", result.Stdout);
+
+        Directory.CreateDirectory(Path.Combine(home, ".fenrefen", "agents"));
+        File.WriteAllText(Path.Combine(home, ".fenrefen", "agents", "counter.md"), "---\ndescription: counts\n---\nYou count.");
+        var persona = JsonLines(server.Run(home, "--json", "-m", Model, "@counter what is 5*5").Stdout);
+        Assert.Equal("persona", (string)persona.First(l => (string?)l["kind"] == "run-started")["payload"]!["mode"]!);
+        Assert.Contains("25", (string)persona[^1]["summary"]!);
     }
 
     [Fact]

@@ -94,6 +94,7 @@ public sealed partial class ChatCommand
                 ReasoningEfforts = BuildReasoningEfforts(model, string.IsNullOrEmpty(reasoning) ? "" : reasoning),
                 WebSearch = ResolveWebSearch(settings.Search, settings.NoSearch, !canPrompt, CliConfig.GetString(WebSearchConfigKey)),
                 PersonaModels = BuildPersonaModels(workspaceRoot),
+                CustomPersonas = CustomPersonaStore.List(workspaceRoot).Select(p => p.ToPersona()).ToList(),
                 IdleCompaction = IdleCompactionSetting(),
                 AllowedSites = CliConfig.GetStringArray("allowedSites") is { Count: > 0 } sites ? sites : null,
                 Hooks = hooks,
