@@ -217,14 +217,16 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     public void TheRunnersCommandLineEndsInTheNdjsonItsParserReads()
     {
         var home = Cli.NewHome();
-        var prompt = Path.Combine(home, "prompt.md");
-        File.WriteAllText(prompt, "tool write_file {\"path\":\"r.txt\",\"content\":\"runner\"}");
-        var result = Cli.RunIn(home, null, server.Env(("CI", "1"), ("NO_COLOR", "1")),
-            "--json", "-m", Model, "--prompt-file", prompt, "--max-turns", "20", "--max-cost", "5.00", "--yolo");
+        var instructions = Path.Combine(home, "instructions.md");
+        File.WriteAllText(instructions, "You work on this repository.");
+        var adapter = new Fenrefen.Cli.Runner.FenrefenAdapter("fenrefen");
+        var context = new Fenrefen.Cli.Runner.AgentContext(new Fenrefen.Cli.Runner.Wire.JobSpec { Agent = "fenrefen", Model = Model },
+            home, home, home, instructions, 20, 5m, FenrefenServerUrl: server.Url, FenrefenTokenFile: server.TokenFile);
+        var invocation = adapter.Prepare(context, "tool write_file {\"path\":\"r.txt\",\"content\":\"runner\"}", null);
+        var result = Cli.RunIn(home, null, invocation.Environment.ToDictionary(), [.. invocation.Args]);
         Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
         var state = new Fenrefen.Cli.Runner.AgentRunState();
         var emitted = new List<string>();
-        var adapter = new Fenrefen.Cli.Runner.FenrefenAdapter("fenrefen");
         foreach (var line in result.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries))
             adapter.OnLine(line, state, (kind, _) => emitted.Add(kind));
         Assert.False(state.ReportedError);
