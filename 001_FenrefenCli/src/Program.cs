@@ -31,10 +31,10 @@ public static class Program
 
     private static int Run(string[] args)
     {
-        // The sandbox launcher: argv[0] names it, and nothing else runs (CommandSandbox starts commands through it).
-        if (args.Length > 0 && args[0] == "__sandbox-exec")
+        // `acp` speaks JSON-RPC on stdout: it is taken before anything can print to it.
+        if (args.Length > 0 && args[0] == "acp")
         {
-            return Fenrefen.Agent.Core.Tools.LandlockSandbox.RunLauncher(args);
+            AcpCommand.TakeStdout();
         }
         // Global --config <path>: the root folder the CLI keeps its state in.
         args = TakeRootOverride(args);
@@ -128,6 +128,7 @@ public static class Program
                 plugin.AddBranch("marketplace", Marketplaces);
             });
             config.AddBranch("marketplace", Marketplaces);
+            config.AddCommand<AcpCommand>("acp").WithDescription("Serve the agent to an editor over the Agent Client Protocol (JSON-RPC on stdin and stdout).");
 
             config.AddCommand<AuthCommand>("auth").WithDescription("Sign in, in the browser or with a licence key.");
             config.AddCommand<LogoutCommand>("logout").WithDescription("Sign out of this machine.");
