@@ -22,7 +22,7 @@ public sealed class OnDemandInstructions
     {
         if (string.IsNullOrWhiteSpace(workspaceRoot) || string.IsNullOrWhiteSpace(touchedPath)) return [];
         string root, file;
-        try { root = Path.GetFullPath(workspaceRoot); file = Path.GetFullPath(touchedPath); }
+        try { root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(workspaceRoot)); file = Path.GetFullPath(touchedPath); }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return []; }
         if (!PathSafety.IsWithin(root, file) || string.Equals(root, file, PathSafety.PathComparison)) return [];
 
