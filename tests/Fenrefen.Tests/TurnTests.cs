@@ -247,7 +247,7 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     }
 
     [Fact]
-    public void TheSandboxKeepsCommandsToTheWorkspace()
+    public void TheSandboxKeepsCommandsToTheWorkspaceAndOffTheNetworkUnlessAsked()
     {
         var home = Cli.NewHome();
         var outside = Path.Combine("/var/tmp/..", "..", "etc", "fenrefen-turn-" + Guid.NewGuid().ToString("N"));
@@ -258,6 +258,10 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.True(File.Exists(Path.Combine(home, "inside.txt")));
         Assert.False(File.Exists(outside));
         Assert.Contains("Permission denied", result.Stdout);
+
+        var ping = $"tool run_command {{\"command\":\"curl -s -m 5 {server.Url}/ping\"}}";
+        Assert.Contains("--- exit code: 7 ---", server.Run(home, "--verbose", "-m", Model, "-y", "--sandbox", ping).Stdout);
+        Assert.Contains("--- exit code: 0 ---", server.Run(home, "--verbose", "-m", Model, "-y", "--sandbox-network", ping).Stdout);
     }
 
     [Fact]
