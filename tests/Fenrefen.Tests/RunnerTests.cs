@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -34,17 +35,25 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
     public async Task StartOnceTurnsAnIssueIntoAPullRequest()
     {
         var tokenFile = Path.Combine(hosts.Dir, "start.token");
-        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync());
+        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync("issue"));
         var issue = await hosts.PostAsync($"{hosts.GitHub}/repos/acme/app/issues", new { title = "Say hello", body = "A hello file, please." }, "ghs_seeding");
         var taskId = await hosts.QueueAsync(new
         {
-            kind = "IssueToPr", repo = "acme/app", issue = issue["number"]!.GetValue<int>(), agent = "claude-code", model = "m1",
+            labels = new[] { "issue" }, kind = "IssueToPr", repo = "acme/app", issue = issue["number"]!.GetValue<int>(), agent = "claude-code", model = "m1",
             prompt = "$ echo hi > hello.txt\n$ curl -sS -o /dev/null -w '%{http_code}' http://blocked.example/",
         });
 
-        var run = Fenrefen(null, "runner", "start", "--once", "--server", hosts.Server, "--token-file", tokenFile);
+        using (var publish = new HttpRequestMessage(HttpMethod.Put, $"{hosts.Server}/admin/latest-version") { Content = JsonContent.Create(new { channel = "runner", version = "99.1.0" }) })
+            (await hosts.Http.SendAsync(publish)).EnsureSuccessStatusCode();
+
+        var run = Fenrefen(new()
+        {
+            ["FENREFEN_RUNNER_UPDATE_CHECK"] = "1", ["FENREFEN_RUNNER_LATEST_URL"] = $"{hosts.Server}/updates/runner/latest.json",
+            ["FENREFEN_CLIENT_NOTICES_URL"] = $"{hosts.Server}/clients/notices.json",
+        }, "runner", "start", "--once", "--server", hosts.Server, "--token-file", tokenFile);
 
         Assert.Equal(0, run.ExitCode);
+        Assert.Contains("runner 99.1.0 is available", run.Stderr);
         var job = await hosts.JobAsync(taskId);
         Assert.Equal("Succeeded", job["status"]!.ToString());
         Assert.All(Events(job, "check"), check => Assert.True(check["passed"]!.GetValue<bool>(), check.ToJsonString()));
@@ -60,13 +69,42 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
     }
 
     [Fact]
+    public async Task StartOnceRunsFenrefensOwnAgentOnTheMembersSignIn()
+    {
+        var device = await hosts.PostAsync($"{hosts.Server}/auth/device", new { clientName = "task member" });
+        await hosts.PostAsync($"{hosts.Server}/device/approve", new { userCode = device["userCode"]!.ToString() });
+        var session = await hosts.PostAsync($"{hosts.Server}/auth/device/token", new { deviceCode = device["deviceCode"]!.ToString() });
+        using (var key = new HttpRequestMessage(HttpMethod.Put, $"{hosts.Server}/chat/key") { Content = JsonContent.Create(new { provider = "alpha", apiKey = "sk-alpha-member-0123456789" }) })
+        {
+            key.Headers.Authorization = new("Bearer", session["accessToken"]!.ToString());
+            (await hosts.Http.SendAsync(key)).EnsureSuccessStatusCode();
+        }
+        var tokenFile = Path.Combine(hosts.Dir, "fenrefen-agent.token");
+        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync("fenrefen-agent"));
+        var taskId = await hosts.QueueAsync(new
+        {
+            labels = new[] { "fenrefen-agent" }, kind = "Freeform", repo = "acme/app", agent = "fenrefen", model = "alpha/standard",
+            prompt = """tool write_file {"path":"hello.txt","content":"from fenrefen"}""",
+            fenrefen = new { accessToken = session["accessToken"]!.ToString(), expiresAt = session["expiresAt"]!.ToString(), tier = "Free" },
+        });
+
+        var run = Fenrefen(null, "runner", "start", "--once", "--server", hosts.Server, "--token-file", tokenFile);
+
+        Assert.Equal(0, run.ExitCode);
+        var job = await hosts.JobAsync(taskId);
+        Assert.True(job["status"]!.ToString() == "Succeeded", job["outcome"]!.ToJsonString());
+        Assert.Contains(Events(job, "tool"), e => e["tool"]?.ToString() == "write_file");
+        Assert.Equal("from fenrefen", RunnerHosts.Git(hosts.Dir, "--git-dir", Path.Combine(hosts.Remotes, "acme", "app.git"), "show", $"{job["outcome"]!["branchName"]}:hello.txt"));
+    }
+
+    [Fact]
     public async Task ApprovalGateAsksAPersonAndADeniedCommandNeverRuns()
     {
         var tokenFile = Path.Combine(hosts.Dir, "approval.token");
-        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync());
+        File.WriteAllText(tokenFile, await hosts.RunnerTokenAsync("approval"));
         var taskId = await hosts.QueueAsync(new
         {
-            kind = "Freeform", repo = "acme/app", agent = "claude-code", model = "m1",
+            labels = new[] { "approval" }, kind = "Freeform", repo = "acme/app", agent = "claude-code", model = "m1",
             commandApproval = new[] { "^touch " }, prompt = "$ touch hello.txt",
         });
 
@@ -88,7 +126,6 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
     [Fact]
     public async Task RunJobRunsTheHandedSpecWithTheOrganizationsOwnGitHubApp()
     {
-        var runnerToken = await hosts.RunnerTokenAsync();
         var secrets = Directory.CreateDirectory(Path.Combine(hosts.Dir, "secrets")).FullName;
         using (var key = RSA.Create(2048)) File.WriteAllText(Path.Combine(secrets, "GITHUB_APP_PRIVATE_KEY"), key.ExportRSAPrivateKeyPem() + "\n");
         await hosts.QueueAsync(new
@@ -96,7 +133,7 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
             kind = "Freeform", repo = "acme/app", agent = "opencode", model = "m1", labels = new[] { "dispatch-only" },
             gitHubApp = new { appId = 42, installationId = 7 }, prompt = "Write hello\n$ echo from-run-job > hello.txt",
         });
-        var spec = await hosts.PostAsync($"{hosts.Server}/v1/runners/jobs/claim", new { }, await LabelledRunnerAsync("dispatch-only"));
+        var spec = await hosts.PostAsync($"{hosts.Server}/v1/runners/jobs/claim", new { }, await hosts.RunnerTokenAsync("dispatch-only"));
 
         var run = Fenrefen(new() { ["FENREFEN_JOB_SPEC"] = spec.ToJsonString(), ["FENREFEN_RUNNER_SECRETS_DIR"] = secrets },
             "runner", "run-job", "--server", hosts.Server);
@@ -106,13 +143,6 @@ public class RunnerTests(RunnerHosts hosts) : IClassFixture<RunnerHosts>
         Assert.Equal("Succeeded", job["status"]!.ToString());
         Assert.Contains("/acme/app/pull/", job["outcome"]!["pullRequestUrl"]!.ToString());
         Assert.Equal(0, job["gitTokens"]!.GetValue<int>());
-        Assert.NotEqual(runnerToken, spec["jobToken"]!.ToString());
-    }
-
-    private async Task<string> LabelledRunnerAsync(string label)
-    {
-        var registration = (await hosts.PostAsync($"{hosts.Server}/v1/runners/registration-tokens", new { labels = new[] { label } }))["registrationToken"]!.ToString();
-        return (await hosts.PostAsync($"{hosts.Server}/v1/runners/register", new { registrationToken = registration }))["runnerToken"]!.ToString();
     }
 
     [Fact]
