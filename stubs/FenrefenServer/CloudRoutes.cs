@@ -3,6 +3,7 @@
 //
 // Agent tasks (CloudAgentsClient); a task moves only as a runner reports it through the runner control plane:
 // GET  /v1/agent-tasks/repositories -> {data:[{repo,agent,model}]} (PUT /admin/agent-tasks/repositories {data:[...]})
+//      (an entry may add the organization's requirePlanApproval, commandApproval, networkAllow for its tasks' jobs)
 // POST /v1/agent-tasks {repo,kind,prompt?,issue?,pull_request?,base_ref?,agent?,model?,max_runtime_seconds?,
 //      max_cost_usd?,runner_labels?,source?} -> 201 task (status "queued"); 400 missing_repo|invalid_kind|
 //      missing_prompt|missing_subject; 404 repo_not_connected when repositories are set and the repo isn't one.

@@ -3,6 +3,8 @@
 // claim, then each job's heartbeats, events, git token, agent token, approvals and completion, all in memory.
 // What the Portal's people would do is done by a try or a test through the routes marked "the Portal's side":
 // make a registration token, queue a job, decide an approval, cancel a job, and read what a job reported.
+// A queued cloud agent task (/v1/agent-tasks, CloudRoutes) is a job too: the claim hands it out as a spec, and what
+// the runner reports (events, approvals, the plan, the completion) moves the task.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -59,7 +61,7 @@ public static class RunnerRoutes
     public static void MapRunnerRoutes(this WebApplication app, ServerState state)
     {
         var runners = new RunnerState { MinRunnerVersion = app.Configuration["MinRunnerVersion"] };
-        var gate = new object();
+        var gate = state.Gate; // one lock with the agent tasks, which the runner's reports move
 
         IResult Error(int status, string code, string message) =>
             Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } }, statusCode: status);
@@ -82,7 +84,7 @@ public static class RunnerRoutes
             var jobToken = context.Request.Headers["X-Fenrefen-Job-Token"].ToString();
             lock (gate)
             {
-                var job = runners.Jobs.FirstOrDefault(j => j.TaskId == taskId);
+                var job = runners.Jobs.LastOrDefault(j => j.TaskId == taskId);
                 var token = bearer.StartsWith("Bearer ", StringComparison.Ordinal) ? bearer[7..] : "";
                 if (!runners.Runners.ContainsKey(token) && (job is null || token != job.JobToken))
                     return (null, Error(401, "unauthorized", "The runner token is unknown or revoked."));
@@ -110,9 +112,14 @@ public static class RunnerRoutes
         app.MapPost("/v1/runners/jobs", async (HttpContext context) =>
         {
             var spec = await BodyAsync(context.Request);
-            var origin = $"{context.Request.Scheme}://{context.Request.Host}";
             var labels = spec["labels"]?.AsArray().Select(l => l!.GetValue<string>()).ToList() ?? [];
             spec.Remove("labels");
+            var job = Enqueue(spec, labels, $"{context.Request.Scheme}://{context.Request.Host}");
+            return Results.Json(new JsonObject { ["taskId"] = job.TaskId.ToString(), ["jobToken"] = job.JobToken });
+        });
+
+        RunnerState.Job Enqueue(JsonObject spec, List<string> labels, string origin)
+        {
             spec["taskId"] ??= Guid.NewGuid().ToString();
             spec["attempt"] ??= 1;
             spec["jobToken"] = RunnerState.NewToken("trj_");
@@ -128,14 +135,40 @@ public static class RunnerRoutes
                 spec["git"] = new JsonObject { ["token"] = RunnerState.NewToken("ghs_"), ["expiresAt"] = DateTime.UtcNow.AddHours(1).ToString("O") };
             var job = new RunnerState.Job(spec, labels);
             lock (gate) runners.Jobs.Add(job);
-            return Results.Json(new JsonObject { ["taskId"] = job.TaskId.ToString(), ["jobToken"] = job.JobToken });
-        });
+            return job;
+        }
+
+        // A queued agent task as the job a runner with all its labels claims: a new attempt each time it is queued
+        // (again, after its plan is approved), with a task-scoped token of the member who asked for it.
+        RunnerState.Job? TaskJob(RunnerState.Runner runner, string origin)
+        {
+            if (state.AgentTasks.Values.OrderBy(t => t.CreatedAt).FirstOrDefault(t => t.Status == "queued" && t.RunnerLabels.All(runner.Labels.Contains)) is not { } task)
+                return null;
+            var member = state.OpenSession(state.Accounts[task.CreatedBy], TimeSpan.FromHours(1));
+            var spec = new JsonObject
+            {
+                ["taskId"] = task.Id.ToString(), ["attempt"] = runners.Jobs.Count(j => j.TaskId == task.Id) + 1,
+                ["kind"] = string.Concat(task.Kind.Split('_').Select(w => char.ToUpperInvariant(w[0]) + w[1..])),
+                ["repo"] = task.Repo, ["baseRef"] = task.BaseRef, ["headRef"] = task.HeadRef, ["issue"] = task.Issue, ["pullRequest"] = task.PullRequest,
+                ["prompt"] = task.Prompt, ["agent"] = task.Agent, ["model"] = task.Model, ["maxRuntimeSeconds"] = task.MaxRuntimeSeconds,
+                ["maxCostUsd"] = task.MaxCostUsd, ["planApproved"] = task.PlanApproved, ["plan"] = task.Plan,
+                ["fenrefen"] = new JsonObject { ["accessToken"] = member.AccessToken, ["expiresAt"] = member.ExpiresAt.ToString("O"), ["tier"] = member.Account.Tier },
+            };
+            // The organization's cloud agents settings, as the repository's entry carries them.
+            var settings = state.Repositories?.OfType<JsonObject>().FirstOrDefault(r => string.Equals(Http.Str(r, "repo"), task.Repo, StringComparison.OrdinalIgnoreCase));
+            foreach (var key in new[] { "requirePlanApproval", "commandApproval", "networkAllow" })
+                if (settings?[key] is { } value) spec[key] = value.DeepClone();
+            task.SetStatus("running");
+            return Enqueue(spec, task.RunnerLabels, origin);
+        }
+
+        ServerState.AgentTask? TaskOf(RunnerState.Job job) => state.AgentTasks.GetValueOrDefault(job.TaskId);
 
         app.MapGet("/v1/runners/jobs/{taskId:guid}", (Guid taskId) =>
         {
             lock (gate)
             {
-                var job = runners.Jobs.FirstOrDefault(j => j.TaskId == taskId);
+                var job = runners.Jobs.LastOrDefault(j => j.TaskId == taskId);
                 if (job is null) return Error(404, "job_not_found", "No such job.");
                 return Results.Json(new JsonObject
                 {
@@ -159,12 +192,16 @@ public static class RunnerRoutes
             if (status is not ("Allowed" or "Denied")) return Error(400, "bad_request", "status is Allowed or Denied.");
             lock (gate)
             {
-                var approval = runners.Jobs.FirstOrDefault(j => j.TaskId == taskId)?.Approvals
+                var approval = runners.Jobs.LastOrDefault(j => j.TaskId == taskId)?.Approvals
                     .FirstOrDefault(a => a["id"]!.ToString() == approvalId.ToString());
                 if (approval is null) return Error(404, "not_found", "No such approval.");
                 if (approval["status"]!.GetValue<string>() != "Pending") return Error(409, "decided", "That approval is decided already.");
                 approval["status"] = status;
                 approval["message"] = body["message"]?.GetValue<string>();
+                state.AgentTasks.GetValueOrDefault(taskId)?.AddEvent("approval", new JsonObject
+                {
+                    ["id"] = approvalId.ToString(), ["status"] = status, ["message"] = approval["message"]?.DeepClone(),
+                });
                 return Results.Json(approval.DeepClone());
             }
         });
@@ -173,7 +210,7 @@ public static class RunnerRoutes
         {
             lock (gate)
             {
-                var job = runners.Jobs.FirstOrDefault(j => j.TaskId == taskId);
+                var job = runners.Jobs.LastOrDefault(j => j.TaskId == taskId);
                 if (job is null || job.Ended) return Error(404, "job_not_found", "No such job, or it has ended.");
                 job.CancelRequested = true;
                 return Results.Json(new JsonObject { ["cancelRequested"] = true });
@@ -230,7 +267,8 @@ public static class RunnerRoutes
             {
                 lock (gate)
                 {
-                    var job = runners.Jobs.FirstOrDefault(j => j.Status == "Queued" && j.Labels.All(runner.Labels.Contains));
+                    var job = runners.Jobs.FirstOrDefault(j => j.Status == "Queued" && j.Labels.All(runner.Labels.Contains))
+                        ?? TaskJob(runner, $"{context.Request.Scheme}://{context.Request.Host}");
                     if (job is not null)
                     {
                         job.Status = "Claimed";
@@ -256,7 +294,7 @@ public static class RunnerRoutes
                 var claimed = int.Parse(job.Spec["maxRuntimeSeconds"]!.ToString());
                 return Results.Json(new JsonObject
                 {
-                    ["cancel"] = job.CancelRequested,
+                    ["cancel"] = job.CancelRequested || TaskOf(job)?.CancelRequested == true,
                     ["ended"] = false,
                     ["heartbeatSeconds"] = 5,
                     ["secondsRemaining"] = claimed,
@@ -272,8 +310,9 @@ public static class RunnerRoutes
             var body = await BodyAsync(context.Request);
             lock (gate)
                 foreach (var item in body["events"]?.AsArray() ?? [])
-                    if (item is JsonObject e && e["seq"]?.GetValue<long>() is { } seq)
-                        job!.Events[seq] = (JsonObject)e.DeepClone();
+                    if (item is JsonObject e && e["seq"]?.GetValue<long>() is { } seq && job!.Events.TryAdd(seq, (JsonObject)e.DeepClone())
+                        && e["kind"]?.GetValue<string>() is { } kind and not "status") // the task records its own status
+                        TaskOf(job)?.AddEvent(kind, e["payload"]?.DeepClone() as JsonObject ?? []);
             return Results.Json(new JsonObject { ["accepted"] = job!.Events.Count });
         });
 
@@ -319,7 +358,11 @@ public static class RunnerRoutes
                 ["status"] = "Pending",
                 ["message"] = null,
             };
-            lock (gate) job!.Approvals.Add(approval);
+            lock (gate)
+            {
+                job!.Approvals.Add(approval);
+                TaskOf(job)?.AddEvent("approval", (JsonObject)approval.DeepClone());
+            }
             return Results.Json(approval.DeepClone());
         });
 
@@ -345,6 +388,20 @@ public static class RunnerRoutes
                 // The spend is what the job's own events said it cost.
                 var cost = job.Events.Values.Where(e => e["kind"]?.GetValue<string>() == "cost")
                     .Select(e => e["payload"]?["usd"]?.GetValue<decimal>() ?? 0).DefaultIfEmpty(0).Max();
+                if (TaskOf(job) is { } task)
+                {
+                    task.CostUsd = (task.CostUsd ?? 0) + cost; // a plan attempt and the one after it
+                    task.Summary = body["summary"]?.GetValue<string>();
+                    task.BranchName = body["branchName"]?.GetValue<string>();
+                    task.PullRequestUrl = body["pullRequestUrl"]?.GetValue<string>();
+                    task.ErrorCode = body["errorCode"]?.GetValue<string>();
+                    if (job.Status == "AwaitingApproval")
+                    {
+                        task.Plan = task.Summary;
+                        task.AddEvent("plan", new JsonObject { ["plan"] = task.Plan });
+                    }
+                    task.SetStatus(job.Status);
+                }
                 return Results.Json(new JsonObject { ["status"] = job.Status, ["costUsd"] = cost, ["gatewayRequests"] = 0 });
             }
         });
