@@ -80,7 +80,10 @@ public sealed partial class ChatCommand
             }
 
             var session = ResolveSession(settings, workspaceRoot, model);
-            await using var mcp = new McpToolBridge();
+            // Over --env the folder's own stdio servers (and with --env-user-mcp yours) start over there.
+            await using var remotePool = remote is null ? null
+                : new McpServerPool { RemoteEnvironment = remote, RemoteWorkingDirectory = workspaceRoot, StartUserServersRemotely = settings.EnvUserMcp };
+            await using var mcp = new McpToolBridge(remotePool, remote is null ? null : workspaceRoot);
             var runner = new AgentTurnRunner(new RunClient(), model, approval, new EmbeddingsClient(), mcp, [], tokens?.Tier ?? default, workspaceRoot)
             {
                 ChatEnvironment = remote,

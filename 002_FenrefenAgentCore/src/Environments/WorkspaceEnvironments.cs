@@ -12,17 +12,23 @@ public static class WorkspaceEnvironments
     private static readonly ConcurrentDictionary<string, RemoteEnvironment> _registered = new(StringComparer.Ordinal);
     private static readonly AsyncLocal<RemoteEnvironment?> _current = new();
 
-    /// <summary>The environment <paramref name="workspaceRoot"/> lives in; null for this machine.</summary>
+    /// <summary>
+    /// The environment <paramref name="workspaceRoot"/> lives in; null for this machine. Where folders of
+    /// several environments hold the path, the one in <see cref="Use"/> wins; a path outside every
+    /// registered folder (the user's own settings and instructions) stays on this machine.
+    /// </summary>
     public static RemoteEnvironment? For(string? workspaceRoot)
     {
-        if (_current.Value is { } current) return current;
         if (string.IsNullOrEmpty(workspaceRoot)) return null;
         var path = PosixPath.Normalize(workspaceRoot);
+        RemoteEnvironment? found = null;
         foreach (var (root, environment) in _registered)
         {
-            if (PosixPath.IsWithin(root, path)) return environment;
+            if (!PosixPath.IsWithin(root, path)) continue;
+            if (ReferenceEquals(environment, _current.Value)) return environment;
+            found ??= environment;
         }
-        return null;
+        return found;
     }
 
     /// <summary>Makes <paramref name="environment"/> the one seen by this flow until the scope is disposed.</summary>
