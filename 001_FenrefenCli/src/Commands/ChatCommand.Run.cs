@@ -110,6 +110,10 @@ public sealed partial class ChatCommand
                 }
                 runner.Prefs.MaxTopLevelIterations = maxTurns;
             }
+            // OpenTelemetry export, when the OTEL_* variables or the settings' env turn it on; flushed as the run ends.
+            var resumed = session.History.Count > 0;
+            using var telemetry = CliTelemetry.Create(SettingsEnvironment.Load().User);
+            using var telemetrySession = telemetry?.StartSession(runner, session.Id, CliTelemetry.StartType(settings.Continue && resumed, resumed));
             if (canPrompt && !repl) runner.ApprovalPrompt = AskApprovalAsync;
             if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.WorkspaceTrusted ? hooks.WorkspaceMcpServers.Select(s => s.Config).ToList() : null).ConfigureAwait(false);
             if (repl) return await RunReplAsync(settings, runner, session, tokens?.Tier ?? default).ConfigureAwait(false);
