@@ -21,13 +21,14 @@ public static class SettingsScopes
 
     /// <summary>
     /// The managed settings directory: where Claude Code's managed scope reads from
-    /// (<c>ClaudeCode</c> under the program files folder). No managed settings on the machine →
-    /// the files simply do not exist, and the reads find nothing.
+    /// (<c>ClaudeCode</c> under the program files folder on Windows, /Library/Application Support/ClaudeCode on
+    /// macOS, /etc/claude-code on Linux). No managed settings on the machine → the files simply do not
+    /// exist, and the reads find nothing.
     /// </summary>
     public static string ManagedDir =>
-        ManagedDirOverride ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            "ClaudeCode");
+        ManagedDirOverride ?? (OperatingSystem.IsWindows()
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ClaudeCode")
+            : OperatingSystem.IsMacOS() ? "/Library/Application Support/ClaudeCode" : "/etc/claude-code");
 
     /// <summary>
     /// Claude Code's own user settings, in its home directory (<c>~/.claude/settings.json</c>).
