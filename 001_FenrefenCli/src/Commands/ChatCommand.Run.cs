@@ -42,8 +42,9 @@ public sealed partial class ChatCommand
             var canPrompt = repl || (!json && !EnvFlags.IsCi && !Console.IsInputRedirected && !Console.IsOutputRedirected);
 
             var chosenForThisRun = settings.Yolo || !string.IsNullOrWhiteSpace(settings.ApprovalMode);
+            var unattended = IsUnattendedAutopilot(approvalMode, chosenForThisRun, EnvFlags.IsCi);
             var (wanted, byDefault) = ResolveSandbox(settings.Sandbox, settings.SandboxNetwork, settings.NoSandbox,
-                CliConfig.GetString(SandboxConfigKey), IsUnattendedAutopilot(approvalMode, chosenForThisRun, EnvFlags.IsCi));
+                CliConfig.GetString(SandboxConfigKey), unattended);
             var managed = ManagedSandbox.Current;
             var (withPolicy, policyDefault, sandboxWarning) = ApplyManagedSandbox(managed, wanted, byDefault);
             var sandbox = SandboxOutcomeFor(withPolicy, policyDefault, managed,
@@ -91,13 +92,14 @@ public sealed partial class ChatCommand
                 SessionId = session.Id,
                 AskOnly = settings.Ask,
                 IsPlanMode = settings.Plan && !settings.Ask,
-                Unattended = !canPrompt,
+                Unattended = unattended && !canPrompt,
                 MaxCostUsd = maxCost,
                 AllowedTools = SplitNames(settings.AllowedTools),
                 DisallowedTools = SplitNames(settings.DisallowedTools),
                 ReasoningEfforts = BuildReasoningEfforts(model, string.IsNullOrEmpty(reasoning) ? "" : reasoning),
                 WebSearch = ResolveWebSearch(settings.Search, settings.NoSearch, !canPrompt, CliConfig.GetString(WebSearchConfigKey)),
                 PersonaModels = BuildPersonaModels(workspaceRoot),
+                CustomPersonas = CustomPersonaStore.List(workspaceRoot).Select(p => p.ToPersona()).ToList(),
                 IdleCompaction = IdleCompactionSetting(),
                 AllowedSites = CliConfig.GetStringArray("allowedSites") is { Count: > 0 } sites ? sites : null,
                 Hooks = hooks,
@@ -111,6 +113,10 @@ public sealed partial class ChatCommand
                 }
                 runner.Prefs.MaxTopLevelIterations = maxTurns;
             }
+            // OpenTelemetry export, when the OTEL_* variables or the settings' env turn it on; flushed as the run ends.
+            var resumed = session.History.Count > 0;
+            using var telemetry = CliTelemetry.Create(SettingsEnvironment.Load().User);
+            using var telemetrySession = telemetry?.StartSession(runner, session.Id, CliTelemetry.StartType(settings.Continue && resumed, resumed));
             if (canPrompt && !repl) runner.ApprovalPrompt = AskApprovalAsync;
             if (!settings.Ask) await StartMcpAsync(mcp, runner, json, hooks.TrustedMcpServers).ConfigureAwait(false);
             if (repl) return await RunReplAsync(settings, runner, session, tokens?.Tier ?? default).ConfigureAwait(false);
@@ -125,6 +131,12 @@ public sealed partial class ChatCommand
                 }
                 prompt = expanded;
             }
+            // A custom command's name as the prompt ("/fix 12") sends its expansion, as the REPL does.
+            else if (CommandStore.TryExpand(prompt!, workspaceRoot) is { } expansion)
+            {
+                prompt = expansion.Prompt;
+                runner.NextPromptExpansion = expansion;
+            }
             Console.CancelKeyPress += onCancel;
 
             var costLimited = false;
@@ -132,6 +144,9 @@ public sealed partial class ChatCommand
             var filesChanged = new List<string>();
             runner.CostLimitReached += (_, _) => costLimited = true;
             runner.ToolCallRejected += _ => refused = true;
+            // Without anyone to approve it, the plan exit_plan_mode carries is the run's answer.
+            string? proposedPlan = null;
+            runner.ToolCallStarted += e => { if (e.ToolName == "exit_plan_mode") proposedPlan = PlanMode.ReadPlan(e.ArgsJson) ?? proposedPlan; };
             runner.FileChangeCaptured += change => { if (!filesChanged.Contains(change.RelativePath)) filesChanged.Add(change.RelativePath); };
 
             using var renderer = new TurnRenderer(runner, json, settings.Verbose, new SessionTotals());
@@ -164,6 +179,8 @@ public sealed partial class ChatCommand
                 error = result.BlockedByHook;
                 if (error is not null) renderer.TurnFailed($"[yellow]{Markup.Escape(error)}[/]");
                 else renderer.TurnFinished(result, model, null, approvalMode);
+                if (!json && error is null && result.ApprovedPlan is null && proposedPlan is not null)
+                    AnsiConsole.WriteLine(proposedPlan);
                 if (!json && costLimited)
                     AnsiConsole.MarkupLine($"[yellow]Stopped at --max-cost ${maxCost:0.00}.[/]");
             }
@@ -194,7 +211,7 @@ public sealed partial class ChatCommand
                 {
                     Status = exit == ExitCodes.Success ? "ok" : StatusFor(exit),
                     ExitCode = exit,
-                    Summary = result?.ApprovedPlan ?? result?.AssistantText ?? "",
+                    Summary = result?.ApprovedPlan ?? proposedPlan ?? result?.AssistantText ?? "",
                     Error = error,
                     Model = model,
                     SessionId = session.Id,
