@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace Fenrefen.Tests;
 
-/// The vendor-server stand-in (stubs/FenrefenServer) on a free loopback port, for the account tests, and the
+/// The vendor-server stand-in (stubs/FenrefenServer) on a free loopback port, for the tests that need it, and the
 /// calls a person makes at its verification page.
 public sealed class AccountStandIn : IDisposable
 {
@@ -89,6 +89,17 @@ public sealed class AccountStandIn : IDisposable
         }
         if (!p.WaitForExit(60_000)) { p.Kill(true); throw new TimeoutException("fenrefen auth --browser"); }
         return new Cli.Result(p.ExitCode, stdout.ToString(), stderr.Result);
+    }
+
+    /// A session got through the device flow, its code approved at the verification page as a person does, in a
+    /// file for FENREFEN_ACCESS_TOKEN_FILE (as the runner hands its agent one).
+    public string SessionFile()
+    {
+        var device = SendAsync(HttpMethod.Post, "/auth/device", new { clientName = "tests" }).Result.Body;
+        Approve(device["userCode"]!.ToString()).Wait();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("fenrefen-token-").FullName, "token.json");
+        File.WriteAllText(file, SendAsync(HttpMethod.Post, "/auth/device/token", new { deviceCode = device["deviceCode"]!.ToString() }).Result.Body.ToJsonString());
+        return file;
     }
 
     public Task Approve(string userCode, string tier = "Free", int? accessTokenSeconds = null) =>

@@ -5,8 +5,9 @@ using System.Text.Json.Nodes;
 namespace Fenrefen.Tests;
 
 /// `fenrefen acp` driven as an editor drives it: JSON-RPC lines on its stdin, answers and updates on its stdout.
-public sealed class AcpTests(VendorStandIn server) : IClassFixture<VendorStandIn>, IDisposable
+public sealed class AcpTests(AccountStandIn server) : IClassFixture<AccountStandIn>, IDisposable
 {
+    private readonly string _session = server.SessionFile();
     private readonly string _home = Cli.NewHome();
     private readonly string _workspace = Directory.CreateTempSubdirectory("fenrefen-acp-").FullName;
     private Process? _acp;
@@ -20,7 +21,7 @@ public sealed class AcpTests(VendorStandIn server) : IClassFixture<VendorStandIn
         start.ArgumentList.Add("acp");
         start.Environment["HOME"] = _home;
         foreach (var flag in new[] { "FENREFEN_NO_UPDATE_CHECK", "FENREFEN_NO_CRASH_REPORTS", "DO_NOT_TRACK", "FENREFEN_NO_BROWSER" }) start.Environment[flag] = "1";
-        foreach (var (k, v) in server.Env()) start.Environment[k] = v;
+        foreach (var (k, v) in server.Env(("FENREFEN_ACCESS_TOKEN_FILE", _session), ("NO_COLOR", "1"))) start.Environment[k] = v;
         _acp = Process.Start(start)!;
         _acp.ErrorDataReceived += (_, _) => { };
         _acp.BeginErrorReadLine();
@@ -47,7 +48,7 @@ public sealed class AcpTests(VendorStandIn server) : IClassFixture<VendorStandIn
     {
         // The account keeps a provider key, so the catalog offers that provider's models.
         using var key = new HttpRequestMessage(HttpMethod.Put, server.Url + "/chat/key") { Content = JsonContent.Create(new { provider = "alpha", apiKey = "sk-test" }) };
-        key.Headers.Authorization = new("Bearer", JsonNode.Parse(File.ReadAllText(server.TokenFile))!["accessToken"]!.ToString());
+        key.Headers.Authorization = new("Bearer", JsonNode.Parse(File.ReadAllText(_session))!["accessToken"]!.ToString());
         (await server.Http.SendAsync(key)).EnsureSuccessStatusCode();
         File.WriteAllText(Path.Combine(_workspace, "notes.txt"), "hello world\n");
         Start();
