@@ -135,22 +135,7 @@ internal static class CloudCli
                 // Advancing the cursor per event means the next poll asks only for what came after
                 // the last line printed.
                 afterSeq = e.Seq;
-                if (json)
-                {
-                    JsonObject line = new()
-                    {
-                        ["seq"] = e.Seq,
-                        ["kind"] = e.Kind,
-                        ["at"] = e.CreatedAt,
-                        ["text"] = CloudAgentsClient.Describe(e),
-                    };
-                    // One object per line, so the output reads as JSON lines.
-                    Console.WriteLine(line.ToJsonString());
-                }
-                else
-                {
-                    AnsiConsole.MarkupLine($"[grey]{e.CreatedAt:HH:mm:ss}[/] {Markup.Escape(CloudAgentsClient.Describe(e))}");
-                }
+                PrintEvent(e, json);
             }
 
             if (finished)
@@ -169,6 +154,27 @@ internal static class CloudCli
             // With the token cancelled, this throws OperationCanceledException, which is how
             // Ctrl+C ends the loop.
             await Task.Delay(PollInterval, ct);
+        }
+    }
+
+    /// <summary>Prints one event of a task's timeline: a JSON line, or its time and what happened.</summary>
+    public static void PrintEvent(CloudAgentsClient.CloudTaskEvent e, bool json)
+    {
+        if (json)
+        {
+            JsonObject line = new()
+            {
+                ["seq"] = e.Seq,
+                ["kind"] = e.Kind,
+                ["at"] = e.CreatedAt,
+                ["text"] = CloudAgentsClient.Describe(e),
+            };
+            // One object per line, so the output reads as JSON lines.
+            Console.WriteLine(line.ToJsonString());
+        }
+        else
+        {
+            AnsiConsole.MarkupLine($"[grey]{e.CreatedAt:HH:mm:ss}[/] {Markup.Escape(CloudAgentsClient.Describe(e))}");
         }
     }
 
@@ -462,14 +468,7 @@ public sealed class CloudLogsCommand : AsyncCommand<CloudLogsCommand.Settings>
                     foreach (CloudAgentsClient.CloudTaskEvent e in events)
                     {
                         afterSeq = e.Seq;
-                        if (settings.Json)
-                        {
-                            Console.WriteLine(new JsonObject { ["seq"] = e.Seq, ["kind"] = e.Kind, ["at"] = e.CreatedAt, ["text"] = CloudAgentsClient.Describe(e) }.ToJsonString());
-                        }
-                        else
-                        {
-                            AnsiConsole.MarkupLine($"[grey]{e.CreatedAt:HH:mm:ss}[/] {Markup.Escape(CloudAgentsClient.Describe(e))}");
-                        }
+                        CloudCli.PrintEvent(e, settings.Json);
                     }
                 }
                 while (more);
