@@ -16,7 +16,12 @@ public sealed class AccountStandIn : IDisposable
 
     public AccountStandIn() : this([]) { }
 
-    internal AccountStandIn(params string[] settings)
+    internal AccountStandIn(params string[] settings) : this(settings, FreeUrl()) { }
+
+    /// One on the address this process's in-process callers were pointed at before it started.
+    internal static AccountStandIn At(string url) => new([], url);
+
+    private AccountStandIn(string[] settings, string url)
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Fenrefen.sln"))) root = root.Parent!;
@@ -24,10 +29,7 @@ public sealed class AccountStandIn : IDisposable
         var config = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
         var dll = Path.Combine(project, "bin", config, "net10.0", "FenrefenServer.dll");
         if (!File.Exists(dll)) Process.Start("dotnet", ["build", project, "-c", config, "-v", "q"])!.WaitForExit();
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        Url = url;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { dll, "--urls", Url, "--DevicePollSeconds=1" }.Concat(settings)) start.ArgumentList.Add(a);
         _process = Process.Start(start)!;
@@ -36,6 +38,14 @@ public sealed class AccountStandIn : IDisposable
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         for (var i = 0; i < 100 && !Answers(); i++) Thread.Sleep(100);
+    }
+
+    private static string FreeUrl()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        listener.Stop();
+        return $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
     }
 
     private bool Answers()

@@ -237,20 +237,11 @@ public class ToolsTests
     [Fact]
     public async Task SemanticSearchAgainstTheStandIn()
     {
-        var url = Environment.GetEnvironmentVariable("TEMPRAPP_SERVER_URL")!;
-        var server = StartStandIn(url);
+        // Signed in as a person would: the device code approved at the stand-in, the session handed over in a token file.
+        using var server = AccountStandIn.At(Environment.GetEnvironmentVariable("TEMPRAPP_SERVER_URL")!);
+        Environment.SetEnvironmentVariable("FENREFEN_ACCESS_TOKEN_FILE", server.SessionFile());
         try
         {
-            using var http = new HttpClient();
-            async Task<JsonElement> Post(string path, object body) =>
-                JsonDocument.Parse(await (await http.PostAsync(url + path, JsonContent.Create(body))).EnsureSuccessStatusCode().Content.ReadAsStringAsync()).RootElement;
-            // Signed in as a person would: the device code approved at the stand-in, the session handed over in a token file.
-            var device = await Post("/auth/device", new { clientName = "tests" });
-            await Post("/device/approve", new { userCode = device.GetProperty("userCode").GetString() });
-            var tokens = Path.GetTempFileName();
-            File.WriteAllText(tokens, (await Post("/auth/device/token", new { deviceCode = device.GetProperty("deviceCode").GetString() })).GetRawText());
-            Environment.SetEnvironmentVariable("FENREFEN_ACCESS_TOKEN_FILE", tokens);
-
             var root = Workspace(("billing/Invoice.cs", "class Invoice { decimal Total; decimal TaxRate; void ApplyDiscount() { } }"),
                 ("ui/Colors.css", ".button { color: blue; background: white; }"));
             var found = await Run(root, "semantic_search_files", new { query = "invoice total tax discount", top_k = 1 });
@@ -260,21 +251,7 @@ public class ToolsTests
         finally
         {
             Environment.SetEnvironmentVariable("FENREFEN_ACCESS_TOKEN_FILE", null);
-            server.Kill(entireProcessTree: true);
         }
-    }
-
-    private static System.Diagnostics.Process StartStandIn(string url)
-    {
-        var dll = Path.Combine(RunnerHosts.Root, "stubs", "FenrefenServer", "bin", "Debug", "net10.0", "FenrefenServer.dll");
-        if (!File.Exists(dll)) RunnerHosts.Run(RunnerHosts.Root, "dotnet", "build", Path.Combine(RunnerHosts.Root, "stubs", "FenrefenServer"), "-v", "q");
-        var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", [dll, "--urls", url]) { RedirectStandardOutput = true })!;
-        for (var i = 0; i < 100; i++)
-        {
-            try { using var probe = new System.Net.Sockets.TcpClient("127.0.0.1", new Uri(url).Port); return process; }
-            catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
-        }
-        throw new InvalidOperationException("the stand-in didn't start");
     }
 
     [Fact]
