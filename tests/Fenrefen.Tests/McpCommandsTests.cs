@@ -49,44 +49,36 @@ public class McpCommandsTests
     [Fact]
     public async Task LoginSignsInOverOAuthWithTheBrowserLeftToTheUserAndLogoutForgetsIt()
     {
-        using var server = Start(null, "McpEchoServer.dll", "--http", "http://127.0.0.1:0");
-        string? address;
-        while ((address = await server.StandardOutput.ReadLineAsync()) is not null && !address.StartsWith("Listening on ", StringComparison.Ordinal)) { }
-        address = address!["Listening on ".Length..];
-        try
-        {
-            var home = Cli.NewHome();
-            Assert.Equal(0, Cli.RunIn(home, null, null, "mcp", "add", "docs", address + "/mcp", "-t", "http").ExitCode);
+        using var server = new McpEcho();
+        var address = server.Address;
+        var home = Cli.NewHome();
+        Assert.Equal(0, Cli.RunIn(home, null, null, "mcp", "add", "docs", address + "/mcp", "-t", "http").ExitCode);
 
-            using var login = Start(home, "fenrefen.dll", "mcp", "login", "docs", "--no-browser");
-            string? line;
-            while ((line = await login.StandardOutput.ReadLineAsync()) is not null && !line.StartsWith(address + "/authorize", StringComparison.Ordinal)) { }
-            // The user's browser: it opens the page, which sends it back to the waiting sign-in.
-            using (var browser = new HttpClient())
-                Assert.True((await browser.GetAsync(line)).IsSuccessStatusCode);
-            Assert.Contains("Signed in to 'docs'", await login.StandardOutput.ReadToEndAsync());
-            await login.WaitForExitAsync();
-            Assert.Equal(0, login.ExitCode);
-            var list = Cli.RunIn(home, null, null, "mcp", "list").Stdout;
-            Assert.Contains("signed in", list);
-            Assert.DoesNotContain("not signed in", list);
+        using var login = Start(home, "mcp", "login", "docs", "--no-browser");
+        string? line;
+        while ((line = await login.StandardOutput.ReadLineAsync()) is not null && !line.StartsWith(address + "/authorize", StringComparison.Ordinal)) { }
+        // The user's browser: it opens the page, which sends it back to the waiting sign-in.
+        using (var browser = new HttpClient())
+            Assert.True((await browser.GetAsync(line)).IsSuccessStatusCode);
+        Assert.Contains("Signed in to 'docs'", await login.StandardOutput.ReadToEndAsync());
+        await login.WaitForExitAsync();
+        Assert.Equal(0, login.ExitCode);
+        var list = Cli.RunIn(home, null, null, "mcp", "list").Stdout;
+        Assert.Contains("signed in", list);
+        Assert.DoesNotContain("not signed in", list);
 
-            Assert.Contains("Signed out of 'docs'", Cli.RunIn(home, null, null, "mcp", "logout", "docs").Stdout);
-            Assert.Contains("not signed in", Cli.RunIn(home, null, null, "mcp", "list").Stdout);
-        }
-        finally
-        {
-            server.Kill(true);
-        }
+        Assert.Contains("Signed out of 'docs'", Cli.RunIn(home, null, null, "mcp", "logout", "docs").Stdout);
+        Assert.Contains("not signed in", Cli.RunIn(home, null, null, "mcp", "list").Stdout);
+
     }
 
-    /// A program from the test's folder, left running for the test to talk to.
-    private static Process Start(string? home, string dll, params string[] args)
+    /// fenrefen left running for the test to talk to.
+    private static Process Start(string home, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "fenrefen.dll"));
         foreach (var a in args) start.ArgumentList.Add(a);
-        if (home is not null) start.Environment["HOME"] = home;
+        start.Environment["HOME"] = home;
         start.Environment["FENREFEN_NO_BROWSER"] = "1";
         start.Environment["FENREFEN_NO_UPDATE_CHECK"] = "1";
         start.Environment["DO_NOT_TRACK"] = "1";

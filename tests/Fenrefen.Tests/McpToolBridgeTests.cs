@@ -90,33 +90,22 @@ public class McpToolBridgeTests
     [Fact]
     public async Task AServerAskingForASignInIsSaidSoAndSigningInInTheSessionBringsItsToolsBack()
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var a in new[] { EchoDll, "--http", "http://127.0.0.1:0" }) start.ArgumentList.Add(a);
-        using var server = Process.Start(start)!;
-        try
-        {
-            string? address;
-            while ((address = await server.StandardOutput.ReadLineAsync()) is not null && !address.StartsWith("Listening on ", StringComparison.Ordinal)) { }
-            await using var bridge = NewBridge();
-            var specs = await bridge.StartAndGetToolSpecsAsync([new McpServerConfig { Name = "docs", Url = address!["Listening on ".Length..] + "/mcp", Type = "http" }], CancellationToken.None);
-            Assert.Empty(specs);
-            Assert.Contains("needs you to sign in", Assert.Single(bridge.StartupErrors));
-            Assert.Equal(McpAuthState.NeedsLogin, Assert.Single(bridge.AuthStates).State);
+        using var server = new McpEcho();
+        await using var bridge = NewBridge();
+        var specs = await bridge.StartAndGetToolSpecsAsync([new McpServerConfig { Name = "docs", Url = server.Address + "/mcp", Type = "http" }], CancellationToken.None);
+        Assert.Empty(specs);
+        Assert.Contains("needs you to sign in", Assert.Single(bridge.StartupErrors));
+        Assert.Equal(McpAuthState.NeedsLogin, Assert.Single(bridge.AuthStates).State);
 
-            // The browser: it opens the page, which sends it straight back to the waiting sign-in.
-            using var browser = new HttpClient();
-            Assert.Null(await bridge.SignInAsync("docs", async (page, ct) => (await browser.GetAsync(page, ct)).IsSuccessStatusCode, CancellationToken.None));
-            Assert.Equal(McpAuthState.SignedIn, Assert.Single(bridge.AuthStates).State);
-            Assert.Contains("docs__add", bridge.RefreshedToolSpecs!.Select(ToolSpec.NameOf));
-            Assert.Equal("11", await bridge.ExecuteAsync("docs__add", """{"a":5,"b":6}""", CancellationToken.None));
+        // The browser: it opens the page, which sends it straight back to the waiting sign-in.
+        using var browser = new HttpClient();
+        Assert.Null(await bridge.SignInAsync("docs", async (page, ct) => (await browser.GetAsync(page, ct)).IsSuccessStatusCode, CancellationToken.None));
+        Assert.Equal(McpAuthState.SignedIn, Assert.Single(bridge.AuthStates).State);
+        Assert.Contains("docs__add", bridge.RefreshedToolSpecs!.Select(ToolSpec.NameOf));
+        Assert.Equal("11", await bridge.ExecuteAsync("docs__add", """{"a":5,"b":6}""", CancellationToken.None));
 
-            Assert.True(await bridge.SignOutAsync("docs", CancellationToken.None));
-            Assert.Empty(bridge.RefreshedToolSpecs!);
-            Assert.Equal(McpAuthState.NeedsLogin, Assert.Single(bridge.AuthStates).State);
-        }
-        finally
-        {
-            server.Kill(true);
-        }
+        Assert.True(await bridge.SignOutAsync("docs", CancellationToken.None));
+        Assert.Empty(bridge.RefreshedToolSpecs!);
+        Assert.Equal(McpAuthState.NeedsLogin, Assert.Single(bridge.AuthStates).State);
     }
 }

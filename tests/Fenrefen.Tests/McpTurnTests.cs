@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 
 namespace Fenrefen.Tests;
@@ -32,19 +31,14 @@ public class McpTurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     [Fact]
     public async Task AnAssignedServerAnswersThroughTheRelayWithOnlyItsToolPacksToolsOffered()
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "McpEchoServer.dll"), "--http", "http://127.0.0.1:0", "--token", "relay-secret" })
-            start.ArgumentList.Add(a);
-        using var echo = Process.Start(start)!;
+        using var echo = new McpEcho("--token", "relay-secret");
         using var admin = new HttpClient();
         try
         {
-            string? address;
-            while ((address = await echo.StandardOutput.ReadLineAsync()) is not null && !address.StartsWith("Listening on ", StringComparison.Ordinal)) { }
             (await admin.PutAsJsonAsync(server.Url + "/admin/mcp/assigned-servers", new[] { new
             {
                 name = "tickets", serverSlug = "tickets", transportType = 1, source = "organization",
-                url = address!["Listening on ".Length..] + "/mcp", headers = new Dictionary<string, string> { ["Authorization"] = "Bearer relay-secret" },
+                url = echo.Address + "/mcp", headers = new Dictionary<string, string> { ["Authorization"] = "Bearer relay-secret" },
             } })).EnsureSuccessStatusCode();
             (await admin.PutAsJsonAsync(server.Url + "/admin/mcp/my-tools", new
             {
@@ -64,7 +58,6 @@ public class McpTurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         {
             await admin.PutAsJsonAsync(server.Url + "/admin/mcp/assigned-servers", Array.Empty<object>());
             await admin.PutAsync(server.Url + "/admin/mcp/my-tools", JsonContent.Create(new { restricted = false }));
-            echo.Kill(true);
         }
     }
 }
