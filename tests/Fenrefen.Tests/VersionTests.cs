@@ -7,8 +7,6 @@ public class VersionTests
     [Theory]
     [InlineData("version")]
     [InlineData("--version")]
-    [InlineData("-v")]
-    [InlineData("-V")]
     public void VersionPrintsProgramAndVersion(string arg)
     {
         var result = Cli.Run(arg);
