@@ -40,13 +40,8 @@ public sealed class SshHostPolicy
     /// <summary>Why <paramref name="host"/> may not be used, or null when it may.</summary>
     public Task<string?> WhyBlockedAsync(string host, string program, IReadOnlyList<string> options, CancellationToken ct)
     {
-        if (_allowed is null || _allowed.Any(pattern => Matches(pattern, host)))
+        if (_allowed is null || _allowed.Any(pattern => McpServerPolicy.Glob(pattern, host, ignoreCase: true)))
             return Task.FromResult<string?>(null);
         return Task.FromResult<string?>($"{host} isn't one of the SSH hosts your organization allows ({_source}).");
     }
-
-    private static bool Matches(string pattern, string host) =>
-        System.Text.RegularExpressions.Regex.IsMatch(host,
-            "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace("\\*", ".*") + "$",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 }
