@@ -44,8 +44,9 @@ public sealed class AccountStandIn : IDisposable
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        return $"http://127.0.0.1:{port}";
     }
 
     private bool Answers()
