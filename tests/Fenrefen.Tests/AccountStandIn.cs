@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
 namespace Fenrefen.Tests;
@@ -16,7 +14,7 @@ public sealed class AccountStandIn : IDisposable
 
     public AccountStandIn() : this([]) { }
 
-    internal AccountStandIn(params string[] settings) : this(settings, FreeUrl()) { }
+    internal AccountStandIn(params string[] settings) : this(settings, $"http://127.0.0.1:{RunnerHosts.FreePort()}") { }
 
     /// One on the address this process's in-process callers were pointed at before it started.
     internal static AccountStandIn At(string url) => new([], url);
@@ -38,15 +36,6 @@ public sealed class AccountStandIn : IDisposable
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         for (var i = 0; i < 100 && !Answers(); i++) Thread.Sleep(100);
-    }
-
-    private static string FreeUrl()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return $"http://127.0.0.1:{port}";
     }
 
     private bool Answers()
