@@ -43,7 +43,7 @@ public static class LicenseService
     /// <summary>Signs in with a licence key and saves the session; the key is kept only when accepted.</summary>
     public static async Task<SignInResult> SignInWithLicenseKeyAsync(string key)
     {
-        var (session, outcome, error) = await PostAsync("/auth/license",
+        var (session, outcome, error, _, _) = await PostForSessionAsync("/auth/license",
             new ExchangeLicenseKeyRequest { LicenseKey = key.Trim() }, CancellationToken.None).ConfigureAwait(false);
         if (session is null)
         {
@@ -175,7 +175,7 @@ public static class LicenseService
             return new RefreshResult(RefreshOutcome.Rejected, "the server already refused this session");
         }
 
-        var (session, outcome, error) = await PostAsync("/auth/refresh",
+        var (session, outcome, error, _, _) = await PostForSessionAsync("/auth/refresh",
             new RefreshSessionRequest { RefreshToken = tokens.RefreshToken }, CancellationToken.None).ConfigureAwait(false);
         if (session is null)
         {
@@ -264,13 +264,6 @@ public static class LicenseService
     }
 
     private sealed record Session(string AccessToken, string RefreshToken, DateTime ExpiresAt, LicenseTier Tier, string? Email);
-
-    private static async Task<(Session? Session, SignInOutcome Outcome, string? Error)> PostAsync<T>(
-        string path, T payload, CancellationToken cancellationToken)
-    {
-        var (session, outcome, error, _, _) = await PostForSessionAsync(path, payload, cancellationToken).ConfigureAwait(false);
-        return (session, outcome, error);
-    }
 
     private static async Task<(Session? Session, SignInOutcome Outcome, string? Error, string? Code, string? Body)> PostForSessionAsync<T>(
         string path, T payload, CancellationToken cancellationToken)
