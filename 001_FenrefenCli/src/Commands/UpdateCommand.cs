@@ -57,7 +57,7 @@ public sealed class UpdateCommand : AsyncCommand<UpdateCommand.Settings>
         }
 
         // Package-manager installs are left to their manager, so only its command is printed.
-        if (kind != ReleaseChannel.InstallKind.Script)
+        if (kind != ReleaseChannel.InstallKind.Standalone)
         {
             AnsiConsole.MarkupLine($"This copy was installed with {Describe(kind)}, so it updates itself:");
             AnsiConsole.MarkupLine($"  [bold]{Markup.Escape(command)}[/]");
@@ -73,7 +73,7 @@ public sealed class UpdateCommand : AsyncCommand<UpdateCommand.Settings>
     }
 
     /// <summary>
-    /// Any kind not listed here, including Script, is described as the install script.
+    /// Any kind not listed here, including Standalone, is described as the install script.
     /// </summary>
     private static string Describe(ReleaseChannel.InstallKind kind) => kind switch
     {

@@ -130,9 +130,6 @@ public static class ReleaseChannel
         /// <summary>A single-binary install managed by fenrefen itself.</summary>
         Standalone,
 
-        /// <summary>The same install, named for the install script that manages it.</summary>
-        Script = Standalone,
-
         /// <summary>Installed via <c>dotnet tool install -g Fenrefen.Cli</c>.</summary>
         DotnetTool,
 
