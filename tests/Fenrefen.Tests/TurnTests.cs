@@ -31,6 +31,23 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     }
 
     [Fact]
+    public void ACustomCommandOrPersonaNamedInThePromptIsUsed()
+    {
+        var home = Cli.NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".fenrefen", "commands"));
+        File.WriteAllText(Path.Combine(home, ".fenrefen", "commands", "add.md"), "what is $1+$2");
+        var result = server.Run(home, "-m", Model, "/add 40 2");
+        Assert.Equal(0, result.ExitCode);
+        Assert.Contains("42", result.Stdout);
+
+        Directory.CreateDirectory(Path.Combine(home, ".fenrefen", "agents"));
+        File.WriteAllText(Path.Combine(home, ".fenrefen", "agents", "counter.md"), "---\ndescription: counts\n---\nYou count.");
+        var persona = JsonLines(server.Run(home, "--json", "-m", Model, "@counter what is 5*5").Stdout);
+        Assert.Equal("persona", (string)persona.First(l => (string?)l["kind"] == "run-started")["payload"]!["mode"]!);
+        Assert.Contains("25", (string)persona[^1]["summary"]!);
+    }
+
+    [Fact]
     public void APromptPipedOnStdinIsTheMessage()
     {
         var result = Cli.RunIn(Cli.NewHome(), "what is 40+2", server.Env(), "-m", Model);
@@ -97,6 +114,7 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.False(File.Exists(Path.Combine(home, "plan.txt")));
         Assert.False(File.Exists(Path.Combine(home, "ask.txt")));
         Assert.Contains("stands as your answer", plan.Stdout);
+        Assert.Equal("1. write plan.txt", (string)JsonLines(plan.Stdout)[^1]["summary"]!);
     }
 
     [Fact]
@@ -111,17 +129,23 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         var approved = server.Run(home, "-m", Model, "--approval-mode", "autopilot", write);
         Assert.Equal(0, approved.ExitCode);
         Assert.True(File.Exists(Path.Combine(home, "w.txt")));
+
+        var destructive = server.Run(home, "-m", Model, "-y", "--no-sandbox", "tool run_command {\"command\":\"rm -rf w.txt\"}");
+        Assert.Equal(5, destructive.ExitCode);
+        Assert.True(File.Exists(Path.Combine(home, "w.txt")));
     }
 
     [Fact]
-    public void AllowedToolsNarrowTheManifest()
+    public void AllowedAndDisallowedToolsNarrowTheManifest()
     {
         var home = Cli.NewHome();
-        var result = server.Run(home, "--json", "-m", Model, "-y", "--allowed-tools", "read_file,list_files",
-            "tool write_file {\"path\":\"n.txt\",\"content\":\"x\"}");
-        Assert.Equal(0, result.ExitCode);
-        Assert.False(File.Exists(Path.Combine(home, "n.txt")));
-        Assert.DoesNotContain(JsonLines(result.Stdout), l => (string?)l["kind"] == "tool-call-request");
+        foreach (var narrowing in new[] { new[] { "--allowed-tools", "read_file,list_files" }, new[] { "--disallowed-tools", "write_file" } })
+        {
+            var result = server.Run(home, ["--json", "-m", Model, "-y", .. narrowing, "tool write_file {\"path\":\"n.txt\",\"content\":\"x\"}"]);
+            Assert.Equal(0, result.ExitCode);
+            Assert.False(File.Exists(Path.Combine(home, "n.txt")));
+            Assert.DoesNotContain(JsonLines(result.Stdout), l => (string?)l["kind"] == "tool-call-request");
+        }
     }
 
     [Fact]
@@ -149,14 +173,16 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     }
 
     [Fact]
-    public void APreToolUseHookRefusesACallAndPostToolUseSeesTheResult()
+    public void HooksFireAroundToolCallsAndTheSession()
     {
         var home = Cli.NewHome();
         Directory.CreateDirectory(Path.Combine(home, ".claude"));
         File.WriteAllText(Path.Combine(home, ".claude", "settings.json"), """
             {"hooks":{
               "PreToolUse":[{"matcher":"Write","hooks":[{"type":"command","command":"echo 'no writes here' >&2; exit 2"}]}],
-              "PostToolUse":[{"matcher":"Read","hooks":[{"type":"command","command":"cat > post.json"}]}]}}
+              "PostToolUse":[{"matcher":"Read","hooks":[{"type":"command","command":"cat > post.json"}]}],
+              "SessionStart":[{"hooks":[{"type":"command","command":"cat > start.json"}]}],
+              "SessionEnd":[{"hooks":[{"type":"command","command":"cat > end.json"}]}]}}
             """);
         File.WriteAllText(Path.Combine(home, "r.txt"), "read me\n");
         var result = server.Run(home, "-m", Model, "-y",
@@ -165,6 +191,8 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.False(File.Exists(Path.Combine(home, "h.txt")));
         Assert.Contains("no writes here", result.Stdout);
         Assert.Contains("read me", File.ReadAllText(Path.Combine(home, "post.json")));
+        Assert.Contains("\"source\":\"startup\"", File.ReadAllText(Path.Combine(home, "start.json")));
+        Assert.Contains("SessionEnd", File.ReadAllText(Path.Combine(home, "end.json")));
     }
 
     [Theory]
@@ -189,14 +217,16 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     public void TheRunnersCommandLineEndsInTheNdjsonItsParserReads()
     {
         var home = Cli.NewHome();
-        var prompt = Path.Combine(home, "prompt.md");
-        File.WriteAllText(prompt, "tool write_file {\"path\":\"r.txt\",\"content\":\"runner\"}");
-        var result = Cli.RunIn(home, null, server.Env(("CI", "1"), ("NO_COLOR", "1")),
-            "--json", "-m", Model, "--prompt-file", prompt, "--max-turns", "20", "--max-cost", "5.00", "--yolo");
+        var instructions = Path.Combine(home, "instructions.md");
+        File.WriteAllText(instructions, "You work on this repository.");
+        var adapter = new Fenrefen.Cli.Runner.FenrefenAdapter("fenrefen");
+        var context = new Fenrefen.Cli.Runner.AgentContext(new Fenrefen.Cli.Runner.Wire.JobSpec { Agent = "fenrefen", Model = Model },
+            home, home, home, instructions, 20, 5m, FenrefenServerUrl: server.Url, FenrefenTokenFile: server.TokenFile);
+        var invocation = adapter.Prepare(context, "tool write_file {\"path\":\"r.txt\",\"content\":\"runner\"}", null);
+        var result = Cli.RunIn(home, null, invocation.Environment.ToDictionary(), [.. invocation.Args]);
         Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
         var state = new Fenrefen.Cli.Runner.AgentRunState();
         var emitted = new List<string>();
-        var adapter = new Fenrefen.Cli.Runner.FenrefenAdapter("fenrefen");
         foreach (var line in result.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries))
             adapter.OnLine(line, state, (kind, _) => emitted.Add(kind));
         Assert.False(state.ReportedError);
@@ -217,7 +247,7 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
     }
 
     [Fact]
-    public void TheSandboxKeepsCommandsToTheWorkspace()
+    public void TheSandboxKeepsCommandsToTheWorkspaceAndOffTheNetworkUnlessAsked()
     {
         var home = Cli.NewHome();
         var outside = Path.Combine("/var/tmp/..", "..", "etc", "fenrefen-turn-" + Guid.NewGuid().ToString("N"));
@@ -228,6 +258,10 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.True(File.Exists(Path.Combine(home, "inside.txt")));
         Assert.False(File.Exists(outside));
         Assert.Contains("Permission denied", result.Stdout);
+
+        var ping = $"tool run_command {{\"command\":\"curl -s -m 5 {server.Url}/ping\"}}";
+        Assert.Contains("--- exit code: 7 ---", server.Run(home, "--verbose", "-m", Model, "-y", "--sandbox", ping).Stdout);
+        Assert.Contains("--- exit code: 0 ---", server.Run(home, "--verbose", "-m", Model, "-y", "--sandbox-network", ping).Stdout);
     }
 
     [Fact]
@@ -266,5 +300,28 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Assert.Contains("guarded", guarded.Stdout);
         Assert.False(File.Exists(Path.Combine(home, "g.txt")));
         Assert.Equal(2, server.Run(home, "-m", Model, "--plugin-dir", Path.Combine(plugin, "missing"), "hi").ExitCode);
+    }
+    [Fact]
+    public void AFoldersOwnHooksApplyOnlyOnceItsSettingsAreTrusted()
+    {
+        var home = Cli.NewHome();
+        Directory.CreateDirectory(Path.Combine(home, ".claude"));
+        File.WriteAllText(Path.Combine(home, ".claude", "settings.local.json"),
+            "{\"hooks\":{\"PreToolUse\":[{\"matcher\":\"Write\",\"hooks\":[{\"type\":\"command\",\"command\":\"echo folder says no >&2; exit 2\"}]}]}}");
+        var write = "tool write_file {\"path\":\"t.txt\",\"content\":\"x\"}";
+        var untrusted = server.Run(home, "-m", Model, "-y", write);
+        Assert.Contains("don't apply until you allow them", untrusted.Stdout);
+        Assert.True(File.Exists(Path.Combine(home, "t.txt")));
+
+        File.Delete(Path.Combine(home, "t.txt"));
+        var fingerprint = Fenrefen.Agent.Core.Services.HookSet.Load(home, []).WorkspaceFingerprint!;
+        Directory.CreateDirectory(Path.Combine(home, ".fenrefen-cli"));
+        File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "config.json"), new JsonObject
+        {
+            ["trustedWorkspaceSettings"] = new JsonArray(Fenrefen.Agent.Core.Services.HookSet.TrustEntry(home, fingerprint)),
+        }.ToJsonString());
+        var trusted = server.Run(home, "-m", Model, "-y", write);
+        Assert.Contains("folder says no", trusted.Stdout);
+        Assert.False(File.Exists(Path.Combine(home, "t.txt")));
     }
 }
