@@ -1,12 +1,10 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
 namespace Fenrefen.Tests;
 
-/// The vendor-server stand-in (stubs/FenrefenServer) on a free loopback port, for the account tests, and the
+/// The vendor-server stand-in (stubs/FenrefenServer) on a free loopback port, for the tests that need it, and the
 /// calls a person makes at its verification page.
 public sealed class AccountStandIn : IDisposable
 {
@@ -16,7 +14,12 @@ public sealed class AccountStandIn : IDisposable
 
     public AccountStandIn() : this([]) { }
 
-    internal AccountStandIn(params string[] settings)
+    internal AccountStandIn(params string[] settings) : this(settings, $"http://127.0.0.1:{RunnerHosts.FreePort()}") { }
+
+    /// One on the address this process's in-process callers were pointed at before it started.
+    internal static AccountStandIn At(string url) => new([], url);
+
+    private AccountStandIn(string[] settings, string url)
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Fenrefen.sln"))) root = root.Parent!;
@@ -24,10 +27,7 @@ public sealed class AccountStandIn : IDisposable
         var config = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
         var dll = Path.Combine(project, "bin", config, "net10.0", "FenrefenServer.dll");
         if (!File.Exists(dll)) Process.Start("dotnet", ["build", project, "-c", config, "-v", "q"])!.WaitForExit();
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        Url = url;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { dll, "--urls", Url, "--DevicePollSeconds=1" }.Concat(settings)) start.ArgumentList.Add(a);
         _process = Process.Start(start)!;
@@ -89,6 +89,17 @@ public sealed class AccountStandIn : IDisposable
         }
         if (!p.WaitForExit(60_000)) { p.Kill(true); throw new TimeoutException("fenrefen auth --browser"); }
         return new Cli.Result(p.ExitCode, stdout.ToString(), stderr.Result);
+    }
+
+    /// A session got through the device flow, its code approved at the verification page as a person does, in a
+    /// file for FENREFEN_ACCESS_TOKEN_FILE (as the runner hands its agent one).
+    public string SessionFile()
+    {
+        var device = SendAsync(HttpMethod.Post, "/auth/device", new { clientName = "tests" }).Result.Body;
+        Approve(device["userCode"]!.ToString()).Wait();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("fenrefen-token-").FullName, "token.json");
+        File.WriteAllText(file, SendAsync(HttpMethod.Post, "/auth/device/token", new { deviceCode = device["deviceCode"]!.ToString() }).Result.Body.ToJsonString());
+        return file;
     }
 
     public Task Approve(string userCode, string tier = "Free", int? accessTokenSeconds = null) =>
