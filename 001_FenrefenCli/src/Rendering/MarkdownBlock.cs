@@ -275,6 +275,11 @@ internal static class MarkdownBlock
                     : $"{label} [grey]({Markup.Escape(url)})[/]");
                 break;
 
+            case HtmlInline html:
+                // An HTML tag in a reply is shown as the tag it is.
+                into.Append(Markup.Escape(html.Tag));
+                break;
+
             case LineBreakInline:
                 // Line breaks become spaces, so a paragraph stays one wrapped line of markup.
                 into.Append(' ');
