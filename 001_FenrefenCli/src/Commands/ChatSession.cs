@@ -53,6 +53,7 @@ internal sealed class ChatSession : IAsyncDisposable
         if (session.Persona is { } persona) runner.StickyPersona ??= persona;
         // A terminal answers the approvals; without one the runner refuses what it would have asked.
         if (settings.CanPrompt) runner.ApprovalPrompt ??= AskAsync;
+        if (settings.CanPrompt) runner.PlanReview ??= ReviewPlanAsync;
     }
 
     public AgentTurnRunner Runner { get; }
@@ -157,6 +158,17 @@ internal sealed class ChatSession : IAsyncDisposable
                 Runner.StopHookActive = true;
                 renderer.TurnStarted();
                 result = await Runner.RunTurnAsync(Session.History, followUp, turn.Token).ConfigureAwait(false);
+                cost += (decimal)(result.Usage?.CostUsd ?? 0);
+            }
+            // An approved plan leaves plan mode and is carried out at once, in the mode it was approved for.
+            if (result.ApprovedPlan is { } plan)
+            {
+                Runner.IsPlanMode = false;
+                Runner.Approval.Mode = result.ImplementIn ?? Runner.Approval.Mode;
+                renderer.TurnFinished(result, Model, StickyPersona, Runner.Approval.Mode);
+                renderer.Notice($"[grey]Plan approved; plan mode off, carrying it out in {Runner.Approval.Mode.ToConfigString()} mode.[/]");
+                renderer.TurnStarted();
+                result = await Runner.RunTurnAsync(Session.History, PlanMode.ImplementPrompt(plan), turn.Token).ConfigureAwait(false);
                 cost += (decimal)(result.Usage?.CostUsd ?? 0);
             }
             renderer.TurnFinished(result, Model, StickyPersona, Runner.Approval.Mode);
@@ -527,6 +539,19 @@ internal sealed class ChatSession : IAsyncDisposable
             "No" => ToolApprovalChoice.Reject,
             _ => ToolApprovalChoice.ApproveAndTrustForSession,
         };
+    }
+
+    /// <summary>The terminal's verdict on a proposed plan: approved, to be carried out in the mode picked, or sent
+    /// back with what to change (nothing typed lets the agent ask).</summary>
+    private static async Task<PlanDecision> ReviewPlanAsync(PlanProposal proposal, CancellationToken ct)
+    {
+        AnsiConsole.MarkupLine("[yellow]The agent's plan:[/]");
+        AnsiConsole.WriteLine(proposal.Plan);
+        var choice = await Choose.OneAsync("Approve it?", ["Yes, asking before changes (interactive)", "Yes, without asking (autopilot)", "No, keep planning"], ct).ConfigureAwait(false);
+        if (!choice.StartsWith("No", StringComparison.Ordinal))
+            return PlanDecision.Approve(choice.Contains("autopilot") ? ApprovalMode.Autopilot : ApprovalMode.Interactive);
+        var feedback = await new TextPrompt<string>("What should change?").AllowEmpty().ShowAsync(AnsiConsole.Console, ct).ConfigureAwait(false);
+        return PlanDecision.KeepPlanning(feedback);
     }
 
     public async ValueTask DisposeAsync()
