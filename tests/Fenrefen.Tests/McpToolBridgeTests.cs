@@ -7,6 +7,7 @@ using Fenrefen.Cli.Commands;
 namespace Fenrefen.Tests;
 
 /// The bridge a chat starts its MCP servers through, against the stdio stand-in (stubs/McpEchoServer).
+[Collection("AgentPaths")]
 public class McpToolBridgeTests
 {
     private static readonly string EchoDll = Path.Combine(AppContext.BaseDirectory, "McpEchoServer.dll");

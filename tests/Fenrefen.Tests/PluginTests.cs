@@ -4,6 +4,7 @@ using Fenrefen.Agent.Core.Services.Plugins;
 
 namespace Fenrefen.Tests;
 
+[Collection("AgentPaths")]
 public class PluginTests
 {
     private static readonly Dictionary<string, string> Plain = new() { ["NO_COLOR"] = "1", ["TERM"] = "dumb" };
