@@ -102,6 +102,15 @@ public sealed class AccountStandIn : IDisposable
         return file;
     }
 
+    /// The account of <paramref name="sessionFile"/> keeps an API key for <paramref name="provider"/>, so the catalog
+    /// offers that provider's models.
+    public async Task PutProviderKeyAsync(string sessionFile, string provider, string apiKey)
+    {
+        using var key = new HttpRequestMessage(HttpMethod.Put, Url + "/chat/key") { Content = JsonContent.Create(new { provider, apiKey }) };
+        key.Headers.Authorization = new("Bearer", JsonNode.Parse(File.ReadAllText(sessionFile))!["accessToken"]!.ToString());
+        (await Http.SendAsync(key)).EnsureSuccessStatusCode();
+    }
+
     public Task Approve(string userCode, string tier = "Free", int? accessTokenSeconds = null) =>
         SendAsync(HttpMethod.Post, "/device/approve", new { userCode, tier, accessTokenSeconds });
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
 namespace Fenrefen.Tests;
@@ -47,9 +46,7 @@ public sealed class AcpTests(AccountStandIn server) : IClassFixture<AccountStand
     public async Task AnEditorRunsATurnWithToolsAndItsAnswersCount()
     {
         // The account keeps a provider key, so the catalog offers that provider's models.
-        using var key = new HttpRequestMessage(HttpMethod.Put, server.Url + "/chat/key") { Content = JsonContent.Create(new { provider = "alpha", apiKey = "sk-test" }) };
-        key.Headers.Authorization = new("Bearer", JsonNode.Parse(File.ReadAllText(_session))!["accessToken"]!.ToString());
-        (await server.Http.SendAsync(key)).EnsureSuccessStatusCode();
+        await server.PutProviderKeyAsync(_session, "alpha", "sk-test");
         File.WriteAllText(Path.Combine(_workspace, "notes.txt"), "hello world\n");
         Start();
 
