@@ -70,13 +70,7 @@ public sealed class AccountStandIn : IDisposable
     /// at the verification page, as a person would.
     public Cli.Result DeviceSignIn(string home, Func<string, Task>? decide, params (string, string)[] env)
     {
-        var dll = Path.Combine(AppContext.BaseDirectory, "fenrefen.dll");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = home };
-        foreach (var a in new[] { dll, "auth", "--browser" }) start.ArgumentList.Add(a);
-        start.Environment["HOME"] = home;
-        foreach (var flag in new[] { "FENREFEN_NO_UPDATE_CHECK", "FENREFEN_NO_CRASH_REPORTS", "DO_NOT_TRACK", "FENREFEN_NO_BROWSER", "FENREFEN_NO_LOGO" }) start.Environment[flag] = "1";
-        foreach (var (k, v) in Env(env)) start.Environment[k] = v;
-        using var p = Process.Start(start)!;
+        using var p = Cli.Start(home, Env(env), "auth", "--browser");
         p.StandardInput.Close();
         var stderr = p.StandardError.ReadToEndAsync();
         var stdout = new System.Text.StringBuilder();

@@ -15,13 +15,7 @@ public sealed class AcpTests(AccountStandIn server) : IClassFixture<AccountStand
 
     private void Start()
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _home };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "fenrefen.dll"));
-        start.ArgumentList.Add("acp");
-        start.Environment["HOME"] = _home;
-        foreach (var flag in new[] { "FENREFEN_NO_UPDATE_CHECK", "FENREFEN_NO_CRASH_REPORTS", "DO_NOT_TRACK", "FENREFEN_NO_BROWSER" }) start.Environment[flag] = "1";
-        foreach (var (k, v) in server.Env(("FENREFEN_ACCESS_TOKEN_FILE", _session), ("NO_COLOR", "1"))) start.Environment[k] = v;
-        _acp = Process.Start(start)!;
+        _acp = Cli.Start(_home, server.Env(("FENREFEN_ACCESS_TOKEN_FILE", _session), ("NO_COLOR", "1")), "acp");
         _acp.ErrorDataReceived += (_, _) => { };
         _acp.BeginErrorReadLine();
     }

@@ -13,24 +13,26 @@ public static class Cli
 
     public static Result RunIn(string home, string? stdin, IDictionary<string, string>? env, params string[] args)
     {
-        var dll = Path.Combine(AppContext.BaseDirectory, "fenrefen.dll");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = home };
-        start.ArgumentList.Add(dll);
-        foreach (var a in args) start.ArgumentList.Add(a);
-        start.Environment["HOME"] = home;
-        start.Environment["USERPROFILE"] = home;
-        start.Environment["FENREFEN_NO_UPDATE_CHECK"] = "1";
-        start.Environment["FENREFEN_NO_CRASH_REPORTS"] = "1";
-        start.Environment["DO_NOT_TRACK"] = "1";
-        start.Environment["FENREFEN_NO_BROWSER"] = "1";
-        start.Environment["FENREFEN_NO_LOGO"] = "1";
-        foreach (var (k, v) in env ?? new Dictionary<string, string>()) start.Environment[k] = v;
-        using var p = Process.Start(start)!;
+        using var p = Start(home, env, args);
         if (stdin is not null) p.StandardInput.Write(stdin);
         p.StandardInput.Close();
         var stdout = p.StandardOutput.ReadToEndAsync();
         var stderr = p.StandardError.ReadToEndAsync();
         if (!p.WaitForExit(120_000)) { p.Kill(true); throw new TimeoutException("fenrefen " + string.Join(' ', args)); }
         return new Result(p.ExitCode, stdout.Result, stderr.Result);
+    }
+
+    /// fenrefen started in HOME (its working folder too), with no update check, crash reports, telemetry, browser or
+    /// logo, its three streams left to the caller.
+    public static Process Start(string home, IDictionary<string, string>? env, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = home };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "fenrefen.dll"));
+        foreach (var a in args) start.ArgumentList.Add(a);
+        start.Environment["HOME"] = home;
+        start.Environment["USERPROFILE"] = home;
+        foreach (var flag in new[] { "FENREFEN_NO_UPDATE_CHECK", "FENREFEN_NO_CRASH_REPORTS", "DO_NOT_TRACK", "FENREFEN_NO_BROWSER", "FENREFEN_NO_LOGO" }) start.Environment[flag] = "1";
+        foreach (var (k, v) in env ?? new Dictionary<string, string>()) start.Environment[k] = v;
+        return Process.Start(start)!;
     }
 }

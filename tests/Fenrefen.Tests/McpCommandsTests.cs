@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace Fenrefen.Tests;
 
 /// `fenrefen mcp add/list/enable/disable/remove` as a user types them.
@@ -54,7 +52,9 @@ public class McpCommandsTests
         var home = Cli.NewHome();
         Assert.Equal(0, Cli.RunIn(home, null, null, "mcp", "add", "docs", address + "/mcp", "-t", "http").ExitCode);
 
-        using var login = Start(home, "mcp", "login", "docs", "--no-browser");
+        using var login = Cli.Start(home, null, "mcp", "login", "docs", "--no-browser");
+        login.StandardInput.Close();
+        _ = login.StandardError.ReadToEndAsync();
         string? line;
         while ((line = await login.StandardOutput.ReadLineAsync()) is not null && !line.StartsWith(address + "/authorize", StringComparison.Ordinal)) { }
         // The user's browser: it opens the page, which sends it back to the waiting sign-in.
@@ -70,18 +70,5 @@ public class McpCommandsTests
         Assert.Contains("Signed out of 'docs'", Cli.RunIn(home, null, null, "mcp", "logout", "docs").Stdout);
         Assert.Contains("not signed in", Cli.RunIn(home, null, null, "mcp", "list").Stdout);
 
-    }
-
-    /// fenrefen left running for the test to talk to.
-    private static Process Start(string home, params string[] args)
-    {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "fenrefen.dll"));
-        foreach (var a in args) start.ArgumentList.Add(a);
-        start.Environment["HOME"] = home;
-        start.Environment["FENREFEN_NO_BROWSER"] = "1";
-        start.Environment["FENREFEN_NO_UPDATE_CHECK"] = "1";
-        start.Environment["DO_NOT_TRACK"] = "1";
-        return Process.Start(start)!;
     }
 }
