@@ -54,8 +54,8 @@ public static class McpCatalogBrowser
             var value = AnsiConsole.Prompt(prompt);
             if (value.Length > 0) server.Env[variable.Name] = value;
         }
-        McpConfigStore.AddOrUpdate(server);
-        AnsiConsole.MarkupLine($"[green]Added MCP server '{Markup.Escape(server.Name)}'.[/] [grey]Its tools are there from your next session.[/]");
+        if (McpAddCommand.Add(server) == 0)
+            AnsiConsole.MarkupLine("[grey]Its tools are there from your next session.[/]");
     }
 
     /// <summary>The local name a catalog server is added under: its slug, as a tool prefix allows.</summary>
