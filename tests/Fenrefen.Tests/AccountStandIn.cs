@@ -21,27 +21,8 @@ public sealed class AccountStandIn : IDisposable
 
     private AccountStandIn(string[] settings, string url)
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "Fenrefen.sln"))) root = root.Parent!;
-        var project = Path.Combine(root.FullName, "stubs", "FenrefenServer");
-        var config = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
-        var dll = Path.Combine(project, "bin", config, "net10.0", "FenrefenServer.dll");
-        if (!File.Exists(dll)) Process.Start("dotnet", ["build", project, "-c", config, "-v", "q"])!.WaitForExit();
         Url = url;
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { dll, "--urls", Url, "--DevicePollSeconds=1" }.Concat(settings)) start.ArgumentList.Add(a);
-        _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        for (var i = 0; i < 100 && !Answers(); i++) Thread.Sleep(100);
-    }
-
-    private bool Answers()
-    {
-        try { return Http.GetAsync(Url + "/ping").Result.IsSuccessStatusCode; }
-        catch (AggregateException) { return false; }
+        _process = RunnerHosts.Launch("FenrefenServer", url, null, ["--DevicePollSeconds=1", .. settings]);
     }
 
     /// What every fenrefen run against this server gets.

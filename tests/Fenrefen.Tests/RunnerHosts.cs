@@ -98,10 +98,17 @@ public sealed class RunnerHosts : IDisposable
 
     public string Start(string project, Dictionary<string, string>? env, params string[] args)
     {
+        var url = $"http://127.0.0.1:{FreePort()}";
+        _processes.Add(Launch(project, url, env, args));
+        return url;
+    }
+
+    /// Starts a stand-in from its build (built first when it isn't) on <paramref name="url"/>, and waits for it.
+    public static Process Launch(string project, string url, Dictionary<string, string>? env, params string[] args)
+    {
         var config = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
         var dll = Path.Combine(Root, "stubs", project, "bin", config, "net10.0", project + ".dll");
         if (!File.Exists(dll)) Run(Root, "dotnet", "build", Path.Combine(Root, "stubs", project), "-c", config, "-v", "q");
-        var url = $"http://127.0.0.1:{FreePort()}";
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { dll, "--urls", url }.Concat(args)) start.ArgumentList.Add(a);
         foreach (var (k, v) in env ?? []) start.Environment[k] = v;
@@ -110,12 +117,12 @@ public sealed class RunnerHosts : IDisposable
         process.ErrorDataReceived += (_, _) => { };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        _processes.Add(process);
         for (var i = 0; i < 100; i++)
         {
-            try { using var probe = new TcpClient(); probe.Connect(IPAddress.Loopback, new Uri(url).Port); return url; }
+            try { using var probe = new TcpClient(); probe.Connect(IPAddress.Loopback, new Uri(url).Port); return process; }
             catch (SocketException) { Thread.Sleep(100); }
         }
+        process.Kill(true);
         throw new InvalidOperationException($"{project} didn't start");
     }
 
