@@ -21,27 +21,8 @@ public sealed class AccountStandIn : IDisposable
 
     private AccountStandIn(string[] settings, string url)
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "Fenrefen.sln"))) root = root.Parent!;
-        var project = Path.Combine(root.FullName, "stubs", "FenrefenServer");
-        var config = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
-        var dll = Path.Combine(project, "bin", config, "net10.0", "FenrefenServer.dll");
-        if (!File.Exists(dll)) Process.Start("dotnet", ["build", project, "-c", config, "-v", "q"])!.WaitForExit();
         Url = url;
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { dll, "--urls", Url, "--DevicePollSeconds=1" }.Concat(settings)) start.ArgumentList.Add(a);
-        _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        for (var i = 0; i < 100 && !Answers(); i++) Thread.Sleep(100);
-    }
-
-    private bool Answers()
-    {
-        try { return Http.GetAsync(Url + "/ping").Result.IsSuccessStatusCode; }
-        catch (AggregateException) { return false; }
+        _process = RunnerHosts.Launch("FenrefenServer", url, null, ["--DevicePollSeconds=1", .. settings]);
     }
 
     /// What every fenrefen run against this server gets.
@@ -70,13 +51,7 @@ public sealed class AccountStandIn : IDisposable
     /// at the verification page, as a person would.
     public Cli.Result DeviceSignIn(string home, Func<string, Task>? decide, params (string, string)[] env)
     {
-        var dll = Path.Combine(AppContext.BaseDirectory, "fenrefen.dll");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = home };
-        foreach (var a in new[] { dll, "auth", "--browser" }) start.ArgumentList.Add(a);
-        start.Environment["HOME"] = home;
-        foreach (var flag in new[] { "FENREFEN_NO_UPDATE_CHECK", "FENREFEN_NO_CRASH_REPORTS", "DO_NOT_TRACK", "FENREFEN_NO_BROWSER", "FENREFEN_NO_LOGO" }) start.Environment[flag] = "1";
-        foreach (var (k, v) in Env(env)) start.Environment[k] = v;
-        using var p = Process.Start(start)!;
+        using var p = Cli.Start(home, Env(env), "auth", "--browser");
         p.StandardInput.Close();
         var stderr = p.StandardError.ReadToEndAsync();
         var stdout = new System.Text.StringBuilder();
@@ -100,6 +75,15 @@ public sealed class AccountStandIn : IDisposable
         var file = Path.Combine(Directory.CreateTempSubdirectory("fenrefen-token-").FullName, "token.json");
         File.WriteAllText(file, SendAsync(HttpMethod.Post, "/auth/device/token", new { deviceCode = device["deviceCode"]!.ToString() }).Result.Body.ToJsonString());
         return file;
+    }
+
+    /// The account of <paramref name="sessionFile"/> keeps an API key for <paramref name="provider"/>, so the catalog
+    /// offers that provider's models.
+    public async Task PutProviderKeyAsync(string sessionFile, string provider, string apiKey)
+    {
+        using var key = new HttpRequestMessage(HttpMethod.Put, Url + "/chat/key") { Content = JsonContent.Create(new { provider, apiKey }) };
+        key.Headers.Authorization = new("Bearer", JsonNode.Parse(File.ReadAllText(sessionFile))!["accessToken"]!.ToString());
+        (await Http.SendAsync(key)).EnsureSuccessStatusCode();
     }
 
     public Task Approve(string userCode, string tier = "Free", int? accessTokenSeconds = null) =>

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
 namespace Fenrefen.Tests;
@@ -16,13 +15,7 @@ public sealed class AcpTests(AccountStandIn server) : IClassFixture<AccountStand
 
     private void Start()
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _home };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "fenrefen.dll"));
-        start.ArgumentList.Add("acp");
-        start.Environment["HOME"] = _home;
-        foreach (var flag in new[] { "FENREFEN_NO_UPDATE_CHECK", "FENREFEN_NO_CRASH_REPORTS", "DO_NOT_TRACK", "FENREFEN_NO_BROWSER" }) start.Environment[flag] = "1";
-        foreach (var (k, v) in server.Env(("FENREFEN_ACCESS_TOKEN_FILE", _session), ("NO_COLOR", "1"))) start.Environment[k] = v;
-        _acp = Process.Start(start)!;
+        _acp = Cli.Start(_home, server.Env(("FENREFEN_ACCESS_TOKEN_FILE", _session), ("NO_COLOR", "1")), "acp");
         _acp.ErrorDataReceived += (_, _) => { };
         _acp.BeginErrorReadLine();
     }
@@ -47,9 +40,7 @@ public sealed class AcpTests(AccountStandIn server) : IClassFixture<AccountStand
     public async Task AnEditorRunsATurnWithToolsAndItsAnswersCount()
     {
         // The account keeps a provider key, so the catalog offers that provider's models.
-        using var key = new HttpRequestMessage(HttpMethod.Put, server.Url + "/chat/key") { Content = JsonContent.Create(new { provider = "alpha", apiKey = "sk-test" }) };
-        key.Headers.Authorization = new("Bearer", JsonNode.Parse(File.ReadAllText(_session))!["accessToken"]!.ToString());
-        (await server.Http.SendAsync(key)).EnsureSuccessStatusCode();
+        await server.PutProviderKeyAsync(_session, "alpha", "sk-test");
         File.WriteAllText(Path.Combine(_workspace, "notes.txt"), "hello world\n");
         Start();
 
