@@ -96,12 +96,12 @@ public class DevicesTests
     {
         var dll = Path.Combine(RunnerHosts.Root, "stubs", "IdeExtension", "bin", "Debug", "net10.0", "IdeExtension.dll");
         if (!File.Exists(dll)) RunnerHosts.Run(RunnerHosts.Root, "dotnet", "build", Path.Combine(RunnerHosts.Root, "stubs", "IdeExtension"), "-v", "q");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _root };
         foreach (var a in new[] { dll, "--root", AgentPaths.RootDir, "--folder", _root, "--name", "Test IDE" }) start.ArgumentList.Add(a);
         using var ide = Process.Start(start)!;
         try
         {
-            var url = ide.StandardOutput.ReadLine()!;
+            var url = ide.StandardOutput.ReadLine() ?? throw new InvalidOperationException("The editor stand-in didn't start: " + ide.StandardError.ReadToEnd());
             var lockFile = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(AgentPaths.RootDir, "ide"))[0]))!;
             using var editor = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", (string)lockFile["authToken"]!) } };
             (await editor.PostAsJsonAsync(url + "selection", new { filePath = "src/a.cs", startLine = 3, endLine = 4, text = "int total = 0;" })).EnsureSuccessStatusCode();

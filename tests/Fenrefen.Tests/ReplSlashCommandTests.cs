@@ -130,12 +130,12 @@ public class ReplSlashCommandTests
     {
         var chat = NewSession();
         var dll = Path.Combine(RunnerHosts.Root, "stubs", "IdeExtension", "bin", "Debug", "net10.0", "IdeExtension.dll");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _root };
         foreach (var a in new[] { dll, "--root", AgentPaths.RootDir, "--folder", _root, "--name", "Test IDE" }) start.ArgumentList.Add(a);
         using var ide = Process.Start(start)!;
         try
         {
-            var url = ide.StandardOutput.ReadLine()!;
+            var url = ide.StandardOutput.ReadLine() ?? throw new InvalidOperationException("The editor stand-in didn't start: " + ide.StandardError.ReadToEnd());
             var lockFile = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(AgentPaths.RootDir, "ide"))[0]))!;
             using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", (string)lockFile["authToken"]!) } };
             (await http.PostAsJsonAsync(url + "selection", new { filePath = "a.cs", startLine = 3, endLine = 4, text = "int x;" })).EnsureSuccessStatusCode();
