@@ -111,6 +111,10 @@ public class DevicesTests
             var answer = chat.Session.History.Last(m => m.Role == "assistant").Content;
             Assert.Contains("[Selected in Test IDE: src/a.cs, lines 3-4]", answer);
             Assert.Contains("int total = 0;", answer);
+            // A file the agent writes is put to the editor's diff view, whose verdict answers.
+            var write = new ToolApprovalRequest("c1", "write_file", """{"path":"a.cs","content":"int y;"}""", "Writing a.cs");
+            Assert.Equal(ToolApprovalChoice.Approve, await chat.Runner.ApprovalPrompt!(write, CancellationToken.None));
+            Assert.Single((JsonArray)(await editor.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!);
         }
         finally
         {

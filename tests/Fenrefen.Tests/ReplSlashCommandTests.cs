@@ -124,36 +124,4 @@ public class ReplSlashCommandTests
         var edited = ExternalEditor.Edit("a draft", out var problem, name => name == "VISUAL" ? "sed -i s/draft/finished/" : null);
         Assert.True(edited == "a finished", problem);
     }
-
-    [Fact]
-    public async Task IdeLinksToTheEditorItsLockFileNamesAndReadsItsSelection()
-    {
-        var chat = NewSession();
-        var dll = Path.Combine(RunnerHosts.Root, "stubs", "IdeExtension", "bin", "Debug", "net10.0", "IdeExtension.dll");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _root };
-        foreach (var a in new[] { dll, "--root", AgentPaths.RootDir, "--folder", _root, "--name", "Test IDE" }) start.ArgumentList.Add(a);
-        using var ide = Process.Start(start)!;
-        try
-        {
-            var url = ide.StandardOutput.ReadLine() ?? throw new InvalidOperationException("The editor stand-in didn't start: " + ide.StandardError.ReadToEnd());
-            var lockFile = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(AgentPaths.RootDir, "ide"))[0]))!;
-            using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", (string)lockFile["authToken"]!) } };
-            (await http.PostAsJsonAsync(url + "selection", new { filePath = "a.cs", startLine = 3, endLine = 4, text = "int x;" })).EnsureSuccessStatusCode();
-
-            Assert.True(await Run(chat, "/ide"));
-            Assert.Equal("Test IDE", chat.Ide!.Lock.IdeName);
-            Assert.Equal(new IdeSelection("a.cs", 3, 4, "int x;"), await chat.Ide.GetSelectionAsync(CancellationToken.None));
-            // A file the agent writes is put to the editor's diff view, whose verdict answers.
-            var write = new ToolApprovalRequest("c1", "write_file", """{"path":"a.cs","content":"int y;"}""", "Writing a.cs");
-            Assert.Equal(ToolApprovalChoice.Approve, await chat.Runner.ApprovalPrompt!(write, CancellationToken.None));
-            Assert.Single((JsonArray)(await http.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!);
-            await Run(chat, "/ide off");
-            Assert.Null(chat.Ide);
-            Assert.Empty((JsonArray)(await http.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!);
-        }
-        finally
-        {
-            ide.Kill();
-        }
-    }
 }
