@@ -18,8 +18,13 @@ public class DevicesClipboardTests(TurnStandIn server) : IClassFixture<TurnStand
             var png = Path.Combine(home, "shot.png");
             File.WriteAllBytes(png, [137, 80, 78, 71, 13, 10, 26, 10, .. new byte[92]]);
             for (var i = 0; i < 50 && !File.Exists($"/tmp/.X11-unix/X{display[1..]}"); i++) Thread.Sleep(100);
-            var copy = new ProcessStartInfo("xclip", ["-selection", "clipboard", "-t", "image/png", "-i", png]) { Environment = { ["DISPLAY"] = display } };
-            Process.Start(copy)!.WaitForExit();
+            // The X server may take a moment to accept clients after its socket appears: copy until the clipboard offers the image.
+            for (var i = 0; i < 50 && !ClipboardOffersPng(display); i++)
+            {
+                var copy = new ProcessStartInfo("xclip", ["-selection", "clipboard", "-t", "image/png", "-i", png]) { Environment = { ["DISPLAY"] = display } };
+                Process.Start(copy)!.WaitForExit();
+                Thread.Sleep(100);
+            }
 
             using var tmux = new ReplTests.Tmux(home, server.Env(("DISPLAY", display)));
             tmux.WaitFor("/help lists the commands");
@@ -32,5 +37,15 @@ public class DevicesClipboardTests(TurnStandIn server) : IClassFixture<TurnStand
         {
             x.Kill();
         }
+    }
+
+    private static bool ClipboardOffersPng(string display)
+    {
+        var targets = new ProcessStartInfo("xclip", ["-selection", "clipboard", "-t", "TARGETS", "-o"])
+            { RedirectStandardOutput = true, RedirectStandardError = true, Environment = { ["DISPLAY"] = display } };
+        using var p = Process.Start(targets)!;
+        var offered = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return offered.Contains("image/png");
     }
 }
