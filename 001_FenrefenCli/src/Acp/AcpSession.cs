@@ -861,16 +861,10 @@ internal sealed class AcpSession : IAsyncDisposable
     {
         // An empty history is never saved, so a thread opened and left unused leaves nothing on
         // disk.
-        if (_data.History.Count == 0)
+        if (!_data.TakeStateFrom(_runner.Model, _runner.StickyPersona, _checkpoints))
         {
             return;
         }
-
-        _data.Title = SessionStore.DeriveTitle(_data.History);
-        _data.Model = _runner.Model;
-        _data.Persona = _runner.StickyPersona;
-        // Null rather than an empty list when there's nothing to undo.
-        _data.Checkpoints = _checkpoints.Turns.Count == 0 ? null : [.. _checkpoints.Turns];
         try
         {
             SessionStore.Save(_data);

@@ -252,13 +252,8 @@ internal sealed class ChatSession : IAsyncDisposable
 
     public void Save()
     {
-        // A session nobody typed into leaves nothing on disk.
-        if (Session.History.Count == 0)
+        if (!Session.TakeStateFrom(Runner.Model, Runner.StickyPersona, Checkpoints))
             return;
-        Session.Title = SessionStore.DeriveTitle(Session.History);
-        Session.Model = Runner.Model;
-        Session.Persona = Runner.StickyPersona;
-        Session.Checkpoints = Checkpoints.Turns.Count == 0 ? null : [.. Checkpoints.Turns];
         try
         {
             SessionStore.Save(Session);
