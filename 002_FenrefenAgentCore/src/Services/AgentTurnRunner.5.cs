@@ -134,7 +134,8 @@ public sealed partial class AgentTurnRunner
         idle.Summary.ContinueWith(t => { _ = t.Exception; idle.Cancel.Dispose(); }, TaskScheduler.Default);
     }
 
-    public Fenrefen.Agent.Core.Tools.Preview.PreviewToolset? Preview => _previewTools;
+    /// <summary>The dev-server and website-pane tools a host with a pane hands in; null offers none.</summary>
+    public Fenrefen.Agent.Core.Tools.Preview.PreviewToolset? Preview { get => _previewTools; set => _previewTools = value; }
 
     /// <summary>Whether the run server accepts images in tool results, as its run_started event says.</summary>
     public bool ServerTakesToolImages { get; private set; }
