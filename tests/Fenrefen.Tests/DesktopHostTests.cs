@@ -1,0 +1,78 @@
+using System.Diagnostics;
+using System.Text.Json.Nodes;
+
+namespace Fenrefen.Tests;
+
+/// The core library's jobs that only the desktop host reaches, through examples/DesktopHost: the preview tools with
+/// Debian's chromium-headless-shell as the pane and python3's http.server as the project's dev server, and the cloud
+/// pane's lists.
+public class DesktopHostTests(AccountStandIn server) : IClassFixture<AccountStandIn>
+{
+    private readonly string _session = server.SessionFile();
+
+    /// The example run in <paramref name="folder"/> (its HOME too), signed in, answering its questions from <paramref name="stdin"/>.
+    private Cli.Result Host(string folder, string stdin, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = folder };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "DesktopHost.dll") }.Concat(args)) start.ArgumentList.Add(a);
+        foreach (var (k, v) in server.Env(("HOME", folder), ("FENREFEN_ACCESS_TOKEN_FILE", _session))) start.Environment[k] = v;
+        using var p = Process.Start(start)!;
+        p.StandardInput.Write(stdin);
+        p.StandardInput.Close();
+        var stdout = p.StandardOutput.ReadToEndAsync();
+        var stderr = p.StandardError.ReadToEndAsync();
+        if (!p.WaitForExit(120_000)) { p.Kill(true); throw new TimeoutException("DesktopHost " + string.Join(' ', args)); }
+        return new Cli.Result(p.ExitCode, stdout.Result, stderr.Result);
+    }
+
+    [Fact]
+    public async Task ATurnStartsTheTrustedServerAndDrivesItsPageInThePane()
+    {
+        await server.PutProviderKeyAsync(_session, "alpha", "sk-desktop-tests-0123456789abcdef");
+        var folder = Cli.NewHome();
+        var port = RunnerHosts.FreePort();
+        Directory.CreateDirectory(Path.Combine(folder, ".agent"));
+        File.WriteAllText(Path.Combine(folder, ".agent", "launch.json"),
+            $$"""{"configurations": [{"name": "web", "runtimeExecutable": "python3", "runtimeArgs": ["-u", "-m", "http.server", "{{port}}"], "port": {{port}}}]}""");
+        File.WriteAllText(Path.Combine(folder, "index.html"),
+            """<title>Counter</title><button onclick="out.textContent = 'Clicked ' + (++n)">Add one</button><p id="out">Not clicked yet</p><script>var n = 0</script>""");
+        var prompt = $$"""
+            tool preview_start {"name":"web"}
+            tool preview_start {"name":"web"}
+            tool browser_navigate {"url":"http://localhost:{{port}}/"}
+            tool browser_read_page {}
+            tool browser_click {"ref":"ref_1"}
+            tool browser_read_page {}
+            tool browser_screenshot {}
+            tool browser_navigate {"url":"https://example.com/"}
+            tool preview_logs {"name":"web"}
+            tool preview_stop {"name":"web"}
+            """;
+
+        // The launch entry is trusted when asked (after the first start was refused); the other site is refused.
+        var turn = Host(folder, "y\nn\n", "-m", "alpha/mini", prompt);
+        Assert.True(turn.ExitCode == 0, turn.Stdout + turn.Stderr);
+        Assert.Contains("failed: Error: this folder's .agent/launch.json hasn't been allowed yet", turn.Stdout);
+        Assert.Contains($"The server is up and the user's browser pane is opening http://localhost:{port}/", turn.Stdout);
+        Assert.Contains("- button \"Add one\" [ref_1]\n  - paragraph \"Not clicked yet\" [ref_2]", turn.Stdout);
+        Assert.Contains("Clicked button \"Add one\".", turn.Stdout);
+        Assert.Contains("- paragraph \"Clicked 1\" [ref_2]", turn.Stdout);
+        Assert.Contains("800x600 pixels (the viewport is 800x600 CSS pixels)", turn.Stdout);
+        Assert.Contains("failed: Rejected by the user", turn.Stdout);
+        Assert.Contains("\"GET / HTTP/1.1\" 200", turn.Stdout);
+        Assert.Contains("Stopped web.", turn.Stdout);
+    }
+
+    [Fact]
+    public async Task TheCloudPaneListsTheQueuedTasksAndTheRepositories()
+    {
+        await server.SendAsync(HttpMethod.Put, "/admin/agent-tasks/repositories", new { data = new[] { new { repo = "octo/widgets", agent = "fenrefen", model = "alpha/mini" } } });
+        var queued = Cli.RunIn(Cli.NewHome(), null, server.Env(("FENREFEN_ACCESS_TOKEN_FILE", _session)), "cloud", "run", "add a README", "--repo", "octo/widgets", "--json");
+        var id = JsonNode.Parse(queued.Stdout)!["id"]!.ToString();
+
+        var lists = Host(Cli.NewHome(), "", "cloud");
+        Assert.True(lists.ExitCode == 0, lists.Stdout + lists.Stderr);
+        Assert.Contains("octo/widgets  (agent fenrefen, model alpha/mini)", lists.Stdout);
+        Assert.Matches($@"{id}  queued +octo/widgets  freeform  add a README", lists.Stdout);
+    }
+}
