@@ -80,7 +80,7 @@ sealed class ChromiumPane(Action<string, string> received) : IPreviewPane, IAsyn
         _chromium.BeginErrorReadLine();
         // Chromium writes the port it took, then its browser target, into the profile.
         var portFile = Path.Combine(_profile, "DevToolsActivePort");
-        for (var i = 0; i < 150 && !(File.Exists(portFile) && File.ReadAllLines(portFile).Length >= 2); i++)
+        for (var i = 0; i < 300 && !(File.Exists(portFile) && File.ReadAllLines(portFile).Length >= 2); i++)
         {
             if (_chromium.HasExited) return $"the pane's browser exited (code {_chromium.ExitCode}).";
             await Task.Delay(100).ConfigureAwait(false);
