@@ -5,7 +5,7 @@
 //   tool call. Several such lines make one call per step, in order: step k (k tool-call rounds already in the
 //   messages after that user message) calls the k-th line.
 // - Once every line has been called, the answer is built from the tool results after that user message: each
-//   tool's name, its line count and first line, or its error.
+//   tool's name, its line count and first line (what delegate_to_agent's sub-agent answered, whole), or its error.
 // - Without a directive the answer comes from the prompt itself: it is quoted with its word count, an
 //   arithmetic expression in it is evaluated, and an earlier question in the conversation is recalled.
 // - A request to summarize a conversation (the latest user message speaks of a summary and earlier messages
@@ -118,6 +118,8 @@ public static partial class ModelEngine
             var count = content.Length == 0 ? 0 : content.Split('\n').Length;
             lines.Add(failed
                 ? $"- {name} failed: {first}"
+                // What a sub-agent reports is relayed whole.
+                : name == "delegate_to_agent" ? $"- {name} answered:\n  " + content.Replace("\n", "\n  ")
                 : $"- {name} returned {count} line{(count == 1 ? "" : "s")}" + (count > 0 ? $"; the first is \"{first}\"." : "."));
         }
         return $"I ran {lines.Count} tool call{(lines.Count == 1 ? "" : "s")}:\n" + string.Join("\n", lines);
