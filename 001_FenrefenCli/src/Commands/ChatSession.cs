@@ -54,6 +54,9 @@ internal sealed class ChatSession : IAsyncDisposable
         // A terminal answers the approvals; without one the runner refuses what it would have asked.
         if (settings.CanPrompt) runner.ApprovalPrompt ??= AskAsync;
         if (settings.CanPrompt) runner.PlanReview ??= ReviewPlanAsync;
+        // Sub-agents may run in the background (/tasks); one asks at the terminal only while a turn runs.
+        runner.BackgroundSubagents = true;
+        runner.CanPromptInBackground = ChatCommand.CanPromptInBackground(settings.CanPrompt, interrupts);
     }
 
     public AgentTurnRunner Runner { get; }
@@ -78,16 +81,34 @@ internal sealed class ChatSession : IAsyncDisposable
     /// <summary>Output of '!command's run since the last message, sent ahead of the next one.</summary>
     internal List<string> ShellOutputs { get; } = [];
 
-    /// <summary>Whether the prompt should wake for something else to run: a due /loop or a message from the phone.</summary>
-    internal bool HasWork => !_remoteMessages.IsEmpty || Runner.Loops.NextDueUtc <= DateTime.UtcNow;
+    /// <summary>Whether the prompt should wake for something else to run: a due /loop, a message from the phone, or
+    /// finished background sub-agents' results (or, once, why they wait for the next message).</summary>
+    internal bool HasWork => !_remoteMessages.IsEmpty || Runner.Loops.NextDueUtc <= DateTime.UtcNow
+        || (Runner.Tasks.HasUndelivered && (!_toldWhyResultsWait || Runner.WhyTaskResultsWait() is null));
 
-    /// <summary>The next thing to run without being typed: a phone's message first, then a due loop's prompt.</summary>
+    private bool _toldWhyResultsWait;
+
+    /// <summary>The next thing to run without being typed: a phone's message first, then background results, then a due loop's prompt.</summary>
     internal async Task RunPendingWorkAsync()
     {
         if (_remoteMessages.TryDequeue(out var message))
         {
             AnsiConsole.MarkupLine("[grey]From your phone:[/] " + Markup.Escape(message));
             await RunInteractiveTurnAsync(message).ConfigureAwait(false);
+            return;
+        }
+        var why = Runner.WhyTaskResultsWait();
+        if (Runner.Tasks.HasUndelivered && why is null)
+        {
+            AnsiConsole.MarkupLine("[grey]A background sub-agent finished; its result goes to the agent.[/]");
+            // An empty prompt is the turn that hands the results over.
+            await RunInteractiveTurnAsync("").ConfigureAwait(false);
+            return;
+        }
+        if (Runner.Tasks.HasUndelivered && !_toldWhyResultsWait)
+        {
+            AnsiConsole.MarkupLine("[grey]" + Markup.Escape(why ?? "") + "[/]");
+            _toldWhyResultsWait = true;
             return;
         }
         if (Runner.Loops.TakeDue() is not { } loop)
@@ -551,6 +572,8 @@ internal sealed class ChatSession : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // Background sub-agents stop with the session, as /tasks says.
+        await Runner.Tasks.StopAllAsync().ConfigureAwait(false);
         if (_remote is not null)
             await _remote.DisposeAsync().ConfigureAwait(false);
         if (_dictation is not null)
