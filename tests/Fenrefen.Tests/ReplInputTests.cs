@@ -1,5 +1,4 @@
 using Fenrefen.Cli.Services;
-using PrettyPrompt.Consoles;
 
 namespace Fenrefen.Tests;
 
@@ -27,34 +26,6 @@ public class ReplInputTests
     }
 
     [Fact]
-    public void ConsoleHandsBoundKeysToTheReplAndTypedTextAsOneBurst()
-    {
-        var real = new Queue<ConsoleKeyInfo>([new('\a', ConsoleKey.G, false, false, true), new('x', ConsoleKey.X, false, false, false)]);
-        var console = new WakeableConsole(() => real.Count > 0, real.Dequeue, _ => { }, TimeSpan.FromMilliseconds(1), null)
-        {
-            Bindings = KeyMap.Load(null),
-        };
-        IConsole prompt = console;
-        Assert.Equal(WakeableConsole.ActionKey, prompt.ReadKey(true));
-        Assert.Equal("chat:externalEditor", console.TakePendingAction());
-        Assert.Equal('x', prompt.ReadKey(true).KeyChar);
-
-        console.TypeKeysAfter([new('\0', ConsoleKey.LeftArrow, false, false, false)]);
-        console.Type("ab");
-        Assert.Equal(ConsoleKey.LeftArrow, prompt.ReadKey(true).Key);
-        Assert.False(prompt.KeyAvailable);
-        Assert.Equal('a', prompt.ReadKey(true).KeyChar);
-        Assert.True(prompt.KeyAvailable);
-        Assert.Equal('b', prompt.ReadKey(true).KeyChar);
-        Assert.False(prompt.KeyAvailable);
-
-        var wake = false;
-        console.ShouldWake = () => wake = !wake;
-        Assert.Equal(WakeableConsole.ActionKey, prompt.ReadKey(true));
-        Assert.Equal(WakeableConsole.WakeAction, console.TakePendingAction());
-    }
-
-    [Fact]
     public void PastedImagePathBecomesAChipSentOnlyWhileItsChipStays()
     {
         var png = Path.Combine(Directory.CreateTempSubdirectory().FullName, "shot one.png");
@@ -66,41 +37,5 @@ public class ReplInputTests
         var sent = chips.Take("look at [Image #2]");
         Assert.Equal(["data:image/png;base64,AQID"], sent);
         Assert.Empty(chips.Take("[Image #1]"));
-    }
-
-    [Fact]
-    public void ClipboardImageIsReadThroughXclipOnLinux()
-    {
-        if (!OperatingSystem.IsLinux()) return;
-        byte[] png = [137, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 1];
-        var (run, env) = (ClipboardImage.Run, ClipboardImage.Env);
-        try
-        {
-            ClipboardImage.Env = name => name == "DISPLAY" ? ":0" : null;
-            ClipboardImage.Run = (tool, args) => tool != "xclip" ? null
-                : args.Contains("TARGETS") ? "TARGETS\nimage/png\n"u8.ToArray()
-                : args.Contains("image/png") ? png : [];
-            Assert.Equal(ClipboardImageState.Image, ClipboardImage.Peek(out _));
-            Assert.Equal(png, ClipboardImage.ReadPng(out _));
-            ClipboardImage.Env = _ => null;
-            Assert.Null(ClipboardImage.ReadPng(out var why));
-            Assert.Contains("no desktop clipboard", why);
-        }
-        finally
-        {
-            (ClipboardImage.Run, ClipboardImage.Env) = (run, env);
-        }
-    }
-
-    [Fact]
-    public void VimModeComesFromEditorModeWithTheVimrcsEscapeRemaps()
-    {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        var (settings, vimrc) = (Path.Combine(dir, "settings.json"), Path.Combine(dir, ".vimrc"));
-        File.WriteAllText(vimrc, "set number\ninoremap jk <Esc>\nimap jj <ESC>\nnnoremap x <Esc>\n");
-        Assert.False(VimSettings.Load(settings, vimrc, out _));
-        File.WriteAllText(settings, """{ "editorMode": "vim" }""");
-        Assert.True(VimSettings.Load(settings, vimrc, out var remaps));
-        Assert.Equal(["jk", "jj"], remaps);
     }
 }

@@ -12,7 +12,8 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         var home = Cli.NewHome();
         Directory.CreateDirectory(Path.Combine(home, ".fenrefen-cli"));
         File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "settings.json"),
-            """{ "statusLine": { "type": "command", "command": "echo STATUS-$(cat | grep -o total_input_tokens | head -n 1)" } }""");
+            """{ "editorMode": "vim", "statusLine": { "type": "command", "command": "echo STATUS-$(cat | grep -o total_input_tokens | head -n 1)" } }""");
+        File.WriteAllText(Path.Combine(home, ".vimrc"), "inoremap jk <Esc>\n");
         using var tmux = new Tmux(home, server.Env());
         tmux.WaitFor("/help lists the commands");
         // The user's status line stands above the prompt; Ctrl+S is the prompt's while it runs (no XON/XOFF).
@@ -46,11 +47,12 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Thread.Sleep(1000);
         tmux.Keys("Escape");
         tmux.WaitFor("Interrupted. What next?");
-        tmux.Type("/vim");
-        tmux.WaitFor("Vim mode on.");
-        tmux.Type("/keybindings");
+        // Vim mode is on from editorMode: the vimrc's jk leaves Insert mode, where x deletes the stray x.
+        tmux.Keys("/keybindingsx", "j", "k", "x", "Enter");
         tmux.WaitFor("chat:externalEditor");
         Assert.True(File.Exists(Path.Combine(home, ".fenrefen-cli", "keybindings.json")));
+        tmux.Type("/vim");
+        tmux.WaitFor("Vim mode off.");
         tmux.Type("/exit");
         tmux.WaitFor("REPL-EXIT-0");
         Assert.DoesNotContain("-ixon", tmux.Stty());

@@ -49,12 +49,10 @@ internal sealed record VoiceKeyResult(string? Text = null);
 /// </summary>
 internal static class VimSettings
 {
-	public static bool Load(out IReadOnlyList<string> escapeRemaps) =>
-		Load(Path.Combine(Fenrefen.Agent.Core.Services.AgentPaths.RootDir, "settings.json"),
-			Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".vimrc"), out escapeRemaps);
-
-	internal static bool Load(string settingsFile, string vimrc, out IReadOnlyList<string> escapeRemaps)
+	public static bool Load(out IReadOnlyList<string> escapeRemaps)
 	{
+		var settingsFile = Path.Combine(Fenrefen.Agent.Core.Services.AgentPaths.RootDir, "settings.json");
+		var vimrc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".vimrc");
 		escapeRemaps = [];
 		try
 		{
