@@ -5,9 +5,6 @@ namespace Fenrefen.Agent.Core.Models;
 /// <summary>
 /// One configured MCP server.
 /// </summary>
-/// <summary>How an MCP server is reached: a local process over stdio, or a remote server over HTTP.</summary>
-public enum McpTransportType { Stdio, RemoteHttp }
-
 public sealed class McpServerConfig
 {
     public const string HttpType = "http";
@@ -83,6 +80,9 @@ public sealed class McpServerConfig
     /// </summary>
     public McpServerConfig Copy() => (McpServerConfig)MemberwiseClone();
 }
+
+/// <summary>How an MCP server is reached: a local process over stdio, or a remote server over HTTP.</summary>
+public enum McpTransportType { Stdio, RemoteHttp }
 
 public sealed class McpOAuthConfig
 {
