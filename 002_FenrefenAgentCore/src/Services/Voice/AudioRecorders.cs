@@ -31,10 +31,10 @@ public static class AudioRecorders
 }
 
 /// <summary>A microphone recording: chunks of 16-bit mono PCM handed on as they come in.</summary>
-public interface IAudioRecorder : System.IAsyncDisposable
+public interface IAudioRecorder : IAsyncDisposable
 {
-    System.Threading.Tasks.Task StartAsync(System.Action<byte[]> onChunk, System.Threading.CancellationToken cancellationToken);
-    System.Threading.Tasks.Task StopAsync();
+    Task StartAsync(Action<byte[]> onChunk, CancellationToken cancellationToken);
+    Task StopAsync();
 }
 
 /// <summary>A recorder that can say why only silence came in (a muted or missing device).</summary>

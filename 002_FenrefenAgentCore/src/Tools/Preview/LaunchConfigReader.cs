@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Fenrefen.Agent.Core.Services;
 
 namespace Fenrefen.Agent.Core.Tools.Preview;
@@ -170,7 +171,7 @@ public static class LaunchConfigReader
         var file = new LaunchFile(path, projectRoot, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))[..16].ToLowerInvariant());
         List<LaunchConfiguration> configs;
         try { configs = Parse(bytes); }
-        catch (System.Text.Json.JsonException ex) { return (file, null, $"Error: .agent/launch.json isn't valid JSON: {ex.Message}"); }
+        catch (JsonException ex) { return (file, null, $"Error: .agent/launch.json isn't valid JSON: {ex.Message}"); }
         if (configs.Count == 0) return (file, null, "Error: .agent/launch.json has no configurations.");
         var names = string.Join(", ", configs.Select(c => c.Name));
         if (!string.IsNullOrWhiteSpace(name))
@@ -201,29 +202,29 @@ public static class LaunchConfigReader
 
     private static List<LaunchConfiguration> Parse(byte[] bytes)
     {
-        using var doc = System.Text.Json.JsonDocument.Parse(bytes, new System.Text.Json.JsonDocumentOptions
+        using var doc = JsonDocument.Parse(bytes, new JsonDocumentOptions
         {
-            CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true,
+            CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true,
         });
         var list = new List<LaunchConfiguration>();
-        if (!doc.RootElement.TryGetProperty("configurations", out var all) || all.ValueKind != System.Text.Json.JsonValueKind.Array) return list;
+        if (!doc.RootElement.TryGetProperty("configurations", out var all) || all.ValueKind != JsonValueKind.Array) return list;
         foreach (var c in all.EnumerateArray())
         {
-            if (c.ValueKind != System.Text.Json.JsonValueKind.Object || Str(c, "name") is not { Length: > 0 } configName) continue;
+            if (c.ValueKind != JsonValueKind.Object || Str(c, "name") is not { Length: > 0 } configName) continue;
             var exe = Str(c, "runtimeExecutable");
-            var args = c.TryGetProperty("runtimeArgs", out var a) && a.ValueKind == System.Text.Json.JsonValueKind.Array
-                ? a.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.String).Select(x => x.GetString()!).ToList() : [];
-            var env = c.TryGetProperty("env", out var e) && e.ValueKind == System.Text.Json.JsonValueKind.Object
-                ? e.EnumerateObject().Where(p => p.Value.ValueKind == System.Text.Json.JsonValueKind.String).ToDictionary(p => p.Name, p => p.Value.GetString()!)
+            var args = c.TryGetProperty("runtimeArgs", out var a) && a.ValueKind == JsonValueKind.Array
+                ? a.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToList() : [];
+            var env = c.TryGetProperty("env", out var e) && e.ValueKind == JsonValueKind.Object
+                ? e.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.String).ToDictionary(p => p.Name, p => p.Value.GetString()!)
                 : new Dictionary<string, string>();
-            int? port = c.TryGetProperty("port", out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Number && p.TryGetInt32(out var n) && n is > 0 and < 65536 ? n : null;
-            bool? autoPort = c.TryGetProperty("autoPort", out var ap) && ap.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False ? ap.GetBoolean() : null;
+            int? port = c.TryGetProperty("port", out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var n) && n is > 0 and < 65536 ? n : null;
+            bool? autoPort = c.TryGetProperty("autoPort", out var ap) && ap.ValueKind is JsonValueKind.True or JsonValueKind.False ? ap.GetBoolean() : null;
             list.Add(new LaunchConfiguration(configName, string.IsNullOrWhiteSpace(exe) ? null : exe, args, port, Str(c, "cwd"), env, autoPort,
                 AttachOnly: string.IsNullOrWhiteSpace(exe)));
         }
         return list;
 
-        static string? Str(System.Text.Json.JsonElement o, string name) =>
-            o.TryGetProperty(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() : null;
+        static string? Str(JsonElement o, string name) =>
+            o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
     }
 }
