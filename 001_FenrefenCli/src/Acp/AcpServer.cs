@@ -75,6 +75,7 @@ internal sealed class AcpServer : IAsyncDisposable
         var capabilities = parameters?["clientCapabilities"];
         _booleanOptions = capabilities?["session"]?["configOptions"]?["boolean"] is JsonObject;
         _terminalOutput = AcpSessionOptions.TerminalOutputKey(capabilities?["_meta"]);
+        ClientIdentity.SetProduct(CliIdentity.ForAcp(Str(parameters?["clientInfo"]?["name"]), EnvFlags.IsCi));
         return new JsonObject
         {
             ["protocolVersion"] = ProtocolVersion,
