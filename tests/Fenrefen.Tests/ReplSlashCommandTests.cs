@@ -96,7 +96,7 @@ public class ReplSlashCommandTests
         await ChatCommand.RunShellAsync(chat, "echo from-the-shell; exit 3", chat.Interrupts);
         var carried = Assert.Single(chat.ShellOutputs);
         Assert.Contains("from-the-shell", carried);
-        Assert.Contains("exit code 3", carried);
+        Assert.Contains("exit code: 3", carried);
     }
 
     [Fact]

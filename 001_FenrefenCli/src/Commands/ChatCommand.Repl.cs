@@ -1,6 +1,6 @@
-using System.Diagnostics;
 using Spectre.Console;
 using Fenrefen.Agent.Core.Services;
+using Fenrefen.Agent.Core.Tools;
 using Fenrefen.Cli.Rendering;
 using Fenrefen.Cli.Services;
 
@@ -23,6 +23,9 @@ public sealed partial class ChatCommand
         chat.StatusLine = StatusLineSettings.Load(runner.WorkspaceRoot, runner.ProjectRoot ?? runner.WorkspaceRoot,
             runner.Hooks?.WorkspaceTrusted ?? false);
         prompt.WakeWhen = () => chat.HasWork;
+        // The REPL runs due loops, so the model may schedule them; a person at the terminal answers its questions.
+        runner.LoopsEnabled = true;
+        if (canPrompt) runner.AskUser = ChatSession.AnswerQuestionsAsync;
         string? stash = null;
         prompt.ActionHandler = async (action, text, caret) =>
         {
@@ -35,6 +38,7 @@ public sealed partial class ChatCommand
         Console.CancelKeyPress += onCancel;
         try
         {
+            if (AsciiLogo.ShouldPlay()) await AsciiLogo.PlayAsync().ConfigureAwait(false);
             AnsiConsole.MarkupLine($"[bold]Fenrefen[/] [grey]{Markup.Escape(CliVersion.Value)} · {Markup.Escape(runner.Model)} · {Markup.Escape(runner.WorkspaceRoot)}[/]");
             AnsiConsole.MarkupLine(session.History.Count > 0
                 ? $"[grey]Resumed {Markup.Escape(session.Title ?? session.Id)} ({session.History.Count} messages). /help lists the commands, /exit quits.[/]"
@@ -109,7 +113,8 @@ public sealed partial class ChatCommand
         return expansion.Prompt;
     }
 
-    /// <summary>'!command': runs in the workspace through the shell hooks use; its output rides on the next message.</summary>
+    /// <summary>'!command': runs in the workspace (or its remote environment) as a command typed by the user; its output
+    /// rides on the next message.</summary>
     internal static async Task RunShellAsync(ChatSession chat, string command, TurnInterrupts interrupts)
     {
         if (command.Length == 0)
@@ -117,41 +122,19 @@ public sealed partial class ChatCommand
             AnsiConsole.MarkupLine("[grey]'!<command>' runs a command here, e.g. !git status.[/]");
             return;
         }
-        var (shell, args) = HookSet.ResolveShell(null);
-        var psi = new ProcessStartInfo(shell) { WorkingDirectory = chat.Runner.WorkspaceRoot, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        psi.ArgumentList.Add(command);
         using var turn = interrupts.BeginTurn();
         string output;
-        int code;
         try
         {
-            using var process = Process.Start(psi)!;
-            var stdout = process.StandardOutput.ReadToEndAsync(turn.Token);
-            var stderr = process.StandardError.ReadToEndAsync(turn.Token);
-            try
-            {
-                await process.WaitForExitAsync(turn.Token).ConfigureAwait(false);
-            }
-            catch (OperationCanceledException)
-            {
-                process.Kill(entireProcessTree: true);
-                AnsiConsole.MarkupLine("[grey]Stopped.[/]");
-                return;
-            }
-            output = (await stdout.ConfigureAwait(false)) + (await stderr.ConfigureAwait(false));
-            code = process.ExitCode;
+            output = (await RunCommandTool.RunTypedAsync(chat.Runner.WorkspaceRoot, command, null, turn.Token).ConfigureAwait(false)).TrimEnd();
         }
-        catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (OperationCanceledException)
         {
-            AnsiConsole.MarkupLine("[red]Couldn't run it:[/] " + Markup.Escape(e.Message));
+            AnsiConsole.MarkupLine("[grey]Stopped.[/]");
             return;
         }
-        AnsiConsole.WriteLine(output.TrimEnd());
-        if (code != 0) AnsiConsole.MarkupLine($"[grey](exit code {code})[/]");
-        // Long output is cut from the middle, keeping how it started and how it ended.
-        var kept = output.Length > 20_000 ? output[..10_000] + "\n[...]\n" + output[^10_000..] : output;
-        chat.ShellOutputs.Add($"I ran `{command}` myself (exit code {code}); its output:\n```\n{kept.TrimEnd()}\n```");
+        AnsiConsole.WriteLine(output);
+        chat.ShellOutputs.Add($"I ran `{command}` myself; its output:\n```\n{output}\n```");
         AnsiConsole.MarkupLine("[grey](the output goes with your next message)[/]");
     }
 

@@ -5,6 +5,7 @@ using Fenrefen.Agent.Core.Services;
 using Fenrefen.Agent.Core.Services.Remote;
 using Fenrefen.Agent.Core.Services.Scheduling;
 using Fenrefen.Agent.Core.Services.Voice;
+using Fenrefen.Agent.Core.Tools;
 using Fenrefen.Cli.Rendering;
 using Fenrefen.Cli.Services;
 
@@ -547,6 +548,24 @@ internal sealed class ChatSession : IAsyncDisposable
             return PlanDecision.Approve(choice.Contains("autopilot") ? ApprovalMode.Autopilot : ApprovalMode.Interactive);
         var feedback = await new TextPrompt<string>("What should change?").AllowEmpty().ShowAsync(AnsiConsole.Console, ct).ConfigureAwait(false);
         return PlanDecision.KeepPlanning(feedback);
+    }
+
+    /// <summary>The terminal's answers to the agent's questions, one pick a question; the last choice takes the
+    /// person's own words instead.</summary>
+    internal static async Task<UserQuestionAnswers> AnswerQuestionsAsync(UserQuestionRequest request, CancellationToken ct)
+    {
+        var answers = new Dictionary<string, string>();
+        foreach (var question in request.Questions)
+        {
+            AnsiConsole.MarkupLine($"[yellow]{Markup.Escape(question.Header)}[/] {Markup.Escape(question.Question)}");
+            foreach (var option in question.Options.Where(o => o.Description.Length > 0))
+                AnsiConsole.MarkupLine($"  [bold]{Markup.Escape(option.Label)}[/] [grey]{Markup.Escape(option.Description)}[/]");
+            var labels = question.Options.Select(o => o.Label).Distinct().ToDictionary(l => Markup.Escape(l));
+            var choice = await Choose.OneAsync("Your answer:", [.. labels.Keys, "Something else..."], ct).ConfigureAwait(false);
+            answers[question.Question] = labels.TryGetValue(choice, out var label) ? label
+                : await new TextPrompt<string>("Your answer:").AllowEmpty().ShowAsync(AnsiConsole.Console, ct).ConfigureAwait(false);
+        }
+        return new UserQuestionAnswers(answers);
     }
 
     public async ValueTask DisposeAsync()
