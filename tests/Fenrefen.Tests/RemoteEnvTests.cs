@@ -104,6 +104,9 @@ public class RemoteEnvTests(TurnStandIn server, LoopbackSshd sshd) : IClassFixtu
         // The command ran in the folder over there, not in the one fenrefen was started in.
         Assert.Contains("--- stdout ---\n" + folder + "\n", outputs[2]);
         Assert.Equal("desserts", outputs[3]);
+        // The variables the settings set reach the servers started over there too.
+        File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "settings.json"), """{"env":{"ECHO_GREETING":"from-settings"}}""");
+        Assert.Contains("ECHO_GREETING=from-settings", Run(home, "--env-dir", folder, "--env-user-mcp", "what does @echo:echo://process say").Stdout);
     }
 
     private static string Words(string text) => System.Text.RegularExpressions.Regex.Replace(text, @"\s+", " ");

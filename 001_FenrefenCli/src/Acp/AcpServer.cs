@@ -141,7 +141,8 @@ internal sealed class AcpServer : IAsyncDisposable
         data.Model = model;
         data.WorkspaceRoot = cwd;
 
-        var mcp = new McpToolBridge(null, cwd);
+        // One process serves every folder here, so the settings' variables go to the MCP servers themselves.
+        var mcp = new McpToolBridge(null, cwd) { ServerVariables = ChatCommand.LoadSettingsEnvironment(cwd, null, canAsk: false, json: true).Variables };
         var runner = new AgentTurnRunner(_services.RunClient(), model, approval, new EmbeddingsClient(), mcp, [], tokens.Tier, cwd)
         {
             SessionId = data.Id,

@@ -85,7 +85,7 @@ public sealed partial class ChatCommand
             await using var mcp = new McpToolBridge(remote is null ? null : new McpServerPool
             {
                 RemoteEnvironment = remote, RemoteWorkingDirectory = workspaceRoot, StartUserServersRemotely = settings.EnvUserMcp,
-            }, workspaceRoot);
+            }, workspaceRoot) { ServerVariables = remote is null ? null : environment.Variables };
             var runner = new AgentTurnRunner(new RunClient(), model, approval, new EmbeddingsClient(), mcp, [], tokens?.Tier ?? default, workspaceRoot)
             {
                 ChatEnvironment = remote,
@@ -103,6 +103,13 @@ public sealed partial class ChatCommand
                 IdleCompaction = IdleCompactionSetting(),
                 AllowedSites = CliConfig.GetStringArray("allowedSites") is { Count: > 0 } sites ? sites : null,
                 Hooks = hooks,
+            };
+            // A settings file over --env that couldn't be read is read again before a tool call; its hooks and rules then apply.
+            runner.ReloadWorkspaceSettings = () =>
+            {
+                runner.Hooks = HookSet.Load(workspaceRoot, CliConfig.GetStringArray("trustedWorkspaceSettings"));
+                approval.Rules = PermissionRuleSet.Load([], [], workspaceRoot, trustWorkspaceAllows: runner.Hooks.WorkspaceTrusted);
+                return Task.CompletedTask;
             };
             if (settings.MaxTurns is { } maxTurns)
             {

@@ -420,6 +420,7 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
                 return 1;
             }
             remote = opened;
+            if (!settings.Json) AnsiConsole.MarkupLine($"[grey]{Markup.Escape(RemoteEnvironment.DescribeLimitations(envSpec, false))}[/]");
             // From here on, the workspace root is the path over there, not this machine's folder.
             workspaceRoot = root!;
         }
