@@ -114,6 +114,9 @@ public class DevicesTests
             // A file the agent writes is put to the editor's diff view, whose verdict answers.
             var write = new ToolApprovalRequest("c1", "write_file", """{"path":"a.cs","content":"int y;"}""", "Writing a.cs");
             Assert.Equal(ToolApprovalChoice.Approve, await chat.Runner.ApprovalPrompt!(write, CancellationToken.None));
+            // "diffTool": "terminal" keeps diffs out of the editor: the terminal answers (none here, so it's declined).
+            File.WriteAllText(Path.Combine(AgentPaths.RootDir, "settings.json"), """{"diffTool":"terminal"}""");
+            Assert.Equal(ToolApprovalChoice.Decline, await chat.Runner.ApprovalPrompt!(write, CancellationToken.None));
             Assert.Single((JsonArray)(await editor.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!);
         }
         finally

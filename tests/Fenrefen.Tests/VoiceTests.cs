@@ -18,6 +18,8 @@ public class VoiceTests(TurnStandIn server) : IClassFixture<TurnStandIn>
             exec sleep 600
             """.Replace("\r", ""));
         File.SetUnixFileMode(rec, (UnixFileMode)0b111_101_101);
+        // The folder's names go to the recogniser as the words to expect, which it then hears.
+        foreach (var word in new[] { "what", "is", "two", "plus" }) File.WriteAllText(Path.Combine(home, word + ".md"), "");
         using var tmux = new ReplTests.Tmux(home, server.Env(("FENREFEN_VOICE_RECORDER", "rec"),
             ("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"))));
         tmux.WaitFor("/help lists the commands");
@@ -27,6 +29,7 @@ public class VoiceTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Thread.Sleep(1000);
         tmux.Keys("Enter");
         tmux.WaitFor("> what");
+        tmux.WaitFor("plus two");
         tmux.Keys("Enter");
         tmux.WaitFor("You wrote \"what");
 

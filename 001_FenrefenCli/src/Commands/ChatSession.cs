@@ -364,7 +364,7 @@ internal sealed class ChatSession : IAsyncDisposable
                 }
                 var mode = verb == "hold" ? VoiceKeyMode.Hold : verb == "tap" ? VoiceKeyMode.Tap : VoiceKeyMode.Off;
                 Prompt.VoiceKeys = mode == VoiceKeyMode.Off ? null
-                    : new VoiceKeyInput(new VoiceKeyDetector(mode), new DictationKeyHost(Dictation),
+                    : new VoiceKeyInput(new VoiceKeyDetector(mode, VoiceKeyTiming.FromOs(null)), new DictationKeyHost(Dictation, Runner.WorkspaceRoot),
                         notice => AnsiConsole.MarkupLine("[yellow]" + Markup.Escape(notice) + "[/]"));
                 AnsiConsole.MarkupLine(mode switch
                 {
@@ -412,7 +412,7 @@ internal sealed class ChatSession : IAsyncDisposable
         try
         {
             var transcript = await Dictation.StopAsync(await VoiceModelAsync(ct).ConfigureAwait(false),
-                CliConfig.GetString("voiceLanguage"), null, ct).ConfigureAwait(false);
+                CliConfig.GetString("voiceLanguage"), VoiceWordList.Build(Runner.WorkspaceRoot), ct).ConfigureAwait(false);
             if (transcript is null)
                 AnsiConsole.MarkupLine("[grey]" + Markup.Escape(Dictation.NothingHeard) + "[/]");
             return transcript?.Text;
@@ -428,10 +428,12 @@ internal sealed class ChatSession : IAsyncDisposable
     private sealed class DictationKeyHost : IVoiceKeyHost
     {
         private readonly Dictation dictation;
+        private readonly string workspaceRoot;
 
-        public DictationKeyHost(Dictation dictation)
+        public DictationKeyHost(Dictation dictation, string workspaceRoot)
         {
             this.dictation = dictation;
+            this.workspaceRoot = workspaceRoot;
             dictation.Level += level => Level = level;
             dictation.AutoStopped += reason => AutoStopReason = reason;
         }
@@ -458,7 +460,7 @@ internal sealed class ChatSession : IAsyncDisposable
             try
             {
                 var transcript = dictation.StopAsync(VoiceModelAsync(CancellationToken.None).GetAwaiter().GetResult(),
-                    CliConfig.GetString("voiceLanguage"), null, CancellationToken.None).GetAwaiter().GetResult();
+                    CliConfig.GetString("voiceLanguage"), VoiceWordList.Build(workspaceRoot), CancellationToken.None).GetAwaiter().GetResult();
                 if (transcript is null) AutoStopReason = dictation.NothingHeard;
                 return new VoiceKeyResult(transcript?.Text);
             }
@@ -506,7 +508,7 @@ internal sealed class ChatSession : IAsyncDisposable
     /// answers; anything else, or no verdict, is asked at the terminal.</summary>
     private async Task<ToolApprovalChoice> AskInIdeAsync(ToolApprovalRequest request, CancellationToken ct)
     {
-        if (Ide is { } ide && request.ToolName == "write_file"
+        if (Ide is { } ide && request.ToolName == "write_file" && !DiffToolSetting.InTerminal()
             && ApprovalService.ExtractStringArg(request.ArgsJson, "path") is { } path
             && ApprovalService.ExtractStringArg(request.ArgsJson, "content") is { } content)
         {
