@@ -38,6 +38,7 @@
 // ---- Catalog and account services ------------------------------------------------------------------------------
 // GET  /ping                                 -> {ok:true, time}
 // GET  /models [Bearer optional]             -> {data:[{id,name,pricing:{prompt,completion} (USD per token, strings),
+//                                               (pricing null when not known),
 //                                               context_length,supports_tools,supports_vision,reasoning_levels,
 //                                               is_authed,billing?,plan?,plan_name?}]}: anonymous callers get the
 //                                               models not is_authed; an account gets its keyed providers' models
@@ -362,7 +363,7 @@ public static class AccountRoutes
         {
             ["id"] = m.Id,
             ["name"] = m.Name,
-            ["pricing"] = new JsonObject { ["prompt"] = PerToken(m.PromptPricePerMillion), ["completion"] = PerToken(m.CompletionPricePerMillion) },
+            ["pricing"] = m.PromptPricePerMillion is { } prompt ? new JsonObject { ["prompt"] = PerToken(prompt), ["completion"] = PerToken(m.CompletionPricePerMillion ?? 0) } : null,
             ["context_length"] = m.ContextLength,
             ["supports_tools"] = m.SupportsTools,
             ["supports_vision"] = m.SupportsVision,

@@ -98,6 +98,8 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
 
         var cost = server.Run(Cli.NewHome(), "--json", "-m", Model, "-y", "--max-cost", "0.000001", twoCalls);
         Assert.Equal(6, cost.ExitCode);
+        // A model whose price isn't known can't be counted, and the text says so.
+        Assert.Contains("The price of alpha/preview isn't known", server.Run(Cli.NewHome(), "-m", "alpha/preview", "--max-cost", "1", "hi").Stdout);
     }
 
     [Fact]

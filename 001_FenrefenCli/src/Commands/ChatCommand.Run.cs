@@ -31,7 +31,7 @@ public sealed partial class ChatCommand
                 && await PipedPrompt.ReadAsync(Console.In, PipedPrompt.FirstInputWait, interrupt.Token).ConfigureAwait(false) is { } piped
                 && piped.Trim().Length > 0)
                 prompt = string.IsNullOrWhiteSpace(prompt) ? piped.Trim() : prompt + "\n\n" + piped.Trim();
-            var repl = string.IsNullOrWhiteSpace(prompt) && !json && !Console.IsInputRedirected;
+            var repl = string.IsNullOrWhiteSpace(prompt) && !json && !Console.IsInputRedirected && TerminalHasAUsableSize();
             if (string.IsNullOrWhiteSpace(prompt) && !repl)
             {
                 WriteFailure(json, "No prompt: pass one as an argument, with --prompt-file, or on stdin.", ExitCodes.Usage, model, null);
@@ -150,6 +150,8 @@ public sealed partial class ChatCommand
             var refused = false;
             var filesChanged = new List<string>();
             runner.CostLimitReached += (_, _) => costLimited = true;
+            string? unpriced = null;
+            runner.CostUnknown += m => unpriced ??= m ?? model;
             runner.ToolCallRejected += _ => refused = true;
             // Without anyone to approve it, the plan exit_plan_mode carries is the run's answer.
             string? proposedPlan = null;
@@ -190,6 +192,8 @@ public sealed partial class ChatCommand
                     AnsiConsole.WriteLine(proposedPlan);
                 if (!json && costLimited)
                     AnsiConsole.MarkupLine($"[yellow]Stopped at --max-cost ${maxCost:0.00}.[/]");
+                if (!json && unpriced is not null)
+                    AnsiConsole.MarkupLine($"[yellow]The price of {Markup.Escape(unpriced)} isn't known, so --max-cost couldn't count what its calls cost.[/]");
             }
             catch (OperationCanceledException) when (interrupt.IsCancellationRequested)
             {
