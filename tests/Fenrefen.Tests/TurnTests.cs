@@ -207,12 +207,14 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "settings.json"),
             new JsonObject { ["provider"] = new JsonObject { ["lab"] = new JsonObject {
                 ["options"] = new JsonObject { ["baseURL"] = server.Url + "/v1" },
-                ["models"] = new JsonObject { [model] = new JsonObject() } } } }.ToJsonString());
+                ["models"] = new JsonObject { [model] = new JsonObject { ["limit"] = new JsonObject { ["output"] = 30 } } } } } }.ToJsonString());
         var result = server.Run(home, "-m", "lab/" + model, "-y",
             "tool write_file {\"path\":\"l.txt\",\"content\":\"local\"}");
         Assert.True(result.ExitCode == 0, result.Stdout + result.Stderr);
         Assert.Equal("local", File.ReadAllText(Path.Combine(home, "l.txt")));
         Assert.Contains("write_file returned", result.Stdout);
+        // The model's output limit in the settings is the most it's asked to write (30 tokens, 120 characters).
+        Assert.InRange(server.Run(home, "-m", "lab/" + model, "say " + new string('x', 200)).Stdout.Count(c => c == 'x'), 1, 120);
     }
 
     [Fact]

@@ -34,7 +34,7 @@ public sealed partial class LocalRunClient
                     Model = providerModel,
                     Messages = messages,
                     Tools = offerTools ? tools : null,
-                    MaxTokens = prefs?.MaxCompletionTokens,
+                    MaxTokens = prefs?.MaxCompletionTokens ?? LocalProviders.MaxOutputOf(provider, providerModel),
                     Temperature = prefs?.Temperature,
                     ReasoningEffort = effort,
                     IncludeUsage = !NoStreamOptions.ContainsKey(model),
