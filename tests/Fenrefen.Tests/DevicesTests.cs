@@ -66,7 +66,10 @@ public class DevicesTests
     [Fact]
     public Task PhoneSendsAPromptThatRunsATurnAndAnswersItsApproval() => WithSignedInSession(async chat =>
     {
+        Spectre.Console.AnsiConsole.Record();
         Assert.True(await SlashCommands.HandleAsync("/remote-control", chat, CancellationToken.None));
+        // The link's QR code stands under it: its finder pattern's top edge.
+        Assert.Contains("█▀▀▀▀▀█", Spectre.Console.AnsiConsole.ExportText());
 
         var id = (string)(await Get("/remote/sessions"))["data"]![0]!["id"]!;
         await Post($"/remote/sessions/{id}/commands", new { kind = "send", payload = new { text = "tool run_command {\"command\":\"touch from-phone.txt\"}" } });

@@ -334,6 +334,7 @@ internal sealed class ChatSession : IAsyncDisposable
         }
         _remote = bridge;
         AnsiConsole.MarkupLine("[green]On your phone.[/] [grey]Open[/] " + Markup.Escape(bridge.Link ?? "") + " [grey]in the Fenrefen app (same account); '/remote-control off' takes it off.[/]");
+        if (bridge.Link is { } link) AnsiConsole.Write(RemoteLinks.QrText(link));
     }
 
     /// <summary>
