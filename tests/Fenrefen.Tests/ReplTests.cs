@@ -14,8 +14,6 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "settings.json"),
             """{ "statusLine": { "type": "command", "command": "echo STATUS-$(cat | grep -o total_input_tokens | head -n 1)" } }""");
         using var tmux = new Tmux(home, server.Env());
-        // The logo plays on the first start (its bottom row), then the REPL's lines.
-        tmux.WaitFor("██████████");
         tmux.WaitFor("/help lists the commands");
         // The user's status line stands above the prompt; Ctrl+S is the prompt's while it runs (no XON/XOFF).
         tmux.WaitFor("STATUS-\n");
@@ -40,6 +38,11 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Thread.Sleep(500);
         tmux.Keys("Enter");
         tmux.WaitFor("= 42", times: 2);
+        // The logo played on this first start (its bottom row), and the REPL runs due loops, so the model is offered
+        // its scheduling tools.
+        tmux.WaitFor("██████████");
+        tmux.Type("tool schedule_list {}");
+        tmux.WaitFor("schedule_list returned");
         // A tool call asked about at the terminal, then Escape stops the turn it runs in, and the session goes on.
         tmux.Type("""tool run_command {"command":"sleep 30"}""");
         tmux.WaitFor("Allow it?");
@@ -48,9 +51,6 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Thread.Sleep(1000);
         tmux.Keys("Escape");
         tmux.WaitFor("Interrupted. What next?");
-        // The REPL runs due loops, so the model is offered its scheduling tools.
-        tmux.Type("tool schedule_list {}");
-        tmux.WaitFor("schedule_list returned");
         tmux.Type("/vim");
         tmux.WaitFor("Vim mode on.");
         tmux.Type("/keybindings");
