@@ -66,7 +66,10 @@ public class DevicesTests
     [Fact]
     public Task PhoneSendsAPromptThatRunsATurnAndAnswersItsApproval() => WithSignedInSession(async chat =>
     {
+        Spectre.Console.AnsiConsole.Record();
         Assert.True(await SlashCommands.HandleAsync("/remote-control", chat, CancellationToken.None));
+        // The link's QR code stands under it: its finder pattern's top edge.
+        Assert.Contains("█▀▀▀▀▀█", Spectre.Console.AnsiConsole.ExportText());
 
         var id = (string)(await Get("/remote/sessions"))["data"]![0]!["id"]!;
         await Post($"/remote/sessions/{id}/commands", new { kind = "send", payload = new { text = "tool run_command {\"command\":\"touch from-phone.txt\"}" } });
@@ -114,6 +117,9 @@ public class DevicesTests
             // A file the agent writes is put to the editor's diff view, whose verdict answers.
             var write = new ToolApprovalRequest("c1", "write_file", """{"path":"a.cs","content":"int y;"}""", "Writing a.cs");
             Assert.Equal(ToolApprovalChoice.Approve, await chat.Runner.ApprovalPrompt!(write, CancellationToken.None));
+            // "diffTool": "terminal" keeps diffs out of the editor: the terminal answers (none here, so it's declined).
+            File.WriteAllText(Path.Combine(AgentPaths.RootDir, "settings.json"), """{"diffTool":"terminal"}""");
+            Assert.Equal(ToolApprovalChoice.Decline, await chat.Runner.ApprovalPrompt!(write, CancellationToken.None));
             Assert.Single((JsonArray)(await editor.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!);
         }
         finally

@@ -39,6 +39,11 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Thread.Sleep(500);
         tmux.Keys("Enter");
         tmux.WaitFor("= 42", times: 2);
+        // The logo played on this first start (its bottom row), and the REPL runs due loops, so the model is offered
+        // its scheduling tools.
+        tmux.WaitFor("██████████");
+        tmux.Type("tool schedule_list {}");
+        tmux.WaitFor("schedule_list returned");
         // A tool call asked about at the terminal, then Escape stops the turn it runs in, and the session goes on.
         tmux.Type("""tool run_command {"command":"sleep 30"}""");
         tmux.WaitFor("Allow it?");

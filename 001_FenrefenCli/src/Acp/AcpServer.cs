@@ -75,6 +75,7 @@ internal sealed class AcpServer : IAsyncDisposable
         var capabilities = parameters?["clientCapabilities"];
         _booleanOptions = capabilities?["session"]?["configOptions"]?["boolean"] is JsonObject;
         _terminalOutput = AcpSessionOptions.TerminalOutputKey(capabilities?["_meta"]);
+        ClientIdentity.SetProduct(CliIdentity.ForAcp(Str(parameters?["clientInfo"]?["name"]), EnvFlags.IsCi));
         return new JsonObject
         {
             ["protocolVersion"] = ProtocolVersion,
@@ -140,7 +141,8 @@ internal sealed class AcpServer : IAsyncDisposable
         data.Model = model;
         data.WorkspaceRoot = cwd;
 
-        var mcp = new McpToolBridge(null, cwd);
+        // One process serves every folder here, so the settings' variables go to the MCP servers themselves.
+        var mcp = new McpToolBridge(null, cwd) { ServerVariables = ChatCommand.LoadSettingsEnvironment(cwd, null, canAsk: false, json: true).Variables };
         var runner = new AgentTurnRunner(_services.RunClient(), model, approval, new EmbeddingsClient(), mcp, [], tokens.Tier, cwd)
         {
             SessionId = data.Id,

@@ -5,6 +5,7 @@ using Fenrefen.Agent.Core.Services;
 using Fenrefen.Agent.Core.Services.Remote;
 using Fenrefen.Agent.Core.Services.Scheduling;
 using Fenrefen.Agent.Core.Services.Voice;
+using Fenrefen.Agent.Core.Tools;
 using Fenrefen.Cli.Rendering;
 using Fenrefen.Cli.Services;
 
@@ -354,6 +355,7 @@ internal sealed class ChatSession : IAsyncDisposable
         }
         _remote = bridge;
         AnsiConsole.MarkupLine("[green]On your phone.[/] [grey]Open[/] " + Markup.Escape(bridge.Link ?? "") + " [grey]in the Fenrefen app (same account); '/remote-control off' takes it off.[/]");
+        if (bridge.Link is { } link) AnsiConsole.Write(RemoteLinks.QrText(link));
     }
 
     /// <summary>
@@ -384,7 +386,7 @@ internal sealed class ChatSession : IAsyncDisposable
                 }
                 var mode = verb == "hold" ? VoiceKeyMode.Hold : verb == "tap" ? VoiceKeyMode.Tap : VoiceKeyMode.Off;
                 Prompt.VoiceKeys = mode == VoiceKeyMode.Off ? null
-                    : new VoiceKeyInput(new VoiceKeyDetector(mode), new DictationKeyHost(Dictation),
+                    : new VoiceKeyInput(new VoiceKeyDetector(mode, VoiceKeyTiming.FromOs(null)), new DictationKeyHost(Dictation, Runner.WorkspaceRoot),
                         notice => AnsiConsole.MarkupLine("[yellow]" + Markup.Escape(notice) + "[/]"));
                 AnsiConsole.MarkupLine(mode switch
                 {
@@ -432,7 +434,7 @@ internal sealed class ChatSession : IAsyncDisposable
         try
         {
             var transcript = await Dictation.StopAsync(await VoiceModelAsync(ct).ConfigureAwait(false),
-                CliConfig.GetString("voiceLanguage"), null, ct).ConfigureAwait(false);
+                CliConfig.GetString("voiceLanguage"), VoiceWordList.Build(Runner.WorkspaceRoot), ct).ConfigureAwait(false);
             if (transcript is null)
                 AnsiConsole.MarkupLine("[grey]" + Markup.Escape(Dictation.NothingHeard) + "[/]");
             return transcript?.Text;
@@ -448,10 +450,12 @@ internal sealed class ChatSession : IAsyncDisposable
     private sealed class DictationKeyHost : IVoiceKeyHost
     {
         private readonly Dictation dictation;
+        private readonly string workspaceRoot;
 
-        public DictationKeyHost(Dictation dictation)
+        public DictationKeyHost(Dictation dictation, string workspaceRoot)
         {
             this.dictation = dictation;
+            this.workspaceRoot = workspaceRoot;
             dictation.Level += level => Level = level;
             dictation.AutoStopped += reason => AutoStopReason = reason;
         }
@@ -478,7 +482,7 @@ internal sealed class ChatSession : IAsyncDisposable
             try
             {
                 var transcript = dictation.StopAsync(VoiceModelAsync(CancellationToken.None).GetAwaiter().GetResult(),
-                    CliConfig.GetString("voiceLanguage"), null, CancellationToken.None).GetAwaiter().GetResult();
+                    CliConfig.GetString("voiceLanguage"), VoiceWordList.Build(workspaceRoot), CancellationToken.None).GetAwaiter().GetResult();
                 if (transcript is null) AutoStopReason = dictation.NothingHeard;
                 return new VoiceKeyResult(transcript?.Text);
             }
@@ -526,7 +530,7 @@ internal sealed class ChatSession : IAsyncDisposable
     /// answers; anything else, or no verdict, is asked at the terminal.</summary>
     private async Task<ToolApprovalChoice> AskInIdeAsync(ToolApprovalRequest request, CancellationToken ct)
     {
-        if (Ide is { } ide && request.ToolName == "write_file"
+        if (Ide is { } ide && request.ToolName == "write_file" && !DiffToolSetting.InTerminal()
             && ApprovalService.ExtractStringArg(request.ArgsJson, "path") is { } path
             && ApprovalService.ExtractStringArg(request.ArgsJson, "content") is { } content)
         {
@@ -568,6 +572,24 @@ internal sealed class ChatSession : IAsyncDisposable
             return PlanDecision.Approve(choice.Contains("autopilot") ? ApprovalMode.Autopilot : ApprovalMode.Interactive);
         var feedback = await new TextPrompt<string>("What should change?").AllowEmpty().ShowAsync(AnsiConsole.Console, ct).ConfigureAwait(false);
         return PlanDecision.KeepPlanning(feedback);
+    }
+
+    /// <summary>The terminal's answers to the agent's questions, one pick a question; the last choice takes the
+    /// person's own words instead.</summary>
+    internal static async Task<UserQuestionAnswers> AnswerQuestionsAsync(UserQuestionRequest request, CancellationToken ct)
+    {
+        var answers = new Dictionary<string, string>();
+        foreach (var question in request.Questions)
+        {
+            AnsiConsole.MarkupLine($"[yellow]{Markup.Escape(question.Header)}[/] {Markup.Escape(question.Question)}");
+            foreach (var option in question.Options.Where(o => o.Description.Length > 0))
+                AnsiConsole.MarkupLine($"  [bold]{Markup.Escape(option.Label)}[/] [grey]{Markup.Escape(option.Description)}[/]");
+            var labels = question.Options.Select(o => o.Label).Distinct().ToDictionary(l => Markup.Escape(l));
+            var choice = await Choose.OneAsync("Your answer:", [.. labels.Keys, "Something else..."], ct).ConfigureAwait(false);
+            answers[question.Question] = labels.TryGetValue(choice, out var label) ? label
+                : await new TextPrompt<string>("Your answer:").AllowEmpty().ShowAsync(AnsiConsole.Console, ct).ConfigureAwait(false);
+        }
+        return new UserQuestionAnswers(answers);
     }
 
     public async ValueTask DisposeAsync()
