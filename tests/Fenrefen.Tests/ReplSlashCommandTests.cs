@@ -48,6 +48,8 @@ public class ReplSlashCommandTests
         Assert.Null(chat.Checkpoints.Last);
         // An unknown command is handled here too, with a warning, and never reaches the model.
         Assert.True(await Run(chat, "/no-such-command"));
+        // A command given too little says how it is used.
+        Assert.True(await Run(chat, "/permissions check"));
     }
 
     [Fact]

@@ -560,7 +560,7 @@ internal static class SlashCommands
             var probe = argument.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             if (probe.Length < 2)
             {
-                AnsiConsole.MarkupLine("[yellow]Use '/permissions check <tool> [argument]': run_command and a command, read_file or edit and a path, web_fetch and a site.[/]");
+                AnsiConsole.MarkupLine("[yellow]Use '/permissions check <tool> [[argument]]': run_command and a command, read_file or edit and a path, web_fetch and a site.[/]");
                 return;
             }
             // "edit" is accepted as a shorter name for write_file.
