@@ -41,7 +41,7 @@ public static class Program
         args = TakeRootOverride(args);
         AgentHost.Initialize(".fenrefen-cli", "fenrefen-cli",
             "Run fenrefen auth to sign in.",
-            "Your session has expired. Run fenrefen auth to sign in again.",
+            "Run fenrefen auth to sign in again.",
             "fenrefen config allow-command", Logger.Error);
 
         // Crash reports: asked and sent only where someone can answer, and only once allowed.

@@ -96,6 +96,8 @@ public class AccountSignInTests : IClassFixture<AccountStandIn>
         var refused = _server.Run(home, "keys");
 
         Assert.Equal(3, refused.ExitCode);
-        Assert.Contains("fenrefen auth to sign in again", refused.Stdout.ReplaceLineEndings(" "));
+        Assert.Contains("fenrefen auth to sign in again", refused.Stdout.ReplaceLineEndings(""));
+        // The hint after "Your session has expired ..." doesn't say so again.
+        Assert.Equal(2, refused.Stdout.Split("expired").Length);
     }
 }
