@@ -48,9 +48,10 @@
 //                                               403 portal_setup_required (setup "portal"), plan_key_included (a plan
 //                                               provider), team_personal_byok_disabled (org config
 //                                               "personalKeysDisabled": true)
-// POST /chat/key/validate {provider,apiKey}  -> saves as PUT does (same refusals), then 200 {outcome:"valid"|"rejected",
-//      [Bearer]                                 message, modelCount}: a key is valid when it starts "sk-" and has at
-//                                               least 20 characters. 429 after 5 checks in a minute.
+// POST /chat/key/validate {provider,apiKey}  -> PUT's refusals, then 200 {outcome:"valid"|"rejected",message,modelCount},
+//      [Bearer]                                 saving the key as PUT does only when valid (a refused key leaves the saved
+//                                               one): valid starts "sk-" and has at least 20 characters. 429 after 5
+//                                               checks in a minute.
 // DELETE /chat/key?provider=p [Bearer]       -> 204; 404 key_not_found
 // GET  /config/agent [Bearer]                -> the org agent config (schemaVersion 1) with a strong ETag; 304 when
 //                                               If-None-Match names it. Set by PUT /admin/config/agent {rules,skills,
@@ -318,9 +319,9 @@ public static class AccountRoutes
                 if (account.Validations.Count >= 5) return Http.Error(429, "rate_limited", "Too many keys checked in the last minute.");
                 account.Validations.Add(now);
             }
-            if (SaveKey(state, account, body, out var provider) is { } refused) return refused;
-            var key = Http.Str(body, "apiKey")!.Trim();
+            var key = Http.Str(body, "apiKey")?.Trim() ?? "";
             var valid = key.StartsWith("sk-", StringComparison.Ordinal) && key.Length >= 20;
+            if (SaveKey(state, account, body, out var provider, keep: valid) is { } refused) return refused;
             var count = Catalog.Models.Count(m => string.Equals(m.Provider, provider!.Id, StringComparison.OrdinalIgnoreCase));
             return Results.Json(new JsonObject
             {
@@ -379,7 +380,7 @@ public static class AccountRoutes
     }
 
     /// Saves a provider key for the account, or the refusal (see the contract above).
-    private static IResult? SaveKey(ServerState state, ServerState.Account account, JsonObject body, out CatalogProvider? provider)
+    private static IResult? SaveKey(ServerState state, ServerState.Account account, JsonObject body, out CatalogProvider? provider, bool keep = true)
     {
         provider = Catalog.FindProvider(Http.Str(body, "provider"));
         var key = Http.Str(body, "apiKey")?.Trim() ?? "";
@@ -393,7 +394,7 @@ public static class AccountRoutes
         {
             if (Http.Bool(state.OrgConfig, "personalKeysDisabled") == true)
                 return Http.Error(403, "team_personal_byok_disabled", "Your organization manages provider keys; personal keys are turned off.");
-            account.ProviderKeys[provider.Id] = key;
+            if (keep) account.ProviderKeys[provider.Id] = key;
         }
         return null;
     }

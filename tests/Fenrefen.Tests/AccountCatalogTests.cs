@@ -17,6 +17,9 @@ public class AccountCatalogTests : IClassFixture<AccountStandIn>
         Assert.Equal(0, fromEnv.ExitCode);
         Assert.Contains("Saved the Alpha AI key", fromEnv.Stdout);
         Assert.Equal("alpha/mini\n", _server.Run(home, "models", "mini", "--ids-only").Stdout);
+        // A refused key costs the account nothing: the working alpha key stays.
+        Assert.Equal(1, Cli.RunIn(home, "short\n", _server.Env(), "keys", "add", "alpha").ExitCode);
+        Assert.Equal("alpha/mini\n", _server.Run(home, "models", "mini", "--ids-only").Stdout);
 
         // A piped key the provider refuses isn't kept, unless --force says so.
         var refused = Cli.RunIn(home, "short\n", _server.Env(), "keys", "add", "beta");

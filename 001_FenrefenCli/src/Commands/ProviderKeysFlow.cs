@@ -85,15 +85,13 @@ public static class ProviderKeysFlow
 
             if (check!.Outcome == ProviderKeysClient.CheckOutcome.Rejected && !force)
             {
-                // The check keeps what it was sent; a refused key mustn't stay on the account.
-                await ProviderKeysClient.RemoveAsync(info.Id, ct).ConfigureAwait(false);
                 AnsiConsole.MarkupLine($"[red]{Markup.Escape(info.Name)} refused the key, so it wasn't saved:[/] {Markup.Escape(check.Message ?? "")}");
                 AnsiConsole.MarkupLine("[grey]Add --force to save it anyway.[/]");
                 return ExitCodes.Error;
             }
 
-            // When nothing checked (and so saved) it, the key is saved as it stands.
-            if (check.Outcome == ProviderKeysClient.CheckOutcome.Unverified)
+            // The check keeps only a key the provider took; any other is saved as it stands.
+            if (check.Outcome != ProviderKeysClient.CheckOutcome.Valid)
             {
                 var saved = await ProviderKeysClient.SaveAsync(info.Id, key, ct).ConfigureAwait(false);
                 if (saved.Outcome != ProviderKeysClient.SaveOutcome.Saved)
