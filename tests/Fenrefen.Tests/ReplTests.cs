@@ -54,6 +54,8 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         tmux.Type("/exit");
         tmux.WaitFor("REPL-EXIT-0");
         Assert.DoesNotContain("-ixon", tmux.Stty());
+        // The saved session keeps the title its first message gave it, /compact's summary notwithstanding.
+        Assert.Contains("what is 6*7", Cli.RunIn(home, null, null, "history", "list").Stdout);
     }
 
     /// fenrefen under a tmux server of its own, in its own folder and HOME.

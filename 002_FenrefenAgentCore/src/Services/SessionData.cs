@@ -92,14 +92,14 @@ public sealed class SessionData
     public SessionUsageTotal? UsageTotal { get; set; }
 
     /// <summary>
-    /// Brings what is saved up to date with the chat: the title from its history, the model and persona in use, and
+    /// Brings what is saved up to date with the chat: the title from its history when none is set, the model and persona in use, and
     /// the turns that can be undone (null rather than an empty list when there are none). False for a chat nobody
     /// typed into, which leaves nothing on disk.
     /// </summary>
     public bool TakeStateFrom(string model, string? persona, TurnCheckpoints checkpoints)
     {
         if (History.Count == 0) return false;
-        Title = SessionStore.DeriveTitle(History);
+        Title ??= SessionStore.DeriveTitle(History);
         Model = model;
         Persona = persona;
         Checkpoints = checkpoints.Turns.Count == 0 ? null : [.. checkpoints.Turns];
