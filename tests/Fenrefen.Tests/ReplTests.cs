@@ -46,6 +46,11 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Thread.Sleep(1000);
         tmux.Keys("Escape");
         tmux.WaitFor("Interrupted. What next?");
+        // An edit shows its diff before it is approved.
+        tmux.Type("""tool write_file {"path":"notes.txt","content":"buy bread\n"}""");
+        tmux.WaitFor("- buy milk\n  + buy bread");
+        tmux.Keys("Enter");
+        tmux.WaitFor("Wrote 10 characters to notes.txt");
         tmux.Type("/vim");
         tmux.WaitFor("Vim mode on.");
         tmux.Type("/keybindings");
