@@ -1,9 +1,10 @@
 // Stands in for an editor's Fenrefen extension (VS Code, JetBrains) that `/ide` links to. It writes the lock file
 // <root>/ide/<port>.lock the CLI looks for (pid, ideName, workspaceFolders, url, authToken) and answers on that
 // loopback port, to requests carrying the lock's token: GET /ping; GET /selection, what POST /selection last set
-// (the editor's selection: filePath, startLine, endLine, text); POST /diff (filePath, newContents, title), kept and
-// answered with "accepted" as --accept-diffs says; POST /diffs/close. GET /diffs lists the diffs open.
-// Usage: IdeExtension --root <config folder> --folder <workspace> [--name NAME] [--accept-diffs true|false]
+// (the editor's selection: filePath, startLine, endLine, text); POST /diff (filePath, newContents, title), kept open
+// and answered {accepted} once the person in the editor decides: POST /diffs/decide {accepted: true|false} gives the
+// oldest open diff its verdict. POST /diffs/close answers the open ones with no verdict. GET /diffs lists them.
+// Usage: IdeExtension --root <config folder> --folder <workspace> [--name NAME]
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -12,7 +13,6 @@ using System.Text.Json.Nodes;
 string Arg(string name, string fallback) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : fallback;
 var root = Arg("--root", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".fenrefen-cli"));
 var folder = Path.GetFullPath(Arg("--folder", Environment.CurrentDirectory));
-var accept = Arg("--accept-diffs", "true") == "true";
 
 var probe = new TcpListener(IPAddress.Loopback, 0);
 probe.Start();
@@ -40,39 +40,54 @@ Console.WriteLine(url);
 
 JsonObject selection = new() { ["filePath"] = "", ["startLine"] = 0, ["endLine"] = 0, ["text"] = "" };
 var diffs = new JsonArray();
+// The /diff requests still waiting for a verdict, in the order of diffs.
+var waiting = new Queue<HttpListenerContext>();
 while (true)
 {
     var context = await listener.GetContextAsync();
     var request = context.Request;
     var body = request.HasEntityBody ? JsonNode.Parse(await new StreamReader(request.InputStream).ReadToEndAsync()) as JsonObject : null;
-    var (status, answer) = request.Headers["Authorization"] != "Bearer " + token
+    var authorized = request.Headers["Authorization"] == "Bearer " + token;
+    if (authorized && (request.HttpMethod, request.Url!.AbsolutePath) is ("POST", "/diff") && body is not null)
+    {
+        diffs.Add(body.DeepClone());
+        waiting.Enqueue(context);
+        continue;
+    }
+    var (status, answer) = !authorized
         ? (401, new JsonObject { ["error"] = "bad token" })
         : (request.HttpMethod, request.Url!.AbsolutePath) switch
         {
             ("GET", "/ping") => (200, new JsonObject { ["ok"] = true }),
             ("GET", "/selection") => (200, (JsonObject)selection.DeepClone()),
             ("POST", "/selection") when body is not null => (200, selection = body),
-            ("POST", "/diff") when body is not null => (200, Add(diffs, body, accept)),
-            ("POST", "/diffs/close") => (200, new JsonObject { ["closed"] = Clear(diffs) }),
+            ("POST", "/diffs/decide") when body?["accepted"] is JsonValue v && v.TryGetValue<bool>(out var verdict) && diffs.Count > 0
+                => (200, new JsonObject { ["decided"] = Answer(diffs, waiting, 1, verdict) }),
+            ("POST", "/diffs/decide") => (409, new JsonObject { ["error"] = "no diff is open, or no accepted: true|false" }),
+            ("POST", "/diffs/close") => (200, new JsonObject { ["closed"] = Answer(diffs, waiting, diffs.Count, null) }),
             ("GET", "/diffs") => (200, new JsonObject { ["open"] = diffs.DeepClone() }),
             _ => (404, new JsonObject { ["error"] = "no such route" }),
         };
+    Respond(context, status, answer);
+}
+
+static void Respond(HttpListenerContext context, int status, JsonObject answer)
+{
     var bytes = Encoding.UTF8.GetBytes(answer.ToJsonString());
     context.Response.StatusCode = status;
     context.Response.ContentType = "application/json";
-    await context.Response.OutputStream.WriteAsync(bytes);
+    context.Response.OutputStream.Write(bytes);
     context.Response.Close();
 }
 
-static JsonObject Add(JsonArray diffs, JsonObject diff, bool accept)
+// The oldest n open diffs get the verdict (null: none) and leave the editor.
+static int Answer(JsonArray diffs, Queue<HttpListenerContext> waiting, int n, bool? accepted)
 {
-    diffs.Add(diff.DeepClone());
-    return new JsonObject { ["accepted"] = accept };
-}
-
-static int Clear(JsonArray diffs)
-{
-    var n = diffs.Count;
-    diffs.Clear();
+    for (var i = 0; i < n; i++)
+    {
+        diffs.RemoveAt(0);
+        try { Respond(waiting.Dequeue(), 200, new JsonObject { ["accepted"] = accepted }); }
+        catch (HttpListenerException) { } // the CLI stopped waiting
+    }
     return n;
 }

@@ -111,10 +111,13 @@ public class DevicesTests
             var answer = chat.Session.History.Last(m => m.Role == "assistant").Content;
             Assert.Contains("[Selected in Test IDE: src/a.cs, lines 3-4]", answer);
             Assert.Contains("int total = 0;", answer);
-            // A file the agent writes is put to the editor's diff view, whose verdict answers.
+            // A file the agent writes is put to the editor's diff view, where it stays until the person there decides.
             var write = new ToolApprovalRequest("c1", "write_file", """{"path":"a.cs","content":"int y;"}""", "Writing a.cs");
-            Assert.Equal(ToolApprovalChoice.Approve, await chat.Runner.ApprovalPrompt!(write, CancellationToken.None));
-            Assert.Single((JsonArray)(await editor.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!);
+            var verdict = chat.Runner.ApprovalPrompt!(write, CancellationToken.None);
+            while (((JsonArray)(await editor.GetFromJsonAsync<JsonObject>(url + "diffs"))!["open"]!).Count == 0) await Task.Delay(100);
+            Assert.False(verdict.IsCompleted);
+            (await editor.PostAsJsonAsync(url + "diffs/decide", new { accepted = false })).EnsureSuccessStatusCode();
+            Assert.Equal(ToolApprovalChoice.Reject, await verdict);
         }
         finally
         {
