@@ -66,12 +66,12 @@ public sealed class AccountStandIn : IDisposable
         return new Cli.Result(p.ExitCode, stdout.ToString(), stderr.Result);
     }
 
-    /// A session got through the device flow, its code approved at the verification page as a person does, in a
-    /// file for FENREFEN_ACCESS_TOKEN_FILE (as the runner hands its agent one).
-    public string SessionFile()
+    /// A session got through the device flow, its code approved at the verification page as a person does (with
+    /// <paramref name="tier"/>), in a file for FENREFEN_ACCESS_TOKEN_FILE (as the runner hands its agent one).
+    public string SessionFile(string tier = "Free")
     {
         var device = SendAsync(HttpMethod.Post, "/auth/device", new { clientName = "tests" }).Result.Body;
-        Approve(device["userCode"]!.ToString()).Wait();
+        Approve(device["userCode"]!.ToString(), tier).Wait();
         var file = Path.Combine(Directory.CreateTempSubdirectory("fenrefen-token-").FullName, "token.json");
         File.WriteAllText(file, SendAsync(HttpMethod.Post, "/auth/device/token", new { deviceCode = device["deviceCode"]!.ToString() }).Result.Body.ToJsonString());
         return file;

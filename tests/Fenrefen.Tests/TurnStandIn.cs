@@ -9,10 +9,14 @@ public sealed class TurnStandIn : IDisposable
     public string Url => _server.Url;
     public string TokenFile { get; }
 
-    public TurnStandIn()
+    public TurnStandIn() => TokenFile = SessionFile("Free");
+
+    /// Another account's session, approved with <paramref name="tier"/>, with the same key.
+    public string SessionFile(string tier)
     {
-        TokenFile = _server.SessionFile();
-        _server.PutProviderKeyAsync(TokenFile, "alpha", "sk-turn-tests-0123456789abcdef").Wait();
+        var file = _server.SessionFile(tier);
+        _server.PutProviderKeyAsync(file, "alpha", "sk-turn-tests-0123456789abcdef").Wait();
+        return file;
     }
 
     public Dictionary<string, string> Env(params (string Key, string Value)[] more)

@@ -42,7 +42,10 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
 
         Directory.CreateDirectory(Path.Combine(home, ".fenrefen", "agents"));
         File.WriteAllText(Path.Combine(home, ".fenrefen", "agents", "counter.md"), "---\ndescription: counts\n---\nYou count.");
-        var persona = JsonLines(server.Run(home, "--json", "-m", Model, "@counter what is 5*5").Stdout);
+        // Agents of one's own run on Pro: the server refuses them below it.
+        Assert.Contains("pro_required", server.Run(home, "-m", Model, "@counter what is 5*5").Stdout);
+        var pro = server.Env(("FENREFEN_ACCESS_TOKEN_FILE", server.SessionFile("Pro")));
+        var persona = JsonLines(Cli.RunIn(home, null, pro, "--json", "-m", Model, "@counter what is 5*5").Stdout);
         Assert.Equal("persona", (string)persona.First(l => (string?)l["kind"] == "run-started")["payload"]!["mode"]!);
         Assert.Contains("25", (string)persona[^1]["summary"]!);
     }
