@@ -12,12 +12,15 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         var home = Cli.NewHome();
         Directory.CreateDirectory(Path.Combine(home, ".fenrefen-cli"));
         File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "settings.json"),
-            """{ "statusLine": { "type": "command", "command": "echo STATUS-$(cat | grep -o total_input_tokens | head -n 1)" } }""");
+            """{ "statusLine": { "type": "command", "command": "echo run >> runs; echo STATUS-$(cat | grep -o total_input_tokens | head -n 1)", "refreshInterval": 1 } }""");
         using var tmux = new Tmux(home, server.Env());
         tmux.WaitFor("/help lists the commands");
         // The user's status line stands above the prompt; Ctrl+S is the prompt's while it runs (no XON/XOFF).
         tmux.WaitFor("STATUS-\n");
         Assert.Contains("-ixon", tmux.Stty());
+        // Its refreshInterval runs it again while the prompt waits.
+        for (var i = 0; i < 30 && File.ReadAllLines(Path.Combine(home, "runs")).Length < 3; i++) Thread.Sleep(200);
+        Assert.True(File.ReadAllLines(Path.Combine(home, "runs")).Length >= 3);
         tmux.Type("what is 6*7");
         tmux.WaitFor("= 42");
         tmux.WaitFor("STATUS-total_input_tokens");

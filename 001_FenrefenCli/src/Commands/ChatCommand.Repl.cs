@@ -22,12 +22,26 @@ public sealed partial class ChatCommand
         chat.Prompt = prompt;
         chat.StatusLine = StatusLineSettings.Load(runner.WorkspaceRoot, runner.ProjectRoot ?? runner.WorkspaceRoot,
             runner.Hooks?.WorkspaceTrusted ?? false);
-        prompt.WakeWhen = () => chat.HasWork;
+        // The prompt wakes for work to run, and when the status line's refreshInterval has passed.
+        var startedAt = DateTime.UtcNow;
+        var (statusDue, statusLines) = (DateTime.MaxValue, 0);
+        async Task ShowStatusAsync() => (statusDue, statusLines) = await ShowStatusLineAsync(chat, startedAt).ConfigureAwait(false);
+        prompt.WakeWhen = () => chat.HasWork || DateTime.UtcNow >= statusDue;
         string? stash = null;
         prompt.ActionHandler = async (action, text, caret) =>
         {
+            if (action == WakeableConsole.WakeAction && !chat.HasWork)
+            {
+                // Only the status line was due: it and the prompt under it ("> " and the draft, wrapped at the
+                // terminal's width) are drawn again in place.
+                Console.Write($"\x1b[{statusLines + text.Split('\n').Sum(l => (l.Length + 1) / Console.WindowWidth + 1)}F\x1b[J");
+                await ShowStatusAsync().ConfigureAwait(false);
+                return PromptActionResult.Keep(text);
+            }
             var (result, kept) = await RunPromptActionAsync(chat, action, text, caret, stash).ConfigureAwait(false);
             stash = kept;
+            // The prompt comes back under what the action printed, with the status line above it again.
+            if (result.Submit is null) await ShowStatusAsync().ConfigureAwait(false);
             return result;
         };
         // Ctrl+C while a turn runs stops the turn; the prompt reads its own Ctrl+C.
@@ -39,11 +53,10 @@ public sealed partial class ChatCommand
             AnsiConsole.MarkupLine(session.History.Count > 0
                 ? $"[grey]Resumed {Markup.Escape(session.Title ?? session.Id)} ({session.History.Count} messages). /help lists the commands, /exit quits.[/]"
                 : "[grey]/help lists the commands, @ attaches a file, ! runs a command here, /exit quits.[/]");
-            var startedAt = DateTime.UtcNow;
             var emptyInterrupts = 0;
             while (!interrupts.SessionEnded)
             {
-                await ShowStatusLineAsync(chat, startedAt).ConfigureAwait(false);
+                await ShowStatusAsync().ConfigureAwait(false);
                 var line = await prompt.ReadLineAsync().ConfigureAwait(false);
                 if (line is null)
                 {
@@ -227,10 +240,11 @@ public sealed partial class ChatCommand
         }
     }
 
-    /// <summary>The user's own status line above the prompt, when the statusLine setting names one.</summary>
-    private static async Task ShowStatusLineAsync(ChatSession chat, DateTime startedAt)
+    /// <summary>The user's own status line above the prompt, when the statusLine setting names one: when it is due
+    /// again (its refreshInterval from now, or never) and the lines it took.</summary>
+    private static async Task<(DateTime Due, int Lines)> ShowStatusLineAsync(ChatSession chat, DateTime startedAt)
     {
-        if (chat.StatusLine is not { } config) return;
+        if (chat.StatusLine is not { } config) return (DateTime.MaxValue, 0);
         var runner = chat.Runner;
         var snapshot = new StatusLineSnapshot
         {
@@ -251,5 +265,7 @@ public sealed partial class ChatCommand
         };
         var output = await StatusLineRunner.RunAsync(config, StatusLineRunner.BuildInput(snapshot).ToJsonString(), runner.WorkspaceRoot).ConfigureAwait(false);
         if (output is not null) Console.WriteLine(output);
+        return (config.RefreshSeconds is { } every ? DateTime.UtcNow.AddSeconds(every) : DateTime.MaxValue,
+            output is null ? 0 : output.Split('\n').Length);
     }
 }
