@@ -12,13 +12,16 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         var home = Cli.NewHome();
         Directory.CreateDirectory(Path.Combine(home, ".fenrefen-cli"));
         File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "settings.json"),
-            """{ "editorMode": "vim", "statusLine": { "type": "command", "command": "echo STATUS-$(cat | grep -o total_input_tokens | head -n 1)" } }""");
+            """{ "editorMode": "vim", "statusLine": { "type": "command", "command": "echo run >> runs; echo STATUS-$(cat | grep -o total_input_tokens | head -n 1)", "refreshInterval": 1 } }""");
         File.WriteAllText(Path.Combine(home, ".vimrc"), "inoremap jk <Esc>\n");
         using var tmux = new Tmux(home, server.Env());
         tmux.WaitFor("/help lists the commands");
         // The user's status line stands above the prompt; Ctrl+S is the prompt's while it runs (no XON/XOFF).
         tmux.WaitFor("STATUS-\n");
         Assert.Contains("-ixon", tmux.Stty());
+        // Its refreshInterval runs it again while the prompt waits.
+        for (var i = 0; i < 30 && File.ReadAllLines(Path.Combine(home, "runs")).Length < 3; i++) Thread.Sleep(200);
+        Assert.True(File.ReadAllLines(Path.Combine(home, "runs")).Length >= 3);
         tmux.Type("what is 6*7");
         tmux.WaitFor("= 42");
         tmux.WaitFor("STATUS-total_input_tokens");
@@ -52,6 +55,11 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         Thread.Sleep(1000);
         tmux.Keys("Escape");
         tmux.WaitFor("Interrupted. What next?");
+        // An edit shows its diff before it is approved.
+        tmux.Type("""tool write_file {"path":"notes.txt","content":"buy bread\n"}""");
+        tmux.WaitFor("- buy milk\n  + buy bread");
+        tmux.Keys("Enter");
+        tmux.WaitFor("Wrote 10 characters to notes.txt");
         // Vim mode is on from editorMode: the vimrc's jk leaves Insert mode, where x deletes the stray x.
         tmux.Keys("/keybindingsx", "j", "k", "x", "Enter");
         tmux.WaitFor("chat:externalEditor");
@@ -61,6 +69,8 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         tmux.Type("/exit");
         tmux.WaitFor("REPL-EXIT-0");
         Assert.DoesNotContain("-ixon", tmux.Stty());
+        // The saved session keeps the title its first message gave it, /compact's summary notwithstanding.
+        Assert.Contains("what is 6*7", Cli.RunIn(home, null, null, "history", "list").Stdout);
     }
 
     /// fenrefen under a tmux server of its own, in its own folder and HOME.

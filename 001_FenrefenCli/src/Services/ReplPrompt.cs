@@ -29,6 +29,7 @@ public sealed class ReplPrompt
     /// How many characters from the end of the next prefill the caret should stand.
     /// </summary>
     private int _nextCaretFromEnd;
+    private bool _nextKeepsVim;
     private string? _nextPrefill;
     private readonly WakeableConsole _console = new WakeableConsole(null, null, null, null, null);
     /// <summary>
@@ -198,15 +199,21 @@ public sealed class ReplPrompt
             // A prefill and caret offset are used for one read only.
             _nextPrefill = null;
             _nextCaretFromEnd = 0;
+            var keepVim = _nextKeepsVim;
+            _nextKeepsVim = false;
             _callbacks.CurrentText = "";
             var vim = _callbacks.Vim;
             if (vim != null)
             {
                 // Each line starts Vim afresh with a bar caret, and leftover typed-back keys from
-                // an earlier line must not let new keys bypass Vim.
-                vim.Reset();
-                _callbacks.GeneratedChars = 0;
-                _console.Write(CursorBar);
+                // an earlier line must not let new keys bypass Vim. A line the prompt woke from
+                // keeps Vim's mode, its draft typed back past Vim.
+                if (!keepVim)
+                {
+                    vim.Reset();
+                }
+                _callbacks.GeneratedChars = keepVim ? prefill?.Count(c => !char.IsControl(c)) ?? 0 : 0;
+                _console.Write(vim.Mode == VimMode.Normal ? CursorBlock : CursorBar);
             }
 
             PromptResult result;
@@ -239,6 +246,7 @@ public sealed class ReplPrompt
                 : PromptActionResult.Keep(result.Text);
             _nextPrefill = outcome.Prefill;
             _nextCaretFromEnd = outcome.CaretFromEnd;
+            _nextKeepsVim = action == WakeableConsole.WakeAction;
             // Without text to submit, the loop shows the prompt again with the handler's prefill
             // and caret.
             if (outcome.Submit != null)
