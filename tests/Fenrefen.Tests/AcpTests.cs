@@ -60,6 +60,13 @@ public sealed class AcpTests(AccountStandIn server) : IClassFixture<AccountStand
         Request("session/prompt", new { sessionId = session, prompt = new[] { new { type = "text", text = """tool write_file {"path":"yes.txt","content":"y"}""" } } });
         Assert.Equal("y", File.ReadAllText(Path.Combine(_workspace, "yes.txt")));
 
+        // One's own agent (@name from .fenrefen/agents) takes the turn: on Free, the server refuses it.
+        Directory.CreateDirectory(Path.Combine(_workspace, ".fenrefen", "agents"));
+        File.WriteAllText(Path.Combine(_workspace, ".fenrefen", "agents", "counter.md"), "---\ndescription: counts\n---\nYou count.");
+        var own = Request("session/new", new { cwd = _workspace, mcpServers = Array.Empty<object>() })["result"]!["sessionId"]!.ToString();
+        Request("session/prompt", new { sessionId = own, prompt = new[] { new { type = "text", text = "@counter what is 5*5" } } });
+        Assert.Contains("pro_required", _updates.Last(u => u["sessionUpdate"]!.ToString() == "agent_message_chunk")["content"]!["text"]!.ToString());
+
         Assert.Equal(-32602, Request("session/set_mode", new { sessionId = session, modeId = "yolo" })["error"]!["code"]!.GetValue<int>());
         Assert.Equal(-32601, Request("session/frobnicate", new { })["error"]!["code"]!.GetValue<int>());
     }

@@ -149,6 +149,7 @@ internal sealed class AcpServer : IAsyncDisposable
             ReasoningEfforts = ChatCommand.BuildReasoningEfforts(model),
             WebSearch = ChatCommand.ResolveWebSearch(false, false, false, CliConfig.GetString(ChatCommand.WebSearchConfigKey)),
             PersonaModels = ChatCommand.BuildPersonaModels(cwd),
+            CustomPersonas = CustomPersonaStore.List(cwd).Select(p => p.ToPersona()).ToList(),
             IdleCompaction = ChatCommand.IdleCompactionSetting(),
             AllowedSites = CliConfig.GetStringArray("allowedSites") is { Count: > 0 } sites ? sites : null,
             Hooks = hooks,
