@@ -552,7 +552,7 @@ internal sealed class ChatSession : IAsyncDisposable
     {
         AnsiConsole.MarkupLine($"[yellow]Allow[/] [bold]{Markup.Escape(request.ToolName)}[/]: {Markup.Escape(request.Summary)}");
         // An edit shows its diff, or why there is none to show, before it is approved.
-        if (Fenrefen.Agent.Core.Tools.ProposedEdit.For(Runner.WorkspaceRoot, request.ToolName, request.ArgsJson) is { } edit)
+        if (ProposedEdit.For(Runner.WorkspaceRoot, request.ToolName, request.ArgsJson) is { } edit)
             foreach (var line in edit.Problem is null ? UnifiedDiff.Render(edit.Before, edit.After) : ["[grey]" + Markup.Escape(edit.Problem) + "[/]"])
                 AnsiConsole.MarkupLine("  " + line);
         // The token ends the question when the phone answered it first (RemoteBridge) or the turn stopped.
