@@ -67,7 +67,7 @@ static async Task<int> RunTurnAsync(string model, string prompt, LicenseTier tie
     {
         browser.HomeUrl = info.Url;
         Console.WriteLine($"[pane] opening {info.Url}");
-        try { pane.NavigateAsync(info.Url!, CancellationToken.None).GetAwaiter().GetResult(); }
+        try { browser.NavigateAsync(info.Url!, null, CancellationToken.None).GetAwaiter().GetResult(); }
         catch (PreviewPaneException e) { Console.WriteLine($"[pane] {e.Message}"); }
     };
     runner.Preview = preview;

@@ -3,7 +3,7 @@
 // model (ModelEngine) over the task's text, calling only the offered tools its persona allows (the built-ins below,
 // or one of the request's customPersonas); its calls go to the client as tool-call-request {callId, name,
 // argumentsJson, agentName, parentToolCallId}, its text as assistant-start/delta/done with the same two fields, and
-// its final text is the tool's result. An unknown persona is refused.
+// its final text is the tool's result. An unknown persona is refused, and one of the customPersonas below Pro (as /runs does).
 // - In the foreground parentToolCallId is the delegate_to_agent call's id.
 // - With run_in_background and the run's "background-subagents" capability: background-task-started {taskId,
 //   agentName, description[, isolation:"worktree" when the run also has "subagent-worktrees"]}, the call done at once
@@ -70,6 +70,8 @@ public static class Subagents
         if (persona is null)
             return Done(($"Error: there's no persona \"{Http.Str(a, "persona")}\". Delegate to one of: " +
                 string.Join(", ", BuiltIns.Keys.Concat((body["customPersonas"] as JsonArray ?? []).OfType<JsonObject>().Select(p => Http.Str(p, "name") ?? ""))) + ".", true));
+        if (custom is not null && run.Account.Tier != "Pro")
+            return Done(($"Error: @{persona} is an agent of your own, and those need a Pro subscription to run (this account is on {run.Account.Tier}).", true));
         if (task.Trim().Length == 0) return Done(("Error: delegate_to_agent needs the task to hand over.", true));
         IEnumerable<string> allowed = custom is null ? BuiltIns[persona] : (custom["allowedTools"] as JsonArray)?.Select(n => n?.ToString() ?? "") ?? offered;
         var tools = offered.Intersect(allowed).ToHashSet();

@@ -12,11 +12,13 @@ public class ReplPlanTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         tmux.WaitFor("/help lists the commands");
         tmux.Type("/plan on");
         tmux.WaitFor("Plan mode on.");
-        // A question the agent asks while planning is put to the terminal, one pick a question.
-        tmux.Type("""tool ask_user_question {"questions":[{"question":"Which file?","header":"File","options":[{"label":"a.txt","description":""},{"label":"b.txt","description":""}],"multiSelect":false}]}""");
+        // A question the agent asks while planning is put to the terminal, one pick a question or several where it allows them.
+        tmux.Type("""tool ask_user_question {"questions":[{"question":"Which file?","header":"File","options":[{"label":"a.txt","description":""},{"label":"b.txt","description":""}],"multiSelect":false},{"question":"Which lines?","header":"Lines","options":[{"label":"one","description":""},{"label":"two","description":""}],"multiSelect":true}]}""");
         tmux.WaitFor("Your answer:");
         tmux.Keys("Down", "Enter");
-        tmux.WaitFor("\"Which file?\"=\"b.txt\"");
+        tmux.WaitFor("Your answers:");
+        tmux.Keys("Space", "Down", "Space", "Enter");
+        tmux.WaitFor("\"Which file?\"=\"b.txt\", \"Which lines?\"=\"one, two\"");
         const string plan = """tool exit_plan_mode {"plan":"1. write a.txt\ntool write_file {\"path\":\"a.txt\",\"content\":\"hi\"}"}""";
         tmux.Type(plan);
         tmux.WaitFor("Approve it?");

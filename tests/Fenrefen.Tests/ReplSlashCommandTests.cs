@@ -43,8 +43,11 @@ public class ReplSlashCommandTests
         Assert.True(await Run(chat, "/undo"));
         Assert.Equal("old text\n", File.ReadAllText(notes));
 
+        chat.Session.Title = "write notes";
         Assert.True(await Run(chat, "/clear"));
         Assert.Empty(chat.Session.History);
+        // The conversation's title goes with it, so the next message names the session.
+        Assert.Null(chat.Session.Title);
         Assert.Null(chat.Checkpoints.Last);
         // An unknown command is handled here too, with a warning, and never reaches the model.
         Assert.True(await Run(chat, "/no-such-command"));

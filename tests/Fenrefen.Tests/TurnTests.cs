@@ -44,6 +44,7 @@ public class TurnTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         File.WriteAllText(Path.Combine(home, ".fenrefen", "agents", "counter.md"), "---\ndescription: counts\n---\nYou count.");
         // Agents of one's own run on Pro: the server refuses them below it.
         Assert.Contains("pro_required", server.Run(home, "-m", Model, "@counter what is 5*5").Stdout);
+        Assert.Contains("@counter is an agent of your own", server.Run(home, "-m", Model, """tool delegate_to_agent {"persona":"counter","task":"what is 5*5"}""").Stdout);
         var pro = server.Env(("FENREFEN_ACCESS_TOKEN_FILE", server.SessionFile("Pro")));
         var persona = JsonLines(Cli.RunIn(home, null, pro, "--json", "-m", Model, "@counter what is 5*5").Stdout);
         Assert.Equal("persona", (string)persona.First(l => (string?)l["kind"] == "run-started")["payload"]!["mode"]!);

@@ -206,7 +206,7 @@ internal sealed class ChatSession : IAsyncDisposable
         }
         catch (NotSignedInException e)
         {
-            renderer.TurnFailed("[red]" + Markup.Escape(e.Message) + "[/] Run [bold]fenrefen auth[/] and start again.");
+            renderer.TurnFailed("[red]" + Markup.Escape(e.Message) + "[/]");
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -578,8 +578,8 @@ internal sealed class ChatSession : IAsyncDisposable
         return PlanDecision.KeepPlanning(feedback);
     }
 
-    /// <summary>The terminal's answers to the agent's questions, one pick a question; the last choice takes the
-    /// person's own words instead.</summary>
+    /// <summary>The terminal's answers to the agent's questions, one pick a question (several where it allows them, the
+    /// answer being the picks); the last choice takes the person's own words instead.</summary>
     internal static async Task<UserQuestionAnswers> AnswerQuestionsAsync(UserQuestionRequest request, CancellationToken ct)
     {
         var answers = new Dictionary<string, string>();
@@ -589,9 +589,12 @@ internal sealed class ChatSession : IAsyncDisposable
             foreach (var option in question.Options.Where(o => o.Description.Length > 0))
                 AnsiConsole.MarkupLine($"  [bold]{Markup.Escape(option.Label)}[/] [grey]{Markup.Escape(option.Description)}[/]");
             var labels = question.Options.Select(o => o.Label).Distinct().ToDictionary(l => Markup.Escape(l));
-            var choice = await Choose.OneAsync("Your answer:", [.. labels.Keys, "Something else..."], ct).ConfigureAwait(false);
-            answers[question.Question] = labels.TryGetValue(choice, out var label) ? label
-                : await new TextPrompt<string>("Your answer:").AllowEmpty().ShowAsync(AnsiConsole.Console, ct).ConfigureAwait(false);
+            string[] choices = [.. labels.Keys, "Something else..."];
+            var picks = question.MultiSelect ? Choose.Many("Your answers:", choices)
+                : [await Choose.OneAsync("Your answer:", choices, ct).ConfigureAwait(false)];
+            var own = picks.Any(p => !labels.ContainsKey(p))
+                ? await new TextPrompt<string>("Your answer:").AllowEmpty().ShowAsync(AnsiConsole.Console, ct).ConfigureAwait(false) : null;
+            answers[question.Question] = string.Join(", ", picks.Where(labels.ContainsKey).Select(p => labels[p]).Append(own).Where(a => !string.IsNullOrWhiteSpace(a)));
         }
         return new UserQuestionAnswers(answers);
     }

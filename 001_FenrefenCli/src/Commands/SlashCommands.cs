@@ -68,6 +68,7 @@ internal static class SlashCommands
                 // conversation being dropped.
                 await session.Runner.RunSessionEndHooksAsync("clear").ConfigureAwait(false);
                 session.Session.History.Clear();
+                session.Session.Title = null;
                 // Forget(0) drops every checkpoint, because none of the turns they belong to
                 // remain.
                 session.Checkpoints.Forget(0);

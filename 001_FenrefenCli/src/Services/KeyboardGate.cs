@@ -25,14 +25,15 @@ internal static class KeyboardGate
 	}
 
 	/// <summary>Runs one guarded console poll under the gate's lock: the availability check and the read
-	/// happen together, and only while no prompt read holds the console.</summary>
-	internal static bool TryReadFree(Func<bool> keyAvailable, Func<ConsoleKeyInfo> readKey, out ConsoleKeyInfo key)
+	/// happen together, and only while no prompt read holds the console (besides the caller's own
+	/// <paramref name="heldByCaller"/>).</summary>
+	internal static bool TryReadFree(Func<bool> keyAvailable, Func<ConsoleKeyInfo> readKey, out ConsoleKeyInfo key, int heldByCaller = 0)
 	{
 		lock (Lock)
 		{
 			// readKey runs only when a key is already available, so it returns at once instead of
 			// blocking while holding the lock that Take needs.
-			if (_held == 0 && keyAvailable())
+			if (_held <= heldByCaller && keyAvailable())
 			{
 				key = readKey();
 				return true;

@@ -102,7 +102,8 @@ internal sealed class WakeableConsole : SystemConsole, IConsole
                 _pending = WakeAction;
                 return ActionKey;
             }
-            if (!_keyAvailable())
+            // While a question holds the keyboard too (a background sub-agent's approval), the prompt reads nothing.
+            if (!KeyboardGate.TryReadFree(_keyAvailable, _readKey, out var key, heldByCaller: 1))
             {
                 _inBurst = false;
                 if (Voice?.Tick(_now(), this) == true)
@@ -110,7 +111,6 @@ internal sealed class WakeableConsole : SystemConsole, IConsole
                 Thread.Sleep(_poll);
                 continue;
             }
-            var key = _readKey();
             var promptEmpty = !_inBurst && (PromptIsEmpty?.Invoke() ?? false);
             _inBurst = true;
             // The voice key may hold a key back, or hand back one it held before.

@@ -199,9 +199,9 @@ public sealed partial class DevServerManager
             SetState(DevServerState.Failed, $"it exited (code {Process?.ExitCode?.ToString() ?? "?"}).");
         }
 
-        /// <summary>The file its output also goes to, one per server name.</summary>
+        /// <summary>The file its output also goes to, this start's own.</summary>
         public string LogPath { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "fenrefen-devservers",
-            string.Concat(name.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + ".log");
+            string.Concat(name.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')) + "-" + Guid.NewGuid().ToString("N") + ".log");
 
         public void AddLine(string line)
         {
