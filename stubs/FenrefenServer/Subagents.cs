@@ -49,6 +49,10 @@ public static class Subagents
         ["git"] = [.. Reads, "run_command"],
     };
 
+    /// Why one's own agent (one of a run's customPersonas) can't run for the account: those need Pro. Null when it can.
+    public static string? OwnAgentRefusal(ServerState.Account account, string persona) => account.Tier == "Pro" ? null
+        : $"@{persona} is an agent of your own, and those need a Pro subscription to run (this account is on {account.Tier}).";
+
     /// Runs one delegate_to_agent call of the lead: its result, or at once a note that it runs in the background.
     public static async Task<(string, bool)> DelegateAsync(Run run, JsonObject body, HashSet<string> offered, string callId, string args, CancellationToken ct)
     {
@@ -70,8 +74,8 @@ public static class Subagents
         if (persona is null)
             return Done(($"Error: there's no persona \"{Http.Str(a, "persona")}\". Delegate to one of: " +
                 string.Join(", ", BuiltIns.Keys.Concat((body["customPersonas"] as JsonArray ?? []).OfType<JsonObject>().Select(p => Http.Str(p, "name") ?? ""))) + ".", true));
-        if (custom is not null && run.Account.Tier != "Pro")
-            return Done(($"Error: @{persona} is an agent of your own, and those need a Pro subscription to run (this account is on {run.Account.Tier}).", true));
+        if (custom is not null && OwnAgentRefusal(run.Account, persona) is { } refusal)
+            return Done(("Error: " + refusal, true));
         if (task.Trim().Length == 0) return Done(("Error: delegate_to_agent needs the task to hand over.", true));
         IEnumerable<string> allowed = custom is null ? BuiltIns[persona] : (custom["allowedTools"] as JsonArray)?.Select(n => n?.ToString() ?? "") ?? offered;
         var tools = offered.Intersect(allowed).ToHashSet();

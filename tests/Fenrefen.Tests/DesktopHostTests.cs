@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 
 namespace Fenrefen.Tests;
@@ -11,19 +10,8 @@ public class DesktopHostTests(AccountStandIn server) : IClassFixture<AccountStan
     private readonly string _session = server.SessionFile();
 
     /// The example run in <paramref name="folder"/> (its HOME too), signed in, answering its questions from <paramref name="stdin"/>.
-    private Cli.Result Host(string folder, string stdin, params string[] args)
-    {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, WorkingDirectory = folder };
-        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "DesktopHost.dll") }.Concat(args)) start.ArgumentList.Add(a);
-        foreach (var (k, v) in server.Env(("HOME", folder), ("FENREFEN_ACCESS_TOKEN_FILE", _session))) start.Environment[k] = v;
-        using var p = Process.Start(start)!;
-        p.StandardInput.Write(stdin);
-        p.StandardInput.Close();
-        var stdout = p.StandardOutput.ReadToEndAsync();
-        var stderr = p.StandardError.ReadToEndAsync();
-        if (!p.WaitForExit(120_000)) { p.Kill(true); throw new TimeoutException("DesktopHost " + string.Join(' ', args)); }
-        return new Cli.Result(p.ExitCode, stdout.Result, stderr.Result);
-    }
+    private Cli.Result Host(string folder, string stdin, params string[] args) =>
+        Cli.RunProgramIn("DesktopHost.dll", folder, stdin, server.Env(("FENREFEN_ACCESS_TOKEN_FILE", _session)), args);
 
     [Fact]
     public async Task ATurnStartsTheTrustedServerAndDrivesItsPageInThePane()

@@ -27,9 +27,8 @@ public sealed partial class ChatCommand
         var (statusDue, statusLines) = (DateTime.MaxValue, 0);
         async Task ShowStatusAsync() => (statusDue, statusLines) = await ShowStatusLineAsync(chat, startedAt).ConfigureAwait(false);
         prompt.WakeWhen = () => chat.HasWork || DateTime.UtcNow >= statusDue;
-        // The REPL runs due loops, so the model may schedule them; a person at the terminal answers its questions.
+        // The REPL runs due loops, so the model may schedule them.
         runner.LoopsEnabled = true;
-        if (canPrompt) runner.AskUser = ChatSession.AnswerQuestionsAsync;
         string? stash = null;
         prompt.ActionHandler = async (action, text, caret) =>
         {

@@ -52,9 +52,13 @@ internal sealed class ChatSession : IAsyncDisposable
         };
         runner.SessionId ??= session.Id;
         if (session.Persona is { } persona) runner.StickyPersona ??= persona;
-        // A terminal answers the approvals; without one the runner refuses what it would have asked.
-        if (settings.CanPrompt) runner.ApprovalPrompt ??= AskAsync;
-        if (settings.CanPrompt) runner.PlanReview ??= ReviewPlanAsync;
+        // A terminal answers the approvals, plans and questions; without one the runner refuses what it would have asked.
+        if (settings.CanPrompt)
+        {
+            runner.ApprovalPrompt ??= AskAsync;
+            runner.PlanReview ??= ReviewPlanAsync;
+            runner.AskUser ??= AnswerQuestionsAsync;
+        }
         // Sub-agents may run in the background (/tasks); one asks at the terminal only while a turn runs.
         runner.BackgroundSubagents = true;
         runner.CanPromptInBackground = ChatCommand.CanPromptInBackground(settings.CanPrompt, interrupts);
@@ -580,7 +584,7 @@ internal sealed class ChatSession : IAsyncDisposable
 
     /// <summary>The terminal's answers to the agent's questions, one pick a question (several where it allows them, the
     /// answer being the picks); the last choice takes the person's own words instead.</summary>
-    internal static async Task<UserQuestionAnswers> AnswerQuestionsAsync(UserQuestionRequest request, CancellationToken ct)
+    private static async Task<UserQuestionAnswers> AnswerQuestionsAsync(UserQuestionRequest request, CancellationToken ct)
     {
         var answers = new Dictionary<string, string>();
         foreach (var question in request.Questions)
@@ -594,7 +598,7 @@ internal sealed class ChatSession : IAsyncDisposable
                 : [await Choose.OneAsync("Your answer:", choices, ct).ConfigureAwait(false)];
             var own = picks.Any(p => !labels.ContainsKey(p))
                 ? await new TextPrompt<string>("Your answer:").AllowEmpty().ShowAsync(AnsiConsole.Console, ct).ConfigureAwait(false) : null;
-            answers[question.Question] = string.Join(", ", picks.Where(labels.ContainsKey).Select(p => labels[p]).Append(own).Where(a => !string.IsNullOrWhiteSpace(a)));
+            answers[question.Question] = string.Join(", ", picks.Select(p => labels.GetValueOrDefault(p)).Append(own).Where(a => !string.IsNullOrWhiteSpace(a)));
         }
         return new UserQuestionAnswers(answers);
     }
