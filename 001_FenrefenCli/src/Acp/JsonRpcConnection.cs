@@ -250,7 +250,10 @@ internal sealed class JsonRpcConnection
             var requestId = parameters?["requestId"];
             // The requestId must match the original id's JSON type as well as its value.
             if (requestId is not null && _running.TryGetValue(requestId.ToJsonString(), out var running))
-                running.Cancel();
+            {
+                // The request may have just finished and disposed its source; there is then nothing to cancel.
+                try { running.Cancel(); } catch (ObjectDisposedException) { }
+            }
             return;
         }
 
