@@ -68,7 +68,7 @@ internal static class PluginsCli
                 // Skip(1) hands the marketplace verb over at index 0.
                 return await Marketplace(words.Skip(1).ToArray(), ct, command).ConfigureAwait(false);
         }
-        AnsiConsole.MarkupLine("[yellow]Use: " + command + " list | install <name[@marketplace]> [[--yes]] [[--allow-headers-helper]] | config <name> [[key=value]] | uninstall <name> | enable <name> | disable <name> | marketplace add <source> | marketplace list | marketplace update [[name]] | marketplace remove <name>" + "[/]");
+        AnsiConsole.MarkupLine("[yellow]Use: " + command + " list | install <name[[@marketplace]]> [[--yes]] [[--allow-headers-helper]] | config <name> [[key=value]] | uninstall <name> | enable <name> | disable <name> | marketplace add <source> | marketplace list | marketplace update [[name]] | marketplace remove <name>" + "[/]");
         return 1;
     }
 
