@@ -312,7 +312,17 @@ public sealed class GitWorkspace
     {
         // Three dots diff against the merge base, so commits added to baseRef after the fork are
         // not listed.
-        var output = await GitAsync(["diff", "--name-only", $"{baseRef}...HEAD"], cancellationToken, allowFailure: true);
+        string output;
+        try
+        {
+            output = await GitAsync(["diff", "--name-only", $"{baseRef}...HEAD"], cancellationToken);
+        }
+        catch (GitException e)
+        {
+            // A base ref git cannot resolve lists no files; git's message is logged, not returned.
+            _log?.Invoke(e.Message);
+            return Array.Empty<string>();
+        }
         return output.Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
     }
 
