@@ -520,14 +520,14 @@ public sealed class JobPipeline(
             if (token is not null && job.PullRequest is { } reviewedNumber)
             {
                 await github_.PostReviewAsync(job.Repo, reviewedNumber,
-                    reviewText.Trim() + "\n\n---\n_Review by a Fenrefen cloud agent. It doesn't approve or block a merge._", token, ct);
+                    redaction.Apply(reviewText.Trim()) + "\n\n---\n_Review by a Fenrefen cloud agent. It doesn't approve or block a merge._", token, ct);
                 events.Add("pr", new { reviewed = job.PullRequest }); // "written back", for a review
             }
 
             return new CompleteRequest
             {
                 Status = "Succeeded",
-                Summary = reviewText,
+                Summary = redaction.Apply(reviewText),
                 ExitCode = outcome.ExitCode,
             };
         }
@@ -560,7 +560,7 @@ public sealed class JobPipeline(
         var checksFailed = checkResults.Any(c => !c.Passed);
 
         setStatus("Publishing");
-        var summary = ReadOut(outDir, "summary.md") ?? state.FinalText;
+        var summary = (ReadOut(outDir, "summary.md") ?? state.FinalText) is { } rawSummary ? redaction.Apply(rawSummary) : null;
         var title = FirstLine(issue?.Title ?? summary ?? job.Prompt) ?? "Changes by a Fenrefen cloud agent";
 
         // Only files the agent itself created and left untracked are committed for it. Setup's and
@@ -624,8 +624,15 @@ public sealed class JobPipeline(
                 // URL.
                 if (GitHubApi.PullRequestNumber(pullRequestUrl) is { } number)
                 {
-                    await github_.AddLabelsAsync(job.Repo, number, config.PullRequestLabels, token, ct);
-                    await github_.RequestReviewersAsync(job.Repo, number, config.PullRequestReviewers, token, ct);
+                    try
+                    {
+                        await github_.AddLabelsAsync(job.Repo, number, config.PullRequestLabels, token, ct);
+                        await github_.RequestReviewersAsync(job.Repo, number, config.PullRequestReviewers, token, ct);
+                    }
+                    catch (HttpRequestException error)
+                    {
+                        events.Add("step", new { name = "pr", warning = $"Couldn't add labels or reviewers: {redaction.Apply(error.Message)}" });
+                    }
                 }
             }
         }
