@@ -62,9 +62,9 @@ public sealed partial class KubernetesDispatcher : IJobDispatcher, IDisposable
         // The CA's certificate alone: CreateFromPemFile would look for a private key in the file too.
         var ca = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(accountDirectory, "ca.crt")));
         var handler = new SocketsHttpHandler();
-        handler.SslOptions.RemoteCertificateValidationCallback = (_, cert, _, _) =>
+        handler.SslOptions.RemoteCertificateValidationCallback = (_, cert, _, errors) =>
         {
-            if (cert is null) return false;
+            if (cert is null || errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch)) return false;
             using var chain = new X509Chain();
             chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
             chain.ChainPolicy.CustomTrustStore.Add(ca);
