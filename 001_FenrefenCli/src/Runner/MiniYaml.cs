@@ -167,7 +167,7 @@ public static class MiniYaml
                 // a block under a bare `-` sits deeper than the dash
                 items.Add(ParseBlock(reader, indent + 1));
             }
-            else if (FindKeyColon(rest) >= 0 && !rest.StartsWith('"') && !rest.StartsWith('\'') && !rest.StartsWith('['))
+            else if (FindKeyColon(rest) >= 0 && !rest.StartsWith('['))
             {
                 // `- key: value`: a mapping whose first key shares the dash's own
                 // line, the rest of it lining up with the key itself
@@ -351,6 +351,7 @@ public static class MiniYaml
             var c = content[i];
             if (quote is not null)
             {
+                if (c == '\\' && quote == '"') { i++; continue; }
                 if (c == quote) quote = null;
                 continue;
             }
