@@ -120,12 +120,9 @@ public sealed class ProcessRunner(CommandSandbox? sandbox = null, string? sandbo
         // stdin is still being fed can't block both sides.
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        if (stdin is not null) await process.StandardInput.WriteAsync(stdin);
-        process.StandardInput.Close();
-
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        // The deadline counts from here, after start and stdin, and is also cut short by the
-        // caller's token.
+        // The deadline counts from here, after start and before stdin, and is also cut short by
+        // the caller's token.
         limit.CancelAfter(timeout);
         // Captured now so cleanup can still address the command by pid after a kill.
         int processId = process.Id;
@@ -134,6 +131,9 @@ public sealed class ProcessRunner(CommandSandbox? sandbox = null, string? sandbo
         using var _ = new EndSandboxedCommand(inSandbox ? psi : null, processId);
         try
         {
+            if (stdin is not null)
+                await process.StandardInput.WriteAsync(stdin.AsMemory(), limit.Token).WaitAsync(limit.Token);
+            process.StandardInput.Close();
             await process.WaitForExitAsync(limit.Token);
             // The parameterless wait also waits for redirected output to drain, so the tail is
             // complete before it is read.
@@ -247,6 +247,12 @@ public sealed class ProcessRunner(CommandSandbox? sandbox = null, string? sandbo
                 {
                     _length -= _lines.First!.Value.Length + 1;
                     _lines.RemoveFirst();
+                }
+                if (_length > max)
+                {
+                    string only = _lines.First!.Value;
+                    _lines.First.Value = only[(only.Length - (max - 1))..];
+                    _length = max;
                 }
             }
         }
