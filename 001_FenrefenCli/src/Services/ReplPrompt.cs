@@ -212,7 +212,7 @@ public sealed class ReplPrompt
                 {
                     vim.Reset();
                 }
-                _callbacks.GeneratedChars = keepVim ? prefill?.Count(c => !char.IsControl(c)) ?? 0 : 0;
+                _callbacks.GeneratedChars = keepVim ? prefill?.Count(c => !char.IsControl(c) || c == '\t') ?? 0 : 0;
                 _console.Write(vim.Mode == VimMode.Normal ? CursorBlock : CursorBar);
             }
 
@@ -364,9 +364,10 @@ public sealed class ReplPrompt
             {
                 var key = keyPress.ConsoleKeyInfo;
                 // Keys the prompt typed back for the last Vim edit come through here too and must
-                // reach the text untouched, or Vim would read them as commands. Control and '\0'
-                // characters are never counted, which matches how the count is built below.
-                if (GeneratedChars > 0 && key.KeyChar != '\0' && !char.IsControl(key.KeyChar))
+                // reach the text untouched, or Vim would read them as commands. '\0' and control
+                // characters other than tab are never counted, which matches how the count is
+                // built below.
+                if (GeneratedChars > 0 && key.KeyChar != '\0' && (!char.IsControl(key.KeyChar) || key.KeyChar == '\t'))
                 {
                     GeneratedChars--;
                     return Task.FromResult(keyPress);
