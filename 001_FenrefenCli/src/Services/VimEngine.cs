@@ -340,9 +340,9 @@ internal sealed class VimEngine
             if (linewise)
             {
                 int sol = LineStart(text, from);
-                // `to` is exclusive, so the line of its last character is extended to that line's
-                // end. `from` widens to its line start.
-                to = LineEnd(text, Math.Max(from, to - 1));
+                // The line holding `to` is extended to that line's end. `from` widens to its line
+                // start.
+                to = LineEnd(text, to);
                 from = sol;
             }
         }
