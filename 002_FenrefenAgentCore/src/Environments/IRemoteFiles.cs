@@ -153,6 +153,13 @@ public sealed class ShellRemoteFiles : IRemoteFiles
         var script = new StringBuilder()
             .Append("p=").Append(Q(path)).Append("; d=").Append(Q(PosixPath.Parent(path))).Append("; n=")
             .Append(Q(PosixPath.FileName(path))).Append('\n')
+            // With a confining folder, the nearest existing ancestor of the folder must already
+            // resolve under it before any missing folder is made.
+            .Append(confineTo == null ? "" :
+                "e=\"$d\"; while [ ! -e \"$e\" ] && [ ! -L \"$e\" ]; do case \"$e\" in /|'') break;; */*) ;; *) break;; esac; e=\"${e%/*}\"; [ -z \"$e\" ] && e=/; done\n" +
+                "re=$(readlink -f -- \"$e\") && [ -n \"$re\" ] || exit 49\n" +
+                "rr=$(readlink -f -- " + Q(confineTo) + ") && [ -n \"$rr\" ] || exit 49\n" +
+                "case \"$re/\" in \"$rr\"/*|\"$rr/\") ;; *) [ \"$rr\" = / ] || exit 49;; esac\n")
             .Append("mkdir -p -- \"$d\" || exit 1\n")
             // The folder's real address (where the link chain resolves): a link in the folder is
             // followed, while a link in the file's own name stays refused.
