@@ -38,7 +38,7 @@ public sealed class PermissionsView
         = Array.Empty<(string, string)>();
     public IReadOnlyList<string> WaitingDirectories { get; private init; } = Array.Empty<string>();
     private readonly IReadOnlyList<(SettingsFileRef File, bool Exists)> _files = Array.Empty<(SettingsFileRef, bool)>();
-    private IReadOnlyList<(SettingsFileRef File, bool Exists)> Files { init => _files = value; }
+    public IReadOnlyList<(SettingsFileRef File, bool Exists)> Files { get => _files; private init => _files = value; }
     public ManagedPolicy Policy { get; private init; } = new(false, false, false, false);
     public IReadOnlyList<string> Problems { get; private init; } = Array.Empty<string>();
     public IReadOnlyList<DeniedAction> RecentDenials { get; private init; } = Array.Empty<DeniedAction>();
