@@ -422,7 +422,7 @@ public sealed partial class AgentTurnRunner
         }
         _settingsStamps = stamps;
         // Going back through the Hooks setter re-attaches the evaluators to the restored hook set.
-        if (_keepingSettings) { Approval.Rules = _lastGoodSettings.Rules; Hooks = _lastGoodSettings.Hooks; }
+        if (_keepingSettings) { Approval.Rules = _lastGoodSettings.Rules; Hooks = _lastGoodSettings.Hooks; _keepingSettings = false; }
         else _lastGoodSettings = (Approval.Rules, Hooks);
     }
 
