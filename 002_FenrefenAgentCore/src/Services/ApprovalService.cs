@@ -501,6 +501,7 @@ public sealed class ApprovalService
                 && i + 1 < words.Count)
             {
                 // These options take the next word as their value.
+                if (w == "--config-env" && IsCodeConfigKey(words[i + 1].Split('=')[0])) return true;
                 i++;   // this option's value is no subcommand
             }
             else if (!w.StartsWith('-'))
