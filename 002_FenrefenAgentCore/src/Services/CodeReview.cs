@@ -203,7 +203,7 @@ public static class CodeReview
             }
         }
 
-        if (target.Contains('/') && (target.Contains('.') || target.EndsWith('/')))
+        if (target.Contains('/') && (Regex.IsMatch(Path.GetExtension(target), "[A-Za-z]") || target.EndsWith('/')))
             return (ReviewTargetKind.Path, target.Replace('\\', '/'));
 
         return (ReviewTargetKind.Branch, target);
