@@ -378,7 +378,8 @@ public sealed class HookSet
     /// <summary>One use apiece, in the order they were found, so two files that repeat each other run it once.</summary>
     static List<HookDefinition> Distinct(IEnumerable<HookDefinition> hooks) =>
         hooks
-            .GroupBy(h => (h.Event, (h.Matcher ?? "").Trim(), h.Command.Trim(), h.Source.StartsWith("plugin:", StringComparison.Ordinal) ? h.Source : ""))
+            .GroupBy(h => (h.Event, (h.Matcher ?? "").Trim(), h.Command.Trim(), h.Source.StartsWith("plugin:", StringComparison.Ordinal) ? h.Source : "",
+                h.Args is { } argv ? string.Join('\x1f', argv) : null, h.Shell, TrustDetail(h)))
             .Select(g => g.First())
             .ToList();
 
@@ -594,7 +595,7 @@ public sealed class HookSet
                             continue;
                         }
                         JsonObject? template = command.TryGetProperty("input", out var iv) && iv.ValueKind == JsonValueKind.Object
-                            ? JsonNode.Parse(iv.GetRawText()) as JsonObject : null;
+                            ? JsonNode.Parse(iv.GetRawText(), documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) as JsonObject : null;
                         result.Add(new HookDefinition(hookEvent, matcher, "mcp_tool: " + server + "/" + tool,
                             Timeout(), source)
                         {
