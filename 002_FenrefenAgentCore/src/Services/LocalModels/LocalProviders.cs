@@ -244,7 +244,7 @@ public static class LocalProviders
             {
                 foreach (var (modelId, raw) in list)
                 {
-                    var model = raw;
+                    var model = raw as JsonObject;
                     var limit = model?["limit"];
                     // An "id" field overrides the map key as the id sent to the server.
                     models.Add(new LocalModel(Str(model?["id"]) ?? modelId, Str(model?["name"]),
@@ -694,6 +694,8 @@ public static class LocalProviders
             if (!await IsListeningAsync(provider.BaseUrl, provider.BuiltIn ? BuiltInProbeTimeout : ConfiguredProbeTimeout, timeout.Token).ConfigureAwait(false))
                 return ([], null);
         }
+
+        timeout.CancelAfter(ConfiguredProbeTimeout);
 
         try
         {
