@@ -42,6 +42,15 @@ public class McpCommandsTests
         Assert.Equal(1, badTransport.ExitCode);
         Assert.Contains("Unknown transport 'pigeon'", badTransport.Stdout);
         Assert.False(File.Exists(Path.Combine(home, ".fenrefen-cli", "mcp.json")));
+
+        // A list with a typo in it is left as it is, not written over with the one new server.
+        var list = Path.Combine(home, ".fenrefen-cli", "mcp.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(list)!);
+        File.WriteAllText(list, """{"servers": [{"name": "docs",}]}""");
+        var onATypo = Cli.RunIn(home, null, null, "mcp", "add", "echo", "--", "node", "echo.js");
+        Assert.Equal(1, onATypo.ExitCode);
+        Assert.Contains("Couldn't read", onATypo.Stdout);
+        Assert.Equal("""{"servers": [{"name": "docs",}]}""", File.ReadAllText(list));
     }
 
     [Fact]

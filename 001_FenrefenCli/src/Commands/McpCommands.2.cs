@@ -131,7 +131,12 @@ public sealed class McpAddCommand : Command<McpAddCommand.Settings>
             AnsiConsole.MarkupLine($"[red]{Markup.Escape(computerSays)}[/]");
             return 1;
         }
-        McpConfigStore.AddOrUpdate(config);
+        try { McpConfigStore.AddOrUpdate(config); }
+        catch (IOException e)
+        {
+            AnsiConsole.MarkupLine($"[red]{Markup.Escape(e.Message)}[/]");
+            return 1;
+        }
         AnsiConsole.MarkupLine($"[green]Added MCP server '{Markup.Escape(config.Name)}'.[/]");
         return 0;
     }

@@ -91,7 +91,7 @@ public static class McpConfigStore
     /// <summary>Adds the server, or replaces an existing one with the same <see cref="McpServerConfig.Name"/> (case-insensitive).</summary>
     public static void AddOrUpdate(McpServerConfig server)
     {
-        var servers = Load();
+        if (!TryLoad(out var servers, out var error)) throw new IOException(error);
         // The match ignores case, so adding "Docs" replaces an existing "docs" in place and keeps
         // its position.
         var index = servers.FindIndex(s => string.Equals(s.Name, server.Name, StringComparison.OrdinalIgnoreCase));
