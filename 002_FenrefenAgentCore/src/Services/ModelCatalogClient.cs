@@ -73,8 +73,8 @@ public static class ModelCatalogClient
     }
 
     /// <summary>
-    /// Cancellation and InvalidOperationException from the token provider reach the caller. Any
-    /// other token failure yields an empty server list.
+    /// Cancellation from the token provider reaches the caller; not-signed-in falls back to the
+    /// anonymous catalog. Any other token failure yields an empty server list.
     /// </summary>
     private static async Task<List<ModelOption>> GetServerModelsAsync(CancellationToken cancellationToken)
     {
@@ -83,7 +83,12 @@ public static class ModelCatalogClient
         {
             token = await AuthTokenProvider.GetAccessTokenAsync().ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException and not InvalidOperationException)
+        catch (InvalidOperationException)
+        {
+            // Not signed in - anonymous catalog below.
+            token = null;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new List<ModelOption>();
         }
