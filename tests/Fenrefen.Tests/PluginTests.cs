@@ -46,6 +46,14 @@ public class PluginTests
         Assert.Contains("Installed hello@local-tools 1.0.0", Fenrefen("plugin", "install", "hello").Stdout);
         Assert.Equal(0, Fenrefen("plugin", "config", "hello", "greeting=hi").ExitCode);
         Assert.Contains("greeting = hi", Fenrefen("plugin", "config", "hello").Stdout);
+        // A settings file with a typo in it isn't written over, and its other settings stay.
+        var settings = Path.Combine(home, ".fenrefen-cli", "settings.json");
+        var saved = File.ReadAllText(settings);
+        var typo = saved.TrimEnd().TrimEnd('}') + ", \"model\": \"alpha/mini\",";
+        File.WriteAllText(settings, typo);
+        Assert.Equal(1, Fenrefen("plugin", "config", "hello", "greeting=yo").ExitCode);
+        Assert.Equal(typo, File.ReadAllText(settings));
+        File.WriteAllText(settings, saved);
 
         // A command source runs only with the operator's OK.
         var refused = Fenrefen("plugin", "install", "built");

@@ -66,7 +66,8 @@ public static class PluginConfigStore
 		string pluginId, IReadOnlyList<PluginManifest.UserConfigOption> options,
 		IReadOnlyDictionary<string, JsonNode?> values, string? server = null)
 	{
-		var settings = ReadSettings() ?? new JsonObject();
+		var settings = ReadSettings()
+			?? (File.Exists(HookSet.UserSettingsFile) ? throw new IOException("The user settings file could not be read.") : new JsonObject());
 		var configs = settings["pluginConfigs"] as JsonObject ?? new JsonObject();
 		var plugin = configs[pluginId] as JsonObject ?? new JsonObject();
 		var pluginServers = server is null ? null : plugin["mcpServers"] as JsonObject ?? new JsonObject();
