@@ -256,7 +256,8 @@ internal static class PluginHeaders
             foreach (var (name, value) in headers)
             {
                 // A repeated call has to send the headers it's given now, not the ones an earlier call added.
-                request.Headers.Remove(name);
+                try { request.Headers.Remove(name); }
+                catch (InvalidOperationException) { return $"the {name} header can't be sent with a download"; }
                 // Stops at the first header that can't be added, such as a content header like
                 // Content-Type; headers set before it stay on the request.
                 if (!request.Headers.TryAddWithoutValidation(name, value)) return $"the {name} header can't be sent with a download";
