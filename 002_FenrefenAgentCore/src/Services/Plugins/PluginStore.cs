@@ -510,6 +510,7 @@ public static partial class PluginStore
             args.Add("--branch");
             args.Add(reference);
         }
+        args.Add("--");
         args.Add(url);
         args.Add(target);
         var (ok, _, error) = await GitWorktreeService.RunGitAsync(Path.GetDirectoryName(target)!, 180000, ct, args.ToArray()).ConfigureAwait(false);
