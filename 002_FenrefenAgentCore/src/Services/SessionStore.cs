@@ -296,7 +296,7 @@ public static class SessionStore
             {
                 // Keep the entries before the first one anchored at or after the cut.
                 var keep = source.Transcript.FindIndex(e => e.HistoryIndex is int i && i >= cut);
-                source.Transcript = keep >= 0 ? source.Transcript.Take(keep).ToList() : null;
+                source.Transcript = keep >= 0 ? source.Transcript.Take(keep).ToList() : source.Transcript;
             }
 
             // Todos belong to the dropped part of the conversation.
