@@ -12,8 +12,8 @@ using Microsoft.Extensions.Logging;
 namespace Fenrefen.Agent.Core.Services.Telemetry;
 
 /// <summary>
-/// Record of the service identity stamped on every metric and event; only TerminalType can be set
-/// after construction, through init.
+/// Record of the service identity stamped on every metric and event; TerminalType, AccountId and
+/// OrganizationId can be set after construction, through init.
 /// </summary>
 public sealed record TelemetryClient(string ServiceName, string Version) {
     public string ServiceName { get; } = ServiceName;
@@ -22,9 +22,9 @@ public sealed record TelemetryClient(string ServiceName, string Version) {
 
     public string? TerminalType { get; init; }
 
-    public string? AccountId { get; }
+    public string? AccountId { get; init; }
 
-    public string? OrganizationId { get; }
+    public string? OrganizationId { get; init; }
 
     /// <summary>
     /// Checks TERM_PROGRAM, then WT_SESSION, then TERM, and the first wins. Empty values count as
