@@ -133,9 +133,12 @@ public sealed class TurnCheckpoints
     /// <summary>Forgets turns from a point on, for when the session itself is cleared or truncated.</summary>
     public void Forget(int fromHistoryIndex = 0)
     {
-        _turns.RemoveAll(t => t.HistoryIndex >= fromHistoryIndex);
-        if (_current is not null && _current.HistoryIndex >= fromHistoryIndex)
-            _current = null;
+        lock (_lock)
+        {
+            _turns.RemoveAll(t => t.HistoryIndex >= fromHistoryIndex);
+            if (_current is not null && _current.HistoryIndex >= fromHistoryIndex)
+                _current = null;
+        }
     }
 
     // ----- Rewinding -----
@@ -146,11 +149,15 @@ public sealed class TurnCheckpoints
     /// </summary>
     public IReadOnlyList<RewindFileResult> Rewind(int historyIndex, bool overwriteChangedFiles = false)
     {
-        RewindPlan plan = PlanRewind(historyIndex);
+        RewindPlan plan;
+        lock (_lock)
+        {
+            plan = PlanRewind(historyIndex);
 
-        // The plan must be taken first: it reads the turns this line removes, and would come back
-        // empty after.
-        _turns.RemoveAll(t => t.HistoryIndex >= historyIndex);
+            // The plan must be taken first: it reads the turns this line removes, and would come back
+            // empty after.
+            _turns.RemoveAll(t => t.HistoryIndex >= historyIndex);
+        }
 
         var results = new List<RewindFileResult>();
         foreach (RewindFile file in plan.Files)
@@ -169,7 +176,9 @@ public sealed class TurnCheckpoints
     public IReadOnlyList<RewindFileResult> UndoLast()
     {
         // Command-only turns are passed over; with no turn holding files nothing happens.
-        var last = Last;
+        SessionCheckpoint? last;
+        lock (_lock)
+            last = Last;
         if (last is null) return Array.Empty<RewindFileResult>();
         return RewindOnly(last);
     }
@@ -177,7 +186,8 @@ public sealed class TurnCheckpoints
     private IReadOnlyList<RewindFileResult> RewindOnly(SessionCheckpoint turn)
     {
         // The turn goes even when some of its files are skipped below.
-        _turns.Remove(turn);
+        lock (_lock)
+            _turns.Remove(turn);
         var results = new List<RewindFileResult>();
         foreach (var file in turn.Files)
         {
