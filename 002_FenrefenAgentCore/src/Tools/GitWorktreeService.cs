@@ -61,6 +61,7 @@ public static class GitWorktreeService
         // Prune drops registrations whose directories no longer exist. Without it, a path or
         // branch left by an out-of-band delete would make the add below fail.
         await RunGitAsync(repoRoot, ct, ["worktree", "prune"]).ConfigureAwait(false);
+        var existedBefore = Directory.Exists(worktreePath);
         // With -b, the add fails if the branch already exists. Without it, the add fails if the
         // branch is checked out in another worktree.
         var (ok, _, stderr) = createBranch
@@ -74,9 +75,9 @@ public static class GitWorktreeService
             return new WorktreeAddResult(NormalizeDir(worktreePath), null, includedFiles);
         }
 
-        // This runs on every failure, deleting whatever is at the destination. A retry then finds
-        // the path free.
-        TryDeleteDir(worktreePath);
+        // This deletes the destination only when the add itself created it. A retry then finds
+        // the path free, and a directory that was already there is kept.
+        if (!existedBefore) TryDeleteDir(worktreePath);
         return new WorktreeAddResult(null, Trimmed(stderr, "git couldn't create the worktree."), 0);
     }
 
