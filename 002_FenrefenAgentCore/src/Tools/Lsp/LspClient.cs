@@ -173,7 +173,12 @@ public sealed class LspClient : IAsyncDisposable
                 try { message = JsonNode.Parse(body); } catch (JsonException) { continue; }
                 // Awaited inline: messages are handled one at a time in arrival order, and a reply
                 // to a server request is written before the next message is read.
-                if (message is JsonObject m) await DispatchAsync(m).ConfigureAwait(false);
+                // A message whose handling throws is skipped, and reading goes on.
+                if (message is JsonObject m)
+                {
+                    try { await DispatchAsync(m).ConfigureAwait(false); }
+                    catch (Exception ex) when (ex is not (IOException or ObjectDisposedException or OperationCanceledException)) { }
+                }
             }
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or OperationCanceledException) { }
