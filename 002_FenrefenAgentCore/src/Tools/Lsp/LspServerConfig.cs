@@ -150,7 +150,7 @@ public sealed class LspServerConfig
             });
             // The settings file uses an identity fill, so its values are taken as written with
             // nothing expanded.
-            return root?["lspServers"] is JsonObject servers
+            return root is JsonObject settings && settings["lspServers"] is JsonObject servers
                 ? FromMap(servers, "settings", text => text, problems)
                 : [];
         }
