@@ -14,11 +14,13 @@ public static class PathSafety
     private static int _resolveDepth;
 
     /// <summary>
-    /// Ignores case on every platform, so dictionary keys and prefix checks treat paths that differ
-    /// only in case as the same path.
+    /// Ignores case on Windows and macOS, so dictionary keys and prefix checks treat paths that differ
+    /// only in case as the same path there; elsewhere case is significant.
     /// </summary>
-    internal static StringComparison PathComparison { get; } = StringComparison.OrdinalIgnoreCase;
-    internal static StringComparer PathComparer { get; } = StringComparer.OrdinalIgnoreCase;
+    internal static StringComparison PathComparison { get; } =
+        OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+    internal static StringComparer PathComparer { get; } =
+        OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
 
     // Lexical containment: the path is the folder itself or lies beneath it.
     internal static bool IsWithin(string folder, string path)
