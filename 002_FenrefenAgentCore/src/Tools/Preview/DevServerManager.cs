@@ -68,7 +68,19 @@ public sealed partial class DevServerManager
             return Fail(server, $"{LaunchConfiguration.Quote(unsafePart)} has a character cmd.exe would run as a command, so it isn't started.");
 
         var (exe, args) = config.CommandLine();
-        var (port, portProblem) = await ChoosePortAsync(config, cwd, ct).ConfigureAwait(false);
+        (int Port, string? Problem) chosen;
+        try
+        {
+            chosen = await ChoosePortAsync(config, cwd, ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // Nothing was launched, so the entry doesn't stay Starting and block a later start.
+            server.SetState(DevServerState.Stopped, null);
+            Raise();
+            throw;
+        }
+        var (port, portProblem) = chosen;
         if (portProblem is not null) return Fail(server, portProblem);
         if (port != config.EffectivePort) args = RewritePort(args, port);
         // PORT from the config's env is always overwritten with the chosen port. BROWSER below
