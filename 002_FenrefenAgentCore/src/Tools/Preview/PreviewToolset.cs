@@ -58,8 +58,10 @@ public sealed partial class PreviewToolset
     /// check overwrites it and nothing clears it.
     /// </summary>
     private (string Tool, string Args, Uri Url)? _checked;
+    /// <summary>Every url NeedsConfirmation resolved, keyed by the tool and raw args it was for.</summary>
+    private readonly Dictionary<(string Tool, string Args), Uri?> _checks = [];
     /// <summary>
-    /// Guards _pendingImages, _checked and _remindedSinceLook.
+    /// Guards _pendingImages, _checked, _checks and _remindedSinceLook.
     /// </summary>
     private readonly object _gate = new();
     /// <summary>Set once the post-edit reminder has been given; anything that *looks*
@@ -166,6 +168,7 @@ public sealed partial class PreviewToolset
             // Stored before the null check, so ExecuteAsync reuses a null result too instead of
             // re-deriving it.
             _checked = (toolName, argsJson, url);
+            _checks[(toolName, argsJson)] = url;
         }
         if (url == null)
         {
@@ -349,7 +352,8 @@ public sealed partial class PreviewToolset
                 // The url NeedsConfirmation cached is reused only for the same tool with identical
                 // args text. Any other call recomputes it, which for back/forward and evaluate
                 // means the pane's current url now.
-                gated = _checked is { } chk && chk.Tool == toolName && chk.Args == argsJson ? chk.Url : TargetUrl(toolName, argsJson);
+                gated = _checked is { } chk && chk.Tool == toolName && chk.Args == argsJson ? chk.Url
+                    : _checks.TryGetValue((toolName, argsJson), out var seen) ? seen : TargetUrl(toolName, argsJson);
             }
 
             // A typed navigate address wins over the cached one; back and forward leave fresh null
