@@ -200,10 +200,10 @@ public static class SymbolTools
                 if (paren < 0) break;
                 pos = paren + 1;
 
-                // The token is the last piece before '(' after splitting on whitespace, '.', ';'
-                // and braces: "a.b.Foo(" gives "Foo". In "x = (y)" it gives "=", which the letter
+                // The token is the last piece before '(' after splitting on whitespace, '.', ';',
+                // '(' and braces: "a.b.Foo(" gives "Foo". In "x = (y)" it gives "=", which the letter
                 // check drops.
-                var parts = ln[..paren].Trim().Split(new[] { ' ', '\t', '.', ';', '{', '}' }, StringSplitOptions.RemoveEmptyEntries);
+                var parts = ln[..paren].Trim().Split(new[] { ' ', '\t', '.', ';', '(', '{', '}' }, StringSplitOptions.RemoveEmptyEntries);
                 var token = parts.Length > 0 ? parts[^1] : null;
                 if (token is null || token.Length == 0 || !char.IsLetter(token[0])) continue;
                 // The symbol's own name is skipped, which covers its declaration line and
