@@ -55,6 +55,9 @@ public static class TestTools
         var resultsDir = Path.Combine(workspaceRoot, "AgentTestResults");
         // CreateDirectory does nothing if the folder already exists, so repeat runs share it.
         Directory.CreateDirectory(resultsDir);
+        // The newest .trx left by an earlier run, so this run isn't credited with its results.
+        var previousTrx = FindFirstTrxFile(resultsDir);
+        var previousTime = previousTrx is null ? DateTime.MinValue : File.GetLastWriteTimeUtc(previousTrx);
 
         var command = !string.IsNullOrWhiteSpace(filter)
             ? $"dotnet test --logger trx --results-directory \"{resultsDir}\" --filter \"{filter!.Trim()}\""
@@ -66,9 +69,10 @@ public static class TestTools
 
         try
         {
-            // The newest .trx in the folder is used, whichever run wrote it.
+            // The newest .trx in the folder is used, unless it is the one an earlier run left.
             var trx = FindFirstTrxFile(resultsDir);
-            if (trx is null) return output; // no .trx: the raw command output is the only evidence
+            if (trx is null || (trx == previousTrx && File.GetLastWriteTimeUtc(trx) == previousTime))
+                return output; // no new .trx: the raw command output is the only evidence
             // ParseTrx never throws, so this catch only covers finding or reading the file.
             return FormatResults(ParseTrx(File.ReadAllText(trx)));
         }
