@@ -11,7 +11,7 @@ using Fenrefen.Cli.Services;
 namespace Fenrefen.Cli.Commands;
 
 /// <summary>
-/// `runner run-job` (CA-24B): the program that runs a job's container image, and nothing else. The hosted runner's Lambda
+/// `runner run-job`: the program that runs a job's container image, and nothing else. The hosted runner's Lambda
 /// runs it, so does a Kubernetes runner's pod (template.yaml, fenrefen-hosted.md).
 ///
 /// Where the spec comes from, in order: --spec-file, then $FENREFEN_JOB_SPEC (the Lambda sets it), then $FENREFEN_JOB_SPEC_SECRET
@@ -95,7 +95,7 @@ public sealed class RunnerRunJobCommand : AsyncCommand<RunnerRunJobCommand.Setti
             // env-sourced
             Secrets = RunnerSecrets.FromEnvironment(),
             CacheRoot = RunnerHost.CacheRoot(),
-            // so an org's own skill and rule sources (CA-21) come from the Fenrefen API: the job's own fenrefen:refresh token, and
+            // so an org's own skill and rule sources come from the Fenrefen API: the job's own fenrefen:refresh token, and
             // the API url that runner authenticates against, both already here
             FenrefenServerUrl = settings.ServerUri.ToString().TrimEnd('/'),
             RemoteUrlFor = RunnerHost.CloneUrl,
@@ -150,7 +150,7 @@ public sealed class RunnerRunJobCommand : AsyncCommand<RunnerRunJobCommand.Setti
 }
 
 /// <summary>
-/// `runner exec-job` (CA-28B): run one job's pipeline and print the outcome, as a developer instead of a dispatching service.
+/// `runner exec-job`: run one job's pipeline and print the outcome, as a developer instead of a dispatching service.
 /// start is the dispatching loop; this is that loop's body, once, with the spec given.
 /// </summary>
 public sealed class RunnerExecJobCommand : AsyncCommand<RunnerExecJobCommand.Settings>
@@ -181,11 +181,11 @@ public sealed class RunnerExecJobCommand : AsyncCommand<RunnerExecJobCommand.Set
         [CommandOption("--github-api <URL>"), Description("Call this instead of api.github.com (a stand-in, for a dry run).")]
         public string? GitHubApi { get; set; }
 
-        // a GitLab project (CA-25 C4): where its merge-request API lives, the way GitHubApi is for GitHub
+        // a GitLab project: where its merge-request API lives, the way GitHubApi is for GitHub
         [CommandOption("--gitlab-api <URL>"), Description("For a GitLab project, call this instead of its host's /api/v4 (a stand-in, for a dry run).")]
         public string? GitLabApi { get; set; }
 
-        // where agent: fenrefen's API is, with the spec's fenrefen.accessToken as its bearer (CA-21): a local api, or a dry run's stand-in
+        // where agent: fenrefen's API is, with the spec's fenrefen.accessToken as its bearer: a local api, or a dry run's stand-in
         [CommandOption("--fenrefen-server <URL>"), Description("The Fenrefen API that agent: fenrefen talks to (CA-21), with the spec's fenrefen.accessToken. Default: FENREFEN_RUNNER_URL, else Fenrefen's.")]
         public string? FenrefenServer { get; set; }
 
@@ -219,7 +219,7 @@ public sealed class RunnerExecJobCommand : AsyncCommand<RunnerExecJobCommand.Set
             Secrets = RunnerSecrets.FromEnvironment(),
             // local disk, where start's cache lives
             CacheRoot = RunnerHost.CacheRoot(),
-            // a GitLab job (CA-25 C4): GitLab's API for that host, substitutable (--gitlab-api) the way --repo-url
+            // a GitLab job: GitLab's API for that host, substitutable (--gitlab-api) the way --repo-url
             // substitutes the clone for a dry run; GitHub jobs never read this
             GitLabApiFor = settings.GitLabApi is null ? null : host => new GitLabApi(host, apiOrigin: $"{settings.GitLabApi.TrimEnd('/')}/"),
             // an organization's own GitHub App mints its token at the same API the pipeline's gh calls go to
@@ -292,7 +292,7 @@ public sealed class RunnerExecJobCommand : AsyncCommand<RunnerExecJobCommand.Set
 }
 
 /// <summary>
-/// `runner doctor`: "is this machine ready to be a runner?" (CA-22). Checks the things that, missing, cost a runner's
+/// `runner doctor`: "is this machine ready to be a runner?". Checks the things that, missing, cost a runner's
 /// owner a day: an agent CLI that doesn't exist, a user that isn't there, a control plane that doesn't answer, two jobs
 /// sharing a disk because no sandbox did. Nothing here changes state beyond creating the work directory, so it's safe to
 /// run anywhere, as often as you like.

@@ -9,7 +9,7 @@ using Fenrefen.Cli.Runner.Wire;
 namespace Fenrefen.Cli.Runner;
 
 /// <summary>
-/// The guard's other half: the place a guarded command is actually asked about (CA-22).
+/// The guard's other half: the place a guarded command is actually asked about.
 /// A loopback listener the hook posts the command to; a match against the patterns opens an approval on
 /// the wire and waits for the person's answer. Non-matching commands are allowed at once, so the guard
 /// never costs anything on the commands that are not guarded.
@@ -90,7 +90,7 @@ public sealed class ApprovalGate : IAsyncDisposable
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            // The person is there; if they cannot say so, the command does not run unasked for (CA-22), and the agent is told why.
+            // The person is there; if they cannot say so, the command does not run unasked for, and the agent is told why.
             return (false, $"This command needs a person's approval, and the runner couldn't ask for it ({e.Message}). It was not run.");
         }
 
@@ -107,7 +107,7 @@ public sealed class ApprovalGate : IAsyncDisposable
     }
 
     /// Writes the hook script and the `--settings` file that wires it to `PreToolUse` on Bash: the signal
-    /// the Agent SDK leaves out, supplied through the one channel it keeps open (CA-4). Returns the settings
+    /// the Agent SDK leaves out, supplied through the one channel it keeps open. Returns the settings
     /// path to hand to the agent.
     public string WriteHook(string directory, string nodePath)
     {
@@ -117,7 +117,7 @@ public sealed class ApprovalGate : IAsyncDisposable
         // The $$ raw string makes {{Port}} and {{_secret}} interpolations and leaves single braces
         // as JavaScript. Each call bakes in this gate's port and secret.
         File.WriteAllText(hookScript, $$"""
-            // Fenrefen command approval (CA-22): asks the runner whether a shell command may run. Exit 2 blocks it.
+            // Fenrefen command approval: asks the runner whether a shell command may run. Exit 2 blocks it.
             const http = require('http');
             let input = '';
             process.stdin.on('data', d => input += d).on('end', () => {

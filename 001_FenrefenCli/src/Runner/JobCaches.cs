@@ -1,7 +1,7 @@
 namespace Fenrefen.Cli.Runner;
 
-/// Cross-run, per-repository language package caches for the runner (B-010; closes
-/// project_shared_package_caches). The writable sandbox gives each job a throwaway home, so a
+/// Cross-run, per-repository language package caches for the runner. The writable sandbox gives
+/// each job a throwaway home, so a
 /// tool that honors its documented cache-location variable gets one that outlives the job:
 ///
 /// <root>/<owner>__<repo>/<tool>    cache hits see every earlier run of the same repository

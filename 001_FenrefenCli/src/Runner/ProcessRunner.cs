@@ -265,7 +265,7 @@ public sealed class ProcessRunner(CommandSandbox? sandbox = null, string? sandbo
 }
 
 /// Redacts control-plane and configured secrets from captured tool output before Runner -> control
-/// plane traffic. Redaction is defense-in-depth: B-003 already keeps provider keys away from
+/// plane traffic. Redaction is defense-in-depth: provider keys are already kept away from
 /// children, but dependency/tooling output could still echo one.
 public sealed class Redaction
 {

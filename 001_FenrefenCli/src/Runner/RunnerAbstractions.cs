@@ -4,7 +4,7 @@ using Fenrefen.Cli.Runner.Wire;
 
 namespace Fenrefen.Cli.Runner;
 
-/// Where the runner fetches an organization secret's value (B-015). Resolution happens INSIDE
+/// Where the runner fetches an organization secret's value. Resolution happens INSIDE
 /// the runner - the value never passes through a provider template prompt - and the resolved set
 /// is added to redaction. Value NEVER belongs in any API response or log line.
 public interface IRunnerSecrets

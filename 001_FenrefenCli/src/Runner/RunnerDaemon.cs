@@ -4,7 +4,7 @@ namespace Fenrefen.Cli.Runner;
 
 /// The long-service loop: claim, run, report, repeat with a bounded number of jobs in flight;
 /// exits with the upgrade code when the control plane asks (systemd/K8s restart it). Stopping
-/// waits up to a grace period for running jobs and then abandons the rest for lease expiry (B-011).
+/// waits up to a grace period for running jobs and then abandons the rest for lease expiry.
 public sealed class RunnerDaemon(
     ControlPlaneClient controlPlane,
     Func<JobSpec, CancellationToken, Task<CompleteRequest>> runJob,
@@ -15,7 +15,7 @@ public sealed class RunnerDaemon(
     public TimeSpan StopGrace { get; init; } = TimeSpan.FromSeconds(120);
     /// Smoke tests claim at most one job.
     public bool Once { get; init; }
-    /// Update awareness (B-014): offers advance the carried LatestVersion/Notice at most daily
+    /// Update awareness: offers advance the carried LatestVersion/Notice at most daily
     /// and never download a build. Null when the runner build can't report an informational form.
     public RunnerUpdates? Updates { get; init; }
 

@@ -65,7 +65,7 @@ public sealed class RunnerSecrets : IRunnerSecrets
     }
 
     /// Builds the private runner's provider-scoped identity: a job may resolve one of its own
-    /// organization secrets without shadowing another provider's synchronized secret (B-015).
+    /// organization secrets without shadowing another provider's synchronized secret.
     public static string ScopedName(string repo, string name) =>
         repo.ToLowerInvariant().Replace("/", "__", StringComparison.Ordinal) + "__" + name;
 

@@ -10,7 +10,7 @@ namespace Fenrefen.Agent.Core.Services;
 public sealed partial class AgentTurnRunner
 {
     /// <summary>
-    /// Tells a failed turn's hooks (§9.4) - the turn already ended with an error, so this changes
+    /// Tells a failed turn's hooks - the turn already ended with an error, so this changes
     /// nothing, and a slow hook must not hold that channel open for what it can no longer affect.
     /// </summary>
     private void RaiseStopFailure(Exception ex)
@@ -102,11 +102,11 @@ public sealed partial class AgentTurnRunner
         });
     }
 
-    /// <summary>The conversation's session id, stable for the session (§9.4).</summary>
+    /// <summary>The conversation's session id, stable for the session.</summary>
     public string? SessionId { get; set; }
 
     /// <summary>
-    /// A Stop hook is running because its last block sent the model around again (§9.4) - says so
+    /// A Stop hook is running because its last block sent the model around again - says so
     /// in its input, so a hook can't answer its own condition forever.
     /// </summary>
     public bool StopHookActive { get; set; }
@@ -130,7 +130,7 @@ public sealed partial class AgentTurnRunner
     }
 
     /// <summary>
-    /// Runs PermissionDenied after a refusal (§9.4), so its "you may retry" can tell the model
+    /// Runs PermissionDenied after a refusal, so its "you may retry" can tell the model
     /// something changed. Returns that fact for the approval service to say back.
     /// </summary>
     private async Task<string> PermissionDeniedHooksAsync(string name, string argsJson,
@@ -218,7 +218,7 @@ public sealed partial class AgentTurnRunner
 
     public IReadOnlyList<Persona> CustomPersonas { get; set; }
 
-    /// <summary>-v / -y / /plan permission state (SPEC §10).</summary>
+    /// <summary>-v / -y / /plan permission state.</summary>
     public ApprovalService Approval { get; }
 
     public EmbeddingsClient Embeddings { get; }
@@ -227,7 +227,7 @@ public sealed partial class AgentTurnRunner
     public IReadOnlyCollection<string>? AllowedTools { get; set; }
     public IReadOnlyCollection<string>? DisallowedTools { get; set; }
 
-    /// <summary>The denylist the run actually enforces: the persona's, plus the approval rules' denied tools (§9.2).</summary>
+    /// <summary>The denylist the run actually enforces: the persona's, plus the approval rules' denied tools.</summary>
     private IReadOnlyCollection<string>? EffectiveDisallowedTools
     {
         get
@@ -244,21 +244,21 @@ public sealed partial class AgentTurnRunner
         }
     }
 
-    /// <summary>MCP tools the user connected (SPEC §17).</summary>
+    /// <summary>MCP tools the user connected.</summary>
     public McpToolBridge? Mcp { get; set; }
     public List<object>? McpSpecs { get; set; }
 
-    /// <summary>Pricing tier for the cost estimator (SPEC §12).</summary>
+    /// <summary>Pricing tier for the cost estimator.</summary>
     public LicenseTier Tier { get; }
 
     public bool AskOnly { get; set; }
     public bool IsPlanMode { get; set; }
 
-    /// <summary>Autopilot's /plan proposal dialog (SPEC §10); null until the window wires it.</summary>
+    /// <summary>Autopilot's /plan proposal dialog; null until the window wires it.</summary>
     public Func<PlanProposal, CancellationToken, Task<PlanDecision>>? PlanReview { get; set; }
 
     /// <summary>
-    /// The interview the model runs in /plan mode (§10.6) - the window's guided-questions
+    /// The interview the model runs in /plan mode - the window's guided-questions
     /// dialog; null ⇒ the tool declines and the model interviews in prose.
     /// </summary>
     public Func<UserQuestionRequest, CancellationToken, Task<UserQuestionAnswers>>? AskUser { get; set; }
@@ -271,12 +271,12 @@ public sealed partial class AgentTurnRunner
         }
     }
 
-    /// <summary>Background /loop tasks, persisted beside the chat (SPEC §2.9).</summary>
+    /// <summary>Background /loop tasks, persisted beside the chat.</summary>
     public SessionLoops Loops { get; } = new();
 
     public bool LoopsEnabled { get; set; }
 
-    /// <summary>§9.4's unattended mode: nobody is there to answer a confirmation prompt.</summary>
+    /// <summary>Unattended mode: nobody is there to answer a confirmation prompt.</summary>
     public bool Unattended { get; set; }
 
     public int? PromptWaitMinutes { get; set; }
@@ -361,10 +361,10 @@ public sealed partial class AgentTurnRunner
             : "this chat's settings in " + remote.DisplayName + " couldn't be read earlier and haven't been loaded again; reopen the chat";
     }
 
-    /// <summary>What this chat's SessionStart hooks answered with (§9.13).</summary>
+    /// <summary>What this chat's SessionStart hooks answered with.</summary>
     private readonly List<string> _sessionStartContext = new();
 
-    /// <summary>Context the driver appends to the NEXT prompt - consume-once (§9.4).</summary>
+    /// <summary>Context the driver appends to the NEXT prompt - consume-once.</summary>
     private readonly List<string> _pendingHookContext = new();
 
     public event Action<string>? PromptSubmitted;
@@ -378,18 +378,18 @@ public sealed partial class AgentTurnRunner
     /// <summary>Fires once when the run's model-call budget is exhausted, so the window can offer to grant more.</summary>
     public event Action? IterationLimitReached;
 
-    /// <summary>Fires when the run would start a model call it can no longer afford (SPEC §2.7).</summary>
+    /// <summary>Fires when the run would start a model call it can no longer afford.</summary>
     public event Action<decimal, decimal?>? CostLimitReached;
 
-    /// <summary>Fires when a model call's cost can't be known while a budget is in effect (§2.7).</summary>
+    /// <summary>Fires when a model call's cost can't be known while a budget is in effect.</summary>
     public event Action<string>? CostUnknown;
 
     public decimal? MaxCostUsd { get; set; }
 
-    /// <summary>The raw event stream, for adapters that map the protocol onto another vocabulary (SPEC §16).</summary>
+    /// <summary>The raw event stream, for adapters that map the protocol onto another vocabulary.</summary>
     public event Action<RunEvent>? RawEvent;
 
-    /// <summary>The model's tool call changed a file (§2.3, SPEC §9.8).</summary>
+    /// <summary>The model's tool call changed a file.</summary>
     public event Action<Models.PendingFileChange>? FileChangeCaptured;
 
     public event Action<ToolApprovalRequest>? ToolCallRejected;
@@ -400,26 +400,26 @@ public sealed partial class AgentTurnRunner
 
     private bool _webSearch = true;
 
-    /// <summary>Run options for the next prompt; UseConciseMode starts on (SPEC §2.1).</summary>
+    /// <summary>Run options for the next prompt; UseConciseMode starts on.</summary>
     public RunClient.RunPrefs Prefs { get; set; } = new() { UseConciseMode = true };
 
     public bool WebSearch { get; set; } = true;
 
-    /// <summary>URLs render_html produced this session - the model may view_image from them without asking (SPEC §10).</summary>
+    /// <summary>URLs render_html produced this session - the model may view_image from them without asking.</summary>
     public List<string> OpenableUrls { get; set; } = new();
 
-    /// <summary>Hosts the user has view_image'd / render_html'd this session - later calls there go straight through (SPEC §10).</summary>
+    /// <summary>Hosts the user has view_image'd / render_html'd this session - later calls there go straight through.</summary>
     public HashSet<string> SessionTrustedSites { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Named background PowerShell sessions the model started with async_exec (SPEC §2.11) — survive across every
+    /// Named background PowerShell sessions the model started with async_exec — survive across every
     /// model call in the run; read_command_output retrieves, reset_command disposes.
     /// </summary>
     public BackgroundCommands Background { get; } = new();
 
     /// <summary>
     /// Named agent invocations the model started with run_agent - survive across every model
-    /// call in the run (SPEC §2.11), so a long agent keeps working while the task turn ends;
+    /// call in the run, so a long agent keeps working while the task turn ends;
     /// read_agent_output retrieves, cancel_agent disposes.
     /// </summary>
     public BackgroundAgentTasks Tasks { get; } = new();
@@ -430,12 +430,12 @@ public sealed partial class AgentTurnRunner
     private readonly SemaphoreSlim _promptGate = new(1, 1);
     private IReadOnlyList<TodoItem> _todos = Array.Empty<TodoItem>();
 
-    /// <summary>Idle compaction settings (SPEC §2.4/§2.14).</summary>
+    /// <summary>Idle compaction settings.</summary>
     public IdleCompactionOptions IdleCompaction { get; set; } = IdleCompactionOptions.Off;
 
     private readonly object _idleGate = new();
 
-    /// <summary>Session-scoped model-facing warnings (SPEC §2.4), one entry per distinct message.</summary>
+    /// <summary>Session-scoped model-facing warnings, one entry per distinct message.</summary>
     private readonly HashSet<string> _modelNotices = new(StringComparer.Ordinal);
 
     private Func<DateTime> _utcNow = () => DateTime.UtcNow;
@@ -444,32 +444,32 @@ public sealed partial class AgentTurnRunner
     public OutputStyle? OutputStyleOverride { get; set; }
     public OutputStyle? ActiveOutputStyle { get; private set; }
 
-    /// <summary>The instructions this session loaded last (§9.12).</summary>
+    /// <summary>The instructions this session loaded last.</summary>
     public WorkspaceInstructions.LoadedInstructions? LastInstructions { get; private set; }
 
     /// <summary>
-    /// The workspace's instruction context, plus whatever a path-scoped file has contributed since (§9.5).
+    /// The workspace's instruction context, plus whatever a path-scoped file has contributed since.
     /// </summary>
     public WorkspaceInstructions.LoadedInstructions CurrentInstructions()
         => WorkspaceInstructions.Load(WorkspaceRoot, ProjectRoot, OnDemandInstructions);
 
-    /// <summary>Session-only directives path-scoped instruction files have contributed this run (§9.5).</summary>
+    /// <summary>Session-only directives path-scoped instruction files have contributed this run.</summary>
     public OnDemandInstructions OnDemandInstructions { get; } = new();
 
-    /// <summary>Opening folder for the instruction loader (§9.1).</summary>
+    /// <summary>Opening folder for the instruction loader.</summary>
     public string? ProjectRoot { get; set; }
 
     /// <summary>Stable for this conversation's life, across turns and model calls.</summary>
     public string? RunId { get; private set; }
-    /// <summary>The current model call's correlation token (SPEC §9.2); null outside an in-flight call.</summary>
+    /// <summary>The current model call's correlation token; null outside an in-flight call.</summary>
     public string? RunToken { get; private set; }
 
-    /// <summary>Asks for a decision on a tool call (SPEC §10); null leaves the call to the approval rules.</summary>
+    /// <summary>Asks for a decision on a tool call; null leaves the call to the approval rules.</summary>
     public Func<ToolApprovalRequest, CancellationToken, Task<ToolApprovalChoice>>? ApprovalPrompt { get; set; }
 
     /// <summary>
     /// The full, specific refusal reason for the confirmation the user just declined; null keeps
-    /// the generic line (§9.2).
+    /// the generic line.
     /// </summary>
     public Func<ToolApprovalRequest, bool, string?>? DescribeRejection { get; set; }
 
@@ -479,12 +479,12 @@ public sealed partial class AgentTurnRunner
 
     public event Action<string>? ReasoningDelta;
 
-    /// <summary>Fires once per streamed reasoning block with its wall-clock length (SPEC §11).</summary>
+    /// <summary>Fires once per streamed reasoning block with its wall-clock length.</summary>
     public event Action<string, TimeSpan>? ThinkingDone;
 
     public event Action<ToolCallOutputEvent>? ToolCallOutput;
 
-    /// <summary>Harness protocol warning (SPEC §16).</summary>
+    /// <summary>Harness protocol warning.</summary>
     public event Action<string>? ProtocolWarning;
 
     public event Action<string>? Notice;

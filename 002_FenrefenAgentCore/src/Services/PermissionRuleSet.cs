@@ -7,12 +7,12 @@ using Fenrefen.Agent.Core.Tools;
 
 namespace Fenrefen.Agent.Core.Services;
 
-/// The permission grammar across every scope and source (rs1). Each rule is a tool name or an MCP server
+/// The permission grammar across every scope and source. Each rule is a tool name or an MCP server
 /// and, for shell commands and paths, a pattern in brackets. The `Allow` list keeps its Phase 8 shape; this
 /// adds the same list in `~/.claude/settings.json` and in each workspace's `.claude/settings.json` and
 /// `.claude/settings.local.json`, reading the same array Claude Code does so a rule one writes once means
 /// the same thing in both. MCP servers are plain names, since Claude Code passes each server's tools through
-/// under a name of its own making (rs1b).
+/// under a name of its own making.
 public sealed class PermissionRuleSet
 {
     /// <summary>
@@ -39,7 +39,7 @@ public sealed class PermissionRuleSet
     public IEnumerable<PermissionRule> Denies => Rules.Where(r => r.Kind == PermissionRuleKind.Deny);
     public IEnumerable<PermissionRule> Asks => Rules.Where(r => r.Kind == PermissionRuleKind.Ask);
 
-    /// The settings file that turns the session bypass off, or null when none does (rs8/4).
+    /// The settings file that turns the session bypass off, or null when none does.
     public string BypassDisabledBy { get; init; }
 
     /// The settings file that blocks reads or writes outside the working folders, or has a call denied instead
@@ -48,7 +48,7 @@ public sealed class PermissionRuleSet
     public string BlockWritesBy { get; init; }
     public string DenyInsteadOfPromptingBy { get; init; }
 
-    /// Whether only the rules of managed settings are in force (c20c).
+    /// Whether only the rules of managed settings are in force.
     public bool ManagedRulesOnly
     {
         init => managedRulesOnly = value;
@@ -65,7 +65,7 @@ public sealed class PermissionRuleSet
     /// </summary>
     private static readonly Regex SemanticHeader = new(@"^(?<path>.+?):\d+-\d+ \(score ", RegexOptions.Compiled);
 
-    // ---- matching (rs1a) ----
+    // ---- matching ----
 
     /// The *waiting* rules of the broader scopes, what the session did not load by widening, so the
     /// permissions window can say what opening the workspace would add (rio), each with the file that holds it.
@@ -80,11 +80,11 @@ public sealed class PermissionRuleSet
     /// The folders an untrusted file names, each with the file that holds it.
     public IReadOnlyList<string> WaitingDirectories { get; init; } = [];
 
-    /// The folders that only the project's own settings name (c46).
+    /// The folders that only the project's own settings name.
     public IReadOnlyList<string> RepositoryOnlyDirectories { get; init; } = [];
 
-    /// A call is checked against the deny, then the ask, then the allow rules, and the first that matches holds
-    /// (c22); what nothing covers returns null and falls to the mode's own default.
+    /// A call is checked against the deny, then the ask, then the allow rules, and the first that matches holds;
+    /// what nothing covers returns null and falls to the mode's own default.
     public (PermissionRuleKind Kind, PermissionRule Rule)? Evaluate(string toolName, string argsJson, string workspaceRoot)
     {
         // Order decides the answer: a call matched by both a Deny and an Allow rule is denied.
@@ -94,7 +94,7 @@ public sealed class PermissionRuleSet
         return null;
     }
 
-    /// The tools whose whole name is denied outright, `edit` standing for every file-changing one (c22).
+    /// The tools whose whole name is denied outright, `edit` standing for every file-changing one.
     public IReadOnlyCollection<string> DeniedTools =>
         Denies.Where(r => r.CoversWholeTool).SelectMany(r => r.Tool == "edit" ? new[] { "write_file", "patch_file" } : [r.Tool])
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -128,14 +128,13 @@ public sealed class PermissionRuleSet
     public PermissionRule FindAllow(string toolName, string argsJson, string workspaceRoot, Func<PermissionRule, bool> which) =>
         Allows.FirstOrDefault(r => which(r) && Matches(r, toolName, argsJson, workspaceRoot));
 
-    /// Whether any Deny rule keeps a read of this path out, `Read(src/a.env)` for every tool that reads
-    /// (rs1a/4).
+    /// Whether any Deny rule keeps a read of this path out, `Read(src/a.env)` for every tool that reads.
     public bool DeniesRead(string path, string workspaceRoot) =>
         Denies.Any(r => r.Pattern != null && r.Tool.Equals("read_file", StringComparison.OrdinalIgnoreCase)
             && r.CoversPath(path, workspaceRoot));
 
     /// The search tools' own answers with the lines from denied files taken out, or the answer itself when no
-    /// deny rule names a file (rs1a/4).
+    /// deny rule names a file.
     public string FilterSearchResult(string toolName, string result, string workspaceRoot)
     {
         // With no patterned read_file deny, nothing can be removed, so the answer comes back with
@@ -207,11 +206,11 @@ public sealed class PermissionRuleSet
         }
     }
 
-    /// Parses one rule as a host types it, `name` or `name(pattern)` (rs1a). Null with the reason when it is
+    /// Parses one rule as a host types it, `name` or `name(pattern)`. Null with the reason when it is
     /// not a rule at all, since a typed rule fails at the caller rather than being dropped silently, but is
-    /// accepted blind when it names no known tool: that is Claude Code's own grammar or an MCP server
-    /// (rs1b). A tool spelled Claude's way is folded to Fenrefen's own name before it is compared, so
-    /// the rule one writes once holds for the other too (rs1b).
+    /// accepted blind when it names no known tool: that is Claude Code's own grammar or an MCP server.
+    /// A tool spelled Claude's way is folded to Fenrefen's own name before it is compared, so
+    /// the rule one writes once holds for the other too.
     public static (PermissionRule Rule, string Error) Parse(string text, PermissionRuleKind kind, string source)
     {
         var s = (text ?? "").Trim();
@@ -244,20 +243,20 @@ public sealed class PermissionRuleSet
     }
 
     /// Every scope and source merged: each rule keeps the file that holds it and which of the lists it is
-    /// in (rs1a; rs2/5; rs1d/9).
+    /// in.
     public static PermissionRuleSet Load(IEnumerable<string> userAllow, IEnumerable<string> userDeny, string workspaceRoot,
         bool trustWorkspaceAllows = false, string projectRoot = null, IEnumerable<string> userAsk = null, string userSettingsFile = null)
     {
         var rules = new List<PermissionRule>();
         var problems = new List<string>();
         // `WaitingAllows` is the `allow` of a scope the session holds back; `WaitingDirectories` the folders
-        // that scope names (rs1d).
+        // that scope names.
         var waiting = new List<string>();
         var waitingAdditions = new List<string>();
 
         var policy = SettingsScopes.ReadManagedPolicy();
 
-        // The directories and the settings keys are the same ones Claude Code reads (c20f): a folder a
+        // The directories and the settings keys are the same ones Claude Code reads: a folder a
         // workspace file names is relative to the workspace, one any other file names to the user's home.
         var additions = new List<(string Root, string Label)>();
         string bypassBy = null, readsBy = null, writesBy = null, promptsBy = null;
@@ -285,7 +284,7 @@ public sealed class PermissionRuleSet
             // Only managed and user-scope files may set this; a workspace file cannot.
             promptsBy ??= (promptsBy == null && file.Scope is SettingsScope.Managed or SettingsScope.User)
                           && PermissionFlag(scopeRoot, "denyInsteadOfPrompting") ? file.Label : null;
-            // A folder and a rule of its own trust sets for Claude Code too (c20d); one the user writes is their
+            // A folder and a rule of its own trust sets for Claude Code too; one the user writes is their
             // own grant, so it never waits.
             if (!file.NeedsTrust || trustWorkspaceAllows)
             {
@@ -300,7 +299,7 @@ public sealed class PermissionRuleSet
                 waitingAdditions.AddRange(directories.Select(d => $"{d} ({file.Label})"));
             }
         }
-        // `sandbox.filesystem`'s own root, the same one the shell's container reads (c20b).
+        // `sandbox.filesystem`'s own root, the same one the shell's container reads.
         foreach (var (text, kind, except) in ManagedSandbox.Current.DenyRules())
         {
             var parsed = Parse(text, kind, "managed");
@@ -323,14 +322,14 @@ public sealed class PermissionRuleSet
             AdditionalDirectories = additional.Select(a => a.Root).ToList(), AdditionalDirectorySources = additional,
             ManagedRulesOnly = policy.AllowManagedPermissionRulesOnly,
             BypassDisabledBy = bypassBy, BlockReadsBy = readsBy, BlockWritesBy = writesBy, DenyInsteadOfPromptingBy = promptsBy,
-            // Folders that only the project's own settings name (c46).
+            // Folders that only the project's own settings name.
             RepositoryOnlyDirectories = additions.GroupBy(a => a.Root, PathSafety.PathComparer)
                 .Where(g => g.All(d => projectLabels.Contains(d.Item2))).Select(g => g.Key).ToList(),
         };
 
         void Add(IEnumerable<string> texts, PermissionRuleKind kind, string source, string origin, SettingsScope scope = SettingsScope.User)
         {
-            // Managed rules are the only ones in force (c20c), so a user rule at any scope has no standing left.
+            // Managed rules are the only ones in force, so a user rule at any scope has no standing left.
             if (policy.AllowManagedPermissionRulesOnly && scope != SettingsScope.Managed) return;
             foreach (var text in texts)
             {
@@ -341,19 +340,19 @@ public sealed class PermissionRuleSet
         }
     }
 
-    /// A boolean under the settings file's own `permissions` (c20f/20b).
+    /// A boolean under the settings file's own `permissions`.
     private static bool PermissionFlag(JsonElement? root, string name) =>
         root is { } r && r.TryGetProperty("permissions", out var p) && p.ValueKind == JsonValueKind.Object
         && p.TryGetProperty(name, out var flag) && flag.ValueKind == JsonValueKind.True;
 
-    /// A Claude source's rules are best effort (rs1b): a rule neither grammar knows is Claude Code's own
+    /// A Claude source's rules are best effort: a rule neither grammar knows is Claude Code's own
     /// business, not a typo the user wrote.
     internal static bool IsClaudeSource(string source) => source is "claude" or "claude-user" or "managed";
 
     public sealed record SettingsPermissions(IReadOnlyList<string> Allow, IReadOnlyList<string> Ask, IReadOnlyList<string> Deny, string Error);
 
-    /// Reads a settings file's top-level `permissions`, all three lists, as Claude Code's permission rules
-    /// (rs1a, rs1b). A file that fails to parse carries its error rather than raising.
+    /// Reads a settings file's top-level `permissions`, all three lists, as Claude Code's permission rules.
+    /// A file that fails to parse carries its error rather than raising.
     public static SettingsPermissions ReadPermissions(string path)
     {
         IReadOnlyList<string> Strings(JsonElement parent, string name) =>
@@ -369,8 +368,8 @@ public sealed class PermissionRuleSet
         return new SettingsPermissions(Strings(permissions, "allow"), Strings(permissions, "ask"), Strings(permissions, "deny"), null);
     }
 
-    /// Folds a rule's tool name to Fenrefen's own, so the same rule is written once for either host holding it
-    /// (rs1b/2). A tool that needs nothing from a rule maps to none, and an MCP name passes with any `mcp__`
+    /// Folds a rule's tool name to Fenrefen's own, so the same rule is written once for either host holding it.
+    /// A tool that needs nothing from a rule maps to none, and an MCP name passes with any `mcp__`
     /// prefix taken off.
     private static string MapTool(string tool)
     {
@@ -462,7 +461,7 @@ public sealed class PermissionRuleSet
     private static string HostOf(string url) => Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.Host : null;
 
     /// Whether a path is the file a `Read`/`Edit` rule names, both tried against the absolute path and against
-    /// the path relative to the open folder, since Claude Code writes rules either way (rs1a/4).
+    /// the path relative to the open folder, since Claude Code writes rules either way.
     public static bool PathMatches(string pattern, string path, string workspaceRoot)
     {
         var glob = pattern.Replace('\\', '/');
@@ -481,7 +480,7 @@ public sealed class PermissionRuleSet
         }
         else if (!string.IsNullOrWhiteSpace(workspaceRoot) && PathSafety.InAdditionalDirectory(workspaceRoot, path) is { } included)
         {
-            // A path in a folder `additionalDirectories` grants (c20g) is matched as that folder names it.
+            // A path in a folder `additionalDirectories` grants is matched as that folder names it.
             candidates.Add(included.Item2.Replace('\\', '/'));
         }
         else if (!string.IsNullOrWhiteSpace(workspaceRoot))
@@ -509,7 +508,7 @@ public sealed class PermissionRuleSet
         }
         var regex = GlobToRegex(glob);
         if (candidates.Any(c => regex.IsMatch(c))) return true;
-        // A bare name with no directory in it matches that file whichever folder holds it (rs1a).
+        // A bare name with no directory in it matches that file whichever folder holds it.
         return !glob.Contains('/') && candidates.Any(c => regex.IsMatch(c[(c.LastIndexOf('/') + 1)..]));
     }
 
@@ -533,10 +532,10 @@ public sealed class PermissionRuleSet
     }
 
     /// One rule as a host writes it: a tool name, optionally a pattern in brackets, an MCP server named on
-    /// its own (rs1a, rs1b).
+    /// its own.
     private static readonly Regex RuleShape = new(@"^(?<tool>[A-Za-z0-9_.\-]+)(\((?<pattern>.*)\))?$", RegexOptions.Compiled);
 
-    /// The names Fenrefen's catalog gives a tool, the only ones that take a pattern between the brackets (rs1a).
+    /// The names Fenrefen's catalog gives a tool, the only ones that take a pattern between the brackets.
     private static readonly HashSet<string> KnownTools =
         new(StringComparer.Ordinal) { "run_command", "edit", "write_file", "patch_file", "read_file", "web_fetch", "web_search", "run_tests", "list_files", "search_files", "semantic_search_files", "get_diagnostics", "lookup_package", "skill", "todo_write", "ask_user_question" };
 }

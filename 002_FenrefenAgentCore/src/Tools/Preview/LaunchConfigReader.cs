@@ -130,14 +130,14 @@ public sealed record LaunchFile(string Path, string ProjectRoot, string Fingerpr
 }
 
 /// <summary>
-/// Reader for `.agent/launch.json` (§11.14).
+/// Reader for `.agent/launch.json`.
 /// </summary>
 public static class LaunchConfigReader
 {
     /// <summary>Conventional default preview port when a configuration does not set one.</summary>
     public const int DefaultPort = 8080;
 
-    /// <summary>Trust-store entry for a launch-configuration file (`.agent/launch.json#launch-&lt;fingerprint&gt;`, §11.9).</summary>
+    /// <summary>Trust-store entry for a launch-configuration file (`.agent/launch.json#launch-&lt;fingerprint&gt;`).</summary>
     public static string TrustEntry(LaunchFile file) =>
         HookSet.TrustEntry(file.ProjectRoot, $"launch-{file.Fingerprint}");
 
