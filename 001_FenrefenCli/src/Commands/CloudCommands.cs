@@ -129,7 +129,7 @@ internal static class CloudCli
     {
         while (true)
         {
-            (var events, bool finished) = await CloudAgentsClient.EventsAsync(id, afterSeq, ct);
+            (var events, bool hasMore) = await CloudAgentsClient.EventsAsync(id, afterSeq, ct);
             foreach (CloudAgentsClient.CloudTaskEvent e in events)
             {
                 // Advancing the cursor per event means the next poll asks only for what came after
@@ -138,7 +138,7 @@ internal static class CloudCli
                 PrintEvent(e, json);
             }
 
-            if (finished)
+            if (hasMore)
             {
                 continue;
             }
