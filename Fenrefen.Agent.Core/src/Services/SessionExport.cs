@@ -115,8 +115,8 @@ public static class SessionExport
     public static string SuggestFileName(SessionData session)
     {
         // Example: "Fix Login Bug!" gives "fix-login-bug.md".
-        var base_ = (session.Title ?? "").ToLowerInvariant();
-        var chars = base_.Select(c => char.IsLetterOrDigit(c) ? c : '-').ToArray();
+        var lowered = (session.Title ?? "").ToLowerInvariant();
+        var chars = lowered.Select(c => char.IsLetterOrDigit(c) ? c : '-').ToArray();
         var cleaned = new string(chars);
 
         // One Replace pass leaves "---" as "--", so it repeats until no doubles remain.

@@ -209,7 +209,7 @@ public sealed class JobPipeline(
 
         // GitLab projects go through their host's API, with a token from the runner's secrets.
         var gitLab = GitWorkspace.IsGitLab(job.Repo);
-        var github_ = gitLab ? (_options.GitLabApiFor ?? (host => new GitLabApi(host)))(GitWorkspace.HostOf(job.Repo)) : _github;
+        var gitHost = gitLab ? (_options.GitLabApiFor ?? (host => new GitLabApi(host)))(GitWorkspace.HostOf(job.Repo)) : _github;
         var token = job.Git?.Token;
         // The organization's own App is used only when the control plane sent no token.
         if (!gitLab && token is null && job.GitHubApp is { } own)
@@ -239,9 +239,9 @@ public sealed class JobPipeline(
         if (token is not null)
         {
             if (job.Issue is { } issueNumber)
-                issue = await github_.GetIssueAsync(job.Repo, issueNumber, token, ct);
+                issue = await gitHost.GetIssueAsync(job.Repo, issueNumber, token, ct);
             if (job.PullRequest is { } pullNumber)
-                pullRequestInfo = await github_.GetPullRequestAsync(job.Repo, pullNumber, token, ct);
+                pullRequestInfo = await gitHost.GetPullRequestAsync(job.Repo, pullNumber, token, ct);
         }
 
         var headRef = pullRequestInfo?.HeadRef ?? job.HeadRef;
@@ -451,7 +451,7 @@ public sealed class JobPipeline(
                 throw new JobFailure("no_plan", $"{planner.Name} wrote no plan ({Describe(planOutcome)}):\n{Last(redaction.Apply(planOutcome.Tail), 30)}");
 
             // Only GitLab issues get a note about the waiting plan.
-            if (gitLab && job.Issue is { } gitLabIssue && token is not null && github_ is GitLabApi gitLabApi)
+            if (gitLab && job.Issue is { } gitLabIssue && token is not null && gitHost is GitLabApi gitLabApi)
             {
                 try
                 {
@@ -519,7 +519,7 @@ public sealed class JobPipeline(
 
             if (token is not null && job.PullRequest is { } reviewedNumber)
             {
-                await github_.PostReviewAsync(job.Repo, reviewedNumber,
+                await gitHost.PostReviewAsync(job.Repo, reviewedNumber,
                     redaction.Apply(reviewText.Trim()) + "\n\n---\n_Review by a Fenrefen cloud agent. It doesn't approve or block a merge._", token, ct);
                 events.Add("pr", new { reviewed = job.PullRequest }); // "written back", for a review
             }
@@ -606,7 +606,7 @@ public sealed class JobPipeline(
             // carries the new summary.
             if (reusingBranch && job.PullRequest is { } existingNumber)
             {
-                await github_.PostCommentAsync(job.Repo, existingNumber, redaction.Apply(body), token, ct);
+                await gitHost.PostCommentAsync(job.Repo, existingNumber, redaction.Apply(body), token, ct);
                 // For GitLab, the repository string is used as host and path in the URL.
                 pullRequestUrl = gitLab
                     ? $"https://{job.Repo}/-/merge_requests/{existingNumber}"
@@ -616,7 +616,7 @@ public sealed class JobPipeline(
             {
                 // A follow-up that doesn't reuse its branch opens a new pull request against the
                 // existing pull request's head branch, not the base.
-                pullRequestUrl = await github_.CreatePullRequestAsync(job.Repo, workingBranch,
+                pullRequestUrl = await gitHost.CreatePullRequestAsync(job.Repo, workingBranch,
                     job.Kind == "PrFollowUp" && headRef is not null ? headRef : baseRef!,
                     Truncate(title, 120), redaction.Apply(body), config.PullRequestDraft || checksFailed, token, ct);
 
@@ -626,8 +626,8 @@ public sealed class JobPipeline(
                 {
                     try
                     {
-                        await github_.AddLabelsAsync(job.Repo, number, config.PullRequestLabels, token, ct);
-                        await github_.RequestReviewersAsync(job.Repo, number, config.PullRequestReviewers, token, ct);
+                        await gitHost.AddLabelsAsync(job.Repo, number, config.PullRequestLabels, token, ct);
+                        await gitHost.RequestReviewersAsync(job.Repo, number, config.PullRequestReviewers, token, ct);
                     }
                     catch (HttpRequestException error)
                     {

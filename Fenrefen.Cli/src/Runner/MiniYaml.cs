@@ -320,20 +320,20 @@ public static class MiniYaml
         if (text.Length >= 1 && text[0] == '"')
         {
             if (text.Length < 2 || text[^1] != '"') throw new YamlException(number, "an unclosed quote");
-            var out_ = new StringBuilder();
+            var unescaped = new StringBuilder();
             for (var i = 1; i < text.Length - 1; i++)
             {
                 var c = text[i];
-                if (c != '\\') { out_.Append(c); continue; }
+                if (c != '\\') { unescaped.Append(c); continue; }
                 // A backslash right before the closing quote has nothing to escape.
                 if (++i >= text.Length - 1) throw new YamlException(number, "a '\\' at the end of a string");
-                out_.Append(text[i] switch
+                unescaped.Append(text[i] switch
                 {
                     'n' => '\n', 't' => '\t', '"' => '"', '\\' => '\\', '/' => '/',
                     _ => throw new YamlException(number, $"'\\{text[i]}' isn't an escape this file reads")
                 });
             }
-            return out_.ToString();
+            return unescaped.ToString();
         }
         if (text.StartsWith('\'')) throw new YamlException(number, "an unclosed quote");
         return text;

@@ -148,13 +148,13 @@ public static class OpenAiCompatibleChat
                         // caller can strip that part and resend. Matched on the backend's own words, per refusal: tools on a 400, the usage ask on
                         // a 400 or 422.
                         var rejectedRequest = response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.UnprocessableEntity;
-                        var message_ = LocalErrors.MessageOf(detail);
+                        var backendMessage = LocalErrors.MessageOf(detail);
                         // Tools count only when some were sent and only on a 400. Both flags may
                         // be set at once.
-                        var aboutTools = response.StatusCode == HttpStatusCode.BadRequest && request.Tools is { Count: > 0 } && message_.Contains("tool", StringComparison.OrdinalIgnoreCase);
+                        var aboutTools = response.StatusCode == HttpStatusCode.BadRequest && request.Tools is { Count: > 0 } && backendMessage.Contains("tool", StringComparison.OrdinalIgnoreCase);
                         var aboutStreamOptions = rejectedRequest
                             && request.IncludeUsage
-                            && message_.Contains("stream_options", StringComparison.OrdinalIgnoreCase);
+                            && backendMessage.Contains("stream_options", StringComparison.OrdinalIgnoreCase);
                         // Every non-success status throws this type. When both flags are false,
                         // nothing the caller could strip was named.
                         throw new RejectedException(LocalErrors.Failed(request.Provider, request.Model, response.StatusCode, detail), aboutTools, aboutStreamOptions);

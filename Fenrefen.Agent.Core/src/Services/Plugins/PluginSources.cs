@@ -295,11 +295,11 @@ internal static class PluginSources
         client.Timeout = TimeSpan.FromSeconds(10);
         // A .NET application sends no User-Agent, and some hosts answer 403
         // without one, so both clients get one.
-        using var public_ = handler is null
+        using var publicClient = handler is null
             ? new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, ConnectCallback = PublicOnlyConnectAsync })
             : new HttpClient(handler, disposeHandler: false);
-        public_.Timeout = TimeSpan.FromSeconds(10);
-        foreach (var agent in new[] { client, public_ })
+        publicClient.Timeout = TimeSpan.FromSeconds(10);
+        foreach (var agent in new[] { client, publicClient })
             agent.DefaultRequestHeaders.UserAgent.ParseAdd($"{AgentHost.ProductName}/plugins");
         var origin = url;
         var sameOrigin = true;
@@ -311,7 +311,7 @@ internal static class PluginSources
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             if (sameOrigin && PluginHeaders.Apply(request, headers) is { } problem)
                 return (null, $"Couldn't fetch the marketplace: {problem}");
-            using var response = await (sameOrigin ? client : public_)
+            using var response = await (sameOrigin ? client : publicClient)
                 .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             var status = (int)response.StatusCode;
             if (status is >= 300 and < 400 && response.Headers.Location is { } target)
