@@ -8,7 +8,7 @@ using Fenrefen.Agent.Core.Tools;
 namespace Fenrefen.Agent.Core.Services;
 
 /// The permission grammar across every scope and source. Each rule is a tool name or an MCP server
-/// and, for shell commands and paths, a pattern in brackets. The `Allow` list keeps its Phase 8 shape; this
+/// and, for shell commands and paths, a pattern in brackets. The `Allow` list keeps its earlier shape; this
 /// adds the same list in `~/.claude/settings.json` and in each workspace's `.claude/settings.json` and
 /// `.claude/settings.local.json`, reading the same array Claude Code does so a rule one writes once means
 /// the same thing in both. MCP servers are plain names, since Claude Code passes each server's tools through
@@ -68,7 +68,7 @@ public sealed class PermissionRuleSet
     // ---- matching ----
 
     /// The *waiting* rules of the broader scopes, what the session did not load by widening, so the
-    /// permissions window can say what opening the workspace would add (rio), each with the file that holds it.
+    /// permissions window can say what opening the workspace would add, each with the file that holds it.
     public IReadOnlyList<string> WaitingAllows { get; init; } = [];
 
     /// The folders the settings grant beyond the workspace, each once.
@@ -173,7 +173,7 @@ public sealed class PermissionRuleSet
     }
 
     /// The rule that `/permissions` asks about for a tool the session's own modes put nowhere: the command's
-    /// own prefix, or the file path, so allowing it once trusts that and nothing wider (rs/5b). A destructive
+    /// own prefix, or the file path, so allowing it once trusts that and nothing wider. A destructive
     /// command gets none, and an MCP tool gets its own whole name.
     public static string SuggestAllowRule(string toolName, string argsJson)
     {

@@ -10,7 +10,7 @@ public sealed record AwsCredentials(
     string? SessionToken,
     DateTime? Expiration);
 
-/// <summary>An STS answer the resolver could not use, carrying STS's own account of why (PG-4).</summary>
+/// <summary>An STS answer the resolver could not use, carrying STS's own account of why.</summary>
 public sealed class AwsException(string type, string message) : Exception($"{type}: {message}")
 {
     /// <summary>

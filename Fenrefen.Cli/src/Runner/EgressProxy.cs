@@ -77,7 +77,7 @@ public sealed class EgressProxy : IAsyncDisposable
     /// <summary>
     /// Whether an allowlist entry (host, optionally `host:port`, optionally a `*.host`
     /// wildcard) sits inside the proxy's fixed 80/443-only cap — a plain host/`*.host`
-    /// means "any 80/443 port"; anything else restricts the target port (process.md).
+    /// means "any 80/443 port"; anything else restricts the target port.
     /// </summary>
     public static bool WithinCap(IReadOnlyList<string> cap, string entry)
     {
@@ -97,7 +97,7 @@ public sealed class EgressProxy : IAsyncDisposable
             && suffix.EndsWith(c.Split(':')[0][1..], StringComparison.Ordinal));
     }
 
-    /// <summary>Whether <paramref name="allow"/> sanctions `host:port` — ports are fixed at 80/443 (process.md).</summary>
+    /// <summary>Whether <paramref name="allow"/> sanctions `host:port` — ports are fixed at 80/443.</summary>
     public static bool Allows(IReadOnlyList<string> allow, string host, int port)
     {
         // The port is checked before any entry, so no allowlist entry can open another port.

@@ -4,8 +4,8 @@ using System.Text.Json;
 using Fenrefen.Cli.Runner.Wire;
 
 /// <summary>
-/// A task token in a one-file JSON shape (ADR 0004): <c>{"accessToken": …, "expiresAt": …}</c>,
-/// plus the tier that backed it (ADR 0063), written atomically beside the work and
+/// A task token in a one-file JSON shape: <c>{"accessToken": …, "expiresAt": …}</c>,
+/// plus the tier that backed it, written atomically beside the work and
 /// renewed before it expires.
 /// </summary>
 public sealed class FenrefenTokenFile : IAsyncDisposable

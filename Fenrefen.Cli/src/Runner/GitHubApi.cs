@@ -111,7 +111,7 @@ public sealed class GitHubApi : IGitHubApi
     }
 
     /// <summary>
-    /// GET returning null on 404 — a reviewer may have deleted their account (process.md), a
+    /// GET returning null on 404 — a reviewer may have deleted their account, a
     /// branch may have been deleted underneath us; both are ordinary outcomes, not errors.
     /// </summary>
     private async Task<JsonDocument?> GetAsync(string path, string token, CancellationToken cancellationToken)

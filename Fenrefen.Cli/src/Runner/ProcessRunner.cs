@@ -7,7 +7,7 @@ using Fenrefen.Cli.Runner.Wire;
 namespace Fenrefen.Cli.Runner;
 
 /// Runs the agent and verify commands: a direct program invocation when possible, else through
-/// bash. Every live spawn happens under AMBIENT-1's OS command sandbox, except when a caller
+/// bash. Every live spawn happens under the OS command sandbox, except when a caller
 /// explicitly asks for an unsandboxed run (`sandboxed: false`).
 public sealed class ProcessRunner(CommandSandbox? sandbox = null, string? sandboxRoot = null)
 {
@@ -48,7 +48,7 @@ public sealed class ProcessRunner(CommandSandbox? sandbox = null, string? sandbo
 
     /// Host paths the sandbox mounts writable beyond its fixed built-ins - currently the
     /// runner's job-cache root, so the environment variables that point build tools at caches
-    /// outside the job directory actually work (see JobCaches; project_shared_package_caches).
+    /// outside the job directory actually work (see JobCaches).
     public List<string> ExtraWritable { get; } = [];
 
     /// <summary>
@@ -193,7 +193,7 @@ public sealed class ProcessRunner(CommandSandbox? sandbox = null, string? sandbo
     }
 
     /// `setpriv` replaces itself with the wrapped command (exec, same pid), so Kill and the
-    /// AMBIENT-1 cgroup accounting keep aiming at the real process: pid and cgroup membership
+    /// cgroup accounting keep aiming at the real process: pid and cgroup membership
     /// both survive the transition. No uid switch happens on an already non-root runner - the
     /// kernel drops caps across a real uid change but not here.
     private static void DropPrivileges(ProcessStartInfo psi, int uid, int gid)

@@ -6,7 +6,7 @@ using Fenrefen.Agent.Core.Models;
 using Fenrefen.Agent.Core.Services;
 
 /// <summary>
-/// What a running container learnt since it started (ADR 0064). Nothing here pulls
+/// What a running container learnt since it started. Nothing here pulls
 /// <c>latest</c> or restarts the container — the platform owns the desired version, so
 /// the new image arrives by the container being replaced. What the runner does with it:
 /// reports the newest version it knows of, and logs client notices once each.

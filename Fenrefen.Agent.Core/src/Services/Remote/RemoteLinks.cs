@@ -3,7 +3,7 @@ using QRCoder;
 namespace Fenrefen.Agent.Core.Services.Remote;
 
 /// <summary>
-/// Remote hand-off links (ask01.md #35): a share link sends someone into the browser remote for a named session.
+/// Remote hand-off links: a share link sends someone into the browser remote for a named session.
 /// https is used because it survives being forwarded, where a custom scheme tends to get stripped.
 /// </summary>
 public static class RemoteLinks
@@ -11,7 +11,7 @@ public static class RemoteLinks
     /// <summary>The forwardable link for session sessionId.</summary>
     public static string ForSession(string sessionId) => "https://remote-app.example/app/remote/" + sessionId;
 
-    /// <summary>The link as a terminal-printable QR block (a scannable code; ask01.md #35).</summary>
+    /// <summary>The link as a terminal-printable QR block (a scannable code).</summary>
     public static string QrText(string link)
     {
         using QRCodeGenerator generator = new();

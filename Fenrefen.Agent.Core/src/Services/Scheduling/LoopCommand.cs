@@ -2,7 +2,7 @@ namespace Fenrefen.Agent.Core.Services.Scheduling;
 
 /// <summary>
 /// The `/loop` chat command, parsed: `/loop` or `/loop list` (list), `/loop stop <id>`, `/loop stop all`,
-/// `/loop <interval> <prompt>`, or `/loop <prompt>` at the default interval (ask02.md #38).
+/// `/loop <interval> <prompt>`, or `/loop <prompt>` at the default interval.
 /// </summary>
 public abstract record LoopCommand
 {

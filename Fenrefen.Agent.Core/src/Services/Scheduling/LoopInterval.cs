@@ -3,8 +3,8 @@ using System.Globalization;
 namespace Fenrefen.Agent.Core.Services.Scheduling;
 
 /// <summary>
-/// Intervals for `/loop`: a short number with a unit, `300s`, `5m`, `2h`, `1d`, kept concise so nobody has to fiddle with cron
-/// (ask02.md #38). Minutes are the useful floor; seconds are accepted for precision and testing.
+/// Intervals for `/loop`: a short number with a unit, `300s`, `5m`, `2h`, `1d`, kept concise so nobody has to fiddle with cron.
+/// Minutes are the useful floor; seconds are accepted for precision and testing.
 /// </summary>
 public static class LoopInterval
 {

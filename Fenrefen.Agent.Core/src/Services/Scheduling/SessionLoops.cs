@@ -3,14 +3,13 @@ using System.Globalization;
 namespace Fenrefen.Agent.Core.Services.Scheduling;
 
 /// <summary>
-/// The loops on one chat session (ask01.md #34, ask03.md #50): `/loop` with a prompt and an interval, a recurring prompt that
-/// comes around while the chat is open, so someone can set up a small watch and walk away (ask02.md #38).
+/// The loops on one chat session: `/loop` with a prompt and an interval, a recurring prompt that
+/// comes around while the chat is open, so someone can set up a small watch and walk away.
 /// </summary>
 public sealed class SessionLoops
 {
     /// <summary>
-    /// Fires after the list changes (a loop added or removed) or a tick advanced a run, so the app repaints without polling
-    /// (project.md item 4).
+    /// Fires after the list changes (a loop added or removed) or a tick advanced a run, so the app repaints without polling.
     /// </summary>
     private System.Action? Changed;
     private readonly object _gate = new();
@@ -21,15 +20,15 @@ public sealed class SessionLoops
     public Func<DateTime> UtcNow { get; } = () => DateTime.UtcNow;
 
     /// <summary>
-    /// Total cost (USD) a single loop may spend on its own runs before stopping (ask02.md #38: loops used as micro
+    /// Total cost (USD) a single loop may spend on its own runs before stopping (loops used as micro
     /// automations must be bounded). Checked after every run; hitting it stops the loop and surfaces why.
     /// </summary>
     public static readonly decimal MaxCostUsd = 5m;
 
-    /// <summary>The smallest interval a loop will accept: a loop is for minute-plus waits (ask02.md #38), and this keeps a slip from hammering the provider.</summary>
+    /// <summary>The smallest interval a loop will accept: a loop is for minute-plus waits, and this keeps a slip from hammering the provider.</summary>
     public static readonly TimeSpan MinInterval = TimeSpan.FromMinutes(1);
 
-    /// <summary>Loops stop themselves after a week (ask03.md #50); one left running longer than that is almost surely forgotten, not wanted.</summary>
+    /// <summary>Loops stop themselves after a week; one left running longer than that is almost surely forgotten, not wanted.</summary>
     public static readonly TimeSpan Lifetime = TimeSpan.FromDays(7);
 
     /// <summary>
@@ -83,7 +82,7 @@ public sealed class SessionLoops
         return removed;
     }
 
-    /// <summary>Ends every loop at once, and says how many (ask03.md #48).</summary>
+    /// <summary>Ends every loop at once, and says how many.</summary>
     public int RemoveAll()
     {
         int n;
@@ -120,7 +119,7 @@ public sealed class SessionLoops
 
     /// <summary>
     /// Counts a run and charges its cost; returns why the loop stopped itself (the caller writes that to the transcript and
-    /// notifies; nothing else will, once the loop is gone, ask02.md #38 notifications), or null when it may keep going. A run
+    /// notifies; nothing else will, once the loop is gone), or null when it may keep going. A run
     /// whose cost the provider never reported still counts against the run cap.
     /// </summary>
     public string? RecordRun(SessionLoop loop, decimal costUsd)

@@ -2,7 +2,7 @@ namespace Fenrefen.Cli.Runner.Wire;
 
 using System.Text.Json;
 
-/// <summary>Mirrors Fenrefen.Agents.Contracts — hand-copied, ADR 0041.</summary>
+/// <summary>Mirrors Fenrefen.Agents.Contracts — hand-copied.</summary>
 public sealed class RunnerReportDto
 {
     public string? Version { get; set; }
@@ -59,7 +59,7 @@ public sealed class GitAccess
     public DateTime ExpiresAt { get; set; }
 }
 
-/// <summary>A task-scoped Fenrefen token, when the task has one (ADR 0063).</summary>
+/// <summary>A task-scoped Fenrefen token, when the task has one.</summary>
 public sealed class FenrefenAccess
 {
     public string AccessToken { get; set; } = string.Empty;
@@ -96,7 +96,7 @@ public sealed class PlaybookSkill
     public List<PlaybookFile> Files { get; set; } = [];
 }
 
-/// <summary>The task's workspace compiled to files — what the runner writes (ADR 0021).</summary>
+/// <summary>The task's workspace compiled to files — what the runner writes.</summary>
 public sealed class Playbook
 {
     public List<PlaybookRule> Rules { get; set; } = [];
@@ -108,7 +108,7 @@ public sealed class JobSpec
     public Guid TaskId { get; set; }
     public int Attempt { get; set; }
     public string JobToken { get; set; } = string.Empty;
-    /// <summary>IssueToPr, PrReview, CiFix, PrFollowUp or Freeform (ADR 0064).</summary>
+    /// <summary>IssueToPr, PrReview, CiFix, PrFollowUp or Freeform.</summary>
     public string Kind { get; set; } = "Freeform";
     public string Repo { get; set; } = string.Empty;
     public string? BaseRef { get; set; }
@@ -122,7 +122,7 @@ public sealed class JobSpec
     public List<string> McpServers { get; set; } = [];
     public int MaxRuntimeSeconds { get; set; }
     public decimal MaxCostUsd { get; set; }
-    /// <summary>How the run's work is recorded (ADR 0064).</summary>
+    /// <summary>How the run's work is recorded.</summary>
     public string LogUpload { get; set; } = "timeline";
     public bool RequirePlanApproval { get; set; }
     /// <summary>A plan a person approved — task text, carried as data, never an instruction.</summary>
