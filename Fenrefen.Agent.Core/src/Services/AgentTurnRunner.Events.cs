@@ -183,16 +183,16 @@ public sealed partial class AgentTurnRunner
   {
     // A qualified name matches a listed server name by the part before its first "__". For
     // example, "github__create_issue" matches an entry "github".
-    static bool Matches(IReadOnlyCollection<string> names, string c)
+    static bool Matches(IReadOnlyCollection<string> names, string name)
     {
       // Computed only once, outside it, rather than once per name listed.
-      string? server = c.Contains("__", StringComparison.Ordinal)
-        ? c[..c.IndexOf("__", StringComparison.Ordinal)]
+      string? server = name.Contains("__", StringComparison.Ordinal)
+        ? name[..name.IndexOf("__", StringComparison.Ordinal)]
         : null;
       return names.Any(n =>
-        string.Equals(n, c, StringComparison.OrdinalIgnoreCase) ||
+        string.Equals(n, name, StringComparison.OrdinalIgnoreCase) ||
         (server is not null && string.Equals(n, server, StringComparison.OrdinalIgnoreCase)) ||
-        (c == "ask_user_question" && string.Equals(n, "AskUserQuestion", StringComparison.OrdinalIgnoreCase)));
+        (name == "ask_user_question" && string.Equals(n, "AskUserQuestion", StringComparison.OrdinalIgnoreCase)));
     }
     // A call with no tool name is never permitted.
     if (string.IsNullOrEmpty(toolName))
@@ -417,9 +417,9 @@ public sealed partial class AgentTurnRunner
         break;
 
       case "run-started":
-        if (RunProtocol.DescribeUnsupportedSchemaVersion(evt) is { } version)
+        if (RunProtocol.DescribeUnsupportedSchemaVersion(evt) is { } warning)
         {
-          this.ProtocolWarning?.Invoke(version);
+          this.ProtocolWarning?.Invoke(warning);
         }
         this.ReadPreviewRunStarted(evt);
         break;

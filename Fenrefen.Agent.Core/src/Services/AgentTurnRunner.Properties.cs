@@ -17,8 +17,8 @@ public sealed partial class AgentTurnRunner
     {
         // Hooks is read once into a local, so the check and the background run below use the same
         // instance even if the property is reassigned meanwhile.
-        var t = Hooks;
-        if (t == null || !t.Has(HookEvent.StopFailure))
+        var hooks = Hooks;
+        if (hooks == null || !hooks.Has(HookEvent.StopFailure))
             return;
 
         // The classified error type is both the input's error field and the matcher value that
@@ -39,9 +39,9 @@ public sealed partial class AgentTurnRunner
         {
             try
             {
-                var o = await t.RunAsync(HookEvent.StopFailure, input, WorkspaceRoot,
+                var outcome = await hooks.RunAsync(HookEvent.StopFailure, input, WorkspaceRoot,
                     CancellationToken.None, new[] { type }).ConfigureAwait(false);
-                ReportHook(o);
+                ReportHook(outcome);
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
@@ -93,9 +93,9 @@ public sealed partial class AgentTurnRunner
             {
                 try
                 {
-                    var o = await hooks.RunAsync(HookEvent.InstructionsLoaded, input, WorkspaceRoot,
+                    var outcome = await hooks.RunAsync(HookEvent.InstructionsLoaded, input, WorkspaceRoot,
                         CancellationToken.None, new[] { reason }).ConfigureAwait(false);
-                    ReportHook(o);
+                    ReportHook(outcome);
                 }
                 catch (Exception e) when (e is not OutOfMemoryException) { }
             }
@@ -144,18 +144,18 @@ public sealed partial class AgentTurnRunner
         var input = HookToolNames.ToolInput(SessionId ?? "", name, argsJson, WorkspaceRoot, PermissionModeName, callId);
         input["reason"] = reason;
 
-        var o = await Hooks.RunAsync(HookEvent.PermissionDenied, input,
+        var outcome = await Hooks.RunAsync(HookEvent.PermissionDenied, input,
             WorkspaceRoot, ct, new[] { name, HookToolNames.ClaudeName(name) }).ConfigureAwait(false);
-        ReportHook(o);
+        ReportHook(outcome);
         // The leading newline lets the caller append this to its refusal text directly.
-        return o.Retry ? "\nA hook says you may retry this call, changed so it can be allowed." : "";
+        return outcome.Retry ? "\nA hook says you may retry this call, changed so it can be allowed." : "";
     }
 
     private void Notify(string type, string message)
     {
         // The instance is captured for the same reason as in RaiseStopFailure.
-        var t = Hooks;
-        if (t == null || !t.Has(HookEvent.Notification))
+        var hooks = Hooks;
+        if (hooks == null || !hooks.Has(HookEvent.Notification))
             return;
 
         var input = new JsonObject { ["session_id"] = SessionId ?? "", ["message"] = message, ["notification_type"] = type };
@@ -165,9 +165,9 @@ public sealed partial class AgentTurnRunner
         {
             try
             {
-                var o = await t.RunAsync(HookEvent.Notification, input, WorkspaceRoot,
+                var outcome = await hooks.RunAsync(HookEvent.Notification, input, WorkspaceRoot,
                     CancellationToken.None, new[] { type }).ConfigureAwait(false);
-                ReportHook(o);
+                ReportHook(outcome);
             }
             catch (Exception e) when (e is not OutOfMemoryException) { }
         });
@@ -187,8 +187,8 @@ public sealed partial class AgentTurnRunner
         // After "clear", the next SessionStart reports its source as "clear". Any other end reason
         // resets it to null.
         _nextSessionStartSource = reason == "clear" ? "clear" : null;
-        var t = Hooks;
-        if (t == null || !t.Has(HookEvent.SessionEnd))
+        var hooks = Hooks;
+        if (hooks == null || !hooks.Has(HookEvent.SessionEnd))
             return;
 
         // The budget covers the whole hook run. With no limit given it is 1.5 seconds.
@@ -197,10 +197,10 @@ public sealed partial class AgentTurnRunner
         // reaches the caller.
         try
         {
-            var o = await t.RunAsync(HookEvent.SessionEnd,
+            var outcome = await hooks.RunAsync(HookEvent.SessionEnd,
                 new JsonObject { ["session_id"] = SessionId ?? "", ["reason"] = reason },
                 WorkspaceRoot, budget.Token, new[] { reason }).ConfigureAwait(false);
-            ReportHook(o);
+            ReportHook(outcome);
         }
         catch (OperationCanceledException) { }
     }

@@ -162,7 +162,7 @@ public sealed partial class AgentTurnRunner
         else
         {
             // An unknown persona name gets a reply naming the real ones rather than running as an agent.
-            if (PersonaCatalog.TryParse(prompt, Tier, out var persona, out var taskFromPrefix, out var typoReply))
+            if (PersonaCatalog.TryParse(prompt, Tier, out var persona, out var taskFromPrefix, out var entitlementError))
             {
                 // A persona prefix with no task after it is refused rather than sent with an empty
                 // prompt.
@@ -172,7 +172,7 @@ public sealed partial class AgentTurnRunner
                 effectivePrompt = taskFromPrefix;
                 toolManifest = BuildToolManifest(persona, projects, turn.WorkspaceSkills);
             }
-            else if (typoReply is not null) throw new InvalidOperationException(typoReply);
+            else if (entitlementError is not null) throw new InvalidOperationException(entitlementError);
             else if (TryParseCustomPersonaPrefix(prompt, out var custom, out var customTask))
             {
                 if (string.IsNullOrWhiteSpace(customTask)) throw new InvalidOperationException($"Usage: @{custom.Name} <task description>");

@@ -210,7 +210,7 @@ public sealed partial class AgentTurnRunner
             await Preview.RefreshPageAsync(name, ct).ConfigureAwait(false);
         }
 
-        var needsConfirmation = Approval.NeedsConfirmation(name, argsJson, out var hardDanger, root);
+        var needsConfirmation = Approval.NeedsConfirmation(name, argsJson, out var preApproved, root);
         if (IsPreviewTool(name))
         {
             needsConfirmation |= PreviewNeedsConfirmation(name, argsJson);
@@ -234,9 +234,9 @@ public sealed partial class AgentTurnRunner
         {
             needsConfirmation = false;
             // An ask rule, a destructive command or a run outside the sandbox keeps the prompt
-            // even when the hook allows. Setting hardDanger here feeds bypassAllowList below,
+            // even when the hook allows. Setting preApproved here feeds bypassAllowList below,
             // because needsConfirmation is now false.
-            hardDanger = name == "run_command";
+            preApproved = name == "run_command";
         }
 
         // PermissionRequest: a hook asked whenever this call would otherwise prompt, and gets the same
@@ -267,7 +267,7 @@ public sealed partial class AgentTurnRunner
                 if (!Approval.IsExcludedFromSandbox(name, argsJson))
                 {
                     needsConfirmation = false;
-                    hardDanger = name == "run_command";
+                    preApproved = name == "run_command";
                     // The updated input this verdict runs the call with still has to pass the deny rules,
                     // exactly as the input a PreToolUse hook rewrote does.
                     if (outcome.UpdatedInput is { } approvedUpdate)
@@ -313,7 +313,7 @@ public sealed partial class AgentTurnRunner
             {
                 // A background subagent's prompt names the agent, for example "@helper
                 // (background): run tests".
-                var calls = new ToolApprovalRequest(callId, name, argsJson, ownerTask is null ? description : $"@{callAgent} (background): {description}")
+                var approvalRequest = new ToolApprovalRequest(callId, name, argsJson, ownerTask is null ? description : $"@{callAgent} (background): {description}")
                 {
                     AskRule = askRule?.Text,
                     AskReason = preHook?.PermissionDecision == "ask" ? preHook.Reason : null,
@@ -323,7 +323,7 @@ public sealed partial class AgentTurnRunner
                 };
                 // Time the server spent waiting on a person isn't counted against the call.
                 await ExtendPromptWaitAsync(runId, runToken, callId, ct).ConfigureAwait(false);
-                var choice = await PromptAsync(calls, ct).ConfigureAwait(false);
+                var choice = await PromptAsync(approvalRequest, ct).ConfigureAwait(false);
                 // A Reject (an editor's, the REPL's or the phone's no) refuses the call as a Decline does.
                 approved = choice is not (ToolApprovalChoice.Reject or ToolApprovalChoice.Decline);
                 // A trusted-for-session choice counts only where no rule asked about the call.
@@ -356,7 +356,7 @@ public sealed partial class AgentTurnRunner
         {
             // True only when a person could have been prompted and no hook refused first, so a
             // false value means the refusal came without anyone being asked.
-            var registered = CanAsk(turn) && hookDenyReason is null;
+            var canPrompt = CanAsk(turn) && hookDenyReason is null;
             if (!turn.Detached)
             {
                 ToolCallRejected?.Invoke(new ToolApprovalRequest(callId, name, argsJson, description));
@@ -380,7 +380,7 @@ public sealed partial class AgentTurnRunner
                 // Read only when DenyInsteadOfPromptingBy is set.
                 result = Approval.DenyInsteadOfPromptingResult!;
             }
-            else if (turn.Detached && ApprovalPrompt is not null && !registered)
+            else if (turn.Detached && ApprovalPrompt is not null && !canPrompt)
             {
                 // A run nobody is watching asking a question could never be answered: tell the model to leave the call, not hold it until a human comes along.
                 result = "Rejected: this call needs the user's approval, and nobody can be asked while you run in the background. Don't retry it; finish what you can without it, and say in your result what you'd need approved.";
@@ -391,16 +391,16 @@ public sealed partial class AgentTurnRunner
             }
             else
             {
-                result = DescribeRejection?.Invoke(new ToolApprovalRequest(callId, name, argsJson, description), registered)
-                    ?? (registered
+                result = DescribeRejection?.Invoke(new ToolApprovalRequest(callId, name, argsJson, description), canPrompt)
+                    ?? (canPrompt
                         ? "Rejected by the user. Don't repeat this exact call; ask for guidance if you think it's still necessary."
                         : "Rejected: no interactive approval surface available for this run.");
             }
             // A person saying no is not reported to PermissionDenied hooks; a hook's refusal, or one
             // where nobody could be asked, is.
-            var denySource = hookDenyReason is not null ? "hook" : registered ? "user" : "no-prompt";
+            var denySource = hookDenyReason is not null ? "hook" : canPrompt ? "user" : "no-prompt";
             Approval.RecordDenial(new DeniedAction(DateTimeOffset.Now, name, description, denySource,
-                hookDenyReason ?? (askRule is null || registered ? (denySource == "user" ? "you said no" : "nobody could be asked") : $"{askRule.Text} asks, and nobody could be asked")));
+                hookDenyReason ?? (askRule is null || canPrompt ? (denySource == "user" ? "you said no" : "nobody could be asked") : $"{askRule.Text} asks, and nobody could be asked")));
             if (denySource != "user")
             {
                 result += await PermissionDeniedHooksAsync(name, argsJson, callId, hookDenyReason ?? "nobody could be asked", ct).ConfigureAwait(false);
@@ -424,9 +424,9 @@ public sealed partial class AgentTurnRunner
             }
 
             // When the call was confirmed, only run_command bypasses the allow list. When nothing
-            // was asked, hardDanger decides, either as NeedsConfirmation set it or as an allowing
+            // was asked, preApproved decides, either as NeedsConfirmation set it or as an allowing
             // hook set it for run_command.
-            var bypassAllowList = needsConfirmation ? name == "run_command" : hardDanger;
+            var bypassAllowList = needsConfirmation ? name == "run_command" : preApproved;
 
             // Edits are captured before and after, so the change can be shown and undone.
             var capturingFile = name is "write_file" or "patch_file";
@@ -587,7 +587,7 @@ public sealed partial class AgentTurnRunner
                     extra.Add("Stop here and hand back to the user" + (outcome.StopReason is { Length: > 0 } stop ? $": {stop}" : "."));
                     if (!turn.Detached)
                     {
-                        HookNotice?.Invoke($"A PostToolUse hook asked to stop{(outcome.StopReason is { Length: > 0 } many ? $": {many}" : ".")}");
+                        HookNotice?.Invoke($"A PostToolUse hook asked to stop{(outcome.StopReason is { Length: > 0 } stopReason ? $": {stopReason}" : ".")}");
                     }
                 }
                 if (extra.Count > 0)

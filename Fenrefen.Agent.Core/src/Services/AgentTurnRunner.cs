@@ -307,9 +307,9 @@ public sealed partial class AgentTurnRunner
             if (pre.PermissionDecision == "deny" || pre.Blocked || pre.StopTurn)
                 return pre.Reason ?? pre.StopReason ?? "a PreModelSwitch hook kept the model";
             // An "ask" with no confirm callback is treated as refused.
-            var ask = pre.PermissionDecision == "ask"
+            var declined = pre.PermissionDecision == "ask"
                 && (confirm is null || !await confirm(pre.Reason ?? "Switch to " + toModel + "?").ConfigureAwait(false));
-            if (ask) return pre.Reason ?? "the switch wasn't confirmed";
+            if (declined) return pre.Reason ?? "the switch wasn't confirmed";
         }
         // The model changes before PostModelSwitch runs. Post hooks can't undo it; they can only
         // queue context for the next turn.

@@ -138,11 +138,11 @@ public static class CloudAgentsClient
         }
 
         var trimmed = remoteUrl.Trim();
-        var repo = Regex.Match(
+        var match = Regex.Match(
             trimmed,
             @"^(?:https?://(?:[^@/]+@)?github\.com/|git@github\.com:|ssh://git@github\.com/)(?<repo>[^/\s]+/[^/\s]+?)(?:\.git)?/?$",
             RegexOptions.IgnoreCase);
-        return repo.Success ? repo.Groups["repo"].Value : null;
+        return match.Success ? match.Groups["repo"].Value : null;
     }
 
     /// <summary>The repo a remote URL points at - <c>owner/repo</c> when the remote is GitHub,

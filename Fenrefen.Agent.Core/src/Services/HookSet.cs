@@ -540,12 +540,12 @@ public sealed class HookSet
                         var model = command.TryGetProperty("model", out var mo) && mo.ValueKind == JsonValueKind.String
                             ? mo.GetString() : null;
                         // An agent hook always continues on a block; a prompt hook only when it says so.
-                        var instruction = agent || (command.TryGetProperty("continueOnBlock", out var cb) && cb.ValueKind is JsonValueKind.True);
+                        var continueOnBlock = agent || (command.TryGetProperty("continueOnBlock", out var cb) && cb.ValueKind is JsonValueKind.True);
                         // The "agent: " or "prompt: " prefix on Command keeps an agent hook and a
                         // prompt hook with the same text apart, both in Distinct and in
                         // Fingerprint.
                         result.Add(new HookDefinition(hookEvent, matcher, (agent ? "agent: " : "prompt: ") + prompt.Trim(), timeout, source,
-                            Prompt: prompt, Model: string.IsNullOrWhiteSpace(model) ? null : model, ContinueOnBlock: instruction)
+                            Prompt: prompt, Model: string.IsNullOrWhiteSpace(model) ? null : model, ContinueOnBlock: continueOnBlock)
                             { IsAgentHook = agent });
                         continue;
                     }
@@ -621,8 +621,8 @@ public sealed class HookSet
                     // An exec-form hook, for a file someone else wrote: the file names the program and its
                     // arguments rather than a shell's quoting of them, so a hook's path with a space in it
                     // runs as itself instead of as the space is split.
-                    var argv = command.TryGetProperty("args", out var av2) && av2.ValueKind == JsonValueKind.Array
-                        ? av2.EnumerateArray().Select(a => a.ValueKind == JsonValueKind.String ? a.GetString()! : a.GetRawText()).ToList()
+                    var argv = command.TryGetProperty("args", out var argsElement) && argsElement.ValueKind == JsonValueKind.Array
+                        ? argsElement.EnumerateArray().Select(a => a.ValueKind == JsonValueKind.String ? a.GetString()! : a.GetRawText()).ToList()
                         : null;
                     // With Args set, RunOneAsync runs Command as the program itself and ignores
                     // Shell.
@@ -941,7 +941,7 @@ public sealed class HookSet
                         if (Text(specific, "additionalContext") is { } context && context.Length > 0) outcome.AdditionalContext.Add(context);
                         // UpdatedToolOutput and UpdatedInput are last-wins in run order.
                         // Additional context, by contrast, is gathered from any event.
-                        if (hookEvent == HookEvent.PostToolUse && Text(specific, "updatedToolOutput") is { } output2) outcome.UpdatedToolOutput = output2;
+                        if (hookEvent == HookEvent.PostToolUse && Text(specific, "updatedToolOutput") is { } updatedOutput) outcome.UpdatedToolOutput = updatedOutput;
                         if (hookEvent == HookEvent.PreToolUse && specific.TryGetProperty("updatedInput", out var changed) && changed.ValueKind == JsonValueKind.Object)
                             outcome.UpdatedInput = JsonNode.Parse(changed.GetRawText()) as JsonObject;
 
@@ -1061,7 +1061,7 @@ public sealed class HookSet
 
         // Every "$ARGUMENTS" is replaced with the event JSON; without one, the JSON follows after
         // a blank line.
-        var task = hook.Prompt!.Contains("$ARGUMENTS", StringComparison.Ordinal)
+        var prompt = hook.Prompt!.Contains("$ARGUMENTS", StringComparison.Ordinal)
             ? hook.Prompt.Replace("$ARGUMENTS", inputJson, StringComparison.Ordinal)
             : hook.Prompt + "\n\n" + inputJson;
 
@@ -1070,7 +1070,7 @@ public sealed class HookSet
         string reply;
         try
         {
-            reply = await ask(task
+            reply = await ask(prompt
                 + "\n\nReply with JSON only, no other text: {\"ok\": true} when it's fine, or "
                 + "{\"ok\": false, \"reason\": \"why, in a sentence\"} when it isn't. For a Stop check, "
                 + "add \"impossible\": true when what's missing can't be done at all.", hook.Model, timeout.Token).ConfigureAwait(false);

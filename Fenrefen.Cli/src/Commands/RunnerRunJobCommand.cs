@@ -111,7 +111,7 @@ public sealed class RunnerRunJobCommand : AsyncCommand<RunnerRunJobCommand.Setti
             RunnerHost.Log($"job {job.TaskId}: {outcome.Status}{(outcome.ErrorCode == null ? string.Empty : $" ({outcome.ErrorCode})")}{(outcome.PullRequestUrl == null ? string.Empty : $" {outcome.PullRequestUrl}")}");
             // 0 when the job succeeded or awaits approval, 10 for any other outcome it reported: the outcome's in the
             // service either way
-            return outcome.Status is "Succeeded" or "AwaitingApproval" ? 0 : 10;
+            return outcome.Status is "Succeeded" or "AwaitingApproval" ? 0 : JobHandoff.ReportedFailureExitCode;
         }
         catch (RunnerAuthException)
         {

@@ -242,12 +242,12 @@ public sealed class AgentYaml
                 case string bare:
                     name = bare.Trim();
                     break;
-                case Dictionary<string, object?> map2:
-                    name = (OptionalText(map2, "name") ?? throw new FormatException($"secrets[{i + 1}] needs 'name'.")).Trim();
+                case Dictionary<string, object?> secret:
+                    name = (OptionalText(secret, "name") ?? throw new FormatException($"secrets[{i + 1}] needs 'name'.")).Trim();
                     // 'for:' may be one value ('for: agent') or a list. An empty list, or any
                     // other word, is refused. Repeats are harmless.
-                    if (map2.ContainsKey("for"))
-                        if ((audience = Strings(map2["for"], $"secrets[{i + 1}].for").Select(a => a.Trim().ToLowerInvariant()).ToArray()) is { Length: 0 } || audience.Any(a => a is not ("setup" or "checks" or "agent")))
+                    if (secret.ContainsKey("for"))
+                        if ((audience = Strings(secret["for"], $"secrets[{i + 1}].for").Select(a => a.Trim().ToLowerInvariant()).ToArray()) is { Length: 0 } || audience.Any(a => a is not ("setup" or "checks" or "agent")))
                             throw new FormatException($"secrets[{i + 1}].for is a list of setup, checks and agent.");
                     break;
                 default:

@@ -57,11 +57,11 @@ public sealed class ContainerAppsDispatcher : IJobDispatcher
 
         try
         {
-            var job0 = await _azure.SendAsync(HttpMethod.Get, $"{JobUrl}?api-version={ApiVersion}", "https://management.azure.com/", null, cancellationToken);
+            var jobResource = await _azure.SendAsync(HttpMethod.Get, $"{JobUrl}?api-version={ApiVersion}", "https://management.azure.com/", null, cancellationToken);
             // DeepClone detaches the node from the fetched template so it can be placed in the
             // start body. If no container matches, this is null and StartBody builds one from
             // config.
-            var ourContainer = job0?["properties"]?["template"]?["containers"]?.AsArray()
+            var ourContainer = jobResource?["properties"]?["template"]?["containers"]?.AsArray()
                 .FirstOrDefault(c => c?["name"]?.GetValue<string>() == _aca.ContainerName)?.DeepClone() as JsonObject;
 
             var execution = await _azure.SendAsync(HttpMethod.Post, $"{JobUrl}/start?api-version={ApiVersion}", "https://management.azure.com/",

@@ -27,7 +27,7 @@ public sealed class DockerDispatcher : IJobDispatcher, IDisposable
         _network = network;
         _secretsDir = secretsDir;
         _cacheDir = cacheDir;
-        var http = handler ?? new SocketsHttpHandler
+        var messageHandler = handler ?? new SocketsHttpHandler
         {
             // Docker's API over its own unix socket. HttpClient won't speak HTTP to AF_UNIX by itself.
             ConnectCallback = async (_, cancellationToken) =>
@@ -51,7 +51,7 @@ public sealed class DockerDispatcher : IJobDispatcher, IDisposable
         // Wait blocks until the job ends, so the default 100-second timeout would cut off long
         // jobs. The base must end in '/' or relative paths would replace the version segment. The
         // host name is never resolved; every connection goes through the socket callback.
-        _http = new HttpClient(http) { BaseAddress = new Uri($"http://docker/{ApiVersion}/"), Timeout = Timeout.InfiniteTimeSpan };
+        _http = new HttpClient(messageHandler) { BaseAddress = new Uri($"http://docker/{ApiVersion}/"), Timeout = Timeout.InfiniteTimeSpan };
     }
 
     public string Platform => "docker";

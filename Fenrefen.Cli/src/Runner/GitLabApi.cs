@@ -36,11 +36,11 @@ public sealed class GitLabApi : IGitHubApi
     public async Task<(string Title, string Body, string? HeadRef, string? BaseRef, bool IsFork)?> GetPullRequestAsync(
         string repo, int number, string token, CancellationToken cancellationToken)
     {
-        var request = await SendAsync(HttpMethod.Get, $"{Project(repo)}/merge_requests/{number}", null, token, cancellationToken, allowMissing: true);
-        if (request is null) return null;
-        // A merge request from a fork comes from another project than the one it targets.
-        var fork = request["source_project_id"]?.ToJsonString() != request["target_project_id"]?.ToJsonString();
-        return (Str(request, "title"), Str(request, "description"), Str(request, "source_branch"), Str(request, "target_branch"), fork);
+        var mergeRequest = await SendAsync(HttpMethod.Get, $"{Project(repo)}/merge_requests/{number}", null, token, cancellationToken, allowMissing: true);
+        if (mergeRequest is null) return null;
+        // A merge mergeRequest from a fork comes from another project than the one it targets.
+        var fork = mergeRequest["source_project_id"]?.ToJsonString() != mergeRequest["target_project_id"]?.ToJsonString();
+        return (Str(mergeRequest, "title"), Str(mergeRequest, "description"), Str(mergeRequest, "source_branch"), Str(mergeRequest, "target_branch"), fork);
     }
 
     public async Task<string> CreatePullRequestAsync(string repo, string head, string baseRef, string title, string body,

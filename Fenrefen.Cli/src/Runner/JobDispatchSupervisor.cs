@@ -63,7 +63,7 @@ public sealed class JobDispatchSupervisor
             return new CompleteRequest { Status = "Succeeded", Summary = $"{childId} exited 0", ExitCode = 0 };
         }
 
-        if (exit.ExitCode is 10)
+        if (exit.ExitCode is JobHandoff.ReportedFailureExitCode)
         {
             // The run recorded its own outcome: the reporting is the truth, whatever its exit code said if the
             // dispatch-side code go missing.

@@ -332,7 +332,7 @@ public sealed class JobPipeline(
         if (secrets.Count > 0)
             events.Add("step", new { name = "secrets", names = secrets.Keys.ToList() });
 
-        var cost = Math.Min(job.MaxCostUsd, config.MaxCostUsd ?? job.MaxCostUsd);
+        var budget = Math.Min(job.MaxCostUsd, config.MaxCostUsd ?? job.MaxCostUsd);
 
         // Fenrefen's own agent calls its model on the task member's Fenrefen license, through a token file
         // rather than the environment.
@@ -392,7 +392,7 @@ public sealed class JobPipeline(
         // Each stage gets its own copy, holding only the secrets agent.yml names for that stage.
         var setupEnvironment = WithSecrets(environmentVars, config, secrets, s => s.Setup);
         var checkEnvironment = WithSecrets(environmentVars, config, secrets, s => s.Checks);
-        var agentSecrets = WithSecrets(environmentVars, config, secrets, s => s.Agent);
+        var agentEnvironment = WithSecrets(environmentVars, config, secrets, s => s.Agent);
 
         string? approvalSettings = null;
         // A gate exists only when the organization set patterns, and only Claude Code can take it.
@@ -441,7 +441,7 @@ public sealed class JobPipeline(
             WriteSkills(job, home);
             var planState = new AgentRunState();
             var planOutcome = await RunAgentAsync(job, planner, events, redaction, planState, repoDir, home, configDir,
-                planInstructions, Math.Min(job.MaxCostUsd, config.MaxCostUsd ?? job.MaxCostUsd), agentSecrets, processes,
+                planInstructions, Math.Min(job.MaxCostUsd, config.MaxCostUsd ?? job.MaxCostUsd), agentEnvironment, processes,
                 TaskPrompts.Task(job, issue, pullRequestInfo), resume: null, deadline, ct,
                 planOnly: true, settingsFile: approvalSettings, fenrefenTokenFile: fenrefenToken?.Path);
 
@@ -498,7 +498,7 @@ public sealed class JobPipeline(
         var agentDeadline = deadline - TimeSpan.FromSeconds((deadline - _time.GetUtcNow()).TotalSeconds * _options.ChecksReserve);
         var prompt = TaskPrompts.Task(job, issue, pullRequestInfo);
         var outcome = await RunAgentAsync(job, adapter, events, redaction, state, repoDir, home, configDir, instructions,
-            cost, agentSecrets, processes, prompt, resume: null, agentDeadline, ct,
+            budget, agentEnvironment, processes, prompt, resume: null, agentDeadline, ct,
             settingsFile: approvalSettings, fenrefenTokenFile: fenrefenToken?.Path);
 
         // An agent that failed after making at least one tool call still goes on to the checks and
@@ -549,7 +549,7 @@ public sealed class JobPipeline(
             // The follow-up ends two minutes before the task deadline, so the second run of the
             // checks gets at least that much.
             await RunAgentAsync(job, adapter, events, redaction, state, repoDir, home, configDir, instructions,
-                cost, agentSecrets, processes, fixPrompt, state.SessionId, deadline - TimeSpan.FromMinutes(2), ct,
+                budget, agentEnvironment, processes, fixPrompt, state.SessionId, deadline - TimeSpan.FromMinutes(2), ct,
                 settingsFile: approvalSettings, fenrefenTokenFile: fenrefenToken?.Path);
             producedFiles.UnionWith((await git.UntrackedAsync(ct)).Except(setupUntracked));
 
@@ -852,10 +852,9 @@ public sealed class JobPipeline(
             return (await MintWithOwnAppAsync(job, own, redaction, ct)).Token;
 
         // When the control plane gives nothing back, the old token is kept.
-        var fresh = job.Git is { } ours && ours.ExpiresAt - _time.GetUtcNow().UtcDateTime > TimeSpan.FromMinutes(10)
+        return job.Git is { } ours && ours.ExpiresAt - _time.GetUtcNow().UtcDateTime > TimeSpan.FromMinutes(10)
             ? token
             : (await _reporter.GitTokenAsync(job, ct))?.Token ?? token;
-        return fresh;
     }
 
     /// <summary>

@@ -70,7 +70,7 @@ public sealed class RunnerDaemon(
                 log(exception.Message);
                 // Exit code 3 means an authentication failure. Jobs already running are still
                 // awaited below.
-                exit = 3;
+                exit = Services.ExitCodes.NotAuthenticated;
                 break;
             }
             catch (Exception exception) // transient: keep the long poll going

@@ -272,9 +272,9 @@ public static class AsciiLogo
     /// One mark gives "─── " right-aligned to 7 cells. PadLeft never truncates, so more than two
     /// marks would push the body right.
     /// </summary>
-    private static string LeftZoneText(int marks) => (new string('─', marks * 3) + " ").PadLeft(LeftZoneWidth);
+    private static string LeftZoneText(int marks) => (new string('─', marks * LeftMarkWidth) + " ").PadLeft(LeftZoneWidth);
 
-    private static string RightZoneText(int marks) => ("  " + new string('─', marks * 2) + "o").PadRight(RightZoneWidth);
+    private static string RightZoneText(int marks) => ("  " + new string('─', marks * RightMarkWidth) + "o").PadRight(RightZoneWidth);
 
     /// <summary>
     /// Doubles each body column (full blocks) so pixels render as squares.

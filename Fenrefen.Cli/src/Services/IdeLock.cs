@@ -50,7 +50,7 @@ internal static class IdeLocks
     {
         // A pid with no process throws ArgumentException, caught below as not running. The handle
         // is disposed either way.
-        try { using var _ = System.Diagnostics.Process.GetProcessById(pid); return !_.HasExited; }
+        try { using var process = System.Diagnostics.Process.GetProcessById(pid); return !process.HasExited; }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { return false; }
     };
 

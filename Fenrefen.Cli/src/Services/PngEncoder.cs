@@ -173,7 +173,7 @@ internal static class PngEncoder
 			redMask = BinaryPrimitives.ReadUInt32LittleEndian(masks);
 			greenMask = BinaryPrimitives.ReadUInt32LittleEndian(masks[4..]);
 			blueMask = BinaryPrimitives.ReadUInt32LittleEndian(masks[8..]);
-			alphaMask = (uint)(headerSize >= 56 ? BinaryPrimitives.ReadUInt32LittleEndian(dib[52..]) : 0);
+			alphaMask = headerSize >= 56 ? BinaryPrimitives.ReadUInt32LittleEndian(dib[52..]) : 0;
 			if (headerSize == 40)
 			{
 				// With a 40-byte header, the three masks take 12 bytes ahead of the pixels. Larger

@@ -55,8 +55,8 @@ internal static class StatusLineRunner
 				// Prompt plus completion against the window. For example, (50,000 + 10,000) * 100
 				// / 200,000 gives 30.0 used and 70.0 remaining; an exchange past the window reads
 				// 100 and 0.
-				var prompt = (usage.LastPromptTokens + usage.LastCompletionTokens) * 100.0 / cap;
-				var used = Math.Clamp(prompt, 0, 100);
+				var percent = (usage.LastPromptTokens + usage.LastCompletionTokens) * 100.0 / cap;
+				var used = Math.Clamp(percent, 0, 100);
 				window["used_percentage"] = Math.Round(used, 1);
 				window["remaining_percentage"] = Math.Round(100 - used, 1);
 			}
@@ -84,7 +84,7 @@ internal static class StatusLineRunner
 		{
 			// Claude Code's own shape: the session is in the worktree (workspace.git_worktree), and cwd
 			// above keeps pointing at the project.
-			((JsonObject)workspace)["git_worktree"] = wt.Path;
+			workspace["git_worktree"] = wt.Path;
 			// original_cwd carries the repository root, not the worktree path.
 			root["worktree"] = new JsonObject
 			{

@@ -111,9 +111,9 @@ internal sealed class VimEngine
             _recordingKeys = null;
             _insertStart = null;
         }
-        int start0 = LineStart(text, caret);
+        int lineStart = LineStart(text, caret);
         // The caret steps back one, except at a line start.
-        return VimOutcome.Edit(text, caret > start0 ? caret - 1 : caret);
+        return VimOutcome.Edit(text, caret > lineStart ? caret - 1 : caret);
     }
 
     private VimOutcome InNormal(string text, int caret, ConsoleKeyInfo key)
@@ -256,8 +256,7 @@ internal sealed class VimEngine
                 // With nothing to undo, no state is pushed and the key is swallowed.
                 if (_undo.Count == 0) return null;
                 _redo.Push((text, caret));
-                var previous = _undo.Pop();
-                return previous;
+                return _undo.Pop();
             }
             case '.':
                 isChange = true;
@@ -319,21 +318,21 @@ internal sealed class VimEngine
         {
             // cw acts like ce (Vim's classic, and confusing-until-you-learn quirk).
             string motion = op == 'c' && (rest == "w" || rest == "W") ? "e" : rest;
-            if (Motion(text, caret, motion, out complete, out bool inclusive, out linewise) is not { } to2 || !complete)
+            if (Motion(text, caret, motion, out complete, out bool inclusive, out linewise) is not { } target || !complete)
                 return null;
 
             // dw at end of line stops at the line end rather than swallowing the newline.
-            if (rest == "w" && op == 'd' && to2 > LineEnd(text, caret)) to2 = LineEnd(text, caret);
+            if (rest == "w" && op == 'd' && target > LineEnd(text, caret)) target = LineEnd(text, caret);
 
             // A backward motion takes the range up to the caret but not the character under it.
             // For `db` from 5 to a word start at 2, this is [2, 5).
-            if (to2 < caret) (from, to) = (to2, caret);
+            if (target < caret) (from, to) = (target, caret);
             else
             {
                 from = caret;
                 // Inclusive motions take the target character too. For `de` from 2 to a word end
                 // at 4, this is [2, 5).
-                to = to2 + (inclusive ? 1 : 0);
+                to = target + (inclusive ? 1 : 0);
             }
 
             to = Math.Min(to, text.Length);

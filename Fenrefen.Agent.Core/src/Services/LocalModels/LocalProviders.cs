@@ -369,8 +369,7 @@ public static class LocalProviders
 
     internal static HttpRequestMessage NewRequest(HttpMethod method, LocalProvider provider, string path)
     {
-        var request = NewRequestTo(method, provider, provider.BaseUrl.TrimEnd('/') + path);
-        return request;
+        return NewRequestTo(method, provider, provider.BaseUrl.TrimEnd('/') + path);
     }
 
     /// <param name="url">The full address, for a path under the server's root, such as Ollama's
@@ -646,8 +645,8 @@ public static class LocalProviders
             using var response = await Client.SendAsync(request, timeout.Token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return;
 
-            var root2 = JsonNode.Parse(await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false));
-            var models = root2?["models"] as JsonArray ?? new JsonArray();
+            var psReply = JsonNode.Parse(await response.Content.ReadAsStringAsync(timeout.Token).ConfigureAwait(false));
+            var models = psReply?["models"] as JsonArray ?? new JsonArray();
 
             foreach (var model in models)
             {

@@ -129,8 +129,7 @@ public sealed partial class LocalRunClient : IRunClient
             long tokens = result.PromptTokens;
             // Ollama serves a model with the context window it was started with. A small one drops the head of the prompt, so the user is
             // told once per model, and once per run when this request (estimated at four characters a token) didn't fit.
-            bool ollama = LocalProviders.IsOllama(provider);
-            if (ollama)
+            if (LocalProviders.IsOllama(provider))
             {
                 int? contextLength = await LocalProviders.OllamaContextAsync(provider, providerModel, cancellationToken).ConfigureAwait(false);
                 if (contextLength is { } window)
