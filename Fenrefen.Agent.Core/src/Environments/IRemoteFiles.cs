@@ -320,16 +320,16 @@ public sealed class ShellRemoteFiles : IRemoteFiles
         var listed = relativeFiles.Where(f => !f.Contains('\n') && !f.Contains('\r')).ToList();
         // Every name is prefixed with `./` so none can be taken for an option, the query goes behind
         // -e, and the list reaches grep through xargs -0 from a quoted here-document.
-        var prog = "FENREFEN_LIST_" + Guid.NewGuid().ToString("N");
+        var eof = "FENREFEN_LIST_" + Guid.NewGuid().ToString("N");
         // -m caps matches per file. head -c caps the whole output at 4,000,000 bytes, so the last
         // row may be cut short: it keeps truncated text, or is dropped if the cut falls before its
         // line number.
         var script = new StringBuilder()
             .Append("cd -- ").Append(Q(root)).Append(" || exit 46\n")
-            .Append("tr '\\n' '\\000' <<'").Append(prog).Append("' | xargs -0 grep -nHiF -m ").Append(perFile).Append(" -e ").Append(Q(query)).Append(" -- | head -c 4000000\n");
+            .Append("tr '\\n' '\\000' <<'").Append(eof).Append("' | xargs -0 grep -nHiF -m ").Append(perFile).Append(" -e ").Append(Q(query)).Append(" -- | head -c 4000000\n");
         foreach (var f in listed)
             script.Append("./").Append(f).Append('\n');
-        script.Append(prog).Append("\nexit 0"); // grep's "no matches" is an ordinary outcome here, not a failure
+        script.Append(eof).Append("\nexit 0"); // grep's "no matches" is an ordinary outcome here, not a failure
         var r = await _shell.RunAsync(script.ToString(), ct, TimeSpan.FromMinutes(3)).ConfigureAwait(false);
         var known = new HashSet<string>(listed, StringComparer.Ordinal);
         var hits = new List<RemoteGrepHit>();

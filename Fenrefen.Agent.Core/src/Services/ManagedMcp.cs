@@ -88,7 +88,7 @@ public static partial class ManagedMcp
 
         // Servers that use ${VAR} outside their env values don't skip the allowlist: what they
         // run or reach isn't fixed by the file.
-        var varAddresses = map
+        var namesUsingVariables = map
             .Where(kv => kv.Value is JsonObject s && UsesVariablesOutsideEnv(s))
             .Select(kv => ProjectMcpServers.ToolSafeName(kv.Key, "server"))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -104,7 +104,7 @@ public static partial class ManagedMcp
             // The lookup works only because config.Name is the ToolSafeName of the entry's key,
             // matched case-insensitively. An entry that uses ${VAR} in command, args, url or
             // headers still has to pass the allowlist.
-            config.SkipsAllowlist = !varAddresses.Contains(config.Name);
+            config.SkipsAllowlist = !namesUsingVariables.Contains(config.Name);
             list.Add(config);
         }
         return list;
@@ -264,14 +264,14 @@ public static partial class ManagedMcp
         // Plugin-only: user and project (workspace-source) servers are barred, with a note when
         // any were enabled; plugin and enterprise servers stand; and the organization's provided
         // servers join them (configured entries with the same name or address superseded).
-        var barred2 = new List<string>();
+        var pluginOnlyBarred = new List<string>();
         foreach (var s in list)
         {
             // The plugin-only check comes before the provided-server check, so a barred user
             // server is never matched against provided ones.
             if (state.PluginOnly && (isUsers(s) || s.FromWorkspace))
             {
-                if (s.Enabled) barred2.Add(s.Name);
+                if (s.Enabled) pluginOnlyBarred.Add(s.Name);
                 continue;
             }
             // A configured server is superseded when it shares either the name or the address of a
@@ -279,8 +279,8 @@ public static partial class ManagedMcp
             if (!state.Provided.Any(p => SameName(p, s) || SameAddress(p, s)))
                 result.Add(s);
         }
-        if (barred2.Count > 0)
-            errors?.Add("MCP servers not started: " + string.Join(", ", barred2) + ". Your organization's " +
+        if (pluginOnlyBarred.Count > 0)
+            errors?.Add("MCP servers not started: " + string.Join(", ", pluginOnlyBarred) + ". Your organization's " +
                 "managed settings allow only MCP servers that plugins provide (strictPluginOnlyCustomization).");
         // Provided servers are added last, after every surviving configured server.
         result.AddRange(state.Provided.Select(p => p.Copy()));

@@ -53,10 +53,10 @@ public static class McpPromptCommands
         try
         {
             // Find matched, which it never does for a null bridge.
-            var prefix = await bridge!.GetPromptAsync(prompt.Server, prompt.Name, arguments, cancellationToken).ConfigureAwait(false);
-            return prefix.Length == 0
+            var expanded = await bridge!.GetPromptAsync(prompt.Server, prompt.Name, arguments, cancellationToken).ConfigureAwait(false);
+            return expanded.Length == 0
                 ? (null, $"MCP server '{prompt.Server}' gave an empty prompt for '{prompt.Name}'.")
-                : (prefix, null);
+                : (expanded, null);
         }
         catch (InvalidOperationException ex) { return (null, ex.Message); }
     }

@@ -149,10 +149,10 @@ public sealed class McpServerPolicy
         var sameKind = remote
             ? Allowed.Where(e => e.ServerUrl is not null).ToList()
             : Allowed.Where(e => e.ServerCommand is not null).ToList();
-        var allowPattern = sameKind.Count > 0
+        var allowed = sameKind.Count > 0
             ? sameKind.Any(e => remote ? UrlEntryMatches(e, server) : CommandMatches(e, server))
             : Allowed.Any(e => NameMatches(e, server));
-        if (allowPattern) return null;
+        if (allowed) return null;
 
         // Empty only when the combined allow list is empty.
         var sources = string.Join(", ", Allowed.Select(e => e.Source).Distinct());

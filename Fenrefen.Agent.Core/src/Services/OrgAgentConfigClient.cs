@@ -339,7 +339,7 @@ public sealed partial class OrgAgentConfigClient
             var config = JsonSerializer.Deserialize<OrgAgentConfig>(body, Json);
             // Only schema version 1 is accepted; a body with version 2 or no version returns null
             // rather than a partial config.
-            if (config is null || config.SchemaVersion != 1) return null;
+            if (config is null || config.SchemaVersion != OrgAgentConfig.SupportedSchemaVersion) return null;
             // Absent collections become empty lists so callers such as FindRule can enumerate
             // without null checks.
             config.Rules ??= [];

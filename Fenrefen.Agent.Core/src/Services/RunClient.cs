@@ -84,7 +84,7 @@ public sealed class RunClient : IRunClient
                 var message = $"Failed to start run: {(int)response.StatusCode} {response.ReasonPhrase} - {errBody}";
                 // A body that parses as a coded error is thrown as a RunErrorException. Otherwise
                 // the plain message is thrown.
-                throw (Exception?)CodedError(errBody, message) ?? new InvalidOperationException(message);
+                throw CodedError(errBody, message) ?? new InvalidOperationException(message);
             }
 
             var started = JsonSerializer.Deserialize<StartedRun>(await SafeReadAsync(response, cancellationToken).ConfigureAwait(false))

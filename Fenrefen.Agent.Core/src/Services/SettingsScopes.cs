@@ -508,16 +508,16 @@ public static class SettingsScopes
             return null;
         }
 
-        string real = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // Only "~" alone or "~" followed by a separator is expanded; "~name" resolves as an
         // ordinary relative path.
         if (entry == "~")
         {
-            entry = real;
+            entry = home;
         }
         else if (entry.StartsWith("~/", StringComparison.Ordinal) || entry.StartsWith("~\\", StringComparison.Ordinal))
         {
-            entry = Path.Combine(real, entry[2..]);
+            entry = Path.Combine(home, entry[2..]);
         }
 
         try

@@ -246,7 +246,7 @@ public sealed class TurnCheckpoints
 
         // One net restore per file, walking oldest to newest, so a turn that touched a
         // file twice still comes out as "what it looked like before the first edit".
-        var paths = new List<RewindFile>();
+        var files = new List<RewindFile>();
         // Case-insensitive to agree with SamePath; the first spelling seen is the one reported.
         var distinct = affected.SelectMany(t => t.Files).Select(f => f.Path).Distinct(StringComparer.OrdinalIgnoreCase);
         foreach (var path in distinct)
@@ -257,10 +257,10 @@ public sealed class TurnCheckpoints
             var restore = parts[0].Before;
             var expected = parts[^1].After;
 
-            paths.Add(new RewindFile(path, restore, expected, !string.Equals(ReadOrNull(path), expected, StringComparison.Ordinal)));
+            files.Add(new RewindFile(path, restore, expected, !string.Equals(ReadOrNull(path), expected, StringComparison.Ordinal)));
         }
 
-        return new RewindPlan(paths, RanCommands: affected.Any(t => t.RanCommands));
+        return new RewindPlan(files, RanCommands: affected.Any(t => t.RanCommands));
     }
 
     private string? ReadOrNull(string relativePath)

@@ -25,7 +25,7 @@ public static class AskUserQuestionTool
         {
             ["questions"] = new Dictionary<string, object?>
             {
-                ["type"] = "array", ["minItems"] = 1, ["maxItems"] = 4,
+                ["type"] = "array", ["minItems"] = 1, ["maxItems"] = MaxQuestions,
                 ["description"] = "The questions, asked together.",
                 ["items"] = new Dictionary<string, object?>
                 {
@@ -62,8 +62,7 @@ public static class AskUserQuestionTool
         required: new[] { "questions" });
 
     /// <summary>
-    /// MinOptions, MaxOptions and MaxHeaderLength feed the schema as well as Read. The questions
-    /// array's maxItems is written out as 4 and has to match MaxQuestions by hand.
+    /// MaxQuestions, MinOptions, MaxOptions and MaxHeaderLength feed the schema as well as Read.
     /// </summary>
     public const int MaxQuestions = 4, MinOptions = 2, MaxOptions = 4, MaxHeaderLength = 12;
 

@@ -204,16 +204,16 @@ public sealed partial class BackgroundCommands : IDisposable
 
         private void Signal()
         {
-            TaskCompletionSource<bool> gate;
-            lock (_buffer) { gate = _activity; _activity = new(TaskCreationOptions.RunContinuationsAsynchronously); }
-            gate.TrySetResult(true);
+            TaskCompletionSource<bool> activity;
+            lock (_buffer) { activity = _activity; _activity = new(TaskCreationOptions.RunContinuationsAsynchronously); }
+            activity.TrySetResult(true);
         }
 
         public Task WaitForActivityAsync(TimeSpan timeout, CancellationToken ct)
         {
-            Task gate;
-            lock (_buffer) gate = _activity.Task;        // read under the lock Signal swaps it under
-            return gate.WaitAsync(timeout, ct);
+            Task activity;
+            lock (_buffer) activity = _activity.Task;        // read under the lock Signal swaps it under
+            return activity.WaitAsync(timeout, ct);
         }
 
         /// Everything produced since the last read, trimmed to how much the model ingests;

@@ -105,11 +105,11 @@ public sealed class CommandSandbox(bool BlockNetwork = true)
         // the next command.
         var unixSockets = UnixSocketSettings.Read(workspaceRoot);
         var policy = SandboxPolicy.For(workspaceRoot, BlockNetwork, null, unixSockets.AllowAll);
-        var agentWorkspaces = PathSafety.AdditionalDirectories(workspaceRoot);
+        var additionalDirectories = PathSafety.AdditionalDirectories(workspaceRoot);
         // Additional directories come first, then the managed write paths; both lists are appended
         // to the caller's extraWritable, never put in its place.
-        if (agentWorkspaces.Count > 0)
-            extraWritable = (extraWritable ?? []).Concat(agentWorkspaces).ToList();
+        if (additionalDirectories.Count > 0)
+            extraWritable = (extraWritable ?? []).Concat(additionalDirectories).ToList();
         // Write paths the managed configuration adds.
         if (ManagedSandbox.Current.AllowWrite is { Count: > 0 } extraManagedWrites)
             extraWritable = (extraWritable ?? []).Concat(extraManagedWrites).ToList();

@@ -335,7 +335,7 @@ internal sealed class McpOAuthTokenCache : ITokenCache
         public bool Loaded;
         public TokenContainer? Tokens;
         public DateTime? FileStamp;
-        public (string RefreshToken, DateTimeOffset ObtainedAt)? LastRefresh;
+        public (string AccessToken, DateTimeOffset ObtainedAt)? LastRefresh;
     }
 
     /// <summary>One entry per token file, process-scoped and never evicted — files are

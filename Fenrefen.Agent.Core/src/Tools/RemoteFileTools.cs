@@ -267,15 +267,15 @@ internal static class RemoteFileTools
         // With no links, the extra resolution round trip is skipped.
         if (tree.Links.Count > 0)
         {
-            var rels = await environment.Files
+            var realPaths = await environment.Files
                 .RealPathsAsync(new[] { root }.Concat(tree.Links.Select(l => Join(root, l))).ToList(), ct)
                 .ConfigureAwait(false);
             // If the root can't be resolved, the lexical root is used for the containment check.
-            var rootReal = rels[0] ?? root;
+            var rootReal = realPaths[0] ?? root;
             for (var i = 0; i < tree.Links.Count; i++)
             {
                 // Entry 0 is the workspace root, so link i's result sits at i + 1.
-                var real = rels[i + 1];
+                var real = realPaths[i + 1];
                 if (real == null || !PosixPath.IsWithin(rootReal, real))
                 {
                     continue; // unresolved, or the link leaves the workspace: keep it out

@@ -92,9 +92,9 @@ public static class RunCommandTool
         {
             // The sandbox takes a list of arguments, so the wrapped command is passed as its own
             // element without QuoteArg.
-            var quotedArgs = shellArgs.Split(' ', StringSplitOptions.RemoveEmptyEntries).Append(wrapCommand);
+            var sandboxArgs = shellArgs.Split(' ', StringSplitOptions.RemoveEmptyEntries).Append(wrapCommand);
             // The sandbox is never null here, since sandboxed requires it.
-            var sbStartInfo = sandbox!.CreateStartInfo(shell, quotedArgs, resolvedWorkingDirectory, workspaceRoot);
+            var sbStartInfo = sandbox!.CreateStartInfo(shell, sandboxArgs, resolvedWorkingDirectory, workspaceRoot);
             CommandEnvironment.ApplySettingsVariables(sbStartInfo, workspaceRoot, true);
             return await RunSandboxedAsync(sbStartInfo, sandbox, workspaceRoot, seconds, cancellationToken, onOutput, isPowerShell).ConfigureAwait(false);
         }
@@ -222,8 +222,7 @@ public static class RunCommandTool
         var directory = PosixPath.Normalize(workspaceRoot);
         var environment = CommandEnvironment.SettingsVariablesFor(workspaceRoot);
         var psi = await remote.ShellCommandAsync(command, directory, environment, false, cancellationToken).ConfigureAwait(false);
-        // 600 is the same value as MaxTimeoutSeconds.
-        return await RunProcessWithHardTimeoutAsync(psi, 600, cancellationToken, onOutput, false).ConfigureAwait(false);
+        return await RunProcessWithHardTimeoutAsync(psi, MaxTimeoutSeconds, cancellationToken, onOutput, false).ConfigureAwait(false);
     }
 
     // A command typed by the user: no allow-list and no sandbox, run in the workspace root

@@ -44,7 +44,7 @@ public static class SymbolTools
 
                 var snippet = lines[i].Trim();
                 // Long lines are cut to 160 characters plus an ellipsis.
-                if (snippet.Length > 160) snippet = snippet[..160] + "…";
+                if (snippet.Length > FileTools.SearchHitMaxLineCharacters) snippet = snippet[..FileTools.SearchHitMaxLineCharacters] + "…";
 
                 // A non-null kind sends the line to the definition list instead of the uses.
                 var declKind = DeclarationPatterns.DeclaredKind(file, lines[i], query);

@@ -56,7 +56,7 @@ public static class TestTools
         // CreateDirectory does nothing if the folder already exists, so repeat runs share it.
         Directory.CreateDirectory(resultsDir);
         // The newest .trx left by an earlier run, so this run isn't credited with its results.
-        var previousTrx = FindFirstTrxFile(resultsDir);
+        var previousTrx = FindNewestTrxFile(resultsDir);
         var previousTime = previousTrx is null ? DateTime.MinValue : File.GetLastWriteTimeUtc(previousTrx);
 
         var command = !string.IsNullOrWhiteSpace(filter)
@@ -70,7 +70,7 @@ public static class TestTools
         try
         {
             // The newest .trx in the folder is used, unless it is the one an earlier run left.
-            var trx = FindFirstTrxFile(resultsDir);
+            var trx = FindNewestTrxFile(resultsDir);
             if (trx is null || (trx == previousTrx && File.GetLastWriteTimeUtc(trx) == previousTime))
                 return output; // no new .trx: the raw command output is the only evidence
             // ParseTrx never throws, so this catch only covers finding or reading the file.
@@ -96,7 +96,7 @@ public static class TestTools
 
         if (!Directory.Exists(resultsDir)) return "Error: results directory not found: " + resultsDir;
 
-        var trx = FindFirstTrxFile(resultsDir);
+        var trx = FindNewestTrxFile(resultsDir);
         if (trx is null) return "No .trx results found in the specified directory.";
         // There is no catch here, so a read failure propagates to the caller, unlike in
         // RunTestsAsync.
@@ -206,8 +206,8 @@ public static class TestTools
         // Without a stdout header, the whole text is treated as stdout.
         if (start < 0) return combined;
         var contentStart = start + stdoutHeader.Length;
-        var endRel = combined.IndexOf(stderrHeader, contentStart, StringComparison.Ordinal);
-        return endRel >= 0 ? combined[contentStart..endRel] : combined[contentStart..];
+        var stderrStart = combined.IndexOf(stderrHeader, contentStart, StringComparison.Ordinal);
+        return stderrStart >= 0 ? combined[contentStart..stderrStart] : combined[contentStart..];
     }
 
     internal static int? TryGetExitCode(string combined)
@@ -218,7 +218,7 @@ public static class TestTools
         return match.Success && int.TryParse(match.Groups[1].Value, out var code) ? code : null;
     }
 
-    internal static string? FindFirstTrxFile(string dir)
+    internal static string? FindNewestTrxFile(string dir)
     {
         string? newest = null;
         var newestTime = DateTime.MinValue;

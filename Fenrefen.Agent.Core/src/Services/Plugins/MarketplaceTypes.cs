@@ -68,8 +68,8 @@ public sealed partial class PluginMarketplace
             }
 
         var owner = root.TryGetProperty("owner", out var o) && o.ValueKind == JsonValueKind.Object ? Str(o, "name") : null;
-        var root2 = root.TryGetProperty("metadata", out var meta) && meta.ValueKind == JsonValueKind.Object ? Str(meta, "pluginRoot") : null;
-        return (new PluginMarketplace { Name = name!, Owner = owner, Description = Str(root, "description"), PluginRoot = root2, Plugins = plugins }, null);
+        var pluginRoot = root.TryGetProperty("metadata", out var meta) && meta.ValueKind == JsonValueKind.Object ? Str(meta, "pluginRoot") : null;
+        return (new PluginMarketplace { Name = name!, Owner = owner, Description = Str(root, "description"), PluginRoot = pluginRoot, Plugins = plugins }, null);
     }
 
     private static string? Str(JsonElement e, string key) => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;

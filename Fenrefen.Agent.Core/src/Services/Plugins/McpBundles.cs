@@ -67,8 +67,8 @@ public static class McpBundles {
                 }
             }
 
-            if (Read(dir).Fault is { } fault2) {
-                return fault2; // Shaped like an MCPB, say so instead of silently not listing it.
+            if (Read(dir).Fault is { } manifestFault) {
+                return manifestFault; // Shaped like an MCPB, say so instead of silently not listing it.
             }
         }
         return null;
@@ -100,17 +100,17 @@ public static class McpBundles {
         }
         // The copy keeps the parsed manifest untouched, and dropping platform_overrides keeps
         // other platforms' settings out of McpConfig.
-        JsonObject empty = (JsonObject)config.DeepClone();
-        empty.Remove("platform_overrides");
+        JsonObject merged = (JsonObject)config.DeepClone();
+        merged.Remove("platform_overrides");
         const string platform = "win32";
         if (config["platform_overrides"]?[platform] is JsonObject overrides) {
             // Each override replaces a whole top-level entry. An override "args" or "env"
             // supersedes the base one entirely instead of merging into it.
             foreach ((string key, JsonNode? over) in overrides) {
-                empty[key] = over?.DeepClone();
+                merged[key] = over?.DeepClone();
             }
         }
-        return (new(name, dir, empty, ReadUserConfig(manifest["user_config"] as JsonObject)), null);
+        return (new(name, dir, merged, ReadUserConfig(manifest["user_config"] as JsonObject)), null);
     }
 
     /// <summary>manifest.json's user_config: the settings the bundle's server asks for, whose values ServerMap fills into its args and env.

@@ -42,8 +42,8 @@ public static class PluginConfigStore
 			// A sensitive option is read only from the secrets file, never from the settings file.
 			// When neither file has a value, the declared default is used. Parsing the default's
 			// raw text gives every call its own node.
-			if (option.Sensitive && secret.TryGetValue(option.Key, out var saved2))
-				values[option.Key] = JsonValue.Create(saved2);
+			if (option.Sensitive && secret.TryGetValue(option.Key, out var secretValue))
+				values[option.Key] = JsonValue.Create(secretValue);
 			else if (!option.Sensitive && saved?[option.Key] is { } value)
 				values[option.Key] = value.DeepClone();
 			else if (option.Default is { } d)

@@ -106,17 +106,17 @@ public sealed class PluginPolicy
             case "github":
                 if (Str(entry, "repo") is not { } repo) return false;
                 // A plain git source is compared as a GitHub repo only for the blocklist.
-                var entryRepo = source.Kind == "github" ? source.Location : blocklist ? GithubRepoOf(source) : null;
-                if (entryRepo is null) return false;
+                var sourceRepo = source.Kind == "github" ? source.Location : blocklist ? GithubRepoOf(source) : null;
+                if (sourceRepo is null) return false;
                 var orgWild = repo.EndsWith("/*", StringComparison.Ordinal);
                 if (orgWild ? repo.Length < 3 || repo[..^2].Contains('/') || repo[..^2].Contains('*') : repo.Contains('*'))
                     return false; // repo*bar or foo/ba*r - malformed, never matches
                 var cmp = blocklist ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
                 var repoMatch = orgWild
-                    ? entryRepo.IndexOf('/') is var i and > 0 && string.Equals(entryRepo[..i], repo[..^2], cmp)
-                    : repo.IndexOf('/') is var ri and > 0 && entryRepo.IndexOf('/') is var ei and > 0
-                      && string.Equals(repo[..ri], entryRepo[..ei], cmp)
-                      && string.Equals(TrimGit(repo[(ri + 1)..]), TrimGit(entryRepo[(ei + 1)..]), blocklist ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+                    ? sourceRepo.IndexOf('/') is var i and > 0 && string.Equals(sourceRepo[..i], repo[..^2], cmp)
+                    : repo.IndexOf('/') is var ri and > 0 && sourceRepo.IndexOf('/') is var ei and > 0
+                      && string.Equals(repo[..ri], sourceRepo[..ei], cmp)
+                      && string.Equals(TrimGit(repo[(ri + 1)..]), TrimGit(sourceRepo[(ei + 1)..]), blocklist ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
                 if (!repoMatch) return false;
                 var at = Str(entry, "ref");
                 var entryPath = Str(entry, "path");

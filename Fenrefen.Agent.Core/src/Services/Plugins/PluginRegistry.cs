@@ -128,20 +128,20 @@ public static class PluginRegistry
             {
                 // Inline content takes precedence over a source file. A missing or unreadable
                 // source drops the command without a problem.
-                string? content2 = inline.Content;
-                if (content2 is null && inline.Source is { } source && File.Exists(source))
+                string? inlineText = inline.Content;
+                if (inlineText is null && inline.Source is { } source && File.Exists(source))
                 {
-                    try { content2 = File.ReadAllText(source); }
+                    try { inlineText = File.ReadAllText(source); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 }
 
-                if (content2 is null)
+                if (inlineText is null)
                 {
                     continue;
                 }
 
                 CommandTemplate template = CommandStore.FromFile(
-                    plugin.Name + ":" + inline.Name, Fill(content2, content),
+                    plugin.Name + ":" + inline.Name, Fill(inlineText, content),
                     CommandScope.Global, "plugin " + plugin.Name);
                 // The manifest's description wins. The template's placeholder counts as no
                 // description, so a hint can stand alone. Example: "Run tests" with hint "[file]"
@@ -289,25 +289,25 @@ public static class PluginRegistry
 
             foreach (string bundle in plugin.Manifest.McpBundles)
             {
-                (McpBundles.Bundle? map, string? error) = McpBundles.Read(McpBundles.DirFor(plugin.Root, bundle));
-                if (map is null)
+                (McpBundles.Bundle? parsedBundle, string? error) = McpBundles.Read(McpBundles.DirFor(plugin.Root, bundle));
+                if (parsedBundle is null)
                 {
                     problems.Add(plugin.Id + ": " + (error ?? "an MCP bundle isn't unpacked") + "; install the plugin again");
                     continue;
                 }
 
                 IReadOnlyList<PluginManifest.UserConfigOption>? missing =
-                    PluginConfigStore.Missing(plugin.Id, map.UserConfig, map.Name);
+                    PluginConfigStore.Missing(plugin.Id, parsedBundle.UserConfig, parsedBundle.Name);
                 // A bundle with unanswered required options is left out and reported. The plugin's
                 // other servers still load.
                 if (missing is { Count: > 0 })
                 {
-                    problems.Add($"{plugin.Id}: the {map.Name} server needs {string.Join(", ", missing.Select(m => m.Title))} first ('plugin config {plugin.Name}' or Settings > Plugins)");
+                    problems.Add($"{plugin.Id}: the {parsedBundle.Name} server needs {string.Join(", ", missing.Select(m => m.Title))} first ('plugin config {plugin.Name}' or Settings > Plugins)");
                     continue;
                 }
 
-                Dictionary<string, JsonNode> userConfig = PluginConfigStore.Values(plugin.Id, map.UserConfig, map.Name, true);
-                maps.Add(McpBundles.ServerMap(map, userConfig));
+                Dictionary<string, JsonNode> userConfig = PluginConfigStore.Values(plugin.Id, parsedBundle.UserConfig, parsedBundle.Name, true);
+                maps.Add(McpBundles.ServerMap(parsedBundle, userConfig));
             }
 
             Dictionary<string, McpServerConfig> servers = new(StringComparer.OrdinalIgnoreCase);
@@ -542,10 +542,10 @@ public static class PluginRegistry
         {
             // A bundle that can't be read is skipped here without a problem; McpServers reports
             // it.
-            McpBundles.Bundle? map = McpBundles.Read(McpBundles.DirFor(plugin.Root, bundle)).Bundle;
-            if (map?.UserConfig is { Count: > 0 } options)
+            McpBundles.Bundle? parsedBundle = McpBundles.Read(McpBundles.DirFor(plugin.Root, bundle)).Bundle;
+            if (parsedBundle?.UserConfig is { Count: > 0 } options)
             {
-                result.Add((map.Name, options));
+                result.Add((parsedBundle.Name, options));
             }
         }
 

@@ -125,9 +125,9 @@ internal static class PluginSources
                 "ci", "--ignore-scripts", "--omit=dev", "--no-audit", "--no-fund", "--loglevel=error"
             };
             if (registry is { Length: > 0 }) { installArgs.Add("--registry"); installArgs.Add(registry); }
-            var (status2, _, depsStderr) = await RunNpmAsync(installArgs, dir, TimeSpan.FromMinutes(5), ct).ConfigureAwait(false);
-            if (status2 != 0)
-                return (null, $"{spec}'s dependencies didn't install: {LastLine(depsStderr) ?? $"npm exited with {status2}"}");
+            var (depsStatus, _, depsStderr) = await RunNpmAsync(installArgs, dir, TimeSpan.FromMinutes(5), ct).ConfigureAwait(false);
+            if (depsStatus != 0)
+                return (null, $"{spec}'s dependencies didn't install: {LastLine(depsStderr) ?? $"npm exited with {depsStatus}"}");
         }
         return (dir, null);
     }

@@ -139,7 +139,7 @@ public sealed partial class LspManager : IAsyncDisposable
             }
             case "references":
             {
-                var request = (JsonObject)TextDocumentPosition();
+                var request = TextDocumentPosition();
                 // includeDeclaration makes the declaration itself appear among the references.
                 request["context"] = new JsonObject { ["includeDeclaration"] = true };
                 var result = await running.Client.RequestAsync("textDocument/references", request, timeout, ct).ConfigureAwait(false);

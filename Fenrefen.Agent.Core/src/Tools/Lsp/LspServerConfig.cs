@@ -101,9 +101,9 @@ public sealed class LspServerConfig
             var env = new Dictionary<string, string>();
             if (server["env"] is JsonObject envSource)
             {
-                foreach (var (key, node2) in envSource)
+                foreach (var (key, valueNode) in envSource)
                 {
-                    if (Str(node2) is { } value)
+                    if (Str(valueNode) is { } value)
                     {
                         // Non-string env values are skipped. Only string values go through fill.
                         env[key] = fill(value);

@@ -160,10 +160,10 @@ public sealed partial class DevServerManager
         // or running.
         if (server.AttachOnly || process is null || process.HasExited)
         {
-            var left = server.State is DevServerState.Starting or DevServerState.Running;
+            var wasRunning = server.State is DevServerState.Starting or DevServerState.Running;
             server.SetState(DevServerState.Stopped, null);
             Raise();
-            return left;
+            return wasRunning;
         }
         // Set before the kill so the exit continuation sees it and doesn't mark a requested stop
         // as Failed.
@@ -185,7 +185,7 @@ public sealed partial class DevServerManager
 
     private sealed class Server(string name, bool attachOnly)
     {
-        private readonly object _lines = new();
+        private readonly object _logGate = new();
         private readonly LinkedList<string> _log = new();
         public string Name { get; } = name;
         public bool AttachOnly { get; } = attachOnly;
@@ -217,7 +217,7 @@ public sealed partial class DevServerManager
 
         public void AddLine(string line)
         {
-            lock (_lines)
+            lock (_logGate)
             {
                 // Only the newest 2000 lines are kept. The oldest are dropped first.
                 _log.AddLast(StripAnsi(line));
@@ -240,7 +240,7 @@ public sealed partial class DevServerManager
         public DevServerInfo Info()
         {
             string output;
-            lock (_lines) output = string.Join("\n", _log);
+            lock (_logGate) output = string.Join("\n", _log);
             return new(Name, State, Port, Url, Detail ?? Note, AttachOnly, AttachOnly ? null : Process is { HasExited: false } p ? p.Id : null)
             {
                 LogPath = LogPath,

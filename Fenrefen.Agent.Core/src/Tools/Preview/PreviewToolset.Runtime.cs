@@ -13,10 +13,10 @@ public sealed partial class PreviewToolset
         var name = Str(args, "name");
         // For the explicit start modes this is null, otherwise ServerStartArgs.ApprovalText;
         // Resolve passes it on with the name.
-        var file = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("start", out var s) && s.ValueKind == JsonValueKind.String && s.GetString() is "port" or "connect" or "file" or "http"
+        var approvalText = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("start", out var s) && s.ValueKind == JsonValueKind.String && s.GetString() is "port" or "connect" or "file" or "http"
             ? null
             : ServerStartArgs.ApprovalText;
-        return LaunchConfigReader.Resolve(Servers.ProjectRoot, name, Str(args, "language"), file, Svc(name ?? ""));
+        return LaunchConfigReader.Resolve(Servers.ProjectRoot, name, Str(args, "language"), approvalText, Svc(name ?? ""));
     }
 
     private Uri? TargetUrl(string toolName, string argsJson)

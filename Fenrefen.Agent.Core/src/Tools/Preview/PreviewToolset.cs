@@ -373,10 +373,10 @@ public sealed partial class PreviewToolset
 
             // A non-null result is the reason the pane can't be used, passed back to the model as
             // an error.
-            var prepare = await Browser.PrepareAsync(ct).ConfigureAwait(false);
-            if (prepare != null)
+            var problem = await Browser.PrepareAsync(ct).ConfigureAwait(false);
+            if (problem != null)
             {
-                return "Error: " + prepare;
+                return "Error: " + problem;
             }
             // The page can have moved since the last tool call (a menu opening another
             // page, go back), after this call was gated. Resolving the "current
