@@ -922,7 +922,7 @@ internal sealed class AcpSession : IAsyncDisposable
         }
         // Removed once it's used, so the map doesn't grow. A bubble whose start named no call
         // falls back to the latest delegation.
-        string? callId = _subAgentCalls.Remove(e.BubbleId, out var nested) ? nested : _lastDelegateCall;
+        string? callId = _subAgentCalls.Remove(e.BubbleId, out var parentCall) ? parentCall : _lastDelegateCall;
         if (callId is null)
         {
             return;
@@ -1004,14 +1004,14 @@ internal sealed class AcpSession : IAsyncDisposable
             case "assistant-start":
                 // A sub-agent's reply is remembered under the delegation call it belongs to, which its done event won't name.
                 if (evt.Payload.TryGetProperty("id", out var agentId) && agentId.ValueKind == JsonValueKind.String
-                    && evt.Payload.TryGetProperty("agentName", out var agentWho) && agentWho.ValueKind == JsonValueKind.String)
+                    && evt.Payload.TryGetProperty("agentName", out var agentName) && agentName.ValueKind == JsonValueKind.String)
                 {
-                    string? nestedCall = evt.Payload.TryGetProperty("parentToolCallId", out var parent) && parent.ValueKind == JsonValueKind.String
+                    string? parentCall = evt.Payload.TryGetProperty("parentToolCallId", out var parent) && parent.ValueKind == JsonValueKind.String
                         ? parent.GetString()
                         : _lastDelegateCall;
-                    if (nestedCall is not null)
+                    if (parentCall is not null)
                     {
-                        _subAgentCalls[agentId.GetString()!] = nestedCall;
+                        _subAgentCalls[agentId.GetString()!] = parentCall;
                     }
                 }
                 break;
@@ -1112,11 +1112,11 @@ internal sealed class AcpSession : IAsyncDisposable
         var writesFile = _toolNames.TryGetValue(e.CallId, out var toolName) && toolName is "write_file" or "patch_file";
         // TryRemove also ends the terminal's tracking, so output arriving after completion is
         // dropped in OnToolCallOutput.
-        if (_terminals.TryRemove(e.CallId, out var takesOverFromHere))
+        if (_terminals.TryRemove(e.CallId, out var streamed))
         {
             // What the editor needs to release the terminal, with the code the tool reported where it reports one; no signal
             // is known here.
-            if (takesOverFromHere)
+            if (streamed)
             {
                 update["content"] = new JsonArray(TerminalContent(e.CallId));
             }
@@ -1210,19 +1210,19 @@ internal sealed class AcpSession : IAsyncDisposable
     {
         if (request.ToolName == "web_fetch")
         {
-            var url = ApprovalService.ExtractStringArg(request.ArgsJson, "site");
-            if (!string.IsNullOrEmpty(url))
+            var site = ApprovalService.ExtractStringArg(request.ArgsJson, "site");
+            if (!string.IsNullOrEmpty(site))
             {
-                return "Allow " + url + " for this session";
+                return "Allow " + site + " for this session";
             }
         }
         if (request.ToolName == "run_command")
         {
             // An empty command gives no prefix, so the label falls back to the generic one.
-            var parts = CommandSafety.DeriveSessionCommandPrefix(ApprovalService.ExtractStringArg(request.ArgsJson, "command") ?? "");
-            if (!string.IsNullOrEmpty(parts))
+            var prefix = CommandSafety.DeriveSessionCommandPrefix(ApprovalService.ExtractStringArg(request.ArgsJson, "command") ?? "");
+            if (!string.IsNullOrEmpty(prefix))
             {
-                return $"Allow \"{parts}\" commands for this session";
+                return $"Allow \"{prefix}\" commands for this session";
             }
         }
         return "Allow for this session";

@@ -32,7 +32,7 @@ internal sealed record AcpSessionOptions(
             return "terminal_output_delta";
         // Legacy key, consulted only when the delta key did not opt in.
         if (clientMeta?["terminal_output"] is System.Text.Json.Nodes.JsonValue t
-            && t.TryGetValue<bool>(out var on2) && on2)
+            && t.TryGetValue<bool>(out var legacyOn) && legacyOn)
             return "terminal_output";
         // Also reached when clientMeta is null.
         return null;

@@ -170,12 +170,12 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
             if (!File.Exists(settings.PromptFile))
             {
                 AnsiConsole.MarkupLine($"[red]No such file:[/] {Markup.Escape(settings.PromptFile)}");
-                return 2;
+                return ExitCodes.Usage;
             }
             if (!string.IsNullOrEmpty(settings.Prompt))
             {
                 AnsiConsole.MarkupLine("[red]Pass either a prompt or --prompt-file, not both.[/]");
-                return 2;
+                return ExitCodes.Usage;
             }
             // The file's text becomes the prompt, trimmed. A file that is empty or only whitespace
             // therefore leaves an empty prompt, which everything below treats like bare `fenrefen`
@@ -271,7 +271,7 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
         if (string.IsNullOrWhiteSpace(model))
         {
             AnsiConsole.MarkupLine("[red]No model configured.[/] Pass --model <id>, or run [bold]fenrefen models[/] to see what's available and [bold]fenrefen config set-model <id>[/] to pick one.");
-            return 2;
+            return ExitCodes.Usage;
         }
 
         // An organization's policy can name the only models this machine may
@@ -284,7 +284,7 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
                 $"[red]{Markup.Escape(blocked)}[/] Run [bold]fenrefen models[/] "
                 + "for the ones you can use, and pass one with --model or "
                 + "save it with [bold]fenrefen config set-model <id>[/].");
-            return 2;
+            return ExitCodes.Usage;
         }
 
         var workspaceRoot = Directory.GetCurrentDirectory();
@@ -296,7 +296,7 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
                 AnsiConsole.MarkupLine(
                     $"[red]Unknown approval mode:[/] {Markup.Escape(settings.ApprovalMode)}. "
                     + "Choose one of: interactive, autopilot, bypass.");
-                return 2;
+                return ExitCodes.Usage;
             }
             // An explicit --approval-mode replaces what --yolo picked. For example, `--yolo
             // --approval-mode interactive` runs interactive.
@@ -312,7 +312,7 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
         if (gate.Error is not null)
         {
             AnsiConsole.MarkupLine($"[red]{Markup.Escape(gate.Error)}[/]");
-            return 2;
+            return ExitCodes.Usage;
         }
         // The fallback warning is dropped under --json for the same reason: stdout carries only
         // RunEvents.
@@ -332,20 +332,20 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
             AnsiConsole.MarkupLine(
                 $"[red]Unknown reasoning level:[/] {Markup.Escape(settings.Reasoning ?? "")}. "
                 + "Choose one of: none, minimal, low, medium, high, xhigh, max, on, default.");
-            return 2;
+            return ExitCodes.Usage;
         }
 
         if (settings.Search && settings.NoSearch)
         {
             AnsiConsole.MarkupLine("[red]Pass either --search or --no-search, not both.[/]");
-            return 2;
+            return ExitCodes.Usage;
         }
 
         // Only one of these flags may be on; two or more are a usage error.
         if (new[] { settings.Sandbox, settings.SandboxNetwork, settings.NoSandbox }.Count(on => on) > 1)
         {
             AnsiConsole.MarkupLine("[red]Pass one of --sandbox, --sandbox-network or --no-sandbox.[/]");
-            return 2;
+            return ExitCodes.Usage;
         }
 
         decimal? maxCost = null;
@@ -355,7 +355,7 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
             if (maxCost is null)
             {
                 AnsiConsole.MarkupLine($"[red]--max-cost needs an amount in US dollars above zero,[/] such as 0.50, not '{Markup.Escape(settings.MaxCost)}'.");
-                return 2;
+                return ExitCodes.Usage;
             }
         }
 
@@ -366,13 +366,13 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
             if (PluginPolicy.Current.SideloadFlagsDisabled)
             {
                 AnsiConsole.MarkupLine($"[red]{Markup.Escape("--plugin-dir isn't allowed: your organization's managed settings set disableSideloadFlags. Install plugins from an allowed marketplace instead.")}[/]");
-                return 2;
+                return ExitCodes.Usage;
             }
             var missing = sideloaded.Where(d => !Directory.Exists(d)).ToList();
             if (missing.Count > 0)
             {
                 AnsiConsole.MarkupLine($"[red]--plugin-dir:[/] {Markup.Escape(string.Join(", ", missing))} isn't a folder.");
-                return 2;
+                return ExitCodes.Usage;
             }
             // Only for what this process starts, after the sign-in check,
             // which talks to the server with a clean environment.
@@ -387,13 +387,13 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
         if (envSpec is null)
         {
             AnsiConsole.MarkupLine($"[red]--env:[/] {Markup.Escape(envError!)}");
-            return 2;
+            return ExitCodes.Usage;
         }
         // --env-dir means nothing locally and is refused rather than ignored.
         if (!envSpec.IsRemote && !string.IsNullOrWhiteSpace(settings.EnvDir))
         {
             AnsiConsole.MarkupLine("[red]--env-dir goes with --env wsl:<distro> or --env ssh:<host>.[/]");
-            return 2;
+            return ExitCodes.Usage;
         }
         RemoteEnvironment? remote = null;
         if (envSpec.IsRemote)
@@ -408,7 +408,7 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
                 AnsiConsole.MarkupLine(
                     $"[red]{(settings.Worktree is not null ? "--worktree" : "--add-dir")} isn't available with --env yet:[/] "
                     + "worktrees and extra folders are made and checked on this machine.");
-                return 2;
+                return ExitCodes.Usage;
             }
 
             var (opened, root, failure) = await OpenEnvironmentAsync(
@@ -446,7 +446,7 @@ public sealed partial class ChatCommand : AsyncCommand<ChatCommand.Settings>
                 if (opened is null)
                 {
                     AnsiConsole.MarkupLine($"[red]{Markup.Escape(problem!)}[/]");
-                    return 2;
+                    return ExitCodes.Usage;
                 }
                 worktree = opened;
                 workspaceRoot = opened.Path;

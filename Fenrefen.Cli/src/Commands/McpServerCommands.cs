@@ -50,9 +50,9 @@ public sealed class McpAddCommand : Command<McpAddCommand.Settings>
     public override int Execute(CommandContext context, Settings settings)
     {
         // A non-null reason blocks the add; it is shown as it is and nothing is written.
-        if (Fenrefen.Agent.Core.Services.ManagedMcp.WhyCantAdd() is { } computerSays)
+        if (Fenrefen.Agent.Core.Services.ManagedMcp.WhyCantAdd() is { } refusal)
         {
-            AnsiConsole.MarkupLine($"[red]{Markup.Escape(computerSays)}[/]");
+            AnsiConsole.MarkupLine($"[red]{Markup.Escape(refusal)}[/]");
             return 1;
         }
 
@@ -126,9 +126,9 @@ public sealed class McpAddCommand : Command<McpAddCommand.Settings>
     /// form (<see cref="McpAddArgvParser"/>) too.</summary>
     internal static int Add(Fenrefen.Agent.Core.Models.McpServerConfig config)
     {
-        if (Fenrefen.Agent.Core.Services.ManagedMcp.WhyCantAdd() is { } computerSays)
+        if (Fenrefen.Agent.Core.Services.ManagedMcp.WhyCantAdd() is { } refusal)
         {
-            AnsiConsole.MarkupLine($"[red]{Markup.Escape(computerSays)}[/]");
+            AnsiConsole.MarkupLine($"[red]{Markup.Escape(refusal)}[/]");
             return 1;
         }
         try { McpConfigStore.AddOrUpdate(config); }
@@ -154,9 +154,9 @@ public sealed class McpRemoveCommand : Command<McpRemoveCommand.Settings>
     public override int Execute(CommandContext context, Settings settings)
     {
         // As with add, a non-null reason stops the removal before the store is touched.
-        if (Fenrefen.Agent.Core.Services.ManagedMcp.WhyCantRemove(settings.Name) is { } computerSays)
+        if (Fenrefen.Agent.Core.Services.ManagedMcp.WhyCantRemove(settings.Name) is { } refusal)
         {
-            AnsiConsole.MarkupLine($"[red]{Markup.Escape(computerSays)}[/]");
+            AnsiConsole.MarkupLine($"[red]{Markup.Escape(refusal)}[/]");
             return 1;
         }
 

@@ -81,8 +81,8 @@ internal static class PluginsCli
             case "list" or "ls":
                 foreach (var m in PluginStore.Marketplaces())
                 {
-                    var (mr, mReason) = PluginStore.Read(m);
-                    AnsiConsole.MarkupLine($"  [bold]{Markup.Escape(m.Name)}[/] [grey]{Markup.Escape(m.Source.ToString())}{(mr is not null ? $", {mr.Plugins.Count} plugin{(mr.Plugins.Count == 1 ? "" : "s")}" : " (" + Markup.Escape(mReason ?? "") + ")")}[/]");
+                    var (catalog, readProblem) = PluginStore.Read(m);
+                    AnsiConsole.MarkupLine($"  [bold]{Markup.Escape(m.Name)}[/] [grey]{Markup.Escape(m.Source.ToString())}{(catalog is not null ? $", {catalog.Plugins.Count} plugin{(catalog.Plugins.Count == 1 ? "" : "s")}" : " (" + Markup.Escape(readProblem ?? "") + ")")}[/]");
                 }
                 if (PluginStore.Marketplaces().Count == 0) AnsiConsole.MarkupLine("[grey]No marketplaces. Add one: " + command + " marketplace add owner/repo (or a git address, a folder, a marketplace.json).[/]");
                 return 0;
@@ -102,8 +102,8 @@ internal static class PluginsCli
                 var (added, addError) = await PluginStore.AddMarketplaceAsync(arg, headers, helper, ct).ConfigureAwait(false);
                 if (added is null) return Fail(addError);
                 // This re-reads only to count plugins; if the read fails, the count shows 0.
-                var (added2, _) = PluginStore.Read(added);
-                AnsiConsole.MarkupLine($"Added [bold]{Markup.Escape(added.Name)}[/] with {added2?.Plugins.Count ?? 0} plugin{((added2?.Plugins.Count ?? 0) == 1 ? "" : "s")}. '{command} list' shows them; '{command} install <name>' installs one.");
+                var (readBack, _) = PluginStore.Read(added);
+                AnsiConsole.MarkupLine($"Added [bold]{Markup.Escape(added.Name)}[/] with {readBack?.Plugins.Count ?? 0} plugin{((readBack?.Plugins.Count ?? 0) == 1 ? "" : "s")}. '{command} list' shows them; '{command} install <name>' installs one.");
                 return 0;
             case "update":
                 var names = string.IsNullOrEmpty(arg) ? PluginStore.Marketplaces().Select(m => m.Name).ToArray() : [arg];

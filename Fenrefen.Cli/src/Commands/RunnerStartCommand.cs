@@ -283,7 +283,7 @@ public sealed class RunnerStartCommand : AsyncCommand<RunnerStartCommand.Setting
                     var kubernetes = new KubernetesDispatchOptions
                     {
                         // The namespace is the pod's own (downwardAPI) unless one is named.
-                        Namespace = Environment.GetEnvironmentVariable("FENREFEN_K8S_NAMESPACE") is { Length: > 0 } ns ? ns : File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("FENREFEN_K8S_SERVICE_ACCOUNT_DIR") is { Length: > 0 } sad ? sad : "/var/run/secrets/kubernetes.io/serviceaccount", "namespace")).Trim(),
+                        Namespace = Environment.GetEnvironmentVariable("FENREFEN_K8S_NAMESPACE") is { Length: > 0 } ns ? ns : File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("FENREFEN_K8S_SERVICE_ACCOUNT_DIR") is { Length: > 0 } serviceAccountDir ? serviceAccountDir : "/var/run/secrets/kubernetes.io/serviceaccount", "namespace")).Trim(),
                         ServiceAccount = Environment.GetEnvironmentVariable("FENREFEN_K8S_JOB_SERVICE_ACCOUNT") is { Length: > 0 } sa ? sa : null,
                         WorkVolumeSizeLimit = Environment.GetEnvironmentVariable("FENREFEN_K8S_JOB_WORK_SIZE") is { Length: > 0 } work ? work : "20Gi",
                         ImagePullPolicy = Environment.GetEnvironmentVariable("FENREFEN_K8S_JOB_IMAGE_PULL_POLICY"),
@@ -302,7 +302,7 @@ public sealed class RunnerStartCommand : AsyncCommand<RunnerStartCommand.Setting
                         Project = RequiredEnv("FENREFEN_CLOUDRUN_PROJECT"),
                         Region = RequiredEnv("FENREFEN_CLOUDRUN_REGION"),
                         Job = RequiredEnv("FENREFEN_CLOUDRUN_JOB"),
-                        SecretPrefix = Environment.GetEnvironmentVariable("FENREFEN_CLOUDRUN_SECRET_PREFIX") is { Length: > 0 } csp ? csp : "fenrefen-job-",
+                        SecretPrefix = Environment.GetEnvironmentVariable("FENREFEN_CLOUDRUN_SECRET_PREFIX") is { Length: > 0 } secretPrefix ? secretPrefix : "fenrefen-job-",
                     };
                     dispatcher = new CloudRunDispatcher(cloudRunWire, cloudRun, container);
                     break;

@@ -1149,20 +1149,20 @@ internal static class SlashCommands
             // The live auth state from the bridge is preferred, and the stored state is used only
             // when the bridge doesn't know the server.
             var state = auth.TryGetValue(s.Name, out var known) ? known : McpOAuth.StateOf(s);
-            var shared = mcp is null ? 0
+            var resourceCount = mcp is null ? 0
                 : mcp.Resources.Count(r => string.Equals(r.Server, s.Name, StringComparison.OrdinalIgnoreCase));
             var prompts = mcp is null ? 0
                 : mcp.Prompts.Count(p => string.Equals(p.Server, s.Name, StringComparison.OrdinalIgnoreCase));
             // Only non-zero counts appear, e.g. " · 2 resources · 1 prompt", or " · 1 prompt"
             // alone.
-            var catalogue = (shared, prompts) switch
+            var countsSuffix = (resourceCount, prompts) switch
             {
-                ( > 0, > 0) => $" · {shared} resource{(shared == 1 ? "" : "s")} · {prompts} prompt{(prompts == 1 ? "" : "s")}",
-                ( > 0, _) => $" · {shared} resource{(shared == 1 ? "" : "s")}",
+                ( > 0, > 0) => $" · {resourceCount} resource{(resourceCount == 1 ? "" : "s")} · {prompts} prompt{(prompts == 1 ? "" : "s")}",
+                ( > 0, _) => $" · {resourceCount} resource{(resourceCount == 1 ? "" : "s")}",
                 (_, > 0) => $" · {prompts} prompt{(prompts == 1 ? "" : "s")}",
                 _ => "",
             };
-            AnsiConsole.MarkupLine($"[grey]{(s.Enabled ? "●" : "○")} {Markup.Escape(s.Name)}: {Markup.Escape(McpServerLookup.Describe(s))}{Markup.Escape(catalogue)}[/]"
+            AnsiConsole.MarkupLine($"[grey]{(s.Enabled ? "●" : "○")} {Markup.Escape(s.Name)}: {Markup.Escape(McpServerLookup.Describe(s))}{Markup.Escape(countsSuffix)}[/]"
                 + (state == McpAuthState.None ? "" : " " + McpServerLookup.AuthMarkup(state))
                 + (state == McpAuthState.NeedsLogin ? $" [yellow]/mcp login {Markup.Escape(s.Name)}[/]" : "")
                 + (turnedOff.ContainsKey(s.Name) ? $" [yellow]off for failing; /mcp restart {Markup.Escape(s.Name)}[/]" : ""));

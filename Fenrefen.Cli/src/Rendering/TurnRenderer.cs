@@ -222,12 +222,11 @@ internal sealed class TurnRenderer : IDisposable
         if (e.Result is null) return;
         // Output is cut to the first 32000 chars. For example, a 40000-char result gives a
         // 32000-char Output with Truncated true.
-        const int MaxChars = 32000;
         Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(
             new ToolResultLine { Payload = new ToolResultPayload
             {
                 CallId = e.CallId, IsError = e.IsError,
-                Output = e.Result.Length > MaxChars ? e.Result[..MaxChars] : e.Result, Truncated = e.Result.Length > MaxChars,
+                Output = e.Result.Length > ToolResultPayload.MaxOutputChars ? e.Result[..ToolResultPayload.MaxOutputChars] : e.Result, Truncated = e.Result.Length > ToolResultPayload.MaxOutputChars,
             } }));
     }
 
@@ -251,9 +250,9 @@ internal sealed class TurnRenderer : IDisposable
         // A blank sub-agent reply prints nothing, though the spinner has already stopped.
         if (string.IsNullOrWhiteSpace(text)) return;
         // A sub-agent's reply is cut to 200 chars plus "…" to fit one log line.
-        var one = text.Length > 200 ? text[..200] + "…" : text;
+        var shortened = text.Length > 200 ? text[..200] + "…" : text;
         EnsureOwnLine();
-        AnsiConsole.MarkupLine($"[grey]  ↳ @{Markup.Escape(e.AgentName)}: {Markup.Escape(one)}[/]");
+        AnsiConsole.MarkupLine($"[grey]  ↳ @{Markup.Escape(e.AgentName)}: {Markup.Escape(shortened)}[/]");
     }
 
     /// <summary>
@@ -485,7 +484,7 @@ internal sealed class TurnRenderer : IDisposable
         if (_width is { } fixedWidth) return fixedWidth;
         // Widths under 20 count as unusable and fall back to 80. WindowWidth can throw when there
         // is no console window, which also yields 80.
-        try { return Console.WindowWidth is >= 20 and var w ? w : 80; } catch { return 80; }
+        try { return Console.WindowWidth is >= 20 and var w ? w : ConsoleSize.FallbackWidth; } catch { return ConsoleSize.FallbackWidth; }
     }
 
     /// <summary>Ends a partially streamed line (markdown text streams in without its trailing newline), so whatever is written next lands on its own line.</summary>
