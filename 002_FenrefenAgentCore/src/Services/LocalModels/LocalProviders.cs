@@ -162,7 +162,7 @@ public static class LocalProviders
             if (!File.Exists(file)) return ([], disabled);
 
             var root = JsonNode.Parse(File.ReadAllText(file),
-                documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+                documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) as JsonObject;
 
             if (root?["disabled_providers"] is JsonArray switchedOff)
                 foreach (var item in switchedOff)
