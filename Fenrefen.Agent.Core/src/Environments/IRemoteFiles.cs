@@ -156,7 +156,7 @@ public sealed class ShellRemoteFiles : IRemoteFiles
             // With a confining folder, the nearest existing ancestor of the folder must already
             // resolve under it before any missing folder is made.
             .Append(confineTo == null ? "" :
-                "e=\"$d\"; while [ ! -e \"$e\" ] && [ ! -L \"$e\" ]; do case \"$e\" in /|'') break;; */*) ;; *) break;; esac; e=\"${e%/*}\"; [ -z \"$e\" ] && e=/; done\n" +
+                "e=\"$d\"; while [ \"$e\" != / ] && [ ! -e \"$e\" ] && [ ! -L \"$e\" ]; do e=\"${e%/*}\"; [ -z \"$e\" ] && e=/; done\n" +
                 "re=$(readlink -f -- \"$e\") && [ -n \"$re\" ] || exit 49\n" +
                 "rr=$(readlink -f -- " + Q(confineTo) + ") && [ -n \"$rr\" ] || exit 49\n" +
                 "case \"$re/\" in \"$rr\"/*|\"$rr/\") ;; *) [ \"$rr\" = / ] || exit 49;; esac\n")
@@ -169,10 +169,9 @@ public sealed class ShellRemoteFiles : IRemoteFiles
         // rd=/home/u/project gives "/home/u/project/" and fails. If rr is /, every folder passes.
         if (confineTo != null)
         {
-            // The resolved folder must lie under the confining folder, so a link can't carry the
-            // write anywhere else.
-            script.Append("rr=$(readlink -f -- ").Append(Q(confineTo)).Append(") && [ -n \"$rr\" ] || exit 49\n")
-                .Append("case \"$rd/\" in \"$rr\"/*|\"$rr/\") ;; *) [ \"$rr\" = / ] || exit 49;; esac\n");
+            // The resolved folder must lie under the confining folder (rr, resolved above), so a
+            // link can't carry the write anywhere else.
+            script.Append("case \"$rd/\" in \"$rr\"/*|\"$rr/\") ;; *) [ \"$rr\" = / ] || exit 49;; esac\n");
         }
         // The target is built from the resolved folder, with / handled on its own so the root
         // gives "/name" rather than "//name". For a new file the mode is 0666 minus the umask:
