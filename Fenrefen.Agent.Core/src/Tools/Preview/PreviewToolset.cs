@@ -53,15 +53,10 @@ public sealed partial class PreviewToolset
     /// Screenshot data urls keyed by call id: ScreenshotAsync adds one, ForServer removes it.
     /// </summary>
     private readonly Dictionary<string, string> _pendingImages = [];
-    /// <summary>
-    /// The url NeedsConfirmation last resolved, with the tool and raw args it was for. Each browser
-    /// check overwrites it and nothing clears it.
-    /// </summary>
-    private (string Tool, string Args, Uri Url)? _checked;
     /// <summary>Every url NeedsConfirmation resolved, keyed by the tool and raw args it was for.</summary>
     private readonly Dictionary<(string Tool, string Args), Uri?> _checks = [];
     /// <summary>
-    /// Guards _pendingImages, _checked, _checks and _remindedSinceLook.
+    /// Guards _pendingImages, _checks and _remindedSinceLook.
     /// </summary>
     private readonly object _gate = new();
     /// <summary>Set once the post-edit reminder has been given; anything that *looks*
@@ -167,7 +162,6 @@ public sealed partial class PreviewToolset
         {
             // Stored before the null check, so ExecuteAsync reuses a null result too instead of
             // re-deriving it.
-            _checked = (toolName, argsJson, url);
             _checks[(toolName, argsJson)] = url;
         }
         if (url == null)
@@ -345,15 +339,14 @@ public sealed partial class PreviewToolset
                 return "Error: give a ref (from browser_read_page or browser_find), or x and y from the latest screenshot.";
             }
 
-            // Precedence: re-check the *last* gated resolution first; a stale one re-derives from the args.
+            // Precedence: reuse the gated resolution for these args; one never checked re-derives from the args.
             Uri? gated;
             lock (_gate)
             {
                 // The url NeedsConfirmation cached is reused only for the same tool with identical
                 // args text. Any other call recomputes it, which for back/forward and evaluate
                 // means the pane's current url now.
-                gated = _checked is { } chk && chk.Tool == toolName && chk.Args == argsJson ? chk.Url
-                    : _checks.TryGetValue((toolName, argsJson), out var seen) ? seen : TargetUrl(toolName, argsJson);
+                gated = _checks.TryGetValue((toolName, argsJson), out var seen) ? seen : TargetUrl(toolName, argsJson);
             }
 
             // A typed navigate address wins over the cached one; back and forward leave fresh null
