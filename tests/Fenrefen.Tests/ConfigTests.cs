@@ -16,6 +16,9 @@ public class ConfigTests
     public void EachConfigCommandSavesWhatItSays()
     {
         var home = Cli.NewHome();
+        // A config whose root isn't an object reads as empty, and the first save writes over it.
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile(home))!);
+        File.WriteAllText(ConfigFile(home), "[]");
         Ok(home, "config", "set-model", "openai/gpt-4o");
         Ok(home, "config", "set-approval-mode", "Autopilot");
         Ok(home, "config", "allow-command", "aws s3");

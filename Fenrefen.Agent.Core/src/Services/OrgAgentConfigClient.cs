@@ -589,9 +589,9 @@ public static class OrgPlaybookSwitches
         lock (Gate)
         {
             var root = AgentPaths.LoadConfig();
-            // A missing key, a non-array value or a missing config all produce an empty list;
-            // non-string entries are skipped.
-            return root is { } r
+            // A missing key, a non-array value or a missing or non-object config all produce an
+            // empty list; non-string entries are skipped.
+            return root is { ValueKind: JsonValueKind.Object } r
                    && r.TryGetProperty(key, out var arr)
                    && arr.ValueKind == JsonValueKind.Array
                 ? arr.EnumerateArray()

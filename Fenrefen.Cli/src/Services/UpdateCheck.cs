@@ -34,10 +34,12 @@ public static class UpdateCheck
 	public static async Task<string?> CheckAsync(CancellationToken cancellationToken = default)
 	{
 		// A suppressed or not-yet-due check returns before any network or config write.
-		if (IsSuppressed || !DueForACheck())
+		if (IsSuppressed)
 			return null;
 		try
 		{
+			if (!DueForACheck())
+				return null;
 			// Recorded before the ask, so a fetch that fails or is killed with the process does not
 			// make every remaining prompt of the session retry it.
 			RecordCheck();
