@@ -64,6 +64,12 @@ public class ReplTests(TurnStandIn server) : IClassFixture<TurnStandIn>
         tmux.Keys("/keybindingsx", "j", "k", "x", "Enter");
         tmux.WaitFor("chat:externalEditor");
         Assert.True(File.Exists(Path.Combine(home, ".fenrefen-cli", "keybindings.json")));
+        // A j that starts no jk goes back in the prompt once, also past a status-line refresh, and the Enter after it
+        // still sends.
+        tmux.Keys("pick ", "j");
+        Thread.Sleep(1500);
+        tmux.Keys("j", "Enter");
+        tmux.WaitFor("You wrote \"pick jj\"");
         tmux.Type("/vim");
         tmux.WaitFor("Vim mode off.");
         tmux.Type("/exit");

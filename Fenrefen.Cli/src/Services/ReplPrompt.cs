@@ -359,8 +359,9 @@ public sealed class ReplPrompt
                 return base.TransformKeyPressAsync(text, caret, keyPress, cancellationToken);
             }
             // While the completion list is open, keys go to the prompt so the list can be moved
-            // through and accepted.
-            if (Vim is { } vim && !CompletionOpen)
+            // through and accepted. The action key that ends a read is no key typed, so a remap key
+            // Vim holds waits past it.
+            if (Vim is { } vim && !CompletionOpen && keyPress.ConsoleKeyInfo != WakeableConsole.ActionKey)
             {
                 var key = keyPress.ConsoleKeyInfo;
                 // Keys the prompt typed back for the last Vim edit come through here too and must
@@ -373,7 +374,7 @@ public sealed class ReplPrompt
                     return Task.FromResult(keyPress);
                 }
                 var outcome = vim.Handle(text, caret, key);
-                if (outcome.Pass)
+                if (outcome.Pass && !outcome.IsEdit)
                 {
                     return Task.FromResult(keyPress);
                 }
@@ -384,7 +385,8 @@ public sealed class ReplPrompt
                     // newline key, whose character is a control character and would never be
                     // counted off above.
                     GeneratedChars += plan.Typed.Count(c => c != '\n');
-                    ApplyVim?.Invoke(plan, vim.Mode);
+                    // A key passed on after an edit is typed after it, so it acts on the edited text.
+                    ApplyVim?.Invoke(outcome.Pass ? plan with { After = [.. plan.After, key] } : plan, vim.Mode);
                 }
                 else
                 {

@@ -65,15 +65,17 @@ internal sealed class VimEngine
             if (printable && EscapeRemaps.Contains($"{held}{key.KeyChar}"))
                 return ToNormal(text, caret);
 
-            // No match — give back the held key, then let this one take the usual path.
+            // No match — give back the held key, then let this one take the usual path. A key that
+            // types nothing (Enter, Escape, an arrow) is passed on after the edit.
             string restored = text.Insert(caret, held.ToString());
-            if (!printable) return VimOutcome.Edit(restored, caret + 1);
+            if (!printable) return VimOutcome.Edit(restored, caret + 1) with { Pass = true };
 
             var again = InInsert(restored, caret + 1, key);
             // Only an edit can carry the restored character back to the prompt. When the recursive
-            // call yields no edit, this key is inserted after the held one by hand: held `j` then
-            // `x` at caret 3 puts "jx" at 3–4 and the caret at 5.
-            return again.IsEdit ? again : VimOutcome.Edit(restored.Insert(caret + 1, key.KeyChar.ToString()), caret + 2);
+            // call passes this key on, it is inserted after the held one by hand: held `j` then
+            // `x` at caret 3 puts "jx" at 3–4 and the caret at 5. When it holds this key as the
+            // start of a remap in its turn, only the held one goes back.
+            return again.IsEdit ? again : again.Pass ? VimOutcome.Edit(restored.Insert(caret + 1, key.KeyChar.ToString()), caret + 2) : VimOutcome.Edit(restored, caret + 1);
         }
 
         if (printable && EscapeRemaps.Any(r => r[0] == key.KeyChar))

@@ -2,7 +2,7 @@ namespace Fenrefen.Cli.Services;
 
 /// <summary>
 /// What the Vim-style input layer does with a key: pass it through to the prompt, swallow it,
-/// or replace the text and caret.
+/// or replace the text and caret (and, with Pass, hand the key on after that).
 /// </summary>
 internal readonly record struct VimOutcome(bool Pass, string? Text = null, int Caret = 0)
 {
