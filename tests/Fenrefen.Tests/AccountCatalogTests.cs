@@ -60,6 +60,8 @@ public class AccountCatalogTests : IClassFixture<AccountStandIn>
             skills = new object[] { new { name = "deploy", description = "How to deploy", required = false } },
         });
         var home = _server.SignedInHome();
+        // A config.json whose root isn't an object is written over.
+        File.WriteAllText(Path.Combine(home, ".fenrefen-cli", "config.json"), "[]");
 
         Assert.Equal(0, _server.Run(home, "rules", "off", "Use", "tabs").ExitCode);
         Assert.Contains("Use tabs  Recommended (off)", _server.Run(home, "rules").Stdout);

@@ -615,9 +615,9 @@ public static class OrgPlaybookSwitches
             try
             {
                 // The settings root is copied into a mutable JsonObject so other keys are written
-                // back as they were; a JSON null root becomes an empty object.
+                // back as they were; a JSON null or non-object root becomes an empty object.
                 obj = root is { } r
-                    ? JsonNode.Parse(r.GetRawText())?.AsObject() ?? new JsonObject()
+                    ? JsonNode.Parse(r.GetRawText()) as JsonObject ?? new JsonObject()
                     : new JsonObject();
             }
             catch (JsonException) { obj = new JsonObject(); }
