@@ -87,11 +87,11 @@ public static class AgentPaths
         try
         {
             // Parsing is strict, unlike the language-server settings file: a comment or trailing
-            // comma makes the whole config read as null. Only JsonException is caught, so read
-            // errors still reach the caller.
+            // comma makes the whole config read as null, and so does a root that isn't an object.
+            // Only JsonException is caught, so read errors still reach the caller.
             using var document = JsonDocument.Parse(File.ReadAllText(ConfigFile));
             // Cloned because the document is disposed when this block ends.
-            return document.RootElement.Clone();
+            return document.RootElement.ValueKind == JsonValueKind.Object ? document.RootElement.Clone() : null;
         }
         catch (JsonException)
         {

@@ -589,9 +589,9 @@ public static class OrgPlaybookSwitches
         lock (Gate)
         {
             var root = AgentPaths.LoadConfig();
-            // A missing key, a non-array value or a missing or non-object config all produce an
-            // empty list; non-string entries are skipped.
-            return root is { ValueKind: JsonValueKind.Object } r
+            // A missing key, a non-array value or a missing config all produce an empty list;
+            // non-string entries are skipped.
+            return root is { } r
                    && r.TryGetProperty(key, out var arr)
                    && arr.ValueKind == JsonValueKind.Array
                 ? arr.EnumerateArray()
@@ -615,9 +615,9 @@ public static class OrgPlaybookSwitches
             try
             {
                 // The settings root is copied into a mutable JsonObject so other keys are written
-                // back as they were; a JSON null or non-object root becomes an empty object.
+                // back as they were; a JSON null root becomes an empty object.
                 obj = root is { } r
-                    ? JsonNode.Parse(r.GetRawText()) as JsonObject ?? new JsonObject()
+                    ? JsonNode.Parse(r.GetRawText())?.AsObject() ?? new JsonObject()
                     : new JsonObject();
             }
             catch (JsonException) { obj = new JsonObject(); }

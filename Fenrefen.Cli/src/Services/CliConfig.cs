@@ -45,7 +45,7 @@ public static class CliConfig
     public static string? GetString(string key)
     {
         var raw = AgentPaths.LoadConfig();
-        if (raw is not { ValueKind: JsonValueKind.Object })
+        if (raw == null)
             return null;
         return raw.Value.TryGetProperty(key, out var val) && val.ValueKind == JsonValueKind.String ? val.GetString() : null;
     }
@@ -70,7 +70,7 @@ public static class CliConfig
     public static bool GetBool(string key, bool defaultValue)
     {
         var raw = AgentPaths.LoadConfig();
-        if (raw is not { ValueKind: JsonValueKind.Object } || !raw.Value.TryGetProperty(key, out var val) || (val.ValueKind != JsonValueKind.True && val.ValueKind != JsonValueKind.False))
+        if (raw == null || !raw.Value.TryGetProperty(key, out var val) || (val.ValueKind != JsonValueKind.True && val.ValueKind != JsonValueKind.False))
             return defaultValue;
         return val.GetBoolean();
     }
@@ -88,7 +88,7 @@ public static class CliConfig
     public static List<string> GetStringArray(string key)
     {
         var raw = AgentPaths.LoadConfig();
-        if (raw is not { ValueKind: JsonValueKind.Object } || !raw.Value.TryGetProperty(key, out var val) || val.ValueKind != JsonValueKind.Array)
+        if (raw == null || !raw.Value.TryGetProperty(key, out var val) || val.ValueKind != JsonValueKind.Array)
             return [];
         return val.EnumerateArray()
             .Where(e => e.ValueKind == JsonValueKind.String)
